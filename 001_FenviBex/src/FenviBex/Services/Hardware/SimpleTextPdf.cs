@@ -1,0 +1,161 @@
+using System.Text;
+
+namespace FenviBex.Hardware;
+
+public static class SimpleTextPdf
+{
+	private const double FontSize = 9.0;
+
+	private const double Leading = 11.0;
+
+	private const double Margin = 18.0;
+
+	private const int LinesPerPage = 110;
+
+	public static byte[] Create(string text)
+	{
+		List<string> lines = (text ?? "").Replace("\r", "").Split('\n', StringSplitOptions.None).Select((l) => l.TrimEnd()).ToList();
+		while (lines.Count > 0 && lines[lines.Count - 1].Length == 0)
+		{
+			lines.RemoveAt(lines.Count - 1);
+		}
+		if (lines.Count == 0)
+		{
+			lines.Add("");
+		}
+		double numWidth = Math.Ceiling((double)Math.Max(32, lines.Max((string l) => l.Length)) * 9.0 * 0.6 + 36.0);
+		List<string[]> pages = lines.Chunk(110).ToList();
+		List<string> objects = new List<string>();
+		objects.Add("<< /Type /Catalog /Pages 2 0 R >>");
+		string kids = string.Join(" ", pages.Select((string[] _, int i) => (4 + i * 2) + " 0 R"));
+		List<string> pagesTarget = objects;
+		string[] pagesParts = new string[5] { "<< /Type /Pages /Kids [", kids, "] /Count ", null, null };
+		int index = 3;
+		int value = pages.Count;
+		pagesParts[index] = value.ToString();
+		pagesParts[4] = " >>";
+		pagesTarget.Add(string.Concat(pagesParts));
+		objects.Add("<< /Type /Font /Subtype /Type1 /BaseFont /Courier /Encoding /WinAnsiEncoding >>");
+		foreach (string[] page in pages)
+		{
+			double pageHeight = Math.Ceiling((double)page.Length * 11.0 + 36.0);
+			StringBuilder stream = new StringBuilder();
+			stream.Append("BT /F1 ").Append(Num(9.0)).Append(" Tf ").Append(Num(11.0))
+				.Append(" TL ")
+				.Append(Num(18.0))
+				.Append(' ')
+				.Append(Num(pageHeight - 18.0 - 9.0))
+				.Append(" Td\n");
+			foreach (string line in page)
+			{
+				stream.Append('(').Append(Escape(line)).Append(") Tj T*\n");
+			}
+			stream.Append("ET");
+			string content = stream.ToString();
+			int pageId = objects.Count + 1;
+			List<string> pageTarget = objects;
+			string[] pageParts = new string[7] { "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 ", null, null, null, null, null, null };
+			pageParts[1] = Num(numWidth);
+			pageParts[2] = " ";
+			pageParts[3] = Num(pageHeight);
+			pageParts[4] = "] /Resources << /Font << /F1 3 0 R >> >> /Contents ";
+			index = 5;
+			value = pageId + 1;
+			pageParts[index] = value.ToString();
+			pageParts[6] = " 0 R >>";
+			pageTarget.Add(string.Concat(pageParts));
+			List<string> streamTarget = objects;
+			string[] streamParts = new string[5] { "<< /Length ", null, null, null, null };
+			int lengthIndex = 1;
+			value = Latin1(content).Length;
+			streamParts[lengthIndex] = value.ToString();
+			streamParts[2] = " >>\nstream\n";
+			streamParts[3] = content;
+			streamParts[4] = "\nendstream";
+			streamTarget.Add(string.Concat(streamParts));
+		}
+		MemoryStream output = new MemoryStream();
+		Write("%PDF-1.4\n");
+		List<long> offsets = new List<long>();
+		for (int i = 0; i < objects.Count; i++)
+		{
+			offsets.Add(output.Position);
+			value = i + 1;
+			Write(value + " 0 obj\n" + objects[i] + "\nendobj\n");
+		}
+		long xref = output.Position;
+		string sb = "xref\n0 ";
+		value = objects.Count + 1;
+		Write(sb + value + "\n0000000000 65535 f \n");
+		foreach (long offset in offsets)
+		{
+			Write(offset.ToString("0000000000", System.Globalization.CultureInfo.InvariantCulture) + " 00000 n \n");
+		}
+		string[] trailerParts = new string[5] { "trailer\n<< /Size ", null, null, null, null };
+		int sizeIndex = 1;
+		value = objects.Count + 1;
+		trailerParts[sizeIndex] = value.ToString();
+		trailerParts[2] = " /Root 1 0 R >>\nstartxref\n";
+		trailerParts[3] = xref.ToString();
+		trailerParts[4] = "\n%%EOF\n";
+		Write(string.Concat(trailerParts));
+		return output.ToArray();
+
+		void Write(string chunk)
+		{
+			byte[] bytes = Latin1(chunk);
+			output.Write(bytes, 0, bytes.Length);
+		}
+	}
+
+	private static string Num(double value)
+	{
+		return value.ToString("0.##", System.Globalization.CultureInfo.InvariantCulture);
+	}
+
+	private static string Escape(string line)
+	{
+		StringBuilder escaped = new StringBuilder(line.Length);
+		string text = line;
+		for (int i = 0; i < text.Length; i++)
+		{
+			char ch = text[i];
+			char ch2 = ch switch
+			{
+				'–' => '-', 
+				'—' => '-', 
+				'─' => '-', 
+				'━' => '-', 
+				'•' => '*', 
+				'‘' => '\'', 
+				'’' => '\'', 
+				'“' => '"', 
+				'”' => '"', 
+				_ => ch, 
+			};
+			char c = ch2;
+			if (c == '(' || c == ')' || c == '\\')
+			{
+				escaped.Append('\\').Append(c);
+			}
+			else if (c < ' ')
+			{
+				escaped.Append(' ');
+			}
+			else if (c > 'ÿ')
+			{
+				escaped.Append('?');
+			}
+			else
+			{
+				escaped.Append(c);
+			}
+		}
+		return escaped.ToString();
+	}
+
+	private static byte[] Latin1(string value)
+	{
+		return Encoding.Latin1.GetBytes(value);
+	}
+}

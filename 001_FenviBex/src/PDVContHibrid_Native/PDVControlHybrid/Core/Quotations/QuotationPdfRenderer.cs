@@ -1,0 +1,72 @@
+using System.Text;
+
+namespace FenviBex.Quotations;
+
+/// <summary>
+/// Renders the budget receipt as a single-page A4 PDF. Plain text output with the
+/// Helvetica base font, one PDF text line per receipt line, no logo/fiscal header.
+/// Deterministic, no external dependency.
+/// </summary>
+public static class QuotationPdfRenderer
+{
+    /// <param name="company">Resolved trade/legal name heading the page.</param>
+    public static byte[] CreateA4(Quotation q, string company)
+    {
+        string txt = QuotationReceiptFormatter.Build80Mm(q, company)
+            .Replace("\r", "", StringComparison.Ordinal);
+        string[] lines = txt.Split('\n');
+        var content = new StringBuilder("BT /F1 10 Tf 13 TL 42 800 Td\n");
+        foreach (string l in lines)
+        {
+            content.Append('(').Append(Escape(l)).Append(") Tj T*\n");
+        }
+        content.Append("ET");
+        string stream = content.ToString();
+
+        var objects = new string[]
+        {
+            "<< /Type /Catalog /Pages 2 0 R >>",
+            "<< /Type /Pages /Kids [4 0 R] /Count 1 >>",
+            "<< /Type /Font /Subtype /Type1 /BaseFont /Helvetica /Encoding /WinAnsiEncoding >>",
+            "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 595 842] "
+                + "/Resources << /Font << /F1 3 0 R >> >> /Contents 5 0 R >>",
+            "<< /Length " + Latin(stream).Length + " >>\nstream\n" + stream + "\nendstream",
+        };
+
+        using var output = new MemoryStream();
+
+        void W(string s)
+        {
+            byte[] b = Latin(s);
+            output.Write(b, 0, b.Length);
+        }
+
+        W("%PDF-1.4\n");
+        var offsets = new List<long>();
+        for (int i = 0; i < objects.Length; i++)
+        {
+            offsets.Add(output.Position);
+            W((i + 1) + " 0 obj\n" + objects[i] + "\nendobj\n");
+        }
+
+        long startxref = output.Position;
+        W("");
+        foreach (long o in offsets)
+        {
+            W(o.ToString("0000000000", System.Globalization.CultureInfo.InvariantCulture)
+                + " 00000 n \n");
+        }
+        W("trailer\n<< /Size " + (objects.Length + 1) + " /Root 1 0 R >>\n"
+            + "startxref\n" + startxref + "\n%%EOF\n");
+        return output.ToArray();
+    }
+
+    private static string Escape(string s) => string.Concat(s.Select(c => c switch
+    {
+        '\\' => "\\\\", '(' => "\\(", ')' => "\\)",
+        '–' => "-", '—' => "-",
+        _ => c <= 255 ? c.ToString() : "?",
+    }));
+
+    private static byte[] Latin(string s) => Encoding.Latin1.GetBytes(s);
+}

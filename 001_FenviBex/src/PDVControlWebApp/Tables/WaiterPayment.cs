@@ -1,0 +1,4 @@
+namespace FenviBex.Tables
+{
+public sealed record WaiterPayment(int MethodId, decimal Amount);
+}

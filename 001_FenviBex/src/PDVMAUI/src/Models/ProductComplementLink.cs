@@ -1,0 +1,3 @@
+namespace FenviBex.Models;
+
+public sealed record ProductComplementLink(int ProductId, int ComplementId, int Order);

@@ -1,0 +1,3 @@
+namespace FenviBex.Sync;
+
+public sealed record SyncPrice(long ProdutoId, decimal Preco);
