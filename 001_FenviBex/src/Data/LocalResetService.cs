@@ -212,3 +212,9 @@ public sealed class LocalResetService
 
     private sealed record ResetRequest(int Version, LocalResetKind Kind, DateTimeOffset RequestedAt);
 }
+
+public enum LocalResetKind
+{
+    Simple,
+    Master
+}

@@ -3,8 +3,6 @@ using System.Globalization;
 using System.Text.Json;
 using FenviBex;
 using FenviBex.Models;
-using FenviBex.Netbox;
-using FenviBex.Services;
 
 namespace FenviBex.Data;
 

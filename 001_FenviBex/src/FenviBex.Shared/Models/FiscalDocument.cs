@@ -41,3 +41,22 @@ public sealed class FiscalAttempt {
  public string XmlPath{get;set;}="";
  public DateTimeOffset CreatedAt{get;set;}=DateTimeOffset.UtcNow;
 }
+public sealed class FiscalEventRecord {
+ public string Id{get;init;}=Guid.NewGuid().ToString("N");
+ public string FiscalDocumentId{get;init;}="";
+ public string Type{get;init;}="";
+ public string Status{get;init;}="";
+ public string Code{get;init;}="";
+ public string Message{get;init;}="";
+ public string Protocol{get;init;}="";
+ public string XmlPath{get;init;}="";
+ public DateTimeOffset CreatedAt{get;init;}=DateTimeOffset.UtcNow;
+}
+public sealed class FiscalEmailAttempt {
+ public string Id{get;init;}=Guid.NewGuid().ToString("N");
+ public string FiscalDocumentId{get;init;}="";
+ public string Recipient{get;init;}="";
+ public string Status{get;init;}="";
+ public string Error{get;init;}="";
+ public DateTimeOffset CreatedAt{get;init;}=DateTimeOffset.UtcNow;
+}

@@ -17,3 +17,12 @@ public sealed class PdvActionLog {
     public decimal Total { get; init; }
     public List<PdvActionLogItem> Items { get; init; } = [];
 }
+
+public sealed class PdvActionLogItem {
+    public int ProductId { get; init; }
+    public string Code { get; init; } = "";
+    public string Name { get; init; } = "";
+    public decimal Quantity { get; init; }
+    public decimal UnitPrice { get; init; }
+    public decimal Total { get; init; }
+}

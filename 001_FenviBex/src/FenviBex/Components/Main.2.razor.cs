@@ -211,7 +211,7 @@ public partial class Main
                 .Where(x => x.Id != ExchangeCreditMethodId && x.Id != CreditSaleMethodId)
                 .Select(x => new LocalPaymentMethod(x.Id, x.Name, x.FiscalCode, "pagamento")).ToList();
             if (dataPartitionChanged && preservedProducts.Count > 0)
-                await Store.SaveCatalogAsync(new CatalogSnapshot { Products = preservedProducts, Payments = preservedPayments, UpdatedAt = DateTimeOffset.Now });
+                await Store.ApplyCatalogAsync(new CatalogSnapshot { Products = preservedProducts, Payments = preservedPayments, UpdatedAt = DateTimeOffset.Now });
             await LoadLocalCatalogAsync();
             SaleNumber = await Store.NextDocumentNumberAsync(Settings.Fiscal.GetDocument("nao_fiscal"));
             if (changed) { SaleCustomer = null; Customer = new CustomerData(); }

@@ -4,7 +4,6 @@ using System.Text;
 using Microsoft.Data.Sqlite;
 using FenviBex.Fiscal;
 using FenviBex.Models;
-using FenviBex.Services;
 
 namespace FenviBex.Data;
 
@@ -208,7 +207,7 @@ public sealed partial class PdvStore
                 catch (System.Text.Json.JsonException) { }
         }
         using (var marker = connection.CreateCommand()) { marker.CommandText = "INSERT INTO state(key,value) VALUES('single-database-migration-v1',$value) ON CONFLICT(key) DO UPDATE SET value=excluded.value"; marker.Parameters.AddWithValue("$value", DateTimeOffset.UtcNow.ToString("O")); await marker.ExecuteNonQueryAsync(); }
-        if (legacyCatalog is not null) await SaveCatalogAsync(legacyCatalog);
+        if (legacyCatalog is not null) await ApplyCatalogAsync(legacyCatalog);
         await NormalizeExistingSalesAsync(connection);
         ArchiveLegacyIfPossible();
     }

@@ -89,6 +89,16 @@ public sealed partial class PdvStore
         return await cmd.ExecuteScalarAsync() as string ?? "";
     }
 
+    private static async Task WriteStateAsync(SqliteConnection c, SqliteTransaction? tx, string key, string value)
+    {
+        await using var cmd = c.CreateCommand();
+        cmd.Transaction = tx;
+        cmd.CommandText = "INSERT INTO state(key,value) VALUES($key,$value) ON CONFLICT(key) DO UPDATE SET value=excluded.value";
+        cmd.Parameters.AddWithValue("$key", key);
+        cmd.Parameters.AddWithValue("$value", value);
+        await cmd.ExecuteNonQueryAsync();
+    }
+
     public async Task<DateTimeOffset?> ReadReceivablesRefreshedAtAsync()
     {
         await using var c = await OpenAsync();

@@ -34,7 +34,7 @@ public sealed partial class PdvStore
         }
 
         if (catalog is not null && catalog.Products.Count > 0)
-            await SaveCatalogAsync(catalog);
+            await ApplyCatalogAsync(catalog);
     }
 
     void ArchiveLegacyIfPossible()

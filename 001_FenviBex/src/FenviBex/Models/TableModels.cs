@@ -22,7 +22,13 @@ public sealed record TableAttendanceItem(
     decimal Discount,
     bool Cancelled,
     IReadOnlyList<string>? ProductionDestinations = null,
-    string? CompositionJson = null);
+    string? CompositionJson = null,
+    string? RawSelectionsJson = null);
+
+/// <summary>Seleções cruas (complementos e insumos) gravadas com o item da mesa.</summary>
+public sealed record RawSelectionSnapshot(
+    IReadOnlyList<SelectedComplementSnapshot> Complements,
+    IReadOnlyList<SelectedInputSnapshot> Inputs);
 
 /// <summary>
 /// Item do pedido a enviar para lançamento na mesa.

@@ -14,6 +14,8 @@ public sealed class CartItem
     public string CompositionIdentity { get; init; } = "";
     public IReadOnlyList<SelectedComplementSnapshot> Complements { get; init; } = [];
     public IReadOnlyList<SelectedInputSnapshot> Inputs { get; init; } = [];
+    public IReadOnlyList<SelectedComplementSnapshot> RawComplements { get; init; } = [];
+    public IReadOnlyList<SelectedInputSnapshot> RawInputs { get; init; } = [];
 
     /// <summary>
     /// AutoFood ticket snapshot when this line comes from a weighing operation.

@@ -13,3 +13,10 @@ public static class CheckoutWeightPolicy
                 ? CheckoutWeightDecision.ReadScale
                 : CheckoutWeightDecision.RequestManualWeight;
 }
+
+public enum CheckoutWeightDecision
+{
+    UseExistingQuantity,
+    ReadScale,
+    RequestManualWeight
+}

@@ -52,3 +52,35 @@ public sealed record TableClosingJournal(
     TableClosingJournalState State,
     DateTimeOffset CreatedAt,
     DateTimeOffset UpdatedAt);
+
+public enum TableStatus
+{
+    Free,
+    Occupied,
+    InConference,
+    AwaitingPayment,
+    ConferenceRequested,
+    PrintingConference,
+    Unavailable
+}
+
+public enum TableClosingJournalState
+{
+    IntentCreated,
+    SaleSaved,
+    Confirmed
+}
+
+public enum TableConnectionState
+{
+    Unknown,
+    Connected,
+    Unavailable
+}
+
+public enum SaleContextKind
+{
+    None,
+    Counter,
+    Table
+}

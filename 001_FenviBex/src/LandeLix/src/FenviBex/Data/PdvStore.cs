@@ -3,7 +3,6 @@ using System.Text.Json;
 using FenviBex.Fiscal;
 using System.Security.Cryptography;
 using System.Linq;
-using FenviBex.Localization;
 using FenviBex.Models;
 using FenviBex.Licensing;
 

@@ -7,3 +7,15 @@ public sealed record QuotationFilter(
 public sealed record QuotationSaveResult(bool Success, string Code, Quotation? Value = null);
 
 public sealed record QuotationTransitionResult(bool Success, string Code, Quotation? Value = null);
+
+public enum QuotationStatus
+{
+    Draft,
+    Open,
+    Sent,
+    Approved,
+    Converting,
+    Converted,
+    Cancelled,
+    Rejected
+}
