@@ -13,8 +13,7 @@ public static class QuotationDefaults
         BranchId: branchId,
         From: From,
         To: DateOnly.FromDateTime(DateTime.Today),
-        Query: "",
-        Number: null,
+        Search: "",
         Status: null,
         Offset: 0,
         Limit: Limit);

@@ -170,6 +170,61 @@ public sealed partial class TableAppServer : IAsyncDisposable
             _ = Task.Run(() => HandleAsync(context, token), CancellationToken.None);
         }
     }
+    /// <summary>Encaminha cada pedido HTTP: imagens e pareamento sem token; o resto só para aparelho pareado.</summary>
+    async Task HandleAsync(HttpListenerContext context, CancellationToken token)
+    {
+        var response = context.Response;
+        try
+        {
+            var method = context.Request.HttpMethod.ToUpperInvariant();
+            var path = (context.Request.Url?.AbsolutePath ?? "/").TrimEnd('/');
+            if (method == "GET" && path.StartsWith("/img/", StringComparison.Ordinal)) { await ServeImageAsync(context, path, token); return; }
+            if (method == "POST" && path == "/api/v1/pair") { await PairAsync(context, token); return; }
+            var waiterRoute = path.StartsWith("/api/v1/waiter/", StringComparison.Ordinal);
+            var device = await AuthenticateAsync(context, waiterRoute, token)
+                ?? throw new RequestException(401, "Aparelho não pareado com este PDV. Pareie de novo.", "unpaired");
+            if (waiterRoute) { await WaiterAsync(context, method, path, device.DeviceId, token); return; }
+            switch (method, path)
+            {
+                case ("GET", "/api/v1/catalog"):
+                    await CatalogAsync(context, token);
+                    break;
+                case ("POST", "/api/v1/orders"):
+                    await OrderAsync(context, device.DeviceId, device.Table, token);
+                    break;
+                case ("GET", "/api/v1/orders/status"):
+                    var ids = (context.Request.QueryString["ids"] ?? "").Split(',', StringSplitOptions.RemoveEmptyEntries | StringSplitOptions.TrimEntries);
+                    await WriteAsync(response, 200, new { ok = true, orders = await Store().GetOrderStatusesAsync(device.DeviceId, ids, token) }, token);
+                    break;
+                case ("POST", "/api/v1/calls"):
+                    await CallAsync(context, device.DeviceId, device.Table, token);
+                    break;
+                case ("POST", "/api/v1/calls/cancel"):
+                    var call = await ReadAsync<CallRequest>(context, token) ?? throw new RequestException(400, "Chamado inválido.");
+                    await Store().CancelCallAsync(call.CallId, device.DeviceId, token);
+                    Changed?.Invoke();
+                    await WriteAsync(response, 200, new { ok = true }, token);
+                    break;
+                case ("GET", "/api/v1/bill"):
+                    await BillAsync(context, device.Table, token);
+                    break;
+                default:
+                    throw new RequestException(404, "Rota desconhecida.");
+            }
+        }
+        catch (RequestException exception) { await TryWriteAsync(response, exception.Status, new { ok = false, message = exception.Message, code = exception.Code }); }
+        catch (WaiterRequestException exception) { await TryWriteAsync(response, exception.Status, new { ok = false, message = exception.Message }); }
+        catch (OperationCanceledException) when (token.IsCancellationRequested) { }
+        catch (Exception exception)
+        {
+            AppErrorLog.Write(exception, "App Pedido na Mesa - " + context.Request.Url?.AbsolutePath);
+            await TryWriteAsync(response, 500, new { ok = false, message = "Falha no PDV: " + exception.Message });
+        }
+        finally
+        {
+            try { response.Close(); } catch (Exception exception) when (exception is HttpListenerException or InvalidOperationException or ObjectDisposedException) { }
+        }
+    }
     /// <summary>Tablet comum (token + mesa); aparelho da comanda, só o token — nunca escolhe mesa.</summary>
     async Task<(string DeviceId, string Kind, string Table)?> AuthenticateAsync(HttpListenerContext context, bool waiterRoute, CancellationToken token)
     {

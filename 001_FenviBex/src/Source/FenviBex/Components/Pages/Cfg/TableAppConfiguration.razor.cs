@@ -54,7 +54,7 @@ namespace FenviBex.Components
             }
         }
 
-        TableAppStore Store() => new(new TableDatabaseConnectionFactory(Settings, "selvarixplus_mesas"));
+        TableAppStore Store() => new(new TableDatabaseConnectionFactory(Settings, "pdvcontrolplus_mesas"));
 
         static bool IsWaiterDevice(TableAppDevice device) => device.LastTable == ScopeWaiter;
 

@@ -1,0 +1,18 @@
+using FenviBex.Models;
+
+namespace FenviBex.Tables;
+
+public interface ITableService
+{
+    Task<IReadOnlyList<TableSummary>> ListMapAsync(CancellationToken cancellationToken = default);
+
+    Task<TableOpenResult> OpenAsync(long tableId, long operatorId, string operatorName, long? waiterId = null,
+        string terminalId = "", string requestId = "", CancellationToken cancellationToken = default);
+
+    Task<TableAttendance?> LoadAsync(long tableId, CancellationToken cancellationToken = default);
+
+    Task<long> SaveTableAsync(long? tableId, string number, string name, long? sectorId, bool isActive,
+        CancellationToken cancellationToken = default);
+
+    Task<long> SaveWaiterAsync(long? waiterId, string name, bool isActive, CancellationToken cancellationToken = default);
+}
