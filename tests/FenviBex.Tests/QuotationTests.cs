@@ -1,0 +1,57 @@
+using FenviBex.Models;
+using FenviBex.Quotations;
+using FenviBex.Tables;
+
+namespace FenviBex.Tests;
+
+public class QuotationTests
+{
+    private static Quotation Draft(string customer, decimal price) => new(Guid.NewGuid().ToString(), 0, 1, QuotationStatus.Draft, 0, null,
+        customer, "12345678909", "", "", 5, "Bia", 7, "Ana", "caixa-1", DateOnly.FromDateTime(DateTime.Today.AddDays(7)), "", price, 0m, price,
+        [new QuotationItem(Guid.NewGuid().ToString(), 40, "40", "40", "7890000000000", "Cadeira", "UN", 1, price, 0m, price)]);
+
+    [Fact]
+    public async Task QuotationIsSavedListedMovedThroughItsStatesAndConverted()
+    {
+        var settings = await TablesDatabase.SettingsAsync();
+        await new QuotationSchemaMigrator(new TableDatabaseConnectionFactory(settings)).ApplyAsync();
+        var repository = new MariaDbQuotationRepository(new TableDatabaseConnectionFactory(settings));
+
+        var first = (await repository.SaveAsync(Draft("Maria Souza", 150m), Guid.NewGuid().ToString())).Value!;
+        var second = (await repository.SaveAsync(Draft("João Lima", 80m), Guid.NewGuid().ToString())).Value!;
+
+        Assert.Equal((1L, 2L, 1L), (first.Number, second.Number, first.Revision));
+        Assert.Equal("Cadeira", Assert.Single(first.Items).Name);
+        var found = await repository.ListAsync(QuotationDefaults.Filter(1) with { Search = "Maria" });
+        Assert.Equal(first.Id, Assert.Single(found).Id);
+        Assert.Equal("REVISION_CONFLICT", (await repository.SaveAsync(first with { Revision = 0 }, Guid.NewGuid().ToString())).Code);
+        var open = (await repository.TransitionAsync(first.Id, first.Revision, QuotationStatus.Open, Guid.NewGuid().ToString(), 7, "Ana", "caixa-1")).Value!;
+        var approved = (await repository.TransitionAsync(open.Id, open.Revision, QuotationStatus.Approved, Guid.NewGuid().ToString(), 7, "Ana", "caixa-1")).Value!;
+        var converting = await repository.BeginConversionAsync(approved.Id, approved.Revision, Guid.NewGuid().ToString(), 7, "Ana", "caixa-1", TimeSpan.FromMinutes(30));
+        Assert.Equal(QuotationStatus.Converting, converting.Value!.Status);
+        var converted = (await repository.CompleteConversionAsync(first.Id, Guid.NewGuid().ToString(), "caixa-1", "venda-1", 33)).Value!;
+        Assert.Equal((QuotationStatus.Converted, "venda-1", 33L), (converted.Status, converted.ConvertedSaleId, converted.ConvertedSaleNumber));
+        Assert.Equal("STATUS_LOCKED", (await repository.SaveAsync(converted, Guid.NewGuid().ToString())).Code);
+        Assert.Equal([QuotationStatus.Converted], (await repository.ListAsync(QuotationDefaults.Filter(1) with { Status = QuotationStatus.Converted })).Select(q => q.Status));
+    }
+
+    [Fact]
+    public void QuotationStateAndSellerRules()
+    {
+        Assert.True(QuotationStatePolicy.CanEdit(QuotationStatus.Open));
+        Assert.False(QuotationStatePolicy.CanEdit(QuotationStatus.Sent));
+        Assert.True(QuotationStatePolicy.CanTransition(QuotationStatus.Sent, QuotationStatus.Approved));
+        Assert.False(QuotationStatePolicy.CanTransition(QuotationStatus.Draft, QuotationStatus.Sent));
+        Assert.True(QuotationStatePolicy.CanTransition(QuotationStatus.Converting, QuotationStatus.Open));
+        Assert.False(QuotationStatePolicy.CanTransition(QuotationStatus.Converted, QuotationStatus.Cancelled));
+
+        PdvUser[] users =
+        [
+            new() { Id = 3, Name = "Zeca", Profiles = ["Vendedor"] },
+            new() { Id = 2, Name = "Ana", Profiles = ["vendedor", "caixa"] },
+            new() { Id = 4, Name = "Bia", Profiles = ["vendedor"], Active = false },
+            new() { Id = 5, Name = "Caio", Profiles = ["caixa"] }
+        ];
+        Assert.Equal([2L, 3L], QuotationSellerPolicy.Filter(users).Select(user => user.Id));
+    }
+}
