@@ -64,7 +64,8 @@ public class TablesTests
     [Fact]
     public async Task TableIsOpenedFilledAndTransferredOnTheMap()
     {
-        var (_, repository, service) = await SectorAsync("Salão", 1, 10);
+        var (factory, repository, service) = await SectorAsync("Salão", 1, 10);
+        Assert.Equal(new TableSchemaStatus(3, 3), await new TableSchemaMigrator(factory).ApplyAsync());
         var free = (await service.ListMapAsync()).Single(t => t.Number == "1");
         Assert.Equal((TableStatus.Free, "Salão"), (free.Status, free.Sector));
 
