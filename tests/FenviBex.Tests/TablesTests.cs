@@ -202,15 +202,19 @@ public class TablesTests
         var (status, paired) = await SendAsync(http, HttpMethod.Post, "/api/v1/pair", new { code, deviceName = "Tablet 5" });
 
         Assert.Equal(HttpStatusCode.OK, status);
-        var device = new[] { ("X-Device-Id", paired.GetProperty("deviceId").GetString()!), ("Authorization", "Bearer " + paired.GetProperty("token").GetString()), ("X-Table", "5") };
+        var device = new[] { ("X-Device-Id", paired.GetProperty("deviceId").GetString()!), ("Authorization", "Bearer " + paired.GetProperty("token").GetString()), ("X-Table", "41") };
         var catalog = await SendAsync(http, HttpMethod.Get, "/api/v1/catalog", null, device);
         Assert.Equal("Refrigerante", catalog.Body.GetProperty("products")[0].GetProperty("name").GetString());
         var orderId = Guid.NewGuid().ToString();
         var order = await SendAsync(http, HttpMethod.Post, "/api/v1/orders", new { orderId, items = new[] { new { productId = 40, quantity = 2 } } }, device);
         Assert.Equal("PENDING", order.Body.GetProperty("orderNumber").GetString());
         var pending = Assert.Single(await new TableAppStore(new TableDatabaseConnectionFactory(await TablesDatabase.SettingsAsync())).ListPendingOrdersAsync(), o => o.OrderId == orderId);
-        Assert.Equal(("5", 12m), (pending.TableNumber, pending.Total));
-        Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(http, HttpMethod.Get, "/api/v1/catalog", null, ("X-Table", "5"))).Status);
+        Assert.Equal(("41", 12m), (pending.TableNumber, pending.Total));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(http, HttpMethod.Get, "/api/v1/catalog", null, ("X-Table", "41"))).Status);
+        var (_, repository, service) = await SectorAsync("Mezanino", 41, 41);
+        await new TableItemService(repository).AddItemsAsync((await OpenAsync(service, "41")).Id, [Item(40, "Refrigerante", 2, 10m)], Guid.NewGuid().ToString(), Actor);
+        var bill = (await SendAsync(http, HttpMethod.Get, "/api/v1/bill", null, device)).Body;
+        Assert.Equal((20m, 2m, 22m), (bill.GetProperty("subtotal").GetDecimal(), bill.GetProperty("serviceCharge").GetDecimal(), bill.GetProperty("total").GetDecimal()));
     }
 
     /// <summary>The PDV's own backend is Main (issue 8), not in the build yet: this one answers only what the test asks.</summary>
