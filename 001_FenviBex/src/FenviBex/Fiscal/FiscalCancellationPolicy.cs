@@ -36,3 +36,13 @@ public static class FiscalCancellationPolicy
     public static bool IsAlreadyInutilized(int code) => code == 206;
     public static bool IsCancellationAuthorized(int code) => code is 135 or 155;
 }
+
+/// <summary>Action <see cref="FiscalCancellationPolicy.Decide"/> gives for a fiscal document's status.</summary>
+public enum FiscalCancellationStep
+{
+    CancelAtSefaz,
+    Query,
+    VoidNumber,
+    CancelLocal,
+    Block
+}
