@@ -35,8 +35,9 @@ public static class NfceFiscalOperationService
         query.Executar();
         var result = query.Result;
         var protocol = result.ProtNFe?.InfProt;
-        var code = protocol?.CStat ?? result.CStat;
-        var message = protocol?.XMotivo ?? result.XMotivo ?? "Retorno sem descrição.";
+        // A cancelled note comes back as 101/151 with its original authorization protocol.
+        var code = FiscalCancellationPolicy.IsAlreadyCancelled(result.CStat) ? result.CStat : protocol?.CStat ?? result.CStat;
+        var message = code == result.CStat ? result.XMotivo ?? "Retorno sem descrição." : protocol?.XMotivo ?? "Retorno sem descrição.";
         return new FiscalOperationResult(code, message, protocol?.NProt ?? "", query.RetornoWSString ?? "",
             Authorized: code is 100 or 150, ConfirmedMissing: code == 217);
     }, token);

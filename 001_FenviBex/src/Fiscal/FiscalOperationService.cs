@@ -38,9 +38,10 @@ public static class FiscalOperationService
             FiscalA3Bridge.Route(service);
             service.Executar();
             var protocol = service.Result.ProtNFe?.InfProt;
-            var statusCode = protocol?.CStat ?? service.Result.CStat;
+            var statusCode = FiscalCancellationPolicy.IsAlreadyCancelled(service.Result.CStat)
+                ? service.Result.CStat : protocol?.CStat ?? service.Result.CStat;
             return new FiscalOperationResult(statusCode,
-                protocol?.XMotivo ?? service.Result.XMotivo ?? "Retorno sem descrição.",
+                (statusCode == service.Result.CStat ? service.Result.XMotivo : protocol?.XMotivo) ?? "Retorno sem descrição.",
                 protocol?.NProt ?? "", service.RetornoWSString ?? "",
                 statusCode is 100 or 150, statusCode == 217);
         }, token);

@@ -83,6 +83,8 @@ public static class XmlModelo
         return valor switch
         {
             string texto => texto.Trim(),
+            // Nos endereços a UF vai pela sigla; em cUF e cOrgao, pelo código IBGE.
+            UFBrasil uf when nome == "UF" => uf.ToString(),
             MeioPagamento meio => ((int)meio).ToString("D2", CultureInfo.InvariantCulture),
             Enum codigo => Convert.ToInt32(codigo, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture),
             DateTimeOffset data => Data(data),
