@@ -3,8 +3,10 @@
 // (default ./stub-data). Each area maps its own endpoints from its own file.
 var builder = WebApplication.CreateBuilder(args);
 builder.WebHost.UseUrls(Environment.GetEnvironmentVariable("PDV_STUB_URL") ?? "http://127.0.0.1:5090");
+builder.Services.AddSignalR();
 var app = builder.Build();
 var dataFolder = Path.GetFullPath(Environment.GetEnvironmentVariable("PDV_STUB_DATA") ?? "stub-data");
 Directory.CreateDirectory(dataFolder);
+app.MapBackOffice(dataFolder);
 
 app.Run();

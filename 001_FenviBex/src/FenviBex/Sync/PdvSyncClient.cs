@@ -8,6 +8,8 @@ using System.Security.Cryptography;
 using System.Text.Json;
 using System.Text;
 using System.Text.Json.Serialization;
+using System.Runtime.CompilerServices;
+using System.Threading.Channels;
 
 namespace FenviBex.Sync;
 
@@ -448,6 +450,145 @@ public sealed class PdvSyncClient : IDisposable
         if (!response.IsSuccessStatusCode || data?.Ok != true)
             throw new InvalidOperationException(data?.Message is { Length: > 0 } ? data.Message : $"Falha no envio fiscal: HTTP {(int)response.StatusCode}.");
         return data;
+    }
+
+    // Sincronização com a retaguarda: envia a fila de eventos (vendas, clientes, caixa...) e os XML
+    // fiscais processados; depois baixa usuários, cadastros, formas de pagamento, catálogo com imagens,
+    // clientes, créditos de troca e o espelho de contas a receber. force = recarga completa.
+    public async Task SynchronizeAsync(PdvStore store, CancellationToken token, Action<SyncProgress> onProgress, bool force = false)
+    {
+        var startedAt = DateTimeOffset.Now;
+        int total = await store.PendingCountAsync(), done = 0;
+        long after = 0;
+        for (var batch = await store.PendingAsync(); batch.Count > 0; batch = await store.PendingAsync(after))
+            foreach (var item in batch)
+            {
+                token.ThrowIfCancellationRequested();
+                after = item.Sequence;
+                try
+                {
+                    using var payload = JsonDocument.Parse(item.Payload);
+                    var ack = await SendAsync("push", new
+                    {
+                        terminalId = settings.TerminalId,
+                        eventId = item.Id,
+                        type = item.Kind,
+                        payload = payload.RootElement,
+                    }, token);
+                    if (ack.AckId != item.Id)
+                        throw new InvalidOperationException("O servidor não confirmou o evento enviado.");
+                    await store.MarkAsync(item.Id, true);
+                }
+                catch (Exception exception) when (exception is InvalidOperationException or JsonException)
+                {
+                    await store.MarkAsync(item.Id, false, exception.Message);
+                }
+                onProgress(new SyncProgress("Enviando vendas e eventos", ++done, total, item.Kind));
+            }
+
+        after = 0;
+        done = 0;
+        for (var batch = await store.PendingFiscalAsync(); batch.Count > 0; batch = await store.PendingFiscalAsync(after))
+            foreach (var item in batch)
+            {
+                token.ThrowIfCancellationRequested();
+                after = item.Sequence;
+                try
+                {
+                    await UploadFiscalAsync(item, token);
+                    await store.MarkFiscalAsync(item.Id, true);
+                }
+                catch (Exception exception) when (exception is InvalidOperationException or IOException or InvalidDataException or JsonException)
+                {
+                    await store.MarkFiscalAsync(item.Id, false, exception.Message);
+                }
+                onProgress(new SyncProgress("Enviando XML fiscais", ++done, 0, item.Kind));
+            }
+
+        onProgress(new SyncProgress("Baixando usuários e cadastros", 0, 0, ""));
+        var basics = await SendAsync("bootstrap", token: token);
+        var snapshot = new CatalogSnapshot
+        {
+            UsersAuthoritative = true,
+            Users = basics.Users,
+            Departments = basics.Departments,
+            Payments = basics.Payments,
+            ExchangeCreditPayment = basics.ExchangeCreditPayment,
+            CreditSalePayment = basics.CreditSalePayment,
+            CashOperations = basics.CashOperations,
+            DeliveryPriceRanges = basics.DeliveryPriceRanges,
+            UpdatedAt = startedAt,
+            FullSyncAt = startedAt,
+        };
+        for (long last = 0; ;)
+        {
+            var page = (await SendAsync($"catalog&combo=1&after={last}", token: token)).Products.Where(product => product.Id > last).ToList();
+            if (page.Count == 0) break;
+            snapshot.Products.AddRange(page);
+            last = page.Max(product => product.Id);
+            onProgress(new SyncProgress("Baixando produtos", snapshot.Products.Count, 0, ""));
+        }
+        for (long last = 0; ;)
+        {
+            var page = (await SendAsync($"customers&after={last}", token: token)).Customers.Where(customer => customer.RemoteId > last).ToList();
+            if (page.Count == 0) break;
+            snapshot.Customers.AddRange(page);
+            last = page.Max(customer => customer.RemoteId);
+            onProgress(new SyncProgress("Baixando clientes", snapshot.Customers.Count, 0, ""));
+        }
+        snapshot.ProductCursor = snapshot.Products.Select(product => (long)product.Id).DefaultIfEmpty().Max().ToString();
+        snapshot.CustomerCursor = snapshot.Customers.Select(customer => customer.RemoteId).DefaultIfEmpty().Max().ToString();
+
+        var images = snapshot.Products.Count(product => product.ImagePath.Length > 0) + snapshot.Departments.Count(department => department.ImagePath.Length > 0);
+        done = 0;
+        foreach (var product in snapshot.Products.Where(product => product.ImagePath.Length > 0))
+        {
+            product.ImagePath = await DownloadImageAsync("p" + product.Id, product.ImagePath, product.ImageVersion, force, token);
+            onProgress(new SyncProgress("Baixando imagens", ++done, images, product.Name));
+        }
+        foreach (var department in snapshot.Departments.Where(department => department.ImagePath.Length > 0))
+        {
+            department.ImagePath = await DownloadImageAsync("d" + department.Id, department.ImagePath, department.ImageVersion, force, token);
+            onProgress(new SyncProgress("Baixando imagens", ++done, images, department.Name));
+        }
+        onProgress(new SyncProgress("Gravando catálogo", 0, 0, ""));
+        await store.ApplyCatalogAsync(snapshot);
+
+        onProgress(new SyncProgress("Baixando créditos de clientes", 0, 0, ""));
+        var credits = await SendAsync("credits&cursor=" + Uri.EscapeDataString(force ? "" : await store.ReadCreditsCursorAsync()), token: token);
+        await store.SaveCustomerCreditsAsync(credits.Credits, credits.Cursor);
+
+        onProgress(new SyncProgress("Baixando contas a receber", 0, 0, ""));
+        var cursor = force ? "" : await store.ReadReceivablesCursorAsync();
+        var titles = await SendAsync("receivables&cursor=" + Uri.EscapeDataString(cursor), token: token);
+        if (!await store.SaveReceivablesMirrorAsync(titles.Titles, startedAt, cursor.Length > 0, titles.Cursor, titles.OpenCount))
+        {
+            // O espelho local divergiu da retaguarda: recarrega tudo.
+            titles = await SendAsync("receivables&cursor=", token: token);
+            await store.SaveReceivablesMirrorAsync(titles.Titles, startedAt, false, titles.Cursor, titles.OpenCount);
+        }
+    }
+
+    // Imagem do produto/departamento: baixada uma vez por versão para a pasta local de imagens.
+    private async Task<string> DownloadImageAsync(string name, string remote, string version, bool force, CancellationToken token)
+    {
+        var local = Path.Combine(LocalPaths.Images, name + "-" + string.Concat(version.Where(char.IsLetterOrDigit))
+            + Path.GetExtension(new Uri(client.BaseAddress!, remote).AbsolutePath));
+        if (!force && File.Exists(local)) return local;
+        using var response = await client.GetAsync(remote, token);
+        if (!response.IsSuccessStatusCode) return File.Exists(local) ? local : "";
+        Directory.CreateDirectory(LocalPaths.Images);
+        await File.WriteAllBytesAsync(local, await response.Content.ReadAsByteArrayAsync(token), token);
+        return local;
+    }
+
+    // Avisos do canal em tempo real da retaguarda, para atualizar o mapa de mesas.
+    public async IAsyncEnumerable<string> SubscribeTablesAsync([EnumeratorCancellation] CancellationToken token = default)
+    {
+        var notices = Channel.CreateUnbounded<string>();
+        await using var connection = await PdvRealtimeClient.ConnectAsync(settings, notice => notices.Writer.TryWrite(notice), token);
+        await foreach (var notice in notices.Reader.ReadAllAsync(token))
+            yield return notice;
     }
 
     public void Dispose()

@@ -43,3 +43,43 @@ public sealed class CustomerCnpjLookupPayload
         Email = Email
     };
 }
+
+/// <summary>
+/// Consulta pública de CNPJ (Receita), usada para preencher os dados da própria filial quando a
+/// retaguarda não responde. Endereço em PDV_CNPJ_URL (GET {endereço}/{cnpj}, resposta no formato acima).
+/// </summary>
+public static class CnpjLookupClient
+{
+    private static readonly HttpClient Http = new() { Timeout = TimeSpan.FromSeconds(15) };
+
+    public static async Task<CompanySettings> LookupAsync(string document, CancellationToken token = default)
+    {
+        var clean = TerminalSettings.NormalizeDocument(document);
+        if (clean.Length != 14)
+            throw new InvalidOperationException("Informe um CNPJ válido para consultar.");
+        var address = Environment.GetEnvironmentVariable("PDV_CNPJ_URL") is { Length: > 0 } url ? url : "https://receita.example/cnpj";
+        using var response = await Http.GetAsync(address.TrimEnd('/') + "/" + clean, token);
+        if (!response.IsSuccessStatusCode)
+            throw new InvalidOperationException(response.StatusCode == System.Net.HttpStatusCode.NotFound
+                ? "CNPJ não encontrado na Receita."
+                : $"Falha na consulta do CNPJ: HTTP {(int)response.StatusCode}.");
+        var data = await response.Content.ReadFromJsonAsync<CustomerCnpjLookupPayload>(token)
+                   ?? throw new InvalidOperationException("A consulta do CNPJ não retornou dados.");
+        return new CompanySettings
+        {
+            LegalName = data.LegalName,
+            TradeName = data.TradeName,
+            StateRegistration = data.StateRegistration,
+            Cep = data.Cep,
+            Street = data.Street,
+            Number = data.Number,
+            Complement = data.Complement,
+            District = data.District,
+            City = data.City,
+            CityCode = data.CityCode,
+            Uf = data.Uf,
+            Phone = data.Phone,
+            Email = data.Email
+        };
+    }
+}

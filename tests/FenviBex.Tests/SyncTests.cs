@@ -1,0 +1,253 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json.Nodes;
+using FenviBex.Data;
+using FenviBex.Licensing;
+using FenviBex.Models;
+using FenviBex.Services;
+using FenviBex.Sync;
+
+namespace FenviBex.Tests;
+
+/// <summary>The back-office stand-in (stubs/Servers) as a process on a free loopback port, with its own data folder.</summary>
+public sealed class BackOfficeStandIn : IAsyncLifetime
+{
+    private Process? process;
+    public string Url { get; private set; } = "";
+    public string Data { get; } = Path.Combine(TestEnvironment.Root, "retaguarda");
+
+    public TerminalSettings Settings() => new()
+    {
+        ApiUrl = Url + "/api", Token = "fenvibex-demo-token", MatrixDocument = "11.222.333/0001-81",
+        BranchDocument = "11222333000181", TerminalNumber = "1", TerminalName = "Caixa 1", Verified = true
+    };
+
+    public async Task InitializeAsync()
+    {
+        var repository = AppContext.BaseDirectory;
+        while (!File.Exists(Path.Combine(repository, "FenviBex.slnx"))) repository = Path.GetDirectoryName(repository)!;
+        var configuration = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
+        var dll = Path.Combine(repository, "stubs", "Servers", "bin", configuration, "net10.0", "Servers.dll");
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        var start = new ProcessStartInfo("dotnet")
+        {
+            WorkingDirectory = Path.Combine(repository, "stubs", "Servers"),
+            RedirectStandardOutput = true,
+            RedirectStandardError = true,
+        };
+        foreach (var argument in File.Exists(dll) ? [dll] : new[] { "run", "--project", Path.Combine(repository, "stubs", "Servers") })
+            start.ArgumentList.Add(argument);
+        start.Environment["PDV_STUB_URL"] = Url;
+        start.Environment["PDV_STUB_DATA"] = Data;
+        process = Process.Start(start)!;
+        process.OutputDataReceived += (_, _) => { };
+        process.ErrorDataReceived += (_, _) => { };
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+        using var http = new HttpClient();
+        for (var waited = 0; ; waited++)
+        {
+            try
+            {
+                (await http.GetAsync(Url + "/api/update.php")).EnsureSuccessStatusCode();
+                return;
+            }
+            catch (HttpRequestException) when (waited < 240 && !process.HasExited)
+            {
+                await Task.Delay(250);
+            }
+        }
+    }
+
+    public Task DisposeAsync()
+    {
+        if (process is { HasExited: false }) process.Kill(entireProcessTree: true);
+        process?.Dispose();
+        return Task.CompletedTask;
+    }
+}
+
+public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeStandIn>
+{
+    private static PdvStore NewStore() => new(Path.Combine(TestEnvironment.Root, "sync-" + Guid.NewGuid().ToString("N")));
+
+    [Fact]
+    public async Task ConnectionCheckBringsTheBranchCompanyAndRefusesAWrongToken()
+    {
+        using var client = new PdvSyncClient(backOffice.Settings());
+        var result = await client.TestAsync();
+        Assert.Equal("Padaria Pão Quente", result.Company.TradeName);
+        Assert.Equal(1, result.BranchId);
+
+        var wrong = backOffice.Settings();
+        wrong.Token = "outro-token";
+        using var refused = new PdvSyncClient(wrong);
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => refused.TestAsync());
+        Assert.Contains("Token", error.Message);
+    }
+
+    [Fact]
+    public async Task FirstSyncBringsUsersCatalogPaymentsCreditsAndReceivablesAndThePinVerifies()
+    {
+        var store = NewStore();
+        var stages = new List<string>();
+        using (var client = new PdvSyncClient(backOffice.Settings()))
+            await client.SynchronizeAsync(store, CancellationToken.None, progress => stages.Add(progress.Stage), false);
+
+        var catalog = await store.ReadCatalogAsync();
+        var operatorUser = Assert.Single(catalog.Users, user => user.Username == "ana");
+        Assert.True(BCrypt.Net.BCrypt.Verify("1234", operatorUser.PinHash));
+        Assert.False(BCrypt.Net.BCrypt.Verify("0000", operatorUser.PinHash));
+        Assert.True(operatorUser.Can("pdv.vender"));
+        Assert.Equal(10, catalog.Products.Count);
+        Assert.True(catalog.Products.Single(product => product.Id == 1).RequiresCheckoutWeight);
+        Assert.Equal(3, catalog.Products.Single(product => product.Id == 10).ComboGroups[0].OptionIds.Count);
+        Assert.True(File.Exists(catalog.Products.Single(product => product.Id == 1).ImagePath));
+        Assert.Contains(catalog.Payments, payment => payment.Name == "PIX" && payment.FiscalCode == "17");
+        Assert.Equal(5, catalog.ExchangeCreditPayment?.Id);
+        var customer = Assert.Single(catalog.Customers);
+        Assert.Equal(25m, await store.AvailableCustomerCreditAsync(customer.Document, 5));
+        Assert.Equal(100m, await store.CustomerOpenBalanceAsync(customer));
+        Assert.Contains("Baixando produtos", stages);
+    }
+
+    [Fact]
+    public async Task SaleEventIsPushedOnceAndARepeatedPushIsNotCountedTwice()
+    {
+        var store = NewStore();
+        var settings = backOffice.Settings();
+        var document = settings.Fiscal.GetDocument("nao_fiscal");
+        var customer = new CustomerData { Type = "cpf", Document = "39053344705", Name = "João Teste" };
+        var sale = new SaleSnapshot
+        {
+            SaleNumber = await store.NextDocumentNumberAsync(document), Series = document.Series, DocumentType = document.Key,
+            Date = DateTime.Now, Customer = customer, Subtotal = 12m, Total = 12m, CashSessionId = "caixa-sync",
+            Items = [new SaleSnapshotItem { ProductId = 6, Name = "Misto quente", Quantity = 1, UnitPrice = 12m, Total = 12m }],
+            Payments = [new SalePayment(1, "Dinheiro", "01", 12m)]
+        };
+        await store.SaveSaleAsync(sale);
+
+        using var client = new PdvSyncClient(settings);
+        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        Assert.Equal(0, await store.PendingCountAsync());
+
+        var found = await client.LookupExchangeAsync(customer.Document);
+        var sold = Assert.Single(found.Sales);
+        Assert.Equal(sale.Id, sold.SaleId);
+        Assert.Equal(1m, Assert.Single(sold.Items).AvailableQuantity);
+
+        var exchange = new ExchangeRecord
+        {
+            Id = Guid.NewGuid().ToString("N"), SaleId = sale.Id, SaleNumber = sale.SaleNumber, CustomerDocument = customer.Document,
+            Items = [new ExchangeRecordItem { SaleItemNumber = 1, ProductId = 6, Name = "Misto quente", Quantity = 1, UnitPrice = 12m }],
+            Total = 12m
+        };
+        var first = await client.PushExchangeAsync(exchange);
+        var retry = await client.PushExchangeAsync(exchange);
+        Assert.Equal(12m, first);
+        Assert.Equal(first, retry);
+        Assert.Equal(0m, Assert.Single((await client.LookupExchangeAsync(customer.Document)).Sales[0].Items).AvailableQuantity);
+    }
+
+    [Fact]
+    public async Task AuthorizedXmlIsUploadedAndAChangedFileStaysQueued()
+    {
+        var store = NewStore();
+        var settings = backOffice.Settings();
+        var document = settings.Fiscal.GetDocument("nao_fiscal");
+        var sale = new SaleSnapshot
+        {
+            SaleNumber = await store.NextDocumentNumberAsync(document), Series = document.Series, DocumentType = document.Key, Date = DateTime.Now,
+            Subtotal = 5.5m, Total = 5.5m, CashSessionId = "caixa-fiscal",
+            Items = [new SaleSnapshotItem { ProductId = 2, Name = "Café coado 200ml", Quantity = 1, UnitPrice = 5.5m, Total = 5.5m }],
+            Payments = [new SalePayment(1, "Dinheiro", "01", 5.5m)]
+        };
+        await store.SaveSaleAsync(sale);
+        var fiscal = await store.ReserveFiscalDocumentAsync(sale.Id, settings.Fiscal.GetDocument("nfce"), "normal");
+        var xmlPath = Path.Combine(TestEnvironment.Root, "xml-" + fiscal.Id + ".xml");
+        var xml = $"<nfeProc><NFe><infNFe Id=\"NFe{fiscal.Number}\"/></NFe><protNFe/></nfeProc>";
+        await File.WriteAllTextAsync(xmlPath, xml);
+        fiscal.Status = "autorizada";
+        fiscal.XmlPath = xmlPath;
+        await store.UpdateFiscalDocumentAsync(fiscal);
+        await File.WriteAllTextAsync(xmlPath, xml.Replace("<protNFe/>", ""));
+
+        using var client = new PdvSyncClient(settings);
+        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        Assert.Single(await store.PendingFiscalAsync());
+
+        await File.WriteAllTextAsync(xmlPath, xml);
+        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        Assert.Empty(await store.PendingFiscalAsync());
+        Assert.Equal(xml, await File.ReadAllTextAsync(Path.Combine(backOffice.Data, "backoffice", "fiscal", settings.TerminalId, Path.GetFileName(xmlPath))));
+    }
+
+    [Fact]
+    public async Task RefusedLicenceLeavesTheStoredLicenceAsItWas()
+    {
+        var store = NewStore();
+        var stored = new PdvLicenseState { Enforced = true, Status = "ativo", Slot = 1, Key = "123456", Source = "codigo" };
+        await store.SaveLicenseStateAsync(stored);
+
+        using var client = new PdvSyncClient(backOffice.Settings());
+        await Assert.ThrowsAsync<InvalidOperationException>(() => client.FetchLicenseAsync());
+
+        var after = await store.ReadLicenseStateAsync();
+        Assert.Equal(("ativo", 1, "123456", true), (after!.Status, after.Slot, after.Key, after.Enforced));
+    }
+
+    [Fact]
+    public async Task RealtimeNoticeOfABackOfficeChangeTriggersASync()
+    {
+        var store = NewStore();
+        var settings = backOffice.Settings();
+        var synced = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
+        await using var realtime = new PdvRealtimeClient(settings, async () =>
+        {
+            using var client = new PdvSyncClient(settings);
+            await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+            synced.TrySetResult();
+        }, CancellationToken.None);
+        await realtime.StartAsync();
+
+        var productsFile = Path.Combine(backOffice.Data, "backoffice", "products.json");
+        var products = JsonNode.Parse(await File.ReadAllTextAsync(productsFile))!.AsArray();
+        products.Single(product => (int)product!["id"]! == 9)!["price"] = 3.25m;
+        await File.WriteAllTextAsync(productsFile, products.ToJsonString());
+
+        await synced.Task.WaitAsync(TimeSpan.FromSeconds(20));
+        Assert.Equal(3.25m, (await store.ReadCatalogAsync()).Products.Single(product => product.Id == 9).Price);
+    }
+
+    [Fact]
+    public async Task CnpjLookupFillsTheCompanyAndReportsAnUnknownCnpj()
+    {
+        Environment.SetEnvironmentVariable("PDV_CNPJ_URL", backOffice.Url + "/cnpj");
+        var company = await CnpjLookupClient.LookupAsync("19.131.243/0001-97", CancellationToken.None);
+        Assert.Equal(("Bom Preço", "Rio de Janeiro", "3304557"), (company.TradeName, company.City, company.CityCode));
+        await Assert.ThrowsAsync<InvalidOperationException>(() => CnpjLookupClient.LookupAsync("00.000.000/0001-91", CancellationToken.None));
+    }
+
+    [Fact]
+    public async Task UpdateCheckAppliesNothingWhenTheServerHasNoNewerVersion()
+    {
+        var updates = Path.Combine(backOffice.Data, "backoffice", "updates");
+        await File.WriteAllBytesAsync(Path.Combine(updates, "FenviBex-0.9.zip"), [0x50, 0x4b, 0x05, 0x06, .. new byte[18]]);
+        var messages = new List<string>();
+        var updater = new PdvUpdater(LocalPaths.Root, LocalPaths.Data, new HttpClient());
+
+        var result = await updater.RunAsync(PdvUpdater.ResolveBaseUri(backOffice.Settings().ApiUrl), new ListProgress<string>(messages.Add), CancellationToken.None);
+
+        Assert.False(result.Applied);
+        Assert.StartsWith("Verificando", Assert.Single(messages));
+    }
+
+    private sealed class ListProgress<T>(Action<T> report) : IProgress<T>
+    {
+        public void Report(T value) => report(value);
+    }
+}
