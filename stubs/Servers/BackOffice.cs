@@ -63,11 +63,18 @@ public static class BackOffice
         Watch(app.Services.GetRequiredService<IHubContext<BackOfficeHub>>());
     }
 
-    // Announces every change of the back office's data files to the connected terminals.
+    // Announces each change of the data the terminals sync (catalog, users, customers, credits,
+    // receivables) to the connected terminals.
+    static readonly string[] Synced = ["store", "users", "departments", "products", "payments", "customers", "credits", "receivables"];
+
     static void Watch(IHubContext<BackOfficeHub> hub)
     {
         var watcher = new FileSystemWatcher(folder, "*.json") { NotifyFilter = NotifyFilters.LastWrite | NotifyFilters.FileName | NotifyFilters.Size };
-        FileSystemEventHandler changed = (_, e) => _ = hub.Clients.All.SendAsync("changed", Path.GetFileNameWithoutExtension(e.Name));
+        FileSystemEventHandler changed = (_, e) =>
+        {
+            if (Synced.Contains(Path.GetFileNameWithoutExtension(e.Name)))
+                _ = hub.Clients.All.SendAsync("changed", Path.GetFileNameWithoutExtension(e.Name));
+        };
         watcher.Changed += changed;
         watcher.Created += changed;
         watcher.Renamed += (_, e) => changed(watcher, e);
@@ -127,8 +134,8 @@ public static class BackOffice
 
     static decimal Number(JsonNode? node) => node?.GetValueKind() switch
     {
-        JsonValueKind.Number => node.GetValue<decimal>(),
-        JsonValueKind.String => decimal.TryParse(node.GetValue<string>(), System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : 0,
+        JsonValueKind.Number => decimal.Parse(node.ToJsonString(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture),
+        JsonValueKind.String => decimal.TryParse(node.GetValue<string>(), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out var value) ? value : 0,
         _ => 0
     };
 
