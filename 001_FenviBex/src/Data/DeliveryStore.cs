@@ -697,14 +697,3 @@ public sealed class DeliveryStore
         finally { gate.Release(); }
     }
 }
-
-public sealed record IfoodCatalogState(
-    int ProductId,
-    string ItemId,
-    bool Owned,
-    string ContentHash,
-    decimal? Price,
-    bool? Available,
-    string ImageVersion,
-    string ImagePath,
-    string Error);

@@ -8,6 +8,12 @@ namespace FenviBex.Data;
 
 public sealed class NinetyNineApiException : Exception
 {
+    public NinetyNineApiException(HttpStatusCode status, string body) : base($"99Food respondeu {(int)status}: {body}")
+    {
+        Status = status;
+        Body = body;
+    }
+
     public HttpStatusCode Status { get; }
     public string Body { get; } = "";
 }

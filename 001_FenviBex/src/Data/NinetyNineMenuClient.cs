@@ -10,7 +10,7 @@ namespace FenviBex.Data;
 /// </summary>
 public sealed class NinetyNineMenuClient
 {
-    public const string BaseUrl = "https://openapi.99food.com";
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("PDV_NINETYNINE_MENU_URL") ?? "https://openapi.99food.com";
 
     private readonly HttpClient _http;
 

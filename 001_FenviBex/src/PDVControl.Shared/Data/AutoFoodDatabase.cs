@@ -87,9 +87,9 @@ public static class AutoFoodDatabase
         foreach (var scale in scalesForShort)
         {
             var rows = await Task.Run(
-                () => Query(scale, status: null, code: null, codeLike: "K%" + shortCode.Value.Number),
+                () => Query(scale, status: null, code: null, codeLike: "K%" + shortCode.Value.LocalTicket),
                 cancellationToken);
-            found.AddRange(rows.Where(ticket => ticket.Number == shortCode.Value.Number));
+            found.AddRange(rows.Where(ticket => ticket.Number == shortCode.Value.LocalTicket));
         }
         return found;
     }

@@ -10,7 +10,7 @@ namespace FenviBex.Data;
 /// </summary>
 public sealed class NinetyNineApiClient
 {
-    public const string BaseUrl = "https://openapi.99food.com/v4/opendelivery";
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("PDV_NINETYNINE_URL") ?? "https://openapi.99food.com/v4/opendelivery";
 
     private readonly HttpClient _http;
 

@@ -117,7 +117,7 @@ namespace FenviBex.Data
                     City = IfoodApiClient.Str(addr, "city"),
                     Uf = IfoodApiClient.Str(addr, "state").ToUpperInvariant(),
                     Cep = new string(IfoodApiClient.Str(addr, "postalCode").Where(char.IsDigit).ToArray())
-                }, phone: extension.Length == 0);
+                }, phoneIsCustomer: extension.Length == 0);
 
             if (o.TryGetProperty("items", out var items) && items.ValueKind == JsonValueKind.Array)
                 order.Items = items.EnumerateArray().Select(i =>

@@ -10,7 +10,7 @@ namespace FenviBex.Data;
 /// <summary>Cliente fino da API pública de pedidos do iFood. Qualquer transporte — uma requisição HTTP só, sem nada aberto.</summary>
 public sealed class IfoodApiClient
 {
-    public const string BaseUrl = "https://merchant-api.ifood.com.br";
+    public static readonly string BaseUrl = Environment.GetEnvironmentVariable("PDV_IFOOD_URL") ?? "https://merchant-api.ifood.com.br";
 
     private readonly HttpClient http;
 
