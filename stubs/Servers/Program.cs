@@ -6,5 +6,6 @@ builder.WebHost.UseUrls(Environment.GetEnvironmentVariable("PDV_STUB_URL") ?? "h
 var app = builder.Build();
 var dataFolder = Path.GetFullPath(Environment.GetEnvironmentVariable("PDV_STUB_DATA") ?? "stub-data");
 Directory.CreateDirectory(dataFolder);
+app.MapDelivery(dataFolder);
 
 app.Run();

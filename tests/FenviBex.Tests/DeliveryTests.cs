@@ -1,0 +1,241 @@
+using System.Diagnostics;
+using System.Net;
+using System.Net.Http.Json;
+using System.Net.Sockets;
+using System.Runtime.CompilerServices;
+using System.Text.Json;
+using FenviBex.Data;
+using FenviBex.Models;
+
+namespace FenviBex.Tests;
+
+/// <summary>The stand-in servers (stubs/Servers), started for the delivery tests on a free port.</summary>
+public sealed class DeliveryServers : IDisposable
+{
+    public static readonly string Url = "http://127.0.0.1:" + FreePort();
+    private readonly Process process;
+    public HttpClient Http { get; } = new() { BaseAddress = new Uri(Url) };
+
+    // The iFood and 99Food clients read their base address once: point them here before anything runs.
+    [ModuleInitializer]
+    internal static void PointClients()
+    {
+        Environment.SetEnvironmentVariable("PDV_IFOOD_URL", Url + "/ifood");
+        Environment.SetEnvironmentVariable("PDV_NINETYNINE_URL", Url + "/99food/v4/opendelivery");
+        Environment.SetEnvironmentVariable("PDV_NINETYNINE_MENU_URL", Url + "/99food");
+    }
+
+    public DeliveryServers()
+    {
+        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/', '\\'));
+        var root = bin;
+        while (!File.Exists(Path.Combine(root.FullName, "FenviBex.slnx"))) root = root.Parent!;
+        var start = new ProcessStartInfo("dotnet", Path.Combine(root.FullName, "stubs", "Servers", "bin", bin.Parent!.Name, bin.Name, "Servers.dll"));
+        start.Environment["PDV_STUB_URL"] = Url;
+        start.Environment["PDV_STUB_DATA"] = Path.Combine(TestEnvironment.Root, "stub-data");
+        start.RedirectStandardOutput = true;
+        process = Process.Start(start)!;
+        process.BeginOutputReadLine();
+        for (var i = 0; ; i++)
+        {
+            try
+            {
+                Http.GetAsync("/").Wait();
+                break;
+            }
+            catch (AggregateException) when (i < 100)
+            {
+                Thread.Sleep(200);
+            }
+        }
+    }
+
+    public async Task<JsonElement> PostAsync(string path, object body)
+    {
+        var response = await Http.PostAsJsonAsync(path, body);
+        Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
+        return response.StatusCode == HttpStatusCode.Accepted ? default : await response.Content.ReadFromJsonAsync<JsonElement>();
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        process.Kill();
+        process.WaitForExit();
+        Http.Dispose();
+    }
+}
+
+public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServers>
+{
+    // In the program the settings store makes the data folder before the delivery store opens.
+    private static DeliveryStore NewStore()
+    {
+        Directory.CreateDirectory(LocalPaths.Data);
+        return new DeliveryStore();
+    }
+
+    private static object Customer(string name) => new { name, phone = "11988887777" };
+
+    private static readonly object Address = new { street = "Rua das Flores", number = "120", neighborhood = "Centro", city = "Campinas", state = "SP" };
+
+    [Fact]
+    public async Task IfoodOrderPlacedByACustomerIsPolledStoredConfirmedDispatchedAndCancelled()
+    {
+        var store = NewStore();
+        using var ifood = new IfoodService(store);
+        var loaded = new TaskCompletionSource();
+        ifood.Changed += () => loaded.TrySetResult();
+        ifood.Configure(new TerminalSettings { DeliveryTabEnabled = true, IfoodEnabled = true, IfoodClientId = "pdv", IfoodClientSecret = "segredo" });
+        await loaded.Task;
+
+        var code = await ifood.StartLinkAsync();
+        var portal = await servers.PostAsync("/ifood/portal/authorize", new { userCode = code.UserCode, merchantName = "Cantina " + Guid.NewGuid() });
+        var merchant = Assert.Single(await ifood.CompleteLinkAsync(portal.GetProperty("authorizationCode").GetString()!));
+        Assert.True(ifood.Connected);
+
+        var placed = await servers.PostAsync("/ifood/customer/orders", new
+        {
+            merchantId = merchant.Id, customer = Customer("Ana Souza"), address = Address, deliveryFee = 8m,
+            items = new[] { new { code = "7", name = "Pizza grande", unitPrice = 50m, quantity = 2m } },
+            payment = new { method = "CASH", online = false, changeFor = 200m }
+        });
+        await ifood.PollOnceAsync(CancellationToken.None);
+
+        var order = await store.GetAsync(IfoodOrderMapper.OrderId(placed.GetProperty("id").GetString()!));
+        Assert.NotNull(order);
+        Assert.Equal(("new", "Ana Souza", 8m, 108m, 200m), (order.Status, order.CustomerName, order.Fee, order.ExternalPending, order.ChangeFor));
+        var item = Assert.Single(order.Items);
+        Assert.Equal(("7", 2m, 50m), (item.ProductId, item.Quantity, item.UnitPrice));
+
+        await ifood.ConfirmAsync(order);
+        await ifood.ReadyAsync(order);
+        await ifood.DispatchAsync(order);
+        await ifood.PollOnceAsync(CancellationToken.None);
+        Assert.Equal("out", (await store.GetAsync(order.Id))!.Status);
+        await Assert.ThrowsAsync<IfoodApiException>(() => ifood.ConfirmAsync(order));
+
+        var second = await servers.PostAsync("/ifood/customer/orders", new
+        {
+            merchantId = merchant.Id, customer = Customer("Bruno Lima"),
+            items = new[] { new { code = "8", name = "Suco", unitPrice = 9m, quantity = 1m } }
+        });
+        await ifood.PollOnceAsync(CancellationToken.None);
+        var takeout = (await store.GetAsync(IfoodOrderMapper.OrderId(second.GetProperty("id").GetString()!)))!;
+        Assert.Equal(("Retirada na loja", 0m), (takeout.Address, takeout.Fee));
+        await ifood.RequestCancellationAsync(takeout, (await ifood.CancellationReasonsAsync(takeout))[0]);
+        await ifood.PollOnceAsync(CancellationToken.None);
+        Assert.Equal("cancelled", (await store.GetAsync(takeout.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task NinetyNineOrderIsPolledStoredDeliveredWithTheCustomersCodeAndItsCancellationAccepted()
+    {
+        var shopId = "loja-" + Guid.NewGuid().ToString("N")[..8];
+        var shop = await servers.PostAsync("/99food/developer/shops", new { appId = "pdv", shopId });
+        var store = NewStore();
+        using var ninetyNine = new NinetyNineService(store);
+        ninetyNine.Configure(new TerminalSettings
+        {
+            DeliveryTabEnabled = true, NinetyNineEnabled = true, NinetyNineAppId = "pdv", NinetyNineShopId = shopId,
+            NinetyNineSecret = shop.GetProperty("secret").GetString()!
+        });
+
+        var placed = await servers.PostAsync("/99food/customer/orders", new
+        {
+            shopId, customer = Customer("Carla Dias"), address = Address, deliveryFee = 6m,
+            items = new[] { new { code = "12", name = "Marmita", unitPrice = 25m, quantity = 1m } }
+        });
+        await ninetyNine.PollOnceAsync(CancellationToken.None);
+        var order = (await store.GetAsync(NinetyNineOrderMapper.OrderId(placed.GetProperty("id").GetString()!)))!;
+        Assert.Equal(("new", "Carla Dias", 6m, true), (order.Status, order.CustomerName, order.Fee, order.PaidOnline));
+        Assert.Equal(("12", 25m), (Assert.Single(order.Items).ProductId, order.Items[0].UnitPrice));
+
+        await ninetyNine.ConfirmAsync(order);
+        await ninetyNine.DispatchAsync(order);
+        await Assert.ThrowsAsync<NinetyNineApiException>(() => ninetyNine.DeliveredAsync(order, "x"));
+        await ninetyNine.DeliveredAsync(order, placed.GetProperty("deliveryCode").GetString()!);
+        Assert.Equal("delivered", (await store.GetAsync(order.Id))!.Status);
+
+        var second = await servers.PostAsync("/99food/customer/orders", new
+        {
+            shopId, customer = Customer("Davi Reis"), address = Address,
+            items = new[] { new { code = "13", name = "Refrigerante", unitPrice = 7m, quantity = 2m } }
+        });
+        await ninetyNine.PollOnceAsync(CancellationToken.None);
+        await servers.PostAsync($"/99food/customer/orders/{second.GetProperty("id").GetString()}/cancel", new { reason = "Demorou" });
+        await ninetyNine.PollOnceAsync(CancellationToken.None);
+        var asked = (await store.GetAsync(NinetyNineOrderMapper.OrderId(second.GetProperty("id").GetString()!)))!;
+        Assert.True(NinetyNineOrderMapper.AwaitingCancellationAnswer(asked));
+        await ninetyNine.AcceptCancellationAsync(asked);
+        Assert.Equal("cancelled", (await store.GetAsync(asked.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task ZeOrdersAreImportedWithTheirStatusItemsAndLinks()
+    {
+        var store = NewStore();
+        await store.SaveZeLinkAsync("v-10", "10", "Cerveja lata");
+        using var orders = JsonDocument.Parse("""
+            [{"number":"123 456 789","status":"ON_THE_WAY","date":"2026-07-15 15:11:14","customer":{"name":"Eva Martins"},
+              "delivery":{"address":{"street":"Av. Brasil","number":"45","neighborhood":"Jardim"},"courier":{"email":"joao@ze.delivery"}},
+              "payment":[{"type":"PIX"}],"charging":{"total":"31,80","shippingFee":{"value":4}},
+              "items":[{"variantId":"v-10","name":"Cerveja lata","amount":6,"totalPrice":27.8}]},
+             {"number":"987654321","status":"CANCELLED","customer":{"name":"Nunca Entra"}}]
+            """);
+
+        Assert.Equal(1, await new ZeOrderImporter(store).ImportAsync(orders.RootElement, fromHistory: false));
+
+        var order = (await store.GetAsync(ZeOrderImporter.OrderId("123456789")))!;
+        Assert.Equal(("out", "Av. Brasil, 45 - Jardim", "joao", "Zé · PIX", 31.80m, 4m),
+            (order.Status, order.Address, order.CourierName, order.PaymentMethod, order.ExternalTotal, order.ExternalFee));
+        var item = Assert.Single(order.Items);
+        Assert.Equal(("10", 6m, 4.63m), (item.ProductId, item.Quantity, item.UnitPrice));
+        Assert.Null(await store.GetAsync(ZeOrderImporter.OrderId("987654321")));
+    }
+
+    [Fact]
+    public void MarketplaceStatusesOnlyMoveForwardAndStopAtPaidOrCancelled()
+    {
+        var order = new DeliveryOrder { Status = "ready" };
+        Assert.False(IfoodOrderMapper.ApplyStatus(order, IfoodOrderMapper.StatusFor("CONFIRMED")!));
+        Assert.True(IfoodOrderMapper.ApplyStatus(order, IfoodOrderMapper.StatusFor("CONCLUDED")!));
+        Assert.Equal("delivered", order.Status);
+        Assert.NotNull(order.DeliveredAt);
+        Assert.True(IfoodOrderMapper.ApplyStatus(order, "cancelled"));
+        Assert.False(IfoodOrderMapper.ApplyStatus(order, "preparing"));
+        Assert.False(IfoodOrderMapper.ApplyStatus(new DeliveryOrder { Status = "paid" }, "cancelled"));
+        Assert.Equal("delivered", NinetyNineOrderMapper.StatusFor("CONCLUDED"));
+        Assert.Null(IfoodOrderMapper.StatusFor("CANCELLATION_REQUESTED"));
+    }
+
+    [Fact]
+    public void NinetyNineMenuTakesDeliveryProductsWithAPriceAndReportsTheOthers()
+    {
+        Product[] products =
+        [
+            new() { Id = 1, Name = "Pastel", Department = "Salgados", DeliveryEnabled = true, Price = 8m, DeliveryPrices = [new() { RangeId = 2, Price = 9.5m }] },
+            new() { Id = 2, Name = "Sem preço", DeliveryEnabled = true },
+            new() { Id = 3, Name = "Pausado", DeliveryEnabled = true, Price = 5m },
+            new() { Id = 4, Name = "Só balcão", Price = 5m },
+            new() { Id = 5, Name = "Queijo extra", DeliveryEnabled = true, IsComplement = true, Price = 2m },
+        ];
+
+        var plan = NinetyNineMenuPlanner.Build(products, 2, new HashSet<int> { 3 }, new() { [1] = "http://fotos/1.jpg" });
+
+        Assert.Equal(1, plan.Items);
+        Assert.Contains("Sem preço", Assert.Single(plan.Errors));
+        using var menu = JsonDocument.Parse(plan.MenuJson);
+        var item = Assert.Single(menu.RootElement.GetProperty("items").EnumerateArray());
+        Assert.Equal((950, "http://fotos/1.jpg"), (item.GetProperty("price").GetInt32(), item.GetProperty("head_img").GetString()));
+        Assert.Equal("Salgados", menu.RootElement.GetProperty("categories")[0].GetProperty("category_name").GetString());
+    }
+}
