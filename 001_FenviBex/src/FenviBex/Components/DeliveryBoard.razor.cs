@@ -1,5 +1,6 @@
 using System.Globalization;
 using Microsoft.AspNetCore.Components;
+using Microsoft.AspNetCore.Components.Rendering;
 using Microsoft.AspNetCore.Components.Web;
 using FenviBex.Data;
 using FenviBex.Models;
@@ -194,6 +195,343 @@ public class DeliveryBoard : ComponentBase, IDisposable
 
         builder.CloseElement();
     };
+
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
+    {
+        builder.OpenElement(0, "div");
+        builder.AddAttribute(1, "class", "delivery-board");
+
+        // Cabeçalho: novo pedido e integrações
+        builder.OpenElement(2, "header");
+        builder.AddAttribute(3, "class", "delivery-head");
+        Text(builder, 4, "h2", "delivery-title", "Delivery");
+        Button(builder, 5, "delivery-btn primary", "+ Novo pedido", () => OnNewOrder.InvokeAsync());
+        if (Ifood.Enabled)
+        {
+            Integration(builder, 6, "ifood", "iFood · " + IfoodStoreLabel, IfoodStoreOpen, IfoodStatusTitle, b =>
+            {
+                if (Ifood.Connected)
+                {
+                    b.OpenElement(0, "label");
+                    b.AddAttribute(1, "class", "delivery-switch");
+                    b.SetKey(IfoodSwitchKey);
+                    b.OpenElement(2, "input");
+                    b.AddAttribute(3, "type", "checkbox");
+                    b.AddAttribute(4, "checked", IfoodStoreOpen);
+                    b.AddAttribute(5, "disabled", Ifood.StoreBusy);
+                    b.AddAttribute(6, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, ToggleIfoodStore));
+                    b.CloseElement();
+                    b.AddContent(7, " Loja aberta no iFood");
+                    b.CloseElement();
+                    if (IfoodStoreError.Length > 0) Text(b, 8, "p", "delivery-error", IfoodStoreError);
+                    Button(b, 9, "delivery-btn ghost", "Cardápio iFood" + (IfoodPendingCount > 0 ? $" ({IfoodPendingCount})" : ""),
+                           () => OnIfoodCatalog.InvokeAsync(), Ifood.CatalogBusy, "Enviar produtos, preços e pausas ao iFood");
+                    if (Ifood.CatalogBusy) Text(b, 10, "p", "delivery-muted", Ifood.CatalogProgress);
+                }
+                Button(b, 11, "delivery-btn ghost", Ifood.Connected ? "Vínculo da loja" : "Conectar loja", OpenIfoodLink);
+            });
+        }
+        if (NinetyNine.Enabled)
+        {
+            Integration(builder, 7, "99", "99Food", NinetyNine.LastError.Length == 0,
+                NinetyNine.LastError.Length > 0 ? NinetyNine.LastError : PollTitle("99Food", NinetyNine.LastPollAt), b =>
+                    Button(b, 0, "delivery-btn ghost", NinetyNine.MenuBusy ? "Enviando cardápio..." : "Cardápio 99Food",
+                           () => OnNinetyNineMenu.InvokeAsync(), NinetyNine.MenuBusy));
+        }
+        if (DeliveryApp.Enabled)
+        {
+            var paused = DeliveryApp.PausedUntil is { } until && until > DateTimeOffset.Now;
+            Integration(builder, 8, "app", "App · " + (!DeliveryApp.StoreOpen ? "Fechado" : paused ? "Pausado" : "Aberto"),
+                DeliveryApp.StoreOpen && !paused && DeliveryApp.LastError.Length == 0,
+                DeliveryApp.LastError.Length > 0 ? DeliveryApp.LastError : PollTitle("app", DeliveryApp.LastPollAt), b =>
+                {
+                    Button(b, 0, "delivery-btn ghost", DeliveryApp.StoreOpen ? "Fechar a loja no app" : "Abrir a loja no app",
+                           () => DeliveryAppAct(() => DeliveryApp.SetStoreOpenAsync(!DeliveryApp.StoreOpen)));
+                    if (paused)
+                    {
+                        Text(b, 1, "p", "delivery-muted", $"Pausado até {DeliveryApp.PausedUntil:HH:mm}");
+                        Button(b, 2, "delivery-btn ghost", "Retomar agora", () => DeliveryAppAct(() => DeliveryApp.PauseAsync(0)));
+                    }
+                    else
+                    {
+                        Button(b, 3, "delivery-btn ghost", "Pausar 30 min", () => DeliveryAppAct(() => DeliveryApp.PauseAsync(30)));
+                    }
+                    Button(b, 4, "delivery-btn ghost", "+15 min no prazo", () => DeliveryAppAct(() => DeliveryApp.SetExtraTimeAsync(15)));
+                    Button(b, 5, "delivery-btn ghost", "Prazo normal", () => DeliveryAppAct(() => DeliveryApp.SetExtraTimeAsync(0)));
+                });
+        }
+        builder.CloseElement();
+
+        if (IntegrationMenu.Length > 0)
+        {
+            builder.OpenElement(9, "div");
+            builder.AddAttribute(10, "class", "delivery-backdrop");
+            builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseIntegrationMenu));
+            builder.CloseElement();
+        }
+        if (Error.Length > 0) Text(builder, 12, "div", "delivery-error", Error);
+        if (IfoodError.Length > 0 && CancelFor == null && !IfoodLinkOpen) Text(builder, 13, "div", "delivery-error", IfoodError);
+
+        // Colunas por etapa
+        builder.OpenElement(14, "div");
+        builder.AddAttribute(15, "class", "delivery-columns");
+        foreach (var status in Columns)
+        {
+            var orders = Orders.Where(o => o.Status == status).ToList();
+            builder.OpenElement(16, "section");
+            builder.AddAttribute(17, "class", "delivery-col");
+            builder.AddAttribute(18, "data-status", status);
+            builder.SetKey(status);
+            Text(builder, 19, "h3", "delivery-col-title", $"{DeliveryStatus.Label(status)} ({orders.Count})");
+            foreach (var o in orders) Card(builder, 20, o);
+            builder.CloseElement();
+        }
+        builder.CloseElement();
+
+        if (Receipt is { } receipt) Dialog(builder, 21, $"Pedido #{receipt.Number}", () => ReceiptId = null, b => Detail(b, receipt));
+        if (CourierFor is { } courierFor) Dialog(builder, 22, $"Quem vai entregar o pedido #{courierFor.Number}?", () => CourierFor = null, CourierPicker);
+        if (CancelFor is { } cancelFor) Dialog(builder, 23, $"Cancelar o pedido #{cancelFor.Number} no {cancelFor.PlatformName}", () => CancelFor = null, CancelDialog);
+        if (IfoodLinkOpen) Dialog(builder, 24, "Conectar a loja ao iFood", () => IfoodLinkOpen = false, LinkDialog);
+        if (DeliverFor is { } deliverFor) Dialog(builder, 25, $"Entregar o pedido #{deliverFor.Number} no 99Food", () => DeliverFor = null, DeliverDialog);
+
+        builder.CloseElement();
+    }
+
+    void Card(RenderTreeBuilder b, int seq, DeliveryOrder o)
+    {
+        b.OpenRegion(seq);
+        b.OpenElement(0, "article");
+        b.AddAttribute(1, "class", "delivery-card" + (IsLate(o) ? " late" : ""));
+        b.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => ReceiptId = o.Id));
+        b.SetKey(o.Id);
+
+        b.OpenElement(3, "div");
+        b.AddAttribute(4, "class", "delivery-ring " + RingTone(o));
+        b.AddAttribute(5, "style", $"--p:{RingPercent(o)}");
+        b.AddAttribute(6, "title", Elapsed(o));
+        Text(b, 7, "b", "", RingValue(o));
+        Text(b, 8, "small", "", RingUnit(o));
+        b.CloseElement();
+
+        b.OpenElement(9, "div");
+        b.AddAttribute(10, "class", "delivery-card-main");
+        Text(b, 11, "strong", "delivery-card-number", o.IsZe ? "Zé " + FormatZeNumber(o.ExternalNumber) : $"#{o.Number}");
+        if (o.PlatformName.Length > 0 && !o.IsZe)
+            Text(b, 12, "span", "delivery-platform " + o.Source, o.PlatformName + (o.ExternalNumber.Length > 0 ? " " + o.ExternalNumber : ""));
+        Text(b, 13, "div", "delivery-card-customer",
+             string.Join(" · ", new[] { FirstName(o.CustomerName), o.IsTakeout ? "Retirada" : Neighborhood(o.Address) }.Where(x => x.Length > 0)));
+        b.CloseElement();
+        Text(b, 14, "div", "delivery-card-total", Money(o.Total));
+
+        if (o.ExternalAlert.Length > 0) Text(b, 15, "p", "delivery-alert", o.ExternalAlert);
+        if (o.ScheduledFor is { } scheduled) Text(b, 16, "p", "delivery-muted", $"Agendado para {scheduled.ToLocalTime():dd/MM HH:mm}");
+        if (o.Status == "new" && o.ConfirmBy is { } confirmBy) Text(b, 17, "p", "delivery-muted", $"Confirmar até {confirmBy.ToLocalTime():HH:mm}");
+        if (o.PickupCode.Length > 0) Text(b, 18, "p", "delivery-muted", "Código de coleta: " + o.PickupCode);
+        if (CourierLine(o) is { Length: > 0 } courier) Text(b, 19, "p", "delivery-courier", courier);
+        b.AddContent(20, CardActions(o, o.Items.Count(i => !i.IsLinked)));
+        b.CloseElement();
+        b.CloseRegion();
+    }
+
+    void Detail(RenderTreeBuilder b, DeliveryOrder o)
+    {
+        Text(b, 0, "p", "delivery-muted", string.Join(" · ", new[] { o.PlatformName, o.ExternalNumber, DeliveryStatus.Label(o.Status), Elapsed(o) }.Where(x => x.Length > 0)));
+        Text(b, 1, "p", "", string.Join(" · ", new[] { o.CustomerName, o.Phone }.Where(x => x.Length > 0)));
+        Text(b, 2, "p", "", o.Address);
+        if (o.Notes.Length > 0) Text(b, 3, "p", "delivery-muted", o.Notes);
+        b.OpenElement(4, "table");
+        b.AddAttribute(5, "class", "delivery-items");
+        foreach (var i in o.Items)
+        {
+            b.OpenElement(6, "tr");
+            Text(b, 7, "td", "", Qty(i.Quantity) + "x");
+            Text(b, 8, "td", i.IsLinked ? "" : "delivery-unlinked", i.Name + (i.Details.Length > 0 ? " — " + i.Details : "") + (i.IsLinked ? "" : " (sem vínculo)"));
+            Text(b, 9, "td", "num", Num(i.Total));
+            b.CloseElement();
+        }
+        b.CloseElement();
+        if (o.Discount > 0) Text(b, 10, "p", "num", "Desconto: -" + Num(o.Discount));
+        if (o.Fee > 0) Text(b, 11, "p", "num", "Taxa de entrega: " + Num(o.Fee));
+        Text(b, 12, "p", "num delivery-total", "Total: " + Money(o.Total));
+        Text(b, 13, "p", "", o.PaymentMethod + (o.ChangeFor > 0 ? " · troco para " + Money(o.ChangeFor) : ""));
+        Button(b, 14, "delivery-btn ghost", "🖨 Cupom", () => OnPrintCoupon.InvokeAsync(o), title: "Imprimir o cupom do pedido");
+        b.AddContent(15, CardActions(o, o.Items.Count(i => !i.IsLinked)));
+    }
+
+    void CourierPicker(RenderTreeBuilder b)
+    {
+        if (ShowingAllUsers) Text(b, 0, "p", "delivery-muted", "Nenhum usuário com perfil de entregador: mostrando todos.");
+        Button(b, 1, "delivery-picker", Selected?.Name ?? "Escolha o entregador ▾", () => PickerOpen = !PickerOpen);
+        if (PickerOpen)
+        {
+            b.OpenElement(2, "div");
+            b.AddAttribute(3, "class", "delivery-picker-list");
+            foreach (var u in CourierList) Button(b, 4, u.Id == SelectedId ? "selected" : "", u.Name, () => Choose(u));
+            b.CloseElement();
+        }
+        Input(b, 5, "Outro entregador", OtherCourier, v => { OtherCourier = v; SelectedId = 0; });
+        Footer(b, 6, "Voltar", () => CourierFor = null, "Saiu para entrega ›", ConfirmCourier,
+               IfoodBusy || (Selected == null && OtherCourier.Trim().Length == 0));
+    }
+
+    void CancelDialog(RenderTreeBuilder b)
+    {
+        if (CancelReasons == null) Text(b, 0, "p", "delivery-muted", "Carregando os motivos...");
+        else if (CancelReasons.Count == 0) Text(b, 1, "p", "delivery-muted", "Nenhum motivo de cancelamento disponível.");
+        else
+        {
+            b.OpenElement(2, "select");
+            b.AddAttribute(3, "value", CancelCode);
+            b.AddAttribute(4, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, e => CancelCode = e.Value?.ToString() ?? ""));
+            b.OpenElement(5, "option");
+            b.AddAttribute(6, "value", "");
+            b.AddContent(7, "Escolha o motivo");
+            b.CloseElement();
+            foreach (var r in CancelReasons)
+            {
+                b.OpenElement(8, "option");
+                b.AddAttribute(9, "value", r.Code);
+                b.AddContent(10, r.Description);
+                b.CloseElement();
+            }
+            b.CloseElement();
+        }
+        if (IfoodError.Length > 0) Text(b, 11, "p", "delivery-error", IfoodError);
+        Footer(b, 12, "Voltar", () => CancelFor = null, "Cancelar o pedido", ConfirmIfoodCancel, IfoodBusy || CancelCode.Length == 0);
+    }
+
+    void LinkDialog(RenderTreeBuilder b)
+    {
+        if (Ifood.Connected)
+        {
+            Text(b, 0, "p", "", "Loja conectada: " + Ifood.MerchantName);
+            Button(b, 1, "delivery-btn ghost", "Desconectar", DisconnectIfood, IfoodBusy);
+        }
+        if (LinkMerchants != null)
+        {
+            Text(b, 2, "p", "", "Escolha a loja deste PDV:");
+            foreach (var m in LinkMerchants) Button(b, 3, "delivery-btn ghost", m.Name, () => ChooseMerchant(m), IfoodBusy);
+        }
+        else if (LinkCode == null)
+        {
+            Text(b, 4, "p", "delivery-muted", "Gere um código e digite-o no Portal do Parceiro do iFood para autorizar o PDV.");
+            Button(b, 5, "delivery-btn primary", "Gerar código", StartIfoodLink, IfoodBusy);
+        }
+        else
+        {
+            Text(b, 6, "p", "delivery-code", LinkCode.UserCode);
+            Text(b, 7, "p", "delivery-muted", $"Válido até {LinkCode.ExpiresAt.ToLocalTime():HH:mm}. Depois de autorizar, cole aqui o código de autorização.");
+            Button(b, 8, "delivery-btn ghost", "Abrir o Portal do Parceiro", OpenPortal);
+            Input(b, 9, "Código de autorização", AuthorizationCode, v => AuthorizationCode = v);
+            Button(b, 10, "delivery-btn primary", "Concluir", CompleteIfoodLink, IfoodBusy || AuthorizationCode.Trim().Length == 0);
+        }
+        if (IfoodError.Length > 0) Text(b, 11, "p", "delivery-error", IfoodError);
+    }
+
+    void DeliverDialog(RenderTreeBuilder b)
+    {
+        Text(b, 0, "p", "delivery-muted", "Informe o código que o cliente recebeu no app do 99Food.");
+        Input(b, 1, "Código de entrega", DeliverCode, v => DeliverCode = v);
+        if (DeliverError.Length > 0) Text(b, 2, "p", "delivery-error", DeliverError);
+        Footer(b, 3, "Voltar", () => DeliverFor = null, "Entregue ›", ConfirmDeliverCode, IfoodBusy);
+    }
+
+    void Integration(RenderTreeBuilder b, int seq, string name, string label, bool ok, string title, Action<RenderTreeBuilder> menu)
+    {
+        b.OpenRegion(seq);
+        b.OpenElement(0, "div");
+        b.AddAttribute(1, "class", "delivery-integration");
+        Button(b, 2, "delivery-chip " + (ok ? "on" : "off"), label, () => ToggleIntegrationMenu(name), title: title);
+        if (IntegrationMenu == name)
+        {
+            b.OpenElement(3, "div");
+            b.AddAttribute(4, "class", "delivery-menu");
+            b.OpenRegion(5);
+            menu(b);
+            b.CloseRegion();
+            b.CloseElement();
+        }
+        b.CloseElement();
+        b.CloseRegion();
+    }
+
+    void Dialog(RenderTreeBuilder b, int seq, string title, Action close, Action<RenderTreeBuilder> body)
+    {
+        b.OpenRegion(seq);
+        b.OpenElement(0, "div");
+        b.AddAttribute(1, "class", "delivery-overlay");
+        b.AddAttribute(2, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, close));
+        b.OpenElement(3, "div");
+        b.AddAttribute(4, "class", "delivery-dialog");
+        b.AddAttribute(5, "role", "dialog");
+        b.AddEventStopPropagationAttribute(6, "onclick", true);
+        b.OpenElement(7, "header");
+        Text(b, 8, "h3", "", title);
+        Button(b, 9, "delivery-close", "✕", close, title: "Fechar");
+        b.CloseElement();
+        b.OpenRegion(10);
+        body(b);
+        b.CloseRegion();
+        b.CloseElement();
+        b.CloseElement();
+        b.CloseRegion();
+    }
+
+    void Footer(RenderTreeBuilder b, int seq, string back, Action onBack, string confirm, Func<Task> onConfirm, bool disabled)
+    {
+        b.OpenRegion(seq);
+        b.OpenElement(0, "footer");
+        b.AddAttribute(1, "class", "delivery-dialog-actions");
+        Button(b, 2, "delivery-btn ghost", back, onBack);
+        Button(b, 3, "delivery-btn primary", confirm, onConfirm, disabled);
+        b.CloseElement();
+        b.CloseRegion();
+    }
+
+    void Input(RenderTreeBuilder b, int seq, string placeholder, string value, Action<string> set)
+    {
+        b.OpenRegion(seq);
+        b.OpenElement(0, "input");
+        b.AddAttribute(1, "class", "delivery-input");
+        b.AddAttribute(2, "placeholder", placeholder);
+        b.AddAttribute(3, "value", value);
+        b.AddAttribute(4, "oninput", EventCallback.Factory.Create<ChangeEventArgs>(this, e => set(e.Value?.ToString() ?? "")));
+        b.CloseElement();
+        b.CloseRegion();
+    }
+
+    void Button(RenderTreeBuilder b, int seq, string cls, string text, Func<Task> action, bool disabled = false, string? title = null)
+        => Button(b, seq, cls, text, EventCallback.Factory.Create<MouseEventArgs>(this, action), disabled, title);
+
+    void Button(RenderTreeBuilder b, int seq, string cls, string text, Action action, bool disabled = false, string? title = null)
+        => Button(b, seq, cls, text, EventCallback.Factory.Create<MouseEventArgs>(this, action), disabled, title);
+
+    static void Button(RenderTreeBuilder b, int seq, string cls, string text, EventCallback<MouseEventArgs> action, bool disabled, string? title)
+    {
+        b.OpenRegion(seq);
+        b.OpenElement(0, "button");
+        b.AddAttribute(1, "type", "button");
+        b.AddAttribute(2, "class", cls);
+        b.AddAttribute(3, "disabled", disabled);
+        if (title != null) b.AddAttribute(4, "title", title);
+        b.AddAttribute(5, "onclick", action);
+        b.AddContent(6, text);
+        b.CloseElement();
+        b.CloseRegion();
+    }
+
+    static void Text(RenderTreeBuilder b, int seq, string tag, string cls, string text)
+    {
+        b.OpenRegion(seq);
+        b.OpenElement(0, tag);
+        if (cls.Length > 0) b.AddAttribute(1, "class", cls);
+        b.AddContent(2, text);
+        b.CloseElement();
+        b.CloseRegion();
+    }
+
+    static string PollTitle(string name, DateTimeOffset? at) =>
+        at is { } polled ? $"Última consulta ao {name} às {polled:HH:mm:ss}" : $"Aguardando a primeira consulta ao {name}";
 
     static bool IsLate(DeliveryOrder o) =>
         o.Status != "paid" && o.Status != "delivered"
