@@ -8,6 +8,7 @@ var app = builder.Build();
 var dataFolder = Path.GetFullPath(Environment.GetEnvironmentVariable("PDV_STUB_DATA") ?? "stub-data");
 Directory.CreateDirectory(dataFolder);
 app.MapBackOffice(dataFolder);
+app.MapDelivery(dataFolder);
 
 app.MapSefaz(dataFolder);
 app.Run();
