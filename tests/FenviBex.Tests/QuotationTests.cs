@@ -1,10 +1,11 @@
 using FenviBex.Models;
 using FenviBex.Quotations;
+using FenviBex.Sync;
 using FenviBex.Tables;
 
 namespace FenviBex.Tests;
 
-public class QuotationTests
+public class QuotationTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeStandIn>
 {
     private static Quotation Draft(string customer, decimal price) => new(Guid.NewGuid().ToString(), 0, 1, QuotationStatus.Draft, 0, null,
         customer, "12345678909", "", "", 5, "Bia", 7, "Ana", "caixa-1", DateOnly.FromDateTime(DateTime.Today.AddDays(7)), "", price, 0m, price,
@@ -20,7 +21,7 @@ public class QuotationTests
         var first = (await repository.SaveAsync(Draft("Maria Souza", 150m), Guid.NewGuid().ToString())).Value!;
         var second = (await repository.SaveAsync(Draft("João Lima", 80m), Guid.NewGuid().ToString())).Value!;
 
-        Assert.Equal((1L, 2L, 1L), (first.Number, second.Number, first.Revision));
+        Assert.Equal((first.Number + 1, 1L), (second.Number, first.Revision));
         Assert.Equal("Cadeira", Assert.Single(first.Items).Name);
         var found = await repository.ListAsync(QuotationDefaults.Filter(1) with { Search = "Maria" });
         Assert.Equal(first.Id, Assert.Single(found).Id);
@@ -33,6 +34,21 @@ public class QuotationTests
         Assert.Equal((QuotationStatus.Converted, "venda-1", 33L), (converted.Status, converted.ConvertedSaleId, converted.ConvertedSaleNumber));
         Assert.Equal("STATUS_LOCKED", (await repository.SaveAsync(converted, Guid.NewGuid().ToString())).Code);
         Assert.Equal([QuotationStatus.Converted], (await repository.ListAsync(QuotationDefaults.Filter(1) with { Status = QuotationStatus.Converted })).Select(q => q.Status));
+    }
+
+    [Fact]
+    public async Task SavedQuotationsAreMirroredToTheBackOfficeOnce()
+    {
+        var factory = new TableDatabaseConnectionFactory(await TablesDatabase.SettingsAsync());
+        var repository = new MariaDbQuotationRepository(factory);
+        var saved = (await repository.SaveAsync(Draft("Carla Dias", 45m), Guid.NewGuid().ToString())).Value!;
+        using var client = new PdvSyncClient(backOffice.Settings());
+        var mirror = new QuotationMirrorSync(factory, repository, client);
+
+        Assert.True(await mirror.PushPendingAsync() >= 1);
+
+        Assert.Contains("Carla Dias", File.ReadAllText(Path.Combine(backOffice.Data, "backoffice", "quotations", saved.Id + ".json")));
+        Assert.Equal(0, await mirror.PushPendingAsync());
     }
 
     [Fact]
