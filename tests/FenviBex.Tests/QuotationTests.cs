@@ -18,12 +18,13 @@ public class QuotationTests(BackOfficeStandIn backOffice) : IClassFixture<BackOf
         await new QuotationSchemaMigrator(new TableDatabaseConnectionFactory(settings)).ApplyAsync();
         var repository = new MariaDbQuotationRepository(new TableDatabaseConnectionFactory(settings));
 
-        var first = (await repository.SaveAsync(Draft("Maria Souza", 150m), Guid.NewGuid().ToString())).Value!;
+        var customer = "Maria " + Guid.NewGuid().ToString("N")[..8];
+        var first = (await repository.SaveAsync(Draft(customer, 150m), Guid.NewGuid().ToString())).Value!;
         var second = (await repository.SaveAsync(Draft("João Lima", 80m), Guid.NewGuid().ToString())).Value!;
 
         Assert.Equal((first.Number + 1, 1L), (second.Number, first.Revision));
         Assert.Equal("Cadeira", Assert.Single(first.Items).Name);
-        var found = await repository.ListAsync(QuotationDefaults.Filter(1) with { Search = "Maria" });
+        var found = await repository.ListAsync(QuotationDefaults.Filter(1) with { Search = customer });
         Assert.Equal(first.Id, Assert.Single(found).Id);
         Assert.Equal("REVISION_CONFLICT", (await repository.SaveAsync(first with { Revision = 0 }, Guid.NewGuid().ToString())).Code);
         var open = (await repository.TransitionAsync(first.Id, first.Revision, QuotationStatus.Open, Guid.NewGuid().ToString(), 7, "Ana", "caixa-1")).Value!;
@@ -33,7 +34,7 @@ public class QuotationTests(BackOfficeStandIn backOffice) : IClassFixture<BackOf
         var converted = (await repository.CompleteConversionAsync(first.Id, Guid.NewGuid().ToString(), "caixa-1", "venda-1", 33)).Value!;
         Assert.Equal((QuotationStatus.Converted, "venda-1", 33L), (converted.Status, converted.ConvertedSaleId, converted.ConvertedSaleNumber));
         Assert.Equal("STATUS_LOCKED", (await repository.SaveAsync(converted, Guid.NewGuid().ToString())).Code);
-        Assert.Equal([QuotationStatus.Converted], (await repository.ListAsync(QuotationDefaults.Filter(1) with { Status = QuotationStatus.Converted })).Select(q => q.Status));
+        Assert.Equal([first.Id], (await repository.ListAsync(QuotationDefaults.Filter(1) with { Search = customer, Status = QuotationStatus.Converted })).Select(q => q.Id));
     }
 
     [Fact]

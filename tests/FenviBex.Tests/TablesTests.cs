@@ -11,10 +11,14 @@ using MySqlConnector;
 
 namespace FenviBex.Tests;
 
-/// <summary>The MariaDB that .ci/run prepares: a fresh database each run, laid out by the program's own initializer.</summary>
+/// <summary>
+/// The MariaDB that .ci/run prepares: a fresh database each run, laid out by the program's own initializer.
+/// Runs on one machine take turns: the run holds a server lock on an open connection until it ends.
+/// </summary>
 internal static class TablesDatabase
 {
     private static readonly Lazy<Task<TableControlSettings>> Ready = new(PrepareAsync);
+    private static MySqlConnection? turn;
 
     public static Task<TableControlSettings> SettingsAsync() => Ready.Value;
 
@@ -30,11 +34,10 @@ internal static class TablesDatabase
         {
             Server = settings.Host, Port = (uint)settings.Port, UserID = TableDatabaseConnectionFactory.ApplicationUser, Password = settings.Password
         };
-        await using (var connection = new MySqlConnection(server.ConnectionString))
-        {
-            await connection.OpenAsync();
-            await new MySqlCommand($"DROP DATABASE IF EXISTS `{settings.Database}`; CREATE DATABASE `{settings.Database}`", connection).ExecuteNonQueryAsync();
-        }
+        turn = new MySqlConnection(server.ConnectionString);
+        await turn.OpenAsync();
+        await new MySqlCommand($"SELECT GET_LOCK('{settings.Database}', 1800)", turn).ExecuteScalarAsync();
+        await new MySqlCommand($"DROP DATABASE IF EXISTS `{settings.Database}`; CREATE DATABASE `{settings.Database}`", turn).ExecuteNonQueryAsync();
         await MariaDbServerInitializer.InitializeAsync(settings);
         await new QuotationSchemaMigrator(new TableDatabaseConnectionFactory(settings)).ApplyAsync();
         return settings;
