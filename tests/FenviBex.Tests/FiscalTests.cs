@@ -291,6 +291,23 @@ public class FiscalTests(SefazStandIn sefaz) : IClassFixture<SefazStandIn>
     }
 
     [Fact]
+    public async Task ServiceStatusFollowsSefaz()
+    {
+        var settings = NewSettings();
+        var up = await FiscalStatusProbe.CheckAsync(settings, "nfce", CancellationToken.None);
+        Assert.Equal((true, 107), (up.Available, up.Code));
+        sefaz.SetUp(false);
+        FiscalServiceStatus down;
+        try { down = await FiscalStatusProbe.CheckAsync(settings, "nfe", CancellationToken.None); }
+        finally { sefaz.SetUp(true); }
+        Assert.Equal((false, 108), (down.Available, down.Code));
+        settings.Fiscal.CertificatePath = "";
+        var refused = await FiscalStatusProbe.CheckAsync(settings, "nfce", CancellationToken.None);
+        Assert.Equal((false, 0), (refused.Available, refused.Code));
+        Assert.Contains("certificado A1", refused.Message);
+    }
+
+    [Fact]
     public void TransmissionResultsAreClassified()
     {
         Assert.Equal("autorizada", FiscalTransmissionResultClassifier.Classify(150, true));
