@@ -294,6 +294,7 @@ public class FiscalTests(SefazStandIn sefaz) : IClassFixture<SefazStandIn>
     public async Task ServiceStatusFollowsSefaz()
     {
         var settings = NewSettings();
+        Assert.StartsWith("Certificado A1 válido até", FiscalConfiguration.ValidateA1(settings));
         var up = await FiscalStatusProbe.CheckAsync(settings, "nfce", CancellationToken.None);
         Assert.Equal((true, 107), (up.Available, up.Code));
         sefaz.SetUp(false);
