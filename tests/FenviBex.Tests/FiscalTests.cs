@@ -33,14 +33,14 @@ public sealed class SefazStandIn : IDisposable
             Process.Start("dotnet", ["build", Path.Combine(root, "stubs", "Servers", "Servers.csproj"), "-c", configuration])!.WaitForExit();
         var start = new ProcessStartInfo("dotnet", [server]) { UseShellExecute = false };
         start.Environment["PDV_STUB_URL"] = $"http://127.0.0.1:{port}";
-        start.Environment["PDV_STUB_DATA"] = Path.Combine(TestEnvironment.Root, "stub-data");
+        start.Environment["PDV_STUB_DATA"] = Path.Combine(TestEnvironment.Root, "stub-data-fiscal");
         process = Process.Start(start)!;
         Url = $"http://127.0.0.1:{port}/sefaz";
         Environment.SetEnvironmentVariable("PDV_SEFAZ_URL", Url);
         for (var attempt = 0; ; attempt++)
         {
             try { SetUp(true); break; }
-            catch (HttpRequestException) when (attempt < 100) { Thread.Sleep(100); }
+            catch (HttpRequestException) when (attempt < 300) { Thread.Sleep(100); }
         }
     }
 
