@@ -136,17 +136,17 @@ namespace NFe.Danfe.PdfClown
             g.DrawString(model.Emitter.FirstOrDefault() ?? "", bold, XBrushes.Black, Left + 4, y + 12);
             double line = y + 24;
             foreach (string part in model.Emitter.Skip(1)) { g.DrawString(part, small, XBrushes.Black, Left + 4, line); line += 9; }
-            g.DrawString("DANFE", title, XBrushes.Black, 300, y + 16);
-            g.DrawString("Documento Auxiliar da", small, XBrushes.Black, 300, y + 26);
-            g.DrawString("Nota Fiscal Eletrônica", small, XBrushes.Black, 300, y + 34);
-            g.DrawString((model.Exit ? "1 - SAÍDA" : "0 - ENTRADA") + $"   Nº {model.Number}   Série {model.Series}   Folha {page}", normal, XBrushes.Black, 300, y + 46);
-            g.DrawString("CHAVE DE ACESSO", small, XBrushes.Black, 300, y + 58);
-            g.DrawString(string.Join(" ", Enumerable.Range(0, (model.AccessKey.Length + 3) / 4).Select(i => model.AccessKey.Substring(i * 4, Math.Min(4, model.AccessKey.Length - i * 4)))), bold, XBrushes.Black, 300, y + 68);
+            g.DrawString("DANFE", title, XBrushes.Black, 250, y + 16);
+            g.DrawString("Documento Auxiliar da", small, XBrushes.Black, 250, y + 26);
+            g.DrawString("Nota Fiscal Eletrônica", small, XBrushes.Black, 250, y + 34);
+            g.DrawString((model.Exit ? "1 - SAÍDA" : "0 - ENTRADA") + $"   Nº {model.Number}   Série {model.Series}   Folha {page}", normal, XBrushes.Black, 250, y + 46);
+            g.DrawString("CHAVE DE ACESSO", small, XBrushes.Black, 250, y + 58);
+            g.DrawString(string.Join(" ", Enumerable.Range(0, (model.AccessKey.Length + 3) / 4).Select(i => model.AccessKey.Substring(i * 4, Math.Min(4, model.AccessKey.Length - i * 4)))), bold, XBrushes.Black, 250, y + 68);
             y += 82;
             g.DrawString("NATUREZA DA OPERAÇÃO: " + model.Nature, normal, XBrushes.Black, Left, y + 8);
-            g.DrawString("PROTOCOLO DE AUTORIZAÇÃO: " + (model.Protocol.Length > 0 ? model.Protocol : "-"), normal, XBrushes.Black, 300, y + 8);
+            g.DrawString("PROTOCOLO DE AUTORIZAÇÃO: " + (model.Protocol.Length > 0 ? model.Protocol : "-"), normal, XBrushes.Black, 250, y + 8);
             g.DrawString("EMISSÃO: " + model.IssuedAt, normal, XBrushes.Black, Left, y + 18);
-            if (model.Homologation) g.DrawString("EMITIDA EM AMBIENTE DE HOMOLOGAÇÃO - SEM VALOR FISCAL", bold, XBrushes.Black, 300, y + 18);
+            if (model.Homologation) g.DrawString("EMITIDA EM AMBIENTE DE HOMOLOGAÇÃO - SEM VALOR FISCAL", bold, XBrushes.Black, 250, y + 18);
             return y + 24;
         }
 

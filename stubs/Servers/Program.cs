@@ -7,4 +7,5 @@ var app = builder.Build();
 var dataFolder = Path.GetFullPath(Environment.GetEnvironmentVariable("PDV_STUB_DATA") ?? "stub-data");
 Directory.CreateDirectory(dataFolder);
 
+app.StartSmtp(dataFolder);
 app.Run();

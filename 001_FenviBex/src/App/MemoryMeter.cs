@@ -1,6 +1,5 @@
 using System.Diagnostics;
 using System.Runtime.InteropServices;
-using Microsoft.Maui.ApplicationModel;
 
 namespace FenviBex;
 

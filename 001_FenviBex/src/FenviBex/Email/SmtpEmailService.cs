@@ -3,7 +3,7 @@ using MailKit.Net.Smtp;
 using MailKit.Security;
 using MimeKit;
 using FenviBex.Models;
-using System.Net.Mail;
+using MailAddress = System.Net.Mail.MailAddress;
 
 namespace FenviBex.Email;
 

@@ -17,7 +17,7 @@ public sealed class SystemCheckoutScaleService : ICheckoutScaleService
 	{
 		if (!(await gate.WaitAsync(0, cancellationToken)))
 		{
-			return new CheckoutScaleReadResult(success: false, 0m, "Pesagem falhou");
+			return new CheckoutScaleReadResult(Success: false, 0m, "Pesagem falhou");
 		}
 		try
 		{
@@ -29,12 +29,12 @@ public sealed class SystemCheckoutScaleService : ICheckoutScaleService
 		}
 		catch (OperationCanceledException)
 		{
-			return new CheckoutScaleReadResult(success: false, 0m, "Pesagem falhou");
+			return new CheckoutScaleReadResult(Success: false, 0m, "Pesagem falhou");
 		}
 		catch (Exception ex)
 		{
 			AppErrorLog.Write(ex, "Falha ao ler balança em " + settings.PortName + ".");
-			return new CheckoutScaleReadResult(success: false, 0m, "Pesagem falhou")
+			return new CheckoutScaleReadResult(Success: false, 0m, "Pesagem falhou")
 			{
 				Diagnostic = ex.Message
 			};
@@ -49,7 +49,7 @@ public sealed class SystemCheckoutScaleService : ICheckoutScaleService
 	{
 		if (!settings.Enabled || string.IsNullOrWhiteSpace(settings.PortName) || settings.BaudRate <= 0)
 		{
-			return new CheckoutScaleReadResult(success: false, 0m, "Pesagem falhou");
+			return new CheckoutScaleReadResult(Success: false, 0m, "Pesagem falhou");
 		}
 		using (SerialPort port = new SerialPort(settings.PortName.Trim(), settings.BaudRate, Parity.None, 8, StopBits.One)
 		{

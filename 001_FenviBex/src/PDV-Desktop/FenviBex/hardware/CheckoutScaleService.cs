@@ -3,6 +3,14 @@ using System.Text;
 
 namespace FenviBex.Hardware;
 
+public interface ICheckoutScaleService
+{
+    IReadOnlyList<string> ListPorts();
+    Task<CheckoutScaleReadResult> ReadWeightAsync(CheckoutScaleSettings settings, CancellationToken cancellationToken = default, IProgress<CheckoutScaleProgress>? progress = null);
+}
+
+public enum CheckoutScaleResponseKind { Waiting, Failed, Unstable, Negative, Overload, Stable }
+
 public sealed record CheckoutScaleSettings(
     bool Enabled,
     string PortName,
