@@ -75,7 +75,7 @@ public sealed class NFCePrinter : IDisposable
         foreach (XElement? prod in items.Select(det => Child(det, "prod")))
         {
             string description = $"{++index:000} {Text(prod, "cProd")} {Text(prod, "xProd")}";
-            string values = $"{Money(Text(prod, "qCom")).ToString("0.###", Br)} {Text(prod, "uCom")} x {Money(Text(prod, "vUnCom")):N2} = {Money(Text(prod, "vProd")):N2}";
+            string values = $"{Money(Text(prod, "qCom")).ToString("0.###", Br)} {Text(prod, "uCom")} x {Money(Text(prod, "vUnCom")).ToString("N2", Br)} = {Money(Text(prod, "vProd")).ToString("N2", Br)}";
             if (ProdutoDuasLinhas || description.Length + values.Length + 1 > width)
             {
                 foreach (string part in Wrap(description, width)) Line(part);
