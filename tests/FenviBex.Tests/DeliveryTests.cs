@@ -32,6 +32,7 @@ public sealed class DeliveryServers : IDisposable
         while (!File.Exists(Path.Combine(root.FullName, "FenviBex.slnx"))) root = root.Parent!;
         var start = new ProcessStartInfo("dotnet", Path.Combine(root.FullName, "stubs", "Servers", "bin", bin.Parent!.Name, bin.Name, "Servers.dll"));
         start.Environment["PDV_STUB_URL"] = Url;
+        start.Environment["PDV_SMTP_PORT"] = "0";
         start.Environment["PDV_STUB_DATA"] = Path.Combine(TestEnvironment.Root, "stub-data");
         start.RedirectStandardOutput = true;
         process = Process.Start(start)!;

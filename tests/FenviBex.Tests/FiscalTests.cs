@@ -33,6 +33,7 @@ public sealed class SefazStandIn : IDisposable
             Process.Start("dotnet", ["build", Path.Combine(root, "stubs", "Servers", "Servers.csproj"), "-c", configuration])!.WaitForExit();
         var start = new ProcessStartInfo("dotnet", [server]) { UseShellExecute = false };
         start.Environment["PDV_STUB_URL"] = $"http://127.0.0.1:{port}";
+        start.Environment["PDV_SMTP_PORT"] = "0";
         start.Environment["PDV_STUB_DATA"] = Path.Combine(TestEnvironment.Root, "stub-data-fiscal");
         process = Process.Start(start)!;
         Url = $"http://127.0.0.1:{port}/sefaz";
