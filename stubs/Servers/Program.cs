@@ -9,4 +9,5 @@ var dataFolder = Path.GetFullPath(Environment.GetEnvironmentVariable("PDV_STUB_D
 Directory.CreateDirectory(dataFolder);
 app.MapBackOffice(dataFolder);
 
+app.MapSefaz(dataFolder);
 app.Run();
