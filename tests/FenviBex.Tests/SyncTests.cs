@@ -42,6 +42,7 @@ public sealed class BackOfficeStandIn : IAsyncLifetime
         foreach (var argument in File.Exists(dll) ? [dll] : new[] { "run", "--project", Path.Combine(repository, "stubs", "Servers") })
             start.ArgumentList.Add(argument);
         start.Environment["PDV_STUB_URL"] = Url;
+        start.Environment["PDV_SMTP_PORT"] = "0";
         start.Environment["PDV_STUB_DATA"] = Data;
         process = Process.Start(start)!;
         process.OutputDataReceived += (_, _) => { };
