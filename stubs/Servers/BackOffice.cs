@@ -365,6 +365,9 @@ public static class BackOffice
                     case "receivable_payment":
                         PayTitle(Text(payload["titleReference"]), Number(payload["amount"]));
                         break;
+                    case "sale":
+                        OpenCreditTitle(payload);
+                        break;
                 }
             }
         }
@@ -398,6 +401,23 @@ public static class BackOffice
         if (existing is not null) customers.Remove(existing);
         customers.Add(saved);
         Write("customers", customers);
+    }
+
+    // A sale paid (in part) with the store's credit-sale method becomes an open receivable titled by the sale id.
+    static void OpenCreditTitle(JsonObject sale)
+    {
+        var method = Number(Read("store")["creditSalePaymentId"]);
+        var amount = (sale["payments"]?.AsArray() ?? []).Where(payment => Number(payment!["methodId"]) == method).Sum(payment => Number(payment!["amount"]));
+        if (amount <= 0) return;
+        var titles = Read("receivables").AsArray();
+        titles.Add(new JsonObject
+        {
+            ["customerId"] = Number(sale["customer"]?["remoteId"]), ["reference"] = Text(sale["id"]), ["customerDocument"] = Digits(Text(sale["customer"]?["document"])),
+            ["customerName"] = Text(sale["customer"]?["name"]), ["saleId"] = Text(sale["id"]), ["description"] = "Venda a crédito nº " + Text(sale["saleNumber"]),
+            ["amount"] = amount, ["paid"] = 0m, ["document"] = "", ["issueDate"] = DateTime.Now.ToString("yyyy-MM-dd"),
+            ["dueDate"] = Text(sale["creditDueDate"]), ["status"] = "pendente", ["seq"] = MaxSeq(titles, 0) + 1,
+        });
+        Write("receivables", titles);
     }
 
     static void PayTitle(string reference, decimal amount)

@@ -155,6 +155,37 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
     }
 
     [Fact]
+    public async Task CreditSaleComesBackAsAReceivableAndASyncedPaymentCountsOnce()
+    {
+        var store = NewStore();
+        var settings = backOffice.Settings();
+        using var client = new PdvSyncClient(settings);
+        var document = settings.Fiscal.GetDocument("nao_fiscal");
+        var customer = new CustomerData { Type = "cpf", Document = "11144477735", Name = "Carla Fiado" };
+        var sale = new SaleSnapshot
+        {
+            SaleNumber = await store.NextDocumentNumberAsync(document), Series = document.Series, DocumentType = document.Key,
+            Date = DateTime.Now, Customer = customer, Subtotal = 20m, Total = 20m, CashSessionId = "caixa-fiado", CreditDueDate = "2027-01-10",
+            Items = [new SaleSnapshotItem { ProductId = 8, Name = "Bolo de cenoura (fatia)", Quantity = 2.5m, UnitPrice = 8m, Total = 20m }],
+            Payments = [new SalePayment(6, "Fiado", "05", 20m)]
+        };
+        await store.SaveSaleAsync(sale, 6);
+        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        var title = Assert.Single(await store.ReadCustomerReceivablesAsync(customer));
+        Assert.Equal((sale.Id, false, 20m), (title.Reference, title.LocalPending, title.Balance));
+
+        await store.SaveReceivablePaymentAsync(new ReceivablePaymentRecord
+        {
+            TitleReference = title.Reference, CustomerKey = customer.Document, CustomerName = customer.Name, Amount = 8m,
+            MethodId = 1, MethodName = "Dinheiro", FiscalCode = "01", OperatorId = 1, SessionId = "caixa-fiado"
+        }, customer);
+        Assert.Equal(12m, Assert.Single(await store.ReadCustomerReceivablesAsync(customer)).Balance);
+        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        var mirrored = Assert.Single(await store.ReadCustomerReceivablesAsync(customer));
+        Assert.Equal((8m, 12m), (mirrored.Paid, mirrored.Balance));
+    }
+
+    [Fact]
     public async Task AuthorizedXmlIsUploadedAndAChangedFileStaysQueued()
     {
         var store = NewStore();

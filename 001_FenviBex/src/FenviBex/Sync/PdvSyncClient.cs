@@ -558,14 +558,16 @@ public sealed class PdvSyncClient : IDisposable
         var credits = await SendAsync("credits&cursor=" + Uri.EscapeDataString(force ? "" : await store.ReadCreditsCursorAsync()), token: token);
         await store.SaveCustomerCreditsAsync(credits.Credits, credits.Cursor);
 
+        // O espelho vale a partir deste momento, já com os recebimentos e vendas a crédito enviados acima.
         onProgress(new SyncProgress("Baixando contas a receber", 0, 0, ""));
+        var receivablesAt = DateTimeOffset.Now;
         var cursor = force ? "" : await store.ReadReceivablesCursorAsync();
         var titles = await SendAsync("receivables&cursor=" + Uri.EscapeDataString(cursor), token: token);
-        if (!await store.SaveReceivablesMirrorAsync(titles.Titles, startedAt, cursor.Length > 0, titles.Cursor, titles.OpenCount))
+        if (!await store.SaveReceivablesMirrorAsync(titles.Titles, receivablesAt, cursor.Length > 0, titles.Cursor, titles.OpenCount))
         {
             // O espelho local divergiu da retaguarda: recarrega tudo.
             titles = await SendAsync("receivables&cursor=", token: token);
-            await store.SaveReceivablesMirrorAsync(titles.Titles, startedAt, false, titles.Cursor, titles.OpenCount);
+            await store.SaveReceivablesMirrorAsync(titles.Titles, receivablesAt, false, titles.Cursor, titles.OpenCount);
         }
     }
 
