@@ -367,6 +367,14 @@ public static class BackOffice
                         break;
                     case "sale":
                         OpenCreditTitle(payload);
+                        UseCredit(payload, -1, "Compra nº ");
+                        break;
+                    case "sale_cancellation":
+                        if (Events("sale").FirstOrDefault(sale => Text(sale["eventId"]) == Text(payload["saleId"]))?["payload"] is JsonObject cancelled)
+                        {
+                            UseCredit(cancelled, 1, "Cancelamento da compra nº ");
+                            CloseTitle(Text(cancelled["id"]), "cancelada");
+                        }
                         break;
                 }
             }
@@ -417,6 +425,23 @@ public static class BackOffice
             ["amount"] = amount, ["paid"] = 0m, ["document"] = "", ["issueDate"] = DateTime.Now.ToString("yyyy-MM-dd"),
             ["dueDate"] = Text(sale["creditDueDate"]), ["status"] = "pendente", ["seq"] = MaxSeq(titles, 0) + 1,
         });
+        Write("receivables", titles);
+    }
+
+    // Store credit spent in a sale (the exchange-credit payment method) leaves the customer's balance.
+    static void UseCredit(JsonObject sale, int sign, string description)
+    {
+        var method = Number(Read("store")["exchangeCreditPaymentId"]);
+        var amount = (sale["payments"]?.AsArray() ?? []).Where(payment => Number(payment!["methodId"]) == method).Sum(payment => Number(payment!["amount"]));
+        if (amount > 0) AddCredit(Digits(Text(sale["customer"]?["document"])), sign * amount, description + Text(sale["saleNumber"]), Text(sale["id"]));
+    }
+
+    static void CloseTitle(string reference, string status)
+    {
+        var titles = Read("receivables").AsArray();
+        if (titles.FirstOrDefault(item => Text(item!["reference"]) == reference) is not { } title) return;
+        title["status"] = status;
+        title["seq"] = MaxSeq(titles, 0) + 1;
         Write("receivables", titles);
     }
 

@@ -152,6 +152,19 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
         Assert.Equal(12m, first);
         Assert.Equal(first, retry);
         Assert.Equal(0m, Assert.Single((await client.LookupExchangeAsync(customer.Document)).Sales[0].Items).AvailableQuantity);
+
+        // The credit comes down with the next sync; spending part of it stays spent once the sale is sent.
+        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        Assert.Equal(12m, await store.AvailableCustomerCreditAsync(customer.Document, 5));
+        await store.SaveSaleAsync(new SaleSnapshot
+        {
+            SaleNumber = await store.NextDocumentNumberAsync(document), Series = document.Series, DocumentType = document.Key,
+            Date = DateTime.Now, Customer = customer, Subtotal = 5m, Total = 5m, CashSessionId = "caixa-sync",
+            Items = [new SaleSnapshotItem { ProductId = 2, Name = "Café coado 200ml", Quantity = 1, UnitPrice = 5m, Total = 5m }],
+            Payments = [new SalePayment(5, "Crédito da loja", "05", 5m)]
+        });
+        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        Assert.Equal(7m, await store.AvailableCustomerCreditAsync(customer.Document, 5));
     }
 
     [Fact]
