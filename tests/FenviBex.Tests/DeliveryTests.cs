@@ -87,20 +87,27 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
 
     private static readonly object Address = new { street = "Rua das Flores", number = "120", neighborhood = "Centro", city = "Campinas", state = "SP" };
 
-    [Fact]
-    public async Task IfoodOrderPlacedByACustomerIsPolledStoredConfirmedDispatchedAndCancelled()
+    /// <summary>Links a new store to the iFood stand-in the way the board does: user code, portal, authorization code.</summary>
+    private async Task<(IfoodService Service, IfoodMerchant Merchant)> LinkIfoodAsync(DeliveryStore store)
     {
-        var store = NewStore();
-        using var ifood = new IfoodService(store);
+        var ifood = new IfoodService(store);
         var loaded = new TaskCompletionSource();
         ifood.Changed += () => loaded.TrySetResult();
         ifood.Configure(new TerminalSettings { DeliveryTabEnabled = true, IfoodEnabled = true, IfoodClientId = "pdv", IfoodClientSecret = "segredo" });
         await loaded.Task;
-
         var code = await ifood.StartLinkAsync();
         var portal = await servers.PostAsync("/ifood/portal/authorize", new { userCode = code.UserCode, merchantName = "Cantina " + Guid.NewGuid() });
         var merchant = Assert.Single(await ifood.CompleteLinkAsync(portal.GetProperty("authorizationCode").GetString()!));
         Assert.True(ifood.Connected);
+        return (ifood, merchant);
+    }
+
+    [Fact]
+    public async Task IfoodOrderPlacedByACustomerIsPolledStoredConfirmedDispatchedAndCancelled()
+    {
+        var store = NewStore();
+        var (ifood, merchant) = await LinkIfoodAsync(store);
+        using var _ = ifood;
 
         var placed = await servers.PostAsync("/ifood/customer/orders", new
         {
@@ -134,6 +141,65 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         await ifood.RequestCancellationAsync(takeout, (await ifood.CancellationReasonsAsync(takeout))[0]);
         await ifood.PollOnceAsync(CancellationToken.None);
         Assert.Equal("cancelled", (await store.GetAsync(takeout.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task IfoodCatalogSendsNewItemsThenOnlyPriceAndAvailabilityChanges()
+    {
+        var (ifood, _) = await LinkIfoodAsync(NewStore());
+        using var _ = ifood;
+        Product Pastel(decimal price) => new() { Id = 101, Name = "Pastel", Department = "Salgados", DeliveryEnabled = true, Price = price };
+        var suco = new Product { Id = 102, Name = "Suco", Department = "Bebidas", DeliveryEnabled = true, Price = 6m };
+
+        var first = await ifood.SendCatalogAsync([Pastel(8m), suco], 0, new HashSet<int>());
+        Assert.Equal((2, 0), (first.Sent, first.Errors.Count));
+
+        var changed = await ifood.SendCatalogAsync([Pastel(9.5m), suco], 0, new HashSet<int> { 102 });
+        Assert.Equal((2, 0), (changed.Sent, changed.Errors.Count));
+        Assert.Equal(0, await ifood.PendingCatalogCountAsync([Pastel(9.5m), suco], 0, new HashSet<int> { 102 }));
+        var remote = (await ifood.RemoteItemsAsync()).ToDictionary(i => i.ExternalCode);
+        Assert.Equal((9.5m, "AVAILABLE", "Salgados"), (remote["101"].Price, remote["101"].Status, remote["101"].CategoryName));
+        Assert.Equal("UNAVAILABLE", remote["102"].Status);
+    }
+
+    [Fact]
+    public async Task NinetyNineMenuIsUploadedWithItsPhotoAndCheckedUntilTheTaskEnds()
+    {
+        var shopId = "loja-" + Guid.NewGuid().ToString("N")[..8];
+        var shop = await servers.PostAsync("/99food/developer/shops", new { appId = "pdv", shopId });
+        using var ninetyNine = new NinetyNineService(NewStore());
+        ninetyNine.Configure(new TerminalSettings
+        {
+            DeliveryTabEnabled = true, NinetyNineEnabled = true, NinetyNineAppId = "pdv", NinetyNineShopId = shopId,
+            NinetyNineSecret = shop.GetProperty("secret").GetString()!
+        });
+        var photo = Path.Combine(TestEnvironment.Root, "pastel.png");
+        await File.WriteAllBytesAsync(photo, [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
+
+        var result = await ninetyNine.SendMenuAsync(
+            [new Product { Id = 201, Name = "Pastel", DeliveryEnabled = true, Price = 8m, ImagePath = photo, ImageVersion = "1" }], 0, new HashSet<int>());
+
+        Assert.Equal((1, true), (result.Items, result.Finished));
+        Assert.Empty(result.Errors.Concat(result.Rejected).Concat(result.ImageErrors));
+        var order = await servers.PostAsync("/99food/customer/orders", new { shopId, customer = Customer("Gil"), items = new[] { new { code = "201" } } });
+        Assert.Equal(8m, order.GetProperty("total").GetDecimal());
+    }
+
+    [Fact]
+    public async Task NinetyNinePhotoInWebpIsSentAsJpegOverWhite()
+    {
+        var path = Path.Combine(TestEnvironment.Root, "foto.webp");
+        using (var bitmap = new SkiaSharp.SKBitmap(2, 2, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Unpremul))
+        {
+            bitmap.Erase(SkiaSharp.SKColors.Transparent);
+            await File.WriteAllBytesAsync(path, SkiaSharp.SKImage.FromBitmap(bitmap).Encode(SkiaSharp.SKEncodedImageFormat.Webp, 100).ToArray());
+        }
+
+        var (bytes, mime, name) = await NinetyNineImage.LoadAsync(path, CancellationToken.None);
+
+        Assert.Equal(("image/jpeg", "foto.jpg"), (mime, name));
+        using var jpeg = SkiaSharp.SKBitmap.Decode(bytes);
+        Assert.True(jpeg.GetPixel(0, 0).Red > 245);
     }
 
     [Fact]
