@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using FenviBex.Data;
 using FenviBex.Models;
 
@@ -13,6 +14,7 @@ namespace FenviBex.Tests;
 public sealed class DeliveryServers : IDisposable
 {
     public static readonly string Url = "http://127.0.0.1:" + FreePort();
+    public static readonly string Data = Path.Combine(TestEnvironment.Root, "stub-data");
     private readonly Process process;
     public HttpClient Http { get; } = new() { BaseAddress = new Uri(Url) };
 
@@ -32,7 +34,7 @@ public sealed class DeliveryServers : IDisposable
         while (!File.Exists(Path.Combine(root.FullName, "FenviBex.slnx"))) root = root.Parent!;
         var start = new ProcessStartInfo("dotnet", Path.Combine(root.FullName, "stubs", "Servers", "bin", bin.Parent!.Name, bin.Name, "Servers.dll"));
         start.Environment["PDV_STUB_URL"] = Url;
-        start.Environment["PDV_STUB_DATA"] = Path.Combine(TestEnvironment.Root, "stub-data");
+        start.Environment["PDV_STUB_DATA"] = Data;
         start.RedirectStandardOutput = true;
         process = Process.Start(start)!;
         process.BeginOutputReadLine();
@@ -243,6 +245,34 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         Assert.True(NinetyNineOrderMapper.AwaitingCancellationAnswer(asked));
         await ninetyNine.AcceptCancellationAsync(asked);
         Assert.Equal("cancelled", (await store.GetAsync(asked.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task OwnAppOrderArrivesBySyncAndItsStatusGoesBack()
+    {
+        var store = NewStore();
+        using var app = new DeliveryAppService(store);
+        app.Configure(new TerminalSettings
+        {
+            DeliveryTabEnabled = true, DeliveryAppEnabled = true, ApiUrl = DeliveryServers.Url + "/api",
+            Token = "fenvibex-demo-token", MatrixDocument = "11222333000181", BranchDocument = "11222333000181"
+        });
+        var placed = await servers.PostAsync("/deliveryapp/pedido.php", new
+        {
+            cliente = "Helena Prado", celular = "11977776666", endereco = new { rua = "Rua B", numero = "5", bairro = "Vila Nova", cep = "13000000", referencia = "" },
+            observacao = "", taxa = 5m, desconto = 0m, pagamento = "PIX", itens = new[] { new { id = 1, nome = "Pão francês", qtd = 3m, preco = 1.5m, obs = "" } }
+        });
+        var uuid = placed.GetProperty("uuid").GetString()!;
+
+        await app.PollOnceAsync(CancellationToken.None);
+        var order = (await store.GetAsync(DeliveryAppMapper.OrderId(uuid)))!;
+        Assert.Equal(("new", "Helena Prado", 9.5m), (order.Status, order.CustomerName, order.Total));
+        await app.ConfirmAsync(order);
+        await app.PollOnceAsync(CancellationToken.None);
+
+        var server = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(DeliveryServers.Data, "backoffice", "deliveryapp.json")))!;
+        var sent = server["pedidos"]!.AsArray().Single(o => o!["uuid"]!.GetValue<string>() == uuid)!;
+        Assert.Equal(("preparo", true), (sent["status"]!.GetValue<string>(), sent["recebido"]!.GetValue<bool>()));
     }
 
     [Fact]
