@@ -334,4 +334,15 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         Assert.Equal((950, "http://fotos/1.jpg"), (item.GetProperty("price").GetInt32(), item.GetProperty("head_img").GetString()));
         Assert.Equal("Salgados", menu.RootElement.GetProperty("categories")[0].GetProperty("category_name").GetString());
     }
+
+    [Fact]
+    public void AutoFoodCodesAndSaleLinesFollowTheScaleRules()
+    {
+        Assert.Equal(("03", "7"), AutoFoodTicketRules.ShortCodeOf("k03007", 2)!.Value);
+        Assert.Null(AutoFoodTicketRules.ShortCodeOf("K7", 2));
+        Assert.Equal("42", AutoFoodTicketRules.NumberOf("K0100042", "01"));
+        var line = AutoFoodTicketRules.SaleLineFor(0.333m, 10m);
+        Assert.Equal(10m, Math.Round(line.Quantity * line.UnitPrice, 2));
+        Assert.Equal((1234.56m, 1234.56m), (AutoFoodTicketRules.ParseNumber("1.234,56"), AutoFoodTicketRules.ParseNumber("1,234.56")));
+    }
 }
