@@ -553,7 +553,7 @@ public static class Delivery
             {
                 ["id"] = Guid.NewGuid().ToString(), ["status"] = "CREATED", ["platform"] = "99food", ["shop"] = shop.ShopId,
                 ["displayId"] = (state.Orders.Count(o => Str(o, "platform") == "99food") % 9000 + 1000).ToString(),
-                ["deliveryCode"] = Code(4, "0123456789"), ["requireCode"] = Str(body, "requireCode") != "false",
+                ["deliveryCode"] = Code(4, "0123456789"), ["requireCode"] = Str(body, "requireCode") == "true",
                 ["type"] = takeout ? "TAKEOUT" : "DELIVERY", ["createdAt"] = Stamp(now), ["extraInfo"] = Str(body, "notes"),
                 ["customer"] = new JsonObject
                 {
