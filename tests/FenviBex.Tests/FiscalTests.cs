@@ -33,14 +33,15 @@ public sealed class SefazStandIn : IDisposable
             Process.Start("dotnet", ["build", Path.Combine(root, "stubs", "Servers", "Servers.csproj"), "-c", configuration])!.WaitForExit();
         var start = new ProcessStartInfo("dotnet", [server]) { UseShellExecute = false };
         start.Environment["PDV_STUB_URL"] = $"http://127.0.0.1:{port}";
-        start.Environment["PDV_STUB_DATA"] = Path.Combine(TestEnvironment.Root, "stub-data");
+        start.Environment["PDV_SMTP_PORT"] = "0";
+        start.Environment["PDV_STUB_DATA"] = Path.Combine(TestEnvironment.Root, "stub-data-fiscal");
         process = Process.Start(start)!;
         Url = $"http://127.0.0.1:{port}/sefaz";
         Environment.SetEnvironmentVariable("PDV_SEFAZ_URL", Url);
         for (var attempt = 0; ; attempt++)
         {
             try { SetUp(true); break; }
-            catch (HttpRequestException) when (attempt < 100) { Thread.Sleep(100); }
+            catch (HttpRequestException) when (attempt < 300) { Thread.Sleep(100); }
         }
     }
 
@@ -288,6 +289,24 @@ public class FiscalTests(SefazStandIn sefaz) : IClassFixture<SefazStandIn>
         var refused = await FiscalOperationService.VoidNumberAsync(settings, authorized, reason);
         Assert.True(FiscalCancellationPolicy.RequiresQueryAfterVoid(refused.Code));
         Assert.False(refused.Authorized);
+    }
+
+    [Fact]
+    public async Task ServiceStatusFollowsSefaz()
+    {
+        var settings = NewSettings();
+        Assert.StartsWith("Certificado A1 válido até", FiscalConfiguration.ValidateA1(settings));
+        var up = await FiscalStatusProbe.CheckAsync(settings, "nfce", CancellationToken.None);
+        Assert.Equal((true, 107), (up.Available, up.Code));
+        sefaz.SetUp(false);
+        FiscalServiceStatus down;
+        try { down = await FiscalStatusProbe.CheckAsync(settings, "nfe", CancellationToken.None); }
+        finally { sefaz.SetUp(true); }
+        Assert.Equal((false, 108), (down.Available, down.Code));
+        settings.Fiscal.CertificatePath = "";
+        var refused = await FiscalStatusProbe.CheckAsync(settings, "nfce", CancellationToken.None);
+        Assert.Equal((false, 0), (refused.Available, refused.Code));
+        Assert.Contains("certificado A1", refused.Message);
     }
 
     [Fact]
