@@ -4,6 +4,7 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using FenviBex.Data;
 using FenviBex.Models;
 
@@ -13,6 +14,7 @@ namespace FenviBex.Tests;
 public sealed class DeliveryServers : IDisposable
 {
     public static readonly string Url = "http://127.0.0.1:" + FreePort();
+    public static readonly string Data = Path.Combine(TestEnvironment.Root, "stub-data");
     private readonly Process process;
     public HttpClient Http { get; } = new() { BaseAddress = new Uri(Url) };
 
@@ -33,7 +35,7 @@ public sealed class DeliveryServers : IDisposable
         var start = new ProcessStartInfo("dotnet", Path.Combine(root.FullName, "stubs", "Servers", "bin", bin.Parent!.Name, bin.Name, "Servers.dll"));
         start.Environment["PDV_STUB_URL"] = Url;
         start.Environment["PDV_SMTP_PORT"] = "0";
-        start.Environment["PDV_STUB_DATA"] = Path.Combine(TestEnvironment.Root, "stub-data");
+        start.Environment["PDV_STUB_DATA"] = Data;
         start.RedirectStandardOutput = true;
         process = Process.Start(start)!;
         process.BeginOutputReadLine();
@@ -88,20 +90,27 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
 
     private static readonly object Address = new { street = "Rua das Flores", number = "120", neighborhood = "Centro", city = "Campinas", state = "SP" };
 
-    [Fact]
-    public async Task IfoodOrderPlacedByACustomerIsPolledStoredConfirmedDispatchedAndCancelled()
+    /// <summary>Links a new store to the iFood stand-in the way the board does: user code, portal, authorization code.</summary>
+    private async Task<(IfoodService Service, IfoodMerchant Merchant)> LinkIfoodAsync(DeliveryStore store)
     {
-        var store = NewStore();
-        using var ifood = new IfoodService(store);
+        var ifood = new IfoodService(store);
         var loaded = new TaskCompletionSource();
         ifood.Changed += () => loaded.TrySetResult();
         ifood.Configure(new TerminalSettings { DeliveryTabEnabled = true, IfoodEnabled = true, IfoodClientId = "pdv", IfoodClientSecret = "segredo" });
         await loaded.Task;
-
         var code = await ifood.StartLinkAsync();
         var portal = await servers.PostAsync("/ifood/portal/authorize", new { userCode = code.UserCode, merchantName = "Cantina " + Guid.NewGuid() });
         var merchant = Assert.Single(await ifood.CompleteLinkAsync(portal.GetProperty("authorizationCode").GetString()!));
         Assert.True(ifood.Connected);
+        return (ifood, merchant);
+    }
+
+    [Fact]
+    public async Task IfoodOrderPlacedByACustomerIsPolledStoredConfirmedDispatchedAndCancelled()
+    {
+        var store = NewStore();
+        var (ifood, merchant) = await LinkIfoodAsync(store);
+        using var _ = ifood;
 
         var placed = await servers.PostAsync("/ifood/customer/orders", new
         {
@@ -135,6 +144,65 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         await ifood.RequestCancellationAsync(takeout, (await ifood.CancellationReasonsAsync(takeout))[0]);
         await ifood.PollOnceAsync(CancellationToken.None);
         Assert.Equal("cancelled", (await store.GetAsync(takeout.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task IfoodCatalogSendsNewItemsThenOnlyPriceAndAvailabilityChanges()
+    {
+        var (ifood, _) = await LinkIfoodAsync(NewStore());
+        using var _ = ifood;
+        Product Pastel(decimal price) => new() { Id = 101, Name = "Pastel", Department = "Salgados", DeliveryEnabled = true, Price = price };
+        var suco = new Product { Id = 102, Name = "Suco", Department = "Bebidas", DeliveryEnabled = true, Price = 6m };
+
+        var first = await ifood.SendCatalogAsync([Pastel(8m), suco], 0, new HashSet<int>());
+        Assert.Equal((2, 0), (first.Sent, first.Errors.Count));
+
+        var changed = await ifood.SendCatalogAsync([Pastel(9.5m), suco], 0, new HashSet<int> { 102 });
+        Assert.Equal((2, 0), (changed.Sent, changed.Errors.Count));
+        Assert.Equal(0, await ifood.PendingCatalogCountAsync([Pastel(9.5m), suco], 0, new HashSet<int> { 102 }));
+        var remote = (await ifood.RemoteItemsAsync()).ToDictionary(i => i.ExternalCode);
+        Assert.Equal((9.5m, "AVAILABLE", "Salgados"), (remote["101"].Price, remote["101"].Status, remote["101"].CategoryName));
+        Assert.Equal("UNAVAILABLE", remote["102"].Status);
+    }
+
+    [Fact]
+    public async Task NinetyNineMenuIsUploadedWithItsPhotoAndCheckedUntilTheTaskEnds()
+    {
+        var shopId = "loja-" + Guid.NewGuid().ToString("N")[..8];
+        var shop = await servers.PostAsync("/99food/developer/shops", new { appId = "pdv", shopId });
+        using var ninetyNine = new NinetyNineService(NewStore());
+        ninetyNine.Configure(new TerminalSettings
+        {
+            DeliveryTabEnabled = true, NinetyNineEnabled = true, NinetyNineAppId = "pdv", NinetyNineShopId = shopId,
+            NinetyNineSecret = shop.GetProperty("secret").GetString()!
+        });
+        var photo = Path.Combine(TestEnvironment.Root, "pastel.png");
+        await File.WriteAllBytesAsync(photo, [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
+
+        var result = await ninetyNine.SendMenuAsync(
+            [new Product { Id = 201, Name = "Pastel", DeliveryEnabled = true, Price = 8m, ImagePath = photo, ImageVersion = "1" }], 0, new HashSet<int>());
+
+        Assert.Equal((1, true), (result.Items, result.Finished));
+        Assert.Empty(result.Errors.Concat(result.Rejected).Concat(result.ImageErrors));
+        var order = await servers.PostAsync("/99food/customer/orders", new { shopId, customer = Customer("Gil"), items = new[] { new { code = "201" } } });
+        Assert.Equal(8m, order.GetProperty("total").GetDecimal());
+    }
+
+    [Fact]
+    public async Task NinetyNinePhotoInWebpIsSentAsJpegOverWhite()
+    {
+        var path = Path.Combine(TestEnvironment.Root, "foto.webp");
+        using (var bitmap = new SkiaSharp.SKBitmap(2, 2, SkiaSharp.SKColorType.Bgra8888, SkiaSharp.SKAlphaType.Unpremul))
+        {
+            bitmap.Erase(SkiaSharp.SKColors.Transparent);
+            await File.WriteAllBytesAsync(path, SkiaSharp.SKImage.FromBitmap(bitmap).Encode(SkiaSharp.SKEncodedImageFormat.Webp, 100).ToArray());
+        }
+
+        var (bytes, mime, name) = await NinetyNineImage.LoadAsync(path, CancellationToken.None);
+
+        Assert.Equal(("image/jpeg", "foto.jpg"), (mime, name));
+        using var jpeg = SkiaSharp.SKBitmap.Decode(bytes);
+        Assert.True(jpeg.GetPixel(0, 0).Red > 245);
     }
 
     [Fact]
@@ -178,6 +246,34 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         Assert.True(NinetyNineOrderMapper.AwaitingCancellationAnswer(asked));
         await ninetyNine.AcceptCancellationAsync(asked);
         Assert.Equal("cancelled", (await store.GetAsync(asked.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task OwnAppOrderArrivesBySyncAndItsStatusGoesBack()
+    {
+        var store = NewStore();
+        using var app = new DeliveryAppService(store);
+        app.Configure(new TerminalSettings
+        {
+            DeliveryTabEnabled = true, DeliveryAppEnabled = true, ApiUrl = DeliveryServers.Url + "/api",
+            Token = "fenvibex-demo-token", MatrixDocument = "11222333000181", BranchDocument = "11222333000181"
+        });
+        var placed = await servers.PostAsync("/deliveryapp/pedido.php", new
+        {
+            cliente = "Helena Prado", celular = "11977776666", endereco = new { rua = "Rua B", numero = "5", bairro = "Vila Nova", cep = "13000000", referencia = "" },
+            observacao = "", taxa = 5m, desconto = 0m, pagamento = "PIX", itens = new[] { new { id = 1, nome = "Pão francês", qtd = 3m, preco = 1.5m, obs = "" } }
+        });
+        var uuid = placed.GetProperty("uuid").GetString()!;
+
+        await app.PollOnceAsync(CancellationToken.None);
+        var order = (await store.GetAsync(DeliveryAppMapper.OrderId(uuid)))!;
+        Assert.Equal(("new", "Helena Prado", 9.5m), (order.Status, order.CustomerName, order.Total));
+        await app.ConfirmAsync(order);
+        await app.PollOnceAsync(CancellationToken.None);
+
+        var server = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(DeliveryServers.Data, "backoffice", "deliveryapp.json")))!;
+        var sent = server["pedidos"]!.AsArray().Single(o => o!["uuid"]!.GetValue<string>() == uuid)!;
+        Assert.Equal(("preparo", true), (sent["status"]!.GetValue<string>(), sent["recebido"]!.GetValue<bool>()));
     }
 
     [Fact]
@@ -238,5 +334,16 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         var item = Assert.Single(menu.RootElement.GetProperty("items").EnumerateArray());
         Assert.Equal((950, "http://fotos/1.jpg"), (item.GetProperty("price").GetInt32(), item.GetProperty("head_img").GetString()));
         Assert.Equal("Salgados", menu.RootElement.GetProperty("categories")[0].GetProperty("category_name").GetString());
+    }
+
+    [Fact]
+    public void AutoFoodCodesAndSaleLinesFollowTheScaleRules()
+    {
+        Assert.Equal(("03", "7"), AutoFoodTicketRules.ShortCodeOf("k03007", 2)!.Value);
+        Assert.Null(AutoFoodTicketRules.ShortCodeOf("K7", 2));
+        Assert.Equal("42", AutoFoodTicketRules.NumberOf("K0100042", "01"));
+        var line = AutoFoodTicketRules.SaleLineFor(0.333m, 10m);
+        Assert.Equal(10m, Math.Round(line.Quantity * line.UnitPrice, 2));
+        Assert.Equal((1234.56m, 1234.56m), (AutoFoodTicketRules.ParseNumber("1.234,56"), AutoFoodTicketRules.ParseNumber("1,234.56")));
     }
 }
