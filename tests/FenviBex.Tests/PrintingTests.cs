@@ -116,4 +116,24 @@ public class PrintingTests
         Assert.InRange(sample.BrowserBytes, 1, sample.HostBytes);
         Assert.InRange(sample.HostBytes, 10L << 20, Environment.WorkingSet);
     }
+
+    [Theory]
+    [InlineData("\u000201234\u0003", 2, true, 1.234, CheckoutScaleResponseKind.Stable)]
+    [InlineData("\u0002 1234\u0003", 2, true, 1.234, CheckoutScaleResponseKind.Stable)]
+    [InlineData("\u000200000\u0003", 2, false, 0, CheckoutScaleResponseKind.Failed)]
+    [InlineData("\u0002IIIII\u0003", 1, false, 0, CheckoutScaleResponseKind.Unstable)]
+    [InlineData("\u0002NNNNN\u0003", 1, false, 0, CheckoutScaleResponseKind.Negative)]
+    [InlineData("\u0002SSSSS\u0003", 1, false, 0, CheckoutScaleResponseKind.Overload)]
+    [InlineData("\u0002 0,500 kg\r\n\u0002 0,500 kg\r\n", 1, true, 0.5, CheckoutScaleResponseKind.Stable)]
+    [InlineData("\u0002 0,500 kg\r\n\u0002 0,520 kg\r\n", 1, false, 0, CheckoutScaleResponseKind.Unstable)]
+    [InlineData("\u0002-0,500 kg\r\n", 1, false, 0, CheckoutScaleResponseKind.Negative)]
+    [InlineData("#201250#3", 2, true, 1.25, CheckoutScaleResponseKind.Stable)]
+    [InlineData("PESO 1250", 1, false, 0, CheckoutScaleResponseKind.Failed)]
+    [InlineData("\u000201234\u0003", 7, false, 0, CheckoutScaleResponseKind.Failed)]
+    public void ScaleFramesAreReadAsTheScaleMeansThem(string frame, int start, bool success, double kg, CheckoutScaleResponseKind kind)
+    {
+        var result = CheckoutScaleParser.Parse(frame, start);
+
+        Assert.Equal((success, (decimal)kg, kind), (result.Success, result.Weight, result.Kind));
+    }
 }
