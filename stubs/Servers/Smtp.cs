@@ -1,5 +1,5 @@
 // Stand-in for the store's SMTP server: a plain SMTP listener on 127.0.0.1 (PDV_SMTP_PORT, default
-// 2525; no TLS, so the PDV's e-mail security is "none") that takes any sender, recipient and login
+// 2525, skipped when another program holds it; no TLS, so the PDV's e-mail security is "none") that takes any sender, recipient and login
 // and saves each message it is sent as one .eml file in <data>/mail.
 using System.Net;
 using System.Net.Sockets;
@@ -12,7 +12,15 @@ public static class Smtp
         var folder = Directory.CreateDirectory(Path.Combine(dataFolder, "mail")).FullName;
         var port = int.TryParse(Environment.GetEnvironmentVariable("PDV_SMTP_PORT"), out var p) ? p : 2525;
         var listener = new TcpListener(IPAddress.Loopback, port);
-        listener.Start();
+        try
+        {
+            listener.Start();
+        }
+        catch (SocketException error)
+        {
+            app.Logger.LogWarning("SMTP stand-in not started on port {Port}: {Error}", port, error.Message);
+            return;
+        }
         var stopping = app.Lifetime.ApplicationStopping;
         stopping.Register(listener.Stop);
         _ = Task.Run(async () =>

@@ -1,4 +1,6 @@
 using System.Diagnostics;
+using System.Net;
+using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using FenviBex.Email;
 using FenviBex.Hardware;
@@ -6,9 +8,57 @@ using FenviBex.Models;
 
 namespace FenviBex.Tests;
 
-/// <summary>Printing, fiscal PDF, checkout scale, e-mail and memory meter, on the stand-ins that
-/// .ci/run installs and starts (stubs/native, the CUPS PDF queue, stubs/Scale, stubs/Servers).</summary>
-public class PrintingTests
+/// <summary>The stand-in servers (their SMTP on a free port) and the checkout scale on a pty pair.</summary>
+public sealed class PrintingStandIns : IDisposable
+{
+    private readonly Process servers, scale;
+    public string Mail { get; } = Path.Combine(TestEnvironment.Root, "printing-stub-data", "mail");
+    public int SmtpPort { get; } = FreePort();
+    public string Scale { get; } = Path.Combine(TestEnvironment.Root, "scale");
+
+    public PrintingStandIns()
+    {
+        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
+        var root = bin;
+        while (!File.Exists(Path.Combine(root.FullName, "FenviBex.slnx"))) root = root.Parent!;
+        var start = new ProcessStartInfo("dotnet", Path.Combine(root.FullName, "stubs", "Servers", "bin", bin.Parent!.Name, bin.Name, "Servers.dll"));
+        start.Environment["PDV_STUB_URL"] = "http://127.0.0.1:" + FreePort();
+        start.Environment["PDV_STUB_DATA"] = Path.GetDirectoryName(Mail);
+        start.Environment["PDV_SMTP_PORT"] = SmtpPort.ToString();
+        servers = Process.Start(start)!;
+        scale = Process.Start("python3", [Path.Combine(root.FullName, "stubs", "Scale", "scale.py"), Scale]);
+        for (var i = 0; !File.Exists(Path.Combine(Scale, "port")) || !Listening(SmtpPort); i++)
+        {
+            Assert.True(i < 150, "stand-ins did not start");
+            Thread.Sleep(200);
+        }
+    }
+
+    private static bool Listening(int port)
+    {
+        try { using var client = new TcpClient("127.0.0.1", port); return true; }
+        catch (SocketException) { return false; }
+    }
+
+    private static int FreePort()
+    {
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
+        listener.Stop();
+        return port;
+    }
+
+    public void Dispose()
+    {
+        servers.Kill();
+        scale.Kill(entireProcessTree: true);
+    }
+}
+
+/// <summary>Printing, fiscal PDF, checkout scale, e-mail and memory meter on their stand-ins
+/// (stubs/native, the CUPS PDF queue of .ci/run, stubs/Scale, stubs/Servers).</summary>
+public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingStandIns>
 {
     private const string Key = "35261212345678000190650010000001231000001234";
 
@@ -58,9 +108,8 @@ public class PrintingTests
     [Fact]
     public async Task ScaleReadThroughThePtyGivesTheWeightAndTheOverloadAnswer()
     {
-        var folder = Environment.GetEnvironmentVariable("PDV_SCALE_DIR") ?? "/tmp/pdv-scale";
-        var plate = Path.Combine(folder, "weight");
-        var settings = new CheckoutScaleSettings(true, Path.Combine(folder, "port"), 9600, 2);
+        var plate = Path.Combine(standIns.Scale, "weight");
+        var settings = new CheckoutScaleSettings(true, Path.Combine(standIns.Scale, "port"), 9600, 2);
         var scale = new SystemCheckoutScaleService();
 
         File.WriteAllText(plate, "1.234");
@@ -89,13 +138,12 @@ public class PrintingTests
         var pdf = Path.Combine(Folder("xml"), "email.pdf");
         File.WriteAllBytes(pdf, FiscalPdfGenerator.Create(xml));
         var subject = "NFC-e 1/123 " + Guid.NewGuid().ToString("N");
-        var settings = new EmailSettings { Host = "127.0.0.1", Port = 2525, Security = "none", SenderEmail = "loja@exemplo.com.br" };
+        var settings = new EmailSettings { Host = "127.0.0.1", Port = standIns.SmtpPort, Security = "none", SenderEmail = "loja@exemplo.com.br" };
 
         await new SmtpEmailService().SendFiscalAsync(settings, "cliente@exemplo.com.br",
             new FiscalEmailDocument(subject, "Segue a NFC-e autorizada.", xml, pdf));
 
-        var mail = Path.Combine(Environment.GetEnvironmentVariable("PDV_STUB_DATA") ?? "/tmp/pdv-stub-data", "mail");
-        var message = Directory.GetFiles(mail, "*.eml").Select(File.ReadAllText).Single(m => m.Contains(subject));
+        var message = Directory.GetFiles(standIns.Mail, "*.eml").Select(File.ReadAllText).Single(m => m.Contains(subject));
         Assert.Contains("cliente@exemplo.com.br", message);
         Assert.Contains("filename=email.xml", message);
         Assert.Contains("filename=email.pdf", message);

@@ -1,7 +1,8 @@
+extern alias PdfClown;
 using System.Globalization;
 using System.Xml.Linq;
-using NFe.Danfe.PdfClown;
-using NFe.Danfe.PdfClown.Modelo;
+using PdfClown::NFe.Danfe.PdfClown;
+using PdfClown::NFe.Danfe.PdfClown.Modelo;
 using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
