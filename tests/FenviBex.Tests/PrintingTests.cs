@@ -2,9 +2,12 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Runtime.CompilerServices;
+using System.Text;
 using FenviBex.Email;
 using FenviBex.Hardware;
 using FenviBex.Models;
+using FenviBex.Quotations;
+using QRCoder;
 
 namespace FenviBex.Tests;
 
@@ -90,19 +93,131 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
         return text;
     }
 
-    [Fact]
-    public void FiscalPdfsOfAnNfceAndAnNfeHoldTheAccessKey()
+    // A printer is a folder of PDV_PRINTER_DIR (stubs/native reads it from the environment .ci/run sets).
+    private static string NewPrinter(out string folder)
     {
-        foreach (var model in new[] { "65", "55" })
+        var name = "Termica-" + Guid.NewGuid().ToString("N")[..8];
+        folder = Directory.CreateDirectory(Path.Combine(Environment.GetEnvironmentVariable("PDV_PRINTER_DIR") ?? "printers", name)).FullName;
+        return name;
+    }
+
+    private static byte[] WaitForJob(string folder, string pattern = "*.prn")
+    {
+        for (var i = 0; i < 100; i++, Thread.Sleep(200))
+            if (Directory.GetFiles(folder, pattern).SingleOrDefault() is { } job)
+                return File.ReadAllBytes(job);
+        throw new TimeoutException("Nenhum trabalho de impressão em " + folder);
+    }
+
+    private static string Logo()
+    {
+        using var data = new QRCodeGenerator().CreateQrCode("logo", QRCodeGenerator.ECCLevel.L);
+        return "data:image/png;base64," + Convert.ToBase64String(new PngByteQRCode(data).GetGraphic(4));
+    }
+
+    private static bool Has(byte[] job, params byte[] part) => job.AsSpan().IndexOf(part) >= 0;
+
+    private static string Xml(string model)
+    {
+        var path = Path.Combine(Folder("xml"), $"{Guid.NewGuid():N}-{model}.xml");
+        File.WriteAllText(path, FiscalXml(model));
+        return path;
+    }
+
+    [Fact]
+    public async Task SaleReceiptWithLogoLandsAsOneSpoolJob()
+    {
+        var printer = NewPrinter(out var folder);
+        var settings = new TerminalSettings { Company = { TradeName = "Mercado Exemplo", Street = "Rua A", Number = "10" }, Receipt = { Footer = "Volte sempre" } };
+        var sale = new SaleSnapshot
         {
-            var xml = Path.Combine(Folder("xml"), $"nota-{model}.xml");
-            File.WriteAllText(xml, FiscalXml(model));
+            SaleNumber = 42, Date = DateTime.Now, Subtotal = 9m, Total = 9m,
+            Items = [new SaleSnapshotItem { ProductId = 7, Name = "Café", Quantity = 2, UnitPrice = 4.5m, Total = 9m }],
+            Payments = [new SalePayment(1, "Dinheiro", "01", 9m)]
+        };
 
-            var text = PdfText(FiscalPdfGenerator.Create(xml));
+        await new SystemPrinterService().ImprimirConferenciaMesaAsync(FiscalReceiptFormatter.BuildNonFiscalStyled(settings, sale), printer, 80, Logo());
 
+        var job = WaitForJob(folder);
+        Assert.Equal([0x1B, 0x40], job[..2]);
+        Assert.True(Has(job, 0x1D, 0x76, 0x30), "logo raster");
+        Assert.True(Has(job, Encoding.ASCII.GetBytes("CUPOM NAO FISCAL")));
+        Assert.True(Has(job, Encoding.ASCII.GetBytes("VENDA 000042")));
+        Assert.Equal([0x1D, 0x56, 0x00], job[^3..]);
+        Assert.Contains(await new SystemPrinterService().ListarImpressorasAsync(), p => p.Name == printer);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new SystemPrinterService().ImprimirTextoAsync("x", "Nao-Instalada"));
+    }
+
+    [Fact]
+    public async Task ShelfLabelPrintsAsRasterAndAsPpla()
+    {
+        var printer = NewPrinter(out var folder);
+        var label = ShelfLabel.From(new Product { Id = 7, Name = "Café torrado", Price = 12.5m, Ean = "7891000315507", Unit = "UN" }, "7", DateTimeOffset.Now);
+
+        await new SystemPrinterService().ImprimirEtiquetaGondolaAsync(label, printer, 58);
+        var raster = WaitForJob(folder);
+        Assert.True(Has(raster, 0x1D, 0x76, 0x30, 0x00, 384 / 8, 0));
+        File.Delete(Directory.GetFiles(folder).Single());
+
+        await new SystemPrinterService().ImprimirBrutoAsync(PplaLabelTemplate.Render(null, label), printer);
+        var ppla = Encoding.Latin1.GetString(WaitForJob(folder));
+        Assert.Contains("CAFE TORRADO", ppla);
+        Assert.Contains("R$ 12,50", ppla);
+        Assert.Contains("C7891000315507", ppla);
+    }
+
+    [Fact]
+    public async Task NfceDanfeIsPrintedInEscPosAndThroughUnidanfe()
+    {
+        var printer = NewPrinter(out var folder);
+        var service = new SystemPrinterService();
+
+        await service.ImprimirFiscalAsync(Xml("65"), printer, 80);
+        var escPos = WaitForJob(folder);
+        File.Delete(Directory.GetFiles(folder).Single());
+        await service.ImprimirFiscalAsync(Xml("65"), printer, 58, FiscalPrintFormat.NfceThermal, FiscalPrintEngine.Spooler);
+        var unidanfe = WaitForJob(folder);
+
+        foreach (var job in new[] { escPos, unidanfe })
+        {
+            Assert.True(Has(job, Encoding.ASCII.GetBytes("3526 1212 3456 7800")));
+            Assert.True(Has(job, 0x1D, 0x28, 0x6B), "QR code");
+            Assert.Equal([0x1D, 0x56, 0x00], job[^3..]);
+        }
+    }
+
+    [Fact]
+    public async Task FiscalPdfsOfAnNfceAndAnNfeHoldTheAccessKey()
+    {
+        foreach (var (model, format) in new[] { ("65", FiscalPrintFormat.NfceThermal), ("55", FiscalPrintFormat.NfeA4) })
+        {
+            var pdf = await new SystemPrinterService().CriarPdfFiscalAsync(Xml(model), format, Logo());
+
+            var text = PdfText(File.ReadAllBytes(pdf));
             Assert.Contains(Key, string.Concat(text.Where(c => !char.IsWhiteSpace(c))));
             Assert.Contains("Café torrado", text);
         }
+    }
+
+    [Fact]
+    public async Task QuotationPrintsOnA4ThroughTheCupsQueue()
+    {
+        var a4 = Path.Combine(Environment.GetEnvironmentVariable("PDV_PRINTER_DIR") ?? "printers", "A4");
+        var before = Directory.Exists(a4) ? Directory.GetFiles(a4, "*.pdf") : [];
+        var customer = Guid.NewGuid().ToString("N")[..8];
+        var quotation = new Quotation("q1", 123, 1, QuotationStatus.Open, 1, null, customer, "12345678909", "", "", null, "Ana", 1, "Caixa 1", "t1",
+            DateOnly.FromDateTime(DateTime.Today.AddDays(7)), "Entrega em 5 dias", 25m, 0m, 25m,
+            [new QuotationItem("i1", 7, "p7", "7", "7891000315507", "Café torrado 500 g", "UN", 2, 12.5m, 0m, 25m)]);
+
+        await new SystemPrinterService().ImprimirOrcamentoA4Async(quotation, new QuotationPrintHeader("Mercado Exemplo", "CNPJ 12.345.678/0001-90", "Rua A, 10", "", ""), "A4");
+
+        string? text = null;
+        for (var i = 0; i < 100 && text is null; i++, Thread.Sleep(200))
+            text = Directory.Exists(a4) ? Directory.GetFiles(a4, "*.pdf").Except(before).Select(f => PdfText(File.ReadAllBytes(f))).FirstOrDefault() : null;
+        Assert.NotNull(text);
+        Assert.Contains(customer, text);
+        Assert.Contains("000123", text);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => new SystemPrinterService().ImprimirOrcamentoA4Async(quotation, new("", "", "", "", ""), "Nao-Instalada"));
     }
 
     [Fact]
@@ -133,10 +248,8 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
     [Fact]
     public async Task FiscalEmailWithXmlAndPdfReachesTheSmtpServer()
     {
-        var xml = Path.Combine(Folder("xml"), "email.xml");
-        File.WriteAllText(xml, FiscalXml("65"));
-        var pdf = Path.Combine(Folder("xml"), "email.pdf");
-        File.WriteAllBytes(pdf, FiscalPdfGenerator.Create(xml));
+        var xml = Xml("65");
+        var pdf = await new SystemPrinterService().CriarPdfFiscalAsync(xml, FiscalPrintFormat.NfceThermal);
         var subject = "NFC-e 1/123 " + Guid.NewGuid().ToString("N");
         var settings = new EmailSettings { Host = "127.0.0.1", Port = standIns.SmtpPort, Security = "none", SenderEmail = "loja@exemplo.com.br" };
 
@@ -145,8 +258,8 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
 
         var message = Directory.GetFiles(standIns.Mail, "*.eml").Select(File.ReadAllText).Single(m => m.Contains(subject));
         Assert.Contains("cliente@exemplo.com.br", message);
-        Assert.Contains("filename=email.xml", message);
-        Assert.Contains("filename=email.pdf", message);
+        Assert.Contains("name=" + Path.GetFileName(xml), message);
+        Assert.Contains("name=" + Path.GetFileName(pdf), message);
         await Assert.ThrowsAsync<InvalidOperationException>(() => new SmtpEmailService().SendFiscalAsync(settings, "sem-arroba",
             new FiscalEmailDocument(subject, "", xml)));
     }

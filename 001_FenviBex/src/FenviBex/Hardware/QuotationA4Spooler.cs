@@ -7,7 +7,7 @@ using FenviBex.Quotations;
 
 namespace FenviBex.Hardware;
 
-// Imprime o orçamento A4 com PrintDocument + StandardPrintZalvoliner.
+// Imprime o orçamento A4 com PrintDocument + StandardPrintController.
 // O texto é desenhado direto na página, sem rasterização de PDF.
 public static class QuotationA4Spooler
 {
@@ -24,7 +24,7 @@ public static class QuotationA4Spooler
         }
 
         document.DocumentName = $"Orçamento {quotation.Number:000000}";
-        document.PrintZalvoliner = new StandardPrintZalvoliner();
+        document.PrintController = new StandardPrintController();
         // papel A4 informado pelo driver; sem ele, A4 em centésimos de polegada.
         var paperA4 = document.PrinterSettings.PaperSizes.Cast<PaperSize>().FirstOrDefault(p => p.Kind == PaperKind.A4);
         document.DefaultPageSettings.PaperSize = paperA4 ?? new PaperSize("A4", 827, 1169);

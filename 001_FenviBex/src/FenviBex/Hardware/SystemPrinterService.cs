@@ -1,5 +1,4 @@
 using Gerene.DFe.EscPos;
-using FenviBex.Sales;
 using System.Globalization;
 using System.Runtime.InteropServices;
 using System.Text;
@@ -76,7 +75,7 @@ public sealed class SystemPrinterService : IPrinterService
     public Task ImprimirNaoFiscalAsync(string conteudo, CancellationToken cancellationToken = default)
         => ImprimirTextoAsync(conteudo, null, cancellationToken);
 
-    public Task ImprimirConferenciaMesaAsync(string conteudo, string? nomeImpressora, int larguraBobina, string? logoDataUrl, CancellationToken cancellationToken = default)
+    public Task ImprimirConferenciaMesaAsync(string conteudo, string? nomeImpressora, int larguraBobina, string? logoDataUrl = null, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(conteudo))
         {

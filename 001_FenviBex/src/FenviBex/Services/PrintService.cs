@@ -14,7 +14,7 @@ public interface IPrinterService
         => ImprimirFiscalAsync(xmlPath, nomeImpressora, larguraBobina, format, engine, cancellationToken);
     Task<string> CriarPdfFiscalAsync(string xmlPath, FiscalPrintFormat format, string? logoDataUrl, CancellationToken cancellationToken = default)
         => CriarPdfFiscalAsync(xmlPath, format, cancellationToken);
-    Task ImprimirConferenciaMesaAsync(string conteudo, string nomeImpressora, int larguraBobina, string? logoDataUrl, CancellationToken cancellationToken = default)
+    Task ImprimirConferenciaMesaAsync(string conteudo, string nomeImpressora, int larguraBobina, string? logoDataUrl = null, CancellationToken cancellationToken = default)
         => ImprimirTextoAsync(conteudo, nomeImpressora, cancellationToken);
     Task ImprimirEtiquetaGondolaAsync(ShelfLabel etiqueta, string nomeImpressora, int larguraBobina, CancellationToken cancellationToken = default)
         => ImprimirConferenciaMesaAsync(ShelfLabelFormatter.Format(etiqueta, larguraBobina), nomeImpressora, larguraBobina, null, cancellationToken);
@@ -25,6 +25,10 @@ public interface IPrinterService
     Task ImprimirOrcamentoA4Async(Quotation orcamento, QuotationPrintHeader cabecalho, string nomeImpressora, CancellationToken cancellationToken = default)
         => throw new PlatformNotSupportedException("A impressão do orçamento em A4 está disponível no Windows.");
 }
+
+public enum FiscalPrintFormat { NfceThermal, NfeA4, NfeSimplified }
+
+public enum FiscalPrintEngine { EscPos, Spooler }
 
 public sealed record PrinterSettings(
     string Nome,
