@@ -297,4 +297,32 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
 
         Assert.Equal((success, (decimal)kg, kind), (result.Success, result.Weight, result.Kind));
     }
+
+    [Fact]
+    public void ReceiptFormattersFollowThePaperAndTheDocumentState()
+    {
+        var settings = new TerminalSettings { Company = { TradeName = "Mercado Exemplo de Bairro Ltda" }, Receipt = { PaperWidth = "58" } };
+        var sale = new SaleSnapshot
+        {
+            SaleNumber = 7, Date = DateTime.Now, Subtotal = 9m, Total = 9m,
+            Items = [new SaleSnapshotItem { ProductId = 7, Name = "Café torrado especial de fazenda selecionada", Quantity = 2, UnitPrice = 4.5m, Total = 9m }],
+            Payments = [new SalePayment(1, "Dinheiro", "01", 9m)]
+        };
+        var contingency = new FiscalDocument { Series = 1, Number = 5, Status = "pendente", EmissionMode = "contingencia", AccessKey = Key, Protocol = "135", ContingencyReason = "Sem internet" };
+
+        var receipt = FiscalReceiptFormatter.Build(settings, sale, contingency);
+
+        Assert.Contains("DANFE NFC-e EM CONTINGENCIA", receipt);
+        Assert.Contains("MOTIVO: Sem internet", receipt);
+        Assert.DoesNotContain("PROTOCOLO: 135", receipt);
+        Assert.All(receipt.Split(Environment.NewLine), line => Assert.InRange(line.Length, 0, 32));
+        contingency.Status = "autorizada";
+        Assert.Contains("PROTOCOLO: 135", FiscalReceiptFormatter.Build(settings, sale, contingency));
+        Assert.Contains("DOCUMENTO NAO FISCAL", FiscalReceiptFormatter.Build(settings, sale, null));
+
+        var danfe = NfeSimplifiedDanfeFormatter.Build(FiscalXml("55"), 80);
+        Assert.Contains($"[[BARCODE:{Key}]]", danfe);
+        Assert.Contains("PROTOCOLO DE AUTORIZACAO", danfe);
+        Assert.Throws<InvalidOperationException>(() => NfeSimplifiedDanfeFormatter.Build(FiscalXml("55").Replace(Key, "123"), 80));
+    }
 }
