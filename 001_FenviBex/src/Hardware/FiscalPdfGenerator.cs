@@ -1,8 +1,7 @@
-extern alias PdfClown;
 using System.Globalization;
 using System.Xml.Linq;
-using PdfClown::NFe.Danfe.PdfClown;
-using PdfClown::NFe.Danfe.PdfClown.Modelo;
+using NFe.Danfe.PdfClown;
+using NFe.Danfe.PdfClown.Modelo;
 using QRCoder;
 using QuestPDF.Fluent;
 using QuestPDF.Helpers;
