@@ -1,11 +1,12 @@
 #!/usr/bin/env python3
-"""Stand-in for the checkout scale (Toledo protocol on a serial port).
+"""Stand-in for the checkout scale (a Toledo TA2.0-style scale on a serial port).
 
 Opens a pseudo-terminal pair with socat: FOLDER/port is the serial port the PDV opens (its "scale
 port" setting), FOLDER/device is the scale's end, answered here. Each ENQ (0x05) the PDV sends is
-answered as a Toledo scale does: STX + the weight in grams on 5 digits + ETX when stable, or IIIII
-(unstable), NNNNN (negative), SSSSS (overload). What lies on the plate is read from FOLDER/weight at
-each request: kilograms ("1.250"), or "unstable", "negative", "overload"; no file is an empty plate.
+answered with two weight frames, STX + weight in kg with 3 decimals + " kg" + CRLF: equal when the
+weight is stable, different while it swings, signed when negative; overload is STX SSSSS ETX. What
+lies on the plate is read from FOLDER/weight at each request: kilograms ("1.250"), or "unstable",
+"overload"; no file is an empty plate.
 
     python3 stubs/Scale/scale.py [FOLDER]   (default: $PDV_SCALE_DIR or /tmp/pdv-scale)
 """
@@ -27,17 +28,20 @@ while not (os.path.exists(port) and os.path.exists(device)):
     time.sleep(0.05)
 
 
-def frame():
+def frames():
     try:
         with open(weight_file) as f:
             plate = f.read().strip().lower()
     except FileNotFoundError:
         plate = "0"
-    body = {"unstable": "IIIII", "negative": "NNNNN", "overload": "SSSSS"}.get(plate)
-    if body is None:
-        grams = round(float(plate.replace(",", ".")) * 1000)
-        body = "NNNNN" if grams < 0 else "SSSSS" if grams > 99999 else f"{grams:05d}"
-    return b"\x02" + body.encode() + b"\x03"
+    if plate == "unstable":
+        weights = (1.000, 1.015)
+    else:
+        kg = 1000.0 if plate == "overload" else float(plate.replace(",", "."))
+        if abs(kg) >= 1000:
+            return b"\x02SSSSS\x03"
+        weights = (kg, kg)
+    return b"".join(b"\x02" + f"{w:7.3f} kg\r\n".encode() for w in weights)
 
 
 fd = os.open(device, os.O_RDWR | os.O_NOCTTY)
@@ -45,6 +49,6 @@ try:
     while socat.poll() is None:
         for byte in os.read(fd, 64):
             if byte == 0x05:
-                os.write(fd, frame())
+                os.write(fd, frames())
 finally:
     socat.terminate()

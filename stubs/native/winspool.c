@@ -96,9 +96,10 @@ EXPORT int StartDocPrinter(Printer *printer, int level, void *info) {
     static int sequence;
     (void)level; (void)info;
     if (!printer || printer->job) { errno = ERROR_INVALID_HANDLE; return 0; }
-    snprintf(printer->temp, sizeof printer->temp, "%s/.job-%d-%d.tmp", printer->folder, (int)getpid(), ++sequence);
+    int job = __atomic_add_fetch(&sequence, 1, __ATOMIC_SEQ_CST);
+    snprintf(printer->temp, sizeof printer->temp, "%s/.job-%d-%d.tmp", printer->folder, (int)getpid(), job);
     printer->job = fopen(printer->temp, "wb");
-    return printer->job ? sequence : 0;
+    return printer->job ? job : 0;
 }
 ALIAS(StartDocPrinterW, StartDocPrinter)
 
@@ -122,7 +123,7 @@ EXPORT int EndDocPrinter(Printer *printer) {
     printer->job = NULL;
     clock_gettime(CLOCK_REALTIME, &now);
     snprintf(final, sizeof final, "%s/job-%lld%09ld-%d-%d.prn", printer->folder,
-        (long long)now.tv_sec, now.tv_nsec, (int)getpid(), ++sequence);
+        (long long)now.tv_sec, now.tv_nsec, (int)getpid(), __atomic_add_fetch(&sequence, 1, __ATOMIC_SEQ_CST));
     return rename(printer->temp, final) == 0;
 }
 

@@ -221,10 +221,10 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
     }
 
     [Fact]
-    public async Task ScaleReadThroughThePtyGivesTheWeightAndTheOverloadAnswer()
+    public async Task ScaleReadThroughThePtyGivesTheWeightAndTheUnstableAndOverloadAnswers()
     {
         var plate = Path.Combine(standIns.Scale, "weight");
-        var settings = new CheckoutScaleSettings(true, Path.Combine(standIns.Scale, "port"), 9600, 2);
+        var settings = new CheckoutScaleSettings(true, Path.Combine(standIns.Scale, "port"), 9600, 1);
         var scale = new SystemCheckoutScaleService();
 
         File.WriteAllText(plate, "1.234");
@@ -232,11 +232,14 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
         Assert.True(read.Success, read.Diagnostic + read.RawResponse);
         Assert.Equal(1.234m, read.Weight);
 
-        File.WriteAllText(plate, "overload");
-        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-        var seen = new Progress(p => { if (p.Kind == CheckoutScaleResponseKind.Overload) cancel.Cancel(); });
-        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => scale.ReadWeightAsync(settings, cancel.Token, seen));
-        Assert.Equal("Sobrepeso", seen.Last?.Message);
+        foreach (var (state, kind, message) in new[] { ("unstable", CheckoutScaleResponseKind.Unstable, "Peso oscilando"), ("overload", CheckoutScaleResponseKind.Overload, "Sobrepeso") })
+        {
+            File.WriteAllText(plate, state);
+            using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+            var seen = new Progress(p => { if (p.Kind == kind) cancel.Cancel(); });
+            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => scale.ReadWeightAsync(settings, cancel.Token, seen));
+            Assert.Equal(message, seen.Last?.Message);
+        }
     }
 
     private sealed class Progress(Action<CheckoutScaleProgress> seen) : IProgress<CheckoutScaleProgress>
