@@ -3,6 +3,7 @@ using System.Net.Http.Json;
 using System.Net.Sockets;
 using System.Text.Json;
 using FenviBex.Data;
+using FenviBex.Hardware;
 using FenviBex.Models;
 using FenviBex.Platforms.Windows.Tables;
 using FenviBex.Quotations;
@@ -81,14 +82,15 @@ public class TablesTests
         var stale = await repository.ApplyItemEditAsync(attendance.Id, [], [Item(2, "Suco", 1, 8m)], [], Guid.NewGuid().ToString(), Actor, default);
         Assert.Equal("STALE_ATTENDANCE", stale.Code);
 
-        var moved = await repository.TransferAsync(attendance.Id, "2", Guid.NewGuid().ToString(), Actor, default);
+        var operations = new TableOperationsService(repository, new PaperPrinter());
+        var moved = await operations.TransferAsync(attendance.Id, "2", Guid.NewGuid().ToString(), Actor);
         Assert.Equal("2", moved.Attendance.TableNumber);
         var map = await service.ListMapAsync();
         Assert.Equal(TableStatus.Free, map.Single(t => t.Number == "1").Status);
         var busy = map.Single(t => t.Number == "2");
         Assert.Equal((TableStatus.Occupied, 74.80m), (busy.Status, busy.Total));
         var other = await OpenAsync(service, "3");
-        Assert.Equal("TABLE_OCCUPIED", (await repository.TransferAsync(other.Id, "2", Guid.NewGuid().ToString(), Actor, default)).Code);
+        Assert.Equal("TABLE_OCCUPIED", (await operations.TransferAsync(other.Id, "2", Guid.NewGuid().ToString(), Actor)).Code);
     }
 
     [Fact]
@@ -102,7 +104,7 @@ public class TablesTests
         Assert.True((await items.RemoveItemAsync(attendance.Id, pizza.Id, "Cliente desistiu", Guid.NewGuid().ToString(), Actor)).Success);
         await items.AddItemsAsync(attendance.Id, [Item(3, "Cerveja", 2, 12m, "bar")], Guid.NewGuid().ToString(), Actor);
 
-        Assert.True((await repository.CancelAttendanceAsync(attendance.Id, Guid.NewGuid().ToString(), Actor, default)).Success);
+        Assert.True((await new TableOperationsService(repository, new PaperPrinter()).CancelAsync(attendance.Id, true, Guid.NewGuid().ToString(), Actor)).Success);
 
         Assert.Null(await service.LoadAsync(attendance.TableId));
         Assert.Equal(TableStatus.Free, (await service.ListMapAsync()).Single(t => t.Number == "11").Status);
@@ -169,6 +171,45 @@ public class TablesTests
         Assert.Equal("Aniversário da Bia", (await names.ListActiveAsync())[attendance.TableId]);
         Assert.Equal(["31", "32"], (await service.ListMapAsync()).Where(t => t.Sector == "Terraço").Select(t => t.Number));
         await Assert.ThrowsAsync<InvalidOperationException>(() => sectors.SaveAsync(terrace.SectorId, "Terraço", 32, 33));
+    }
+
+    /// <summary>Paper of the test: what the program sends to each printer.</summary>
+    private sealed class PaperPrinter : IPrinterService
+    {
+        public List<(string Printer, string Text)> Printed { get; } = [];
+        public Task ImprimirConferenciaMesaAsync(string conteudo, string nomeImpressora, int larguraBobina, string? logoDataUrl, CancellationToken cancellationToken = default)
+        {
+            Printed.Add((nomeImpressora, conteudo));
+            return Task.CompletedTask;
+        }
+        public Task<IReadOnlyList<PrinterOption>> ListarImpressorasAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task ImprimirTextoAsync(string conteudo, string? nomeImpressora = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task VisualizarFiscalAsync(string xmlPath, int larguraBobina, FiscalPrintFormat format = FiscalPrintFormat.NfceThermal, CancellationToken cancellationToken = default, string? nomeImpressora = null) => throw new NotSupportedException();
+        public Task ImprimirFiscalAsync(string xmlPath, string nomeImpressora, int larguraBobina, FiscalPrintFormat format = FiscalPrintFormat.NfceThermal, FiscalPrintEngine engine = FiscalPrintEngine.EscPos, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<string> CriarPdfFiscalAsync(string xmlPath, FiscalPrintFormat format, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task ImprimirNaoFiscalAsync(string conteudo, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+    }
+
+    [Fact]
+    public async Task ConferenceLocksTheTableAndProductionTicketsArePrinted()
+    {
+        var (factory, repository, service) = await SectorAsync("Bar", 51, 51);
+        var printer = new PaperPrinter();
+        var operations = new TableOperationsService(repository, printer);
+        var attendance = await OpenAsync(service, "51");
+        await new TableItemService(repository).AddItemsAsync(attendance.Id, [Item(1, "Pizza", 2, 30m, "cozinha")], Guid.NewGuid().ToString(), Actor);
+        var kitchen = new TableControlSettings { ProductionPrinters = { ["cozinha"] = "Cozinha-1", ["bar"] = "Bar-1" } };
+
+        Assert.True(await new TableProductionPrintOutbox(factory, printer, kitchen, "caixa-1").ProcessPendingAsync() >= 1);
+        var conference = await operations.PrintConferenceAsync(attendance.Id, Guid.NewGuid().ToString(), Actor,
+            new TableConferencePrintOptions("Ana", DateTimeOffset.Now, 80, "Volte sempre", "", "Caixa-1"));
+
+        Assert.Contains("2 x Pizza", Assert.Single(printer.Printed, paper => paper.Printer == "Cozinha-1" && paper.Text.Contains("MESA 51")).Text);
+        Assert.Equal(TableStatus.InConference, conference.Attendance.Status);
+        Assert.Contains("CONFERENCIA DE CONSUMO", printer.Printed[^1].Text);
+        Assert.Equal("INVALID_STATUS", (await new TableItemService(repository).AddItemsAsync(attendance.Id, [Item(2, "Suco", 1, 8m)], Guid.NewGuid().ToString(), Actor)).Code);
+        Assert.Equal("PERMISSION_REQUIRED", (await operations.ReopenAsync(attendance.Id, false, "", Guid.NewGuid().ToString(), Actor)).Code);
+        Assert.Equal(TableStatus.Occupied, (await operations.ReopenAsync(attendance.Id, true, "Mais pedidos", Guid.NewGuid().ToString(), Actor)).Attendance.Status);
     }
 
     private static async Task<(TableAppServer Server, HttpClient Http)> StartServerAsync(IWaiterBackend? waiter = null)
