@@ -53,6 +53,18 @@ public class QuotationTests(BackOfficeStandIn backOffice) : IClassFixture<BackOf
     }
 
     [Fact]
+    public void QuotationPdfPointsItsCrossReferenceAtTheObjects()
+    {
+        var pdf = System.Text.Encoding.Latin1.GetString(QuotationPdfRenderer.CreateA4(Draft("Maria Souza", 150m), "Loja Teste"));
+
+        var start = int.Parse(pdf[(pdf.LastIndexOf("startxref\n", StringComparison.Ordinal) + 10)..].Split('\n')[0]);
+        var table = pdf[start..].Split('\n');
+        Assert.Equal(["xref", "0 6", "0000000000 65535 f "], table[..3]);
+        Assert.StartsWith("4 0 obj", pdf[int.Parse(table[6][..10])..]);
+        Assert.Contains("(Cliente: Maria Souza)", pdf);
+    }
+
+    [Fact]
     public void QuotationStateAndSellerRules()
     {
         Assert.True(QuotationStatePolicy.CanEdit(QuotationStatus.Open));

@@ -50,7 +50,7 @@ public static class QuotationPdfRenderer
         }
 
         long startxref = output.Position;
-        W("");
+        W("xref\n0 " + (objects.Length + 1) + "\n0000000000 65535 f \n");
         foreach (long o in offsets)
         {
             W(o.ToString("0000000000", System.Globalization.CultureInfo.InvariantCulture)
