@@ -1,4 +1,5 @@
 using Microsoft.AspNetCore.Components.WebView;
+using Microsoft.Maui.Controls;
 using System.Text.Json;
 using Microsoft.Maui.Dispatching;
 using Microsoft.Web.WebView2.Core;

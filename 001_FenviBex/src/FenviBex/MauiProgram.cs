@@ -1,6 +1,7 @@
 using FenviBex.Data;
 using FenviBex.Hardware;
 using FenviBex.Platforms.Windows.Tables;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 using Microsoft.Maui.Hosting;
 

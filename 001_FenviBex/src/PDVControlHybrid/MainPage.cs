@@ -1,5 +1,6 @@
 using System.Globalization;
 using System.Text.Json;
+using Microsoft.Maui.Controls;
 using Microsoft.Web.WebView2.Core;
 
 namespace FenviBex;
@@ -62,7 +63,7 @@ public partial class MainPage : ContentPage
                     return "a conversa não abriu a tempo";
 
                 await Task.Delay(400);
-                if (!await TypeIntoComposerAsync(core, text))
+                if (!await InsertTextIntoWhatsAppAsync(core, text))
                     return "não achei a caixa de mensagem";
 
                 await Task.Delay(250);
@@ -153,12 +154,12 @@ public partial class MainPage : ContentPage
             await Task.Delay(150);
             await core.ExecuteScriptAsync(DropFinishScript);
 
-            if (await WaitAttachPreviewAsync(core, TimeSpan.FromSeconds(8)))
+            if (await WaitForWhatsAppPreviewAsync(core, TimeSpan.FromSeconds(8)))
                 return "";
 
             // Caminho de fallback: cola o arquivo na caixa de mensagem.
             if ((await core.ExecuteScriptAsync(PasteFileScript)).Contains("ok")
-                && await WaitAttachPreviewAsync(core, TimeSpan.FromSeconds(5)))
+                && await WaitForWhatsAppPreviewAsync(core, TimeSpan.FromSeconds(5)))
                 return "";
 
             return "o WhatsApp não abriu a prévia do arquivo";

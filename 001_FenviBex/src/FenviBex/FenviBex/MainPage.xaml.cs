@@ -6,6 +6,8 @@ using WinRT.Interop;
 using WebView2 = Microsoft.UI.Xaml.Controls.WebView2;
 #endif
 
+using Microsoft.Maui.Controls;
+
 namespace FenviBex;
 
 public partial class MainPage : ContentPage

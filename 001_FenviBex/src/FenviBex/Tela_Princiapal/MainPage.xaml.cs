@@ -346,9 +346,9 @@ var txt=function(e){var t=[];var o=function(x){x.childNodes.forEach(function(n){
         WhatsAppView.HandlerChanged += (_, _) => ConfigureWhatsAppPlatformView();
         _whatsApp.Changed += OnWhatsAppChanged;
         _whatsApp.InsertTextHandler = InsertWhatsAppTextAsync;
-        _whatsApp.SendMessageHandler = SendWhatsAppMessageAsync;
-        _whatsApp.ReadOpenChatHandler = ReadOpenWhatsAppChatAsync;
-        _whatsApp.AttachFileHandler = AttachWhatsAppFileAsync;
+        _whatsApp.SendMessageHandler = OpenWhatsAppMessageAsync;
+        _whatsApp.ReadOpenChatHandler = ReadChatInfoAsync;
+        _whatsApp.AttachFileHandler = path => AttachWhatsAppFileAsync("", path);
         ApplyWhatsApp(_whatsApp.State);
     }
 }

@@ -2,6 +2,8 @@ using System.Text.Json;
 using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Components.WebView.Maui;
 using Microsoft.Maui.ApplicationModel;
+using Microsoft.Maui.Controls;
+using Microsoft.Maui.Graphics;
 #if WINDOWS
 using Microsoft.UI.Xaml;
 using Microsoft.Web.WebView2.Core;
@@ -27,12 +29,16 @@ namespace FenviBex
                 .ToArray();
             if (!asNumber && words.Length == 0) return $"Não achei pedido em aberto para \"{query}\".";
 
-            var status = await MainThread.InvokeOnMainThreadAsync(() => RefreshZeOrdersAsync(newToOld: false));
+            List<ZeOrderView> SearchZeOrders(List<ZeOrderView> list) => asNumber
+                ? list.Where(order => OnlyDigits(order.Number).EndsWith(OnlyDigits(query))).ToList()
+                : list.Where(order => words.All(word => (" " + Norm(order.Name) + " ").Contains(" " + word))).ToList();
+
+            var status = await MainThread.InvokeOnMainThreadAsync(() => RefreshZeOrdersAsync());
             var orders = _zeOrders.Select(ToOrderView).ToList();
             var matches = SearchZeOrders(orders);
             if (matches.Count == 0 && status != "nopage" && status != "nohook")
             {
-                status = await MainThread.InvokeOnMainThreadAsync(() => RefreshZeOrdersAsync(newToOld: true));
+                status = await MainThread.InvokeOnMainThreadAsync(() => RefreshZeOrdersAsync());
                 orders = _zeOrders.Select(ToOrderView).ToList();
                 matches = SearchZeOrders(orders);
             }
@@ -55,7 +61,7 @@ namespace FenviBex
             if (phone.Length == 0)
             {
                 var firstName = found.Name.Split(' ', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? "";
-                (phone, phoneError) = await RevealZePhoneAsync(found.Number, firstName);
+                (phone, phoneError) = await ZeFetchContactPhoneAsync(found.Number, firstName);
                 if (phone.Length > 0) _zePhones[found.Number] = phone;
             }
             var reply = new System.Text.StringBuilder();
@@ -71,8 +77,8 @@ namespace FenviBex
 
         private static IReadOnlyList<string> ParseList(string json)
         {
-            try { return JsonSerializer.Deserialize<List<string>>(json) ?? new(); }
-            catch (JsonException) { return new(); }
+            try { return JsonSerializer.Deserialize<List<string>>(json) ?? []; }
+            catch (JsonException) { return []; }
         }
 
 #if WINDOWS

@@ -1,3 +1,4 @@
+using Microsoft.Maui.ApplicationModel;
 using Microsoft.UI.Windowing;
 
 namespace FenviBex;

@@ -1,17 +1,12 @@
 using MySqlConnector;
 using System.Text.Json;
 using Microsoft.Maui.Storage;
-using PDVConttro_C_.Services;
 using FenviBex.Models;
-using Microsoft.Maui.Controls.Shapes;
 using Microsoft.Maui.Graphics;
-using Microsoft.Maui.Devices;
 using Microsoft.Web.WebView2.Core;
-using FenviBex.Services;
 using Microsoft.Maui.ApplicationModel;
-using PosCore.Services;
+using Microsoft.Maui.Controls;
 using MauiPage = Microsoft.Maui.Controls.Page;
-using static UiHelpers;
 
 
 namespace FenviBex;
@@ -76,7 +71,7 @@ public partial class MainPage : ContentPage
     }
     private async Task<string> RefreshZeOrdersAsync()
     {
-        var core = _zeCore ?? await EnsureZeCoreAsync();
+        var core = _zeCore ?? await GetZeDeliveryCoreAsync();
         if (core == null || !_zeLoaded)
             return "nopage";
         var beforeText = Decode(await core.ExecuteScriptAsync("(function(){if(!window.__zeRefresh)return '';var at=String(window.__zeOrdersAt||0);window.__zeRefresh().catch(function(){});return at;})()"));
@@ -88,7 +83,7 @@ public partial class MainPage : ContentPage
     }
     private async Task<string> ReadZeOrdersAsync()
     {
-        var core = _zeCore ?? await EnsureZeCoreAsync();
+        var core = _zeCore ?? await GetZeDeliveryCoreAsync();
         if (core == null || !_zeLoaded)
             return "nopage";
         var js = "(function(){return window.__zeHook?JSON.stringify({a:window.__zeOrders||null}):'';})()";
