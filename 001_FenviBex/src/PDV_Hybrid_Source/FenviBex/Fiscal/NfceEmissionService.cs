@@ -231,7 +231,7 @@ public static class NfceEmissionService
             IndSinc = SimNao.Sim,
             NFe =
             [
-                new NFe
+                new Evvinor.Business.DFe.Xml.NFe.NFe
                 {
                     InfNFeField = new InfNFe
                     {
