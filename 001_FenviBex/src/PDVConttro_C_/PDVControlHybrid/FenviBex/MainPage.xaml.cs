@@ -4,6 +4,7 @@ using Microsoft.Maui.Storage;
 using FenviBex.Models;
 using Microsoft.Maui.Graphics;
 using Microsoft.Web.WebView2.Core;
+using FenviBex.Services;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Controls;
 using MauiPage = Microsoft.Maui.Controls.Page;
