@@ -69,7 +69,7 @@ public partial class MainPage
             _ = StartZeAsync();
         }
         _zeShown = Place(ZeDeliveryView, state.Enabled, state.Visible, state.X, state.Y, state.Width, state.Height);
-        ZeDeliveryView.InputTransparent = !_zeShown || _zeAutomating;
+        ZeDeliveryView.InputTransparent = !_zeShown;
         if (_zeShown)
             (_zeLastWidth, _zeLastHeight) = (state.Width, state.Height);
         else
