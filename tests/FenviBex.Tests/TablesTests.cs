@@ -11,10 +11,14 @@ using MySqlConnector;
 
 namespace FenviBex.Tests;
 
-/// <summary>The MariaDB that .ci/run prepares: a fresh database each run, laid out by the program's own initializer.</summary>
+/// <summary>
+/// The MariaDB that .ci/run prepares: a fresh database each run, laid out by the program's own initializer.
+/// Runs on one machine take turns: the run holds a server lock on an open connection until it ends.
+/// </summary>
 internal static class TablesDatabase
 {
     private static readonly Lazy<Task<TableControlSettings>> Ready = new(PrepareAsync);
+    private static MySqlConnection? turn;
 
     public static Task<TableControlSettings> SettingsAsync() => Ready.Value;
 
@@ -30,11 +34,10 @@ internal static class TablesDatabase
         {
             Server = settings.Host, Port = (uint)settings.Port, UserID = TableDatabaseConnectionFactory.ApplicationUser, Password = settings.Password
         };
-        await using (var connection = new MySqlConnection(server.ConnectionString))
-        {
-            await connection.OpenAsync();
-            await new MySqlCommand($"DROP DATABASE IF EXISTS `{settings.Database}`; CREATE DATABASE `{settings.Database}`", connection).ExecuteNonQueryAsync();
-        }
+        turn = new MySqlConnection(server.ConnectionString);
+        await turn.OpenAsync();
+        await new MySqlCommand($"SELECT GET_LOCK('{settings.Database}', 1800)", turn).ExecuteScalarAsync();
+        await new MySqlCommand($"DROP DATABASE IF EXISTS `{settings.Database}`; CREATE DATABASE `{settings.Database}`", turn).ExecuteNonQueryAsync();
         await MariaDbServerInitializer.InitializeAsync(settings);
         await new QuotationSchemaMigrator(new TableDatabaseConnectionFactory(settings)).ApplyAsync();
         return settings;
@@ -64,7 +67,8 @@ public class TablesTests
     [Fact]
     public async Task TableIsOpenedFilledAndTransferredOnTheMap()
     {
-        var (_, repository, service) = await SectorAsync("Salão", 1, 10);
+        var (factory, repository, service) = await SectorAsync("Salão", 1, 10);
+        Assert.Equal(new TableSchemaStatus(3, 3), await new TableSchemaMigrator(factory).ApplyAsync());
         var free = (await service.ListMapAsync()).Single(t => t.Number == "1");
         Assert.Equal((TableStatus.Free, "Salão"), (free.Status, free.Sector));
 
@@ -201,15 +205,19 @@ public class TablesTests
         var (status, paired) = await SendAsync(http, HttpMethod.Post, "/api/v1/pair", new { code, deviceName = "Tablet 5" });
 
         Assert.Equal(HttpStatusCode.OK, status);
-        var device = new[] { ("X-Device-Id", paired.GetProperty("deviceId").GetString()!), ("Authorization", "Bearer " + paired.GetProperty("token").GetString()), ("X-Table", "5") };
+        var device = new[] { ("X-Device-Id", paired.GetProperty("deviceId").GetString()!), ("Authorization", "Bearer " + paired.GetProperty("token").GetString()), ("X-Table", "41") };
         var catalog = await SendAsync(http, HttpMethod.Get, "/api/v1/catalog", null, device);
         Assert.Equal("Refrigerante", catalog.Body.GetProperty("products")[0].GetProperty("name").GetString());
         var orderId = Guid.NewGuid().ToString();
         var order = await SendAsync(http, HttpMethod.Post, "/api/v1/orders", new { orderId, items = new[] { new { productId = 40, quantity = 2 } } }, device);
         Assert.Equal("PENDING", order.Body.GetProperty("orderNumber").GetString());
         var pending = Assert.Single(await new TableAppStore(new TableDatabaseConnectionFactory(await TablesDatabase.SettingsAsync())).ListPendingOrdersAsync(), o => o.OrderId == orderId);
-        Assert.Equal(("5", 12m), (pending.TableNumber, pending.Total));
-        Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(http, HttpMethod.Get, "/api/v1/catalog", null, ("X-Table", "5"))).Status);
+        Assert.Equal(("41", 12m), (pending.TableNumber, pending.Total));
+        Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(http, HttpMethod.Get, "/api/v1/catalog", null, ("X-Table", "41"))).Status);
+        var (_, repository, service) = await SectorAsync("Mezanino", 41, 41);
+        await new TableItemService(repository).AddItemsAsync((await OpenAsync(service, "41")).Id, [Item(40, "Refrigerante", 2, 10m)], Guid.NewGuid().ToString(), Actor);
+        var bill = (await SendAsync(http, HttpMethod.Get, "/api/v1/bill", null, device)).Body;
+        Assert.Equal((20m, 2m, 22m), (bill.GetProperty("subtotal").GetDecimal(), bill.GetProperty("serviceCharge").GetDecimal(), bill.GetProperty("total").GetDecimal()));
     }
 
     /// <summary>The PDV's own backend is Main (issue 8), not in the build yet: this one answers only what the test asks.</summary>
