@@ -277,6 +277,35 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
     }
 
     [Fact]
+    public async Task AutoFoodTicketIsFoundByItsShortCodeClosedForTheSaleAndCancelled()
+    {
+        var file = Path.Combine(TestEnvironment.Root, "balanca01.mdb");
+        using (var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + file))
+        {
+            db.Open();
+            using var create = db.CreateCommand();
+            create.CommandText = """
+                CREATE TABLE comandas (id INTEGER PRIMARY KEY, cod_produto TEXT, nome_produto TEXT, comanda TEXT, peso REAL,
+                                       valor TEXT, data DATETIME, hora DATETIME, status TEXT, tipo TEXT);
+                INSERT INTO comandas VALUES (7, '1', 'Buffet por quilo', 'K0100042', 0.512, '35,84', '2026-12-10', '1899-12-30 12:31:00', 'A', 'P'),
+                                            (8, '1', 'Buffet por quilo', 'K0100043', 0.300, '21,00', '2026-12-10', '1899-12-30 12:40:00', 'F', 'P');
+                """;
+            create.ExecuteNonQuery();
+        }
+        var settings = new AutoFoodSettings { Enabled = true, Scales = [new() { Id = "01", DisplayName = "Balança 1", DatabasePath = file }] };
+
+        var ticket = Assert.Single(await AutoFoodDatabase.FindByCodeAsync(settings, "k42"));
+        Assert.Equal(("K0100042", 0.512m, 35.84m, new DateTime(2026, 12, 10, 12, 31, 0), "A"),
+            (ticket.Code, ticket.Weight, ticket.Value, ticket.WeighedAt, ticket.Status));
+
+        Assert.True(await AutoFoodDatabase.ChangeStatusAsync(settings, ticket, AutoFoodStatus.Closed, AutoFoodStatus.Open));
+        Assert.False(await AutoFoodDatabase.ChangeStatusAsync(settings, ticket, AutoFoodStatus.Closed, AutoFoodStatus.Open));
+        Assert.Equal(["K0100043", "K0100042"], (await AutoFoodDatabase.ListAsync(settings, AutoFoodStatus.Closed)).Select(t => t.Code));
+        Assert.True(await AutoFoodDatabase.ChangeStatusAsync(settings, ticket, AutoFoodStatus.Canceled, AutoFoodStatus.Closed));
+        Assert.Equal(0, await AutoFoodDatabase.TestAsync(settings.Scales[0]));
+    }
+
+    [Fact]
     public async Task ZeOrdersAreImportedWithTheirStatusItemsAndLinks()
     {
         var store = NewStore();
