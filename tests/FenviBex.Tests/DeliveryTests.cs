@@ -7,6 +7,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using FenviBex.Data;
 using FenviBex.Models;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace FenviBex.Tests;
 
@@ -144,6 +146,43 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         await ifood.RequestCancellationAsync(takeout, (await ifood.CancellationReasonsAsync(takeout))[0]);
         await ifood.PollOnceAsync(CancellationToken.None);
         Assert.Equal("cancelled", (await store.GetAsync(takeout.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task IfoodOrderIsConfirmedAndDispatchedFromTheBoard()
+    {
+        var store = NewStore();
+        var (ifood, merchant) = await LinkIfoodAsync(store);
+        using var _ = ifood;
+        var customer = "Rita" + Guid.NewGuid().ToString("N")[..6];
+        await servers.PostAsync("/ifood/customer/orders", new
+        {
+            merchantId = merchant.Id, customer = Customer(customer), address = Address,
+            items = new[] { new { code = "7", name = "Pizza grande", unitPrice = 50m, quantity = 1m } }
+        });
+        await ifood.PollOnceAsync(CancellationToken.None);
+        using var context = new BunitContext();
+        context.Services.AddSingleton(ifood).AddSingleton(new NinetyNineService(store)).AddSingleton(new DeliveryAppService(store));
+        var confirmed = new List<DeliveryOrder>();
+        var dispatched = new List<DeliveryOrder>();
+        var board = context.Render<FenviBex.Components.DeliveryBoard>(p => p
+            .Add(x => x.Store, store)
+            .Add(x => x.Couriers, [new PdvUser { Id = 4, Name = "Caio", Active = true, Profiles = ["Entregador"] }])
+            .Add(x => x.OnIfoodConfirmed, o => confirmed.Add(o))
+            .Add(x => x.OnDispatched, o => dispatched.Add(o)));
+        void Click(string button) => board.WaitForAssertion(() => board.FindAll("article").Single(a => a.TextContent.Contains(customer))
+            .QuerySelectorAll("button").Single(b => b.TextContent == button).Click());
+
+        Click("Confirmar ›");
+        Click("Pronto ›");
+        Click("Saiu para entrega ›");
+        board.Find(".delivery-picker").Click();
+        board.FindAll(".delivery-picker-list button").Single(b => b.TextContent == "Caio").Click();
+        board.Find(".delivery-dialog-actions .primary").Click();
+
+        board.WaitForAssertion(() => Assert.Single(dispatched));
+        var order = (await store.GetAsync(Assert.Single(confirmed).Id))!;
+        Assert.Equal(("out", "Caio", 4L), (order.Status, order.CourierName, order.CourierId));
     }
 
     [Fact]
