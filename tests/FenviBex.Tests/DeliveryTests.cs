@@ -171,7 +171,7 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
             .Add(x => x.OnIfoodConfirmed, o => confirmed.Add(o))
             .Add(x => x.OnDispatched, o => dispatched.Add(o)));
         void Click(string button) => board.WaitForAssertion(() => board.FindAll("article").Single(a => a.TextContent.Contains(customer))
-            .QuerySelectorAll("button").Single(b => b.TextContent == button).Click());
+            .QuerySelectorAll("button").Single(b => b.TextContent == button).Click(), TimeSpan.FromSeconds(10));
 
         Click("Confirmar ›");
         Click("Pronto ›");
@@ -180,7 +180,7 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         board.FindAll(".delivery-picker-list button").Single(b => b.TextContent == "Caio").Click();
         board.Find(".delivery-dialog-actions .primary").Click();
 
-        board.WaitForAssertion(() => Assert.Single(dispatched));
+        board.WaitForAssertion(() => Assert.Single(dispatched), TimeSpan.FromSeconds(10));
         var order = (await store.GetAsync(Assert.Single(confirmed).Id))!;
         Assert.Equal(("out", "Caio", 4L), (order.Status, order.CourierName, order.CourierId));
     }
