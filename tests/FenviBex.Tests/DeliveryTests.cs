@@ -48,7 +48,7 @@ public sealed class DeliveryServers : IDisposable
                 Http.GetAsync("/").Wait();
                 break;
             }
-            catch (AggregateException) when (i < 100)
+            catch (AggregateException) when (i < 300 && !process.HasExited)
             {
                 Thread.Sleep(200);
             }
