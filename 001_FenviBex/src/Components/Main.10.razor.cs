@@ -14,9 +14,9 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
 {
     // Abre a mesa escolhida: atualiza o mapa, carrega o atendimento da mesa e
     // monta o contexto de operação com a contagem de itens não cancelados.
-    public async Task SelectTableAsync(TableSummary selected)
+    public async Task OpenTableOperationsAsync(TableSummary selected)
     {
-        await RefreshTableMapAsync(notice: true);
+        await RefreshTableMapAsync();
         var summary = TableMap.FirstOrDefault(entry => entry.TableId == selected.TableId) ?? selected;
 
         var attendance = await CreateTableService().LoadAsync(summary.TableId, SyncCancellation.Token);
@@ -25,7 +25,8 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
         TableMapOperations = new TableMapOperationContext(
             summary,
             MapOperationAttendance,
-            MapOperationAttendance?.Items.Count(item => !item.Cancelled) ?? 0);
+            MapOperationAttendance?.Items.Count(item => !item.Cancelled) ?? 0,
+            null);
     }
 
     // Teclado da escolha de preço da mesa: setas navegam, Enter confirma, Esc cancela
@@ -180,7 +181,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
                 return;
             }
 
-            await RefreshTableMapAsync(notice: true);
+            await RefreshTableMapAsync();
             var table = TableMap.FirstOrDefault(entry => entry.Number == order.TableNumber);
             if (table is null)
             {
@@ -233,6 +234,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
 
     private enum AuthActionType
     {
+        None,
         CancelItem,
         CancelSale,
     }
@@ -249,6 +251,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
 
     private enum KeyboardTarget
     {
+        None,
         Search,
         Consult,
         CustomerDoc,

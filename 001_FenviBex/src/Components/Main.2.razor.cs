@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using FenviBex.Data;
 using FenviBex.Models;
-using FenviBex.Services;
 using FenviBex.Tables;
 using System.Globalization;
 using System.Text.Json;
@@ -350,6 +349,68 @@ namespace FenviBex.Components
             ReceivablesMessageIsError = false;
             await LoadReceivablesTitlesAsync();
         }
+
+        /// <summary>Baixa no caixa de um título do cliente: grava o recebimento, que sobe à
+        /// retaguarda na sincronização, e mostra o saldo que sobrou no título.</summary>
+        private async Task ReceiveReceivableAsync((string Reference, decimal Amount, int MethodId) request)
+        {
+            if (Store is null || CurrentUser is null || ReceivablesCustomer is not { } customer || ReceivablesBusy) return;
+            var title = ReceivablesTitles.FirstOrDefault(x => x.Reference == request.Reference);
+            var method = ReceivableMethods.FirstOrDefault(x => x.MethodId == request.MethodId);
+            await RefreshCashOperationsAsync();
+            var issue = title is null ? "Selecione o título a receber."
+                : method is null ? "Escolha a forma de recebimento."
+                : CurrentCashSession is null ? "Abra o caixa para receber."
+                : request.Amount <= 0 ? "Informe o valor recebido."
+                : "";
+            if (issue.Length > 0)
+            {
+                ReceivablesMessage = issue;
+                ReceivablesMessageIsError = true;
+                return;
+            }
+            ReceivablesBusy = true;
+            ReceivablesMessage = "";
+            ReceivablesMessageIsError = false;
+            try
+            {
+                var payment = new ReceivablePaymentRecord
+                {
+                    TitleReference = title!.Reference,
+                    TitleDescription = title.Description,
+                    CustomerId = title.CustomerId,
+                    CustomerKey = CustomerData.KeyOf(customer),
+                    CustomerName = customer.Name,
+                    Amount = Math.Round(request.Amount, 2, MidpointRounding.AwayFromZero),
+                    MethodId = method!.MethodId,
+                    MethodName = method.Name,
+                    FiscalCode = method.FiscalCode,
+                    OperatorId = CurrentUser.Id,
+                    OperatorName = CurrentUser.Name,
+                    SessionId = CurrentCashSession!.Id,
+                    TerminalNumber = Settings.TerminalNumber,
+                };
+                await Store.SaveReceivablePaymentAsync(payment, customer);
+                CreditSyncWatch[payment.Id] = DateTimeOffset.Now;
+                CreditSyncLog.Write($"RECEBIMENTO GRAVADO · {payment.TitleDescription} [{payment.TitleReference}] · cliente {customer.Name} [{payment.CustomerKey}] · valor {payment.Amount:0.00} · {payment.MethodName} · sessão {payment.SessionId} · operador {payment.OperatorId} {payment.OperatorName}");
+                ReceivablesCompleted = payment;
+                ReceivablesCompletedBalance = Math.Max(0, title.Balance - payment.Amount);
+                ReceivablesCompletedSynced = false;
+                await RequestSynchronizationAsync();
+                ReceivablesCompletedSynced = (await Store.ReadCreditSyncPendingAsync()).All(x => x.Id != payment.Id);
+                if (Settings.Receipt.PrintBehavior == "automatic") await PrintReceivableReceiptAsync();
+            }
+            catch (InvalidOperationException error)
+            {
+                ReceivablesMessage = error.Message;
+                ReceivablesMessageIsError = true;
+            }
+            finally { ReceivablesBusy = false; }
+        }
+
+        private Task PrintReceivableReceiptAsync() => ReceivablesCompleted is { } payment
+            ? PrintExchangeTextAsync(ExchangeReceipt.Receivable(Settings, payment, ReceivablesCompletedBalance), "Comprovante do recebimento")
+            : Task.CompletedTask;
 
         /// <summary>Métodos oferecidos no recebimento: todos exceto venda a crédito e o
         /// crédito de troca, com os totais iniciados em zero.</summary>

@@ -1,14 +1,11 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using FenviBex.Cash;
 using FenviBex.Data;
 using FenviBex.Fiscal;
 using FenviBex.Hardware;
 using FenviBex.Models;
 using FenviBex.Tables;
-using FenviBex.Text;
-using FenviBex.Users;
 
 namespace FenviBex.Components;
 

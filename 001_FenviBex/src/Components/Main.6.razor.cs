@@ -3,7 +3,6 @@ using Microsoft.JSInterop;
 using FenviBex.Data;
 using FenviBex.Hardware;
 using FenviBex.Models;
-using FenviBex.Reports;
 using FenviBex.Tables;
 
 namespace FenviBex.Components;
@@ -112,6 +111,56 @@ public partial class Main
             ? "Balança sem comunicação. Chame o gerente."
             : "Peso divergente da etiqueta. Chame o gerente.";
         await InvokeAsync(StateHasChanged);
+    }
+
+    // Pesa na balança do checkout o produto vendido por peso: mostra a leitura até
+    // estabilizar e devolve o peso. Falha avisa o caixa; cancelamento não lança nada.
+    private async Task<CheckoutScaleReadResult?> CaptureCheckoutWeightAsync(Product product)
+    {
+        SearchText = "";
+        if (CheckoutScaleReading)
+            return null;
+        CheckoutScaleReading = true;
+        CheckoutScaleDivergence = null;
+        CheckoutScaleLabelKg = null;
+        long scaleCapture = CheckoutScaleOperation.Begin();
+        CheckoutScaleCancellation?.Dispose();
+        CheckoutScaleCancellation = CancellationTokenSource.CreateLinkedTokenSource(SyncCancellation.Token);
+        var token = CheckoutScaleCancellation.Token;
+        CheckoutScaleOpen = true;
+        CheckoutScaleProductName = product.Name;
+        CheckoutScaleMessage = "Coloque o produto na balança";
+        CheckoutScaleStatusClass = "waiting";
+        CheckoutScaleWeight = null;
+        await InvokeAsync(StateHasChanged);
+        CheckoutScaleReadResult? result = null;
+        try
+        {
+            var configured = Settings.CheckoutScale;
+            result = await CheckoutScale.ReadWeightAsync(
+                new CheckoutScaleSettings(true, configured.PortName, configured.BaudRate, configured.WeightStartPosition),
+                token, new Progress<CheckoutScaleProgress>(ApplyCheckoutScaleProgress));
+        }
+        catch (OperationCanceledException) when (token.IsCancellationRequested)
+        {
+            return null;
+        }
+        catch (Exception error)
+        {
+            AppErrorLog.Write(error, "Falha na leitura de peso do checkout.");
+        }
+        finally
+        {
+            CheckoutScaleReading = false;
+            CheckoutScaleCancellation?.Dispose();
+            CheckoutScaleCancellation = null;
+        }
+        if (!CheckoutScaleOperation.CanCommit(scaleCapture))
+            return null;
+        if (result is not { Success: true })
+            await ShowCheckoutScaleFailureAsync();
+        CheckoutScaleOpen = false;
+        return result;
     }
 
     private string CheckoutScaleDivergenceDetail()

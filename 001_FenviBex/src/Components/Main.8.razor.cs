@@ -30,7 +30,7 @@ public partial class Main : ComponentBase, IDisposable, IWaiterBackend
             bool comboParent = !string.IsNullOrEmpty(composition?.ComboInstanceId);
             cart.Add(new CartItem
             {
-                Product = ProductWithPrice(product, item.UnitPrice),
+                Product = ProductWithChosenPrice(product, item.UnitPrice),
                 Quantity = item.Quantity,
                 TableItemId = item.Id,
                 CompositionIdentity = composition?.Identity ?? "",

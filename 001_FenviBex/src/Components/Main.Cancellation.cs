@@ -5,9 +5,6 @@ using System.Runtime.InteropServices;
 using FenviBex.Data;
 using FenviBex.Hardware;
 using FenviBex.Models;
-using FenviBex.Printing;
-using FenviBex.Scales;
-using FenviBex.Services;
 using FenviBex.Tables;
 
 namespace FenviBex.Components;
@@ -75,7 +72,7 @@ public partial class Main
 
         var receipt = new SaleCancellationReceipt(sale.SaleNumber, sale.Date, sale.Total, sale.Items.Count,
             CurrentUser?.Name ?? "", authorizer.Name, Settings.TerminalName ?? "", DateTimeOffset.Now,
-            canceledBeforePrint: false, reason, documentLabel, accessKey, protocolLabel, protocol ?? "", fiscalWarning);
+            CurrentSale: false, reason, documentLabel, accessKey, protocolLabel, protocol ?? "", fiscalWarning);
         try
         {
             await Printer.ImprimirConferenciaMesaAsync(
@@ -94,7 +91,7 @@ public partial class Main
     private void PrintCurrentSaleCancellationReceipt(PdvUser authorizer)
     {
         var receipt = new SaleCancellationReceipt(SaleNumber, null, Total, Cart.Count, CurrentUser?.Name ?? "",
-            authorizer.Name, Settings.TerminalName ?? "", DateTimeOffset.Now, canceledBeforePrint: true, "", "", "", "", "", "");
+            authorizer.Name, Settings.TerminalName ?? "", DateTimeOffset.Now, CurrentSale: true, "", "", "", "", "", "");
         var text = FiscalReceiptFormatter.BuildCancellationStyled(Settings, receipt);
         _ = InvokeAsync(async () =>
         {

@@ -126,7 +126,7 @@ public partial class Main
     private Task RequestManualCreditAsync(ManualCreditRequest request)
     {
         if (CurrentUser is null || ManualCreditPending is not null || ExchangeBusy) return Task.CompletedTask;
-        var draft = ManualCreditRecord.Create(request, CurrentUser, CurrentUser);
+        var draft = ManualCreditRecord.Create(request, CurrentUser, CurrentUser, CurrentCashSession?.Id ?? "");
         var issue = draft.Validate();
         if (issue.Length > 0)
         {
@@ -225,7 +225,7 @@ public partial class Main
             await LoadLocalCatalogAsync();
             if (Settings.Receipt.PrintBehavior == "automatic")
             {
-                await PrintExchangeTextAsync(ExchangeReceipt.Exchange(Settings, exchange, balance), "Comprovante da troca");
+                await PrintExchangeTextAsync(ExchangeReceipt.Exchange(Settings, exchange, balance, storeCopy: false), "Comprovante da troca");
                 // Com devolução em dinheiro, sai também a via da loja.
                 if (exchange.CashRefund > decimal.Zero)
                     await PrintExchangeTextAsync(ExchangeReceipt.Exchange(Settings, exchange, balance, storeCopy: true), "Via da loja");
@@ -258,12 +258,43 @@ public partial class Main
         return Task.CompletedTask;
     }
 
+    // Extrato do crédito de troca do cliente, da retaguarda; sem conexão, com o saldo deste caixa.
+    private async Task PrintCreditStatementAsync(string document)
+    {
+        if (Store is null || ExchangeBusy) return;
+        ExchangeBusy = true;
+        try
+        {
+            CreditStatement statement;
+            try
+            {
+                using var client = new PdvSyncClient(Settings);
+                statement = await client.CreditStatementAsync(document, SyncCancellation.Token);
+            }
+            catch (Exception ex) when (ex is HttpRequestException or TaskCanceledException && !SyncCancellation.IsCancellationRequested)
+            {
+                statement = new CreditStatement
+                {
+                    Document = TerminalSettings.NormalizeDocument(document),
+                    Balance = ExchangeCreditMethodId is int creditId ? await Store.AvailableCustomerCreditAsync(document, creditId) : 0m,
+                    FromServer = false
+                };
+            }
+            await PrintExchangeTextAsync(ExchangeReceipt.Statement(Settings, statement, DateTimeOffset.Now), "Extrato de crédito");
+        }
+        catch (InvalidOperationException ex)
+        {
+            SetExchangeMessage("Não foi possível ler o extrato: " + ex.Message, error: true);
+        }
+        finally { ExchangeBusy = false; }
+    }
+
     private async Task PrintExchangeTextAsync(string text, string title)
     {
         try
         {
             await Printer.ImprimirConferenciaMesaAsync(
-                text, Settings.Receipt.PrinterName, ReceiptPaperWidth(), cancelToken: SyncCancellation.Token);
+                text, Settings.Receipt.PrinterName, ReceiptPaperWidth(), Settings.Receipt.LogoDataUrl, SyncCancellation.Token);
             await ShowToast(title + " enviado para a impressora.", durationMs: 1800);
         }
         catch (Exception ex)

@@ -224,6 +224,15 @@ public partial class Main
     private List<Product> IfoodLinkMatches =>
         MatchLinkProducts(IfoodLinkSearch).Where(p => !p.IsComplement).ToList();
 
+    // Produtos vendáveis do PDV pelo código, nome ou código de barras, para vincular a um item de plataforma.
+    private IEnumerable<Product> MatchLinkProducts(string term)
+    {
+        var sellable = Products.Where(p => !p.IsInput);
+        return sellable.Where(p => p.Id.ToString() == term.Trim())
+            .Concat(ProductConsultation.Search(sellable, term, 30))
+            .Distinct();
+    }
+
     private async Task ConfirmIfoodLinkAsync(Product product)
     {
         var item = IfoodLinkItem;

@@ -4,8 +4,6 @@ using System.Runtime.InteropServices;
 using FenviBex.Data;
 using FenviBex.Hardware;
 using FenviBex.Models;
-using FenviBex.Scales;
-using FenviBex.Services;
 using FenviBex.Tables;
 
 namespace FenviBex.Components;
@@ -37,7 +35,7 @@ public partial class Main
         var open = found.Where(ticket => ticket.Status == "A").ToList();
         if (open.Count == 1)
         {
-            await PullAutoFoodTicketAsync(open[0]);
+            await AddAutoFoodTicketAsync(open[0]);
             return;
         }
         else if (open.Count > 1)

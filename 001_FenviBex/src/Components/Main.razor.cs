@@ -189,7 +189,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
 
     private SaleSnapshot? PendingExchangeCouponSale;
 
-    private ExchangeSearchRequest ExchangeSearch = new();
+    private ExchangeSearchRequest? ExchangeSearch;
 
     private ManualCreditRecord? ManualCreditPending;
 
@@ -405,6 +405,8 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
 
     private const int FiscalAutoMaxAttempts = 3;
 
+    private const int FiscalAutoIntervalMs = 300000;
+
     private bool FiscalAutoProcessing;
 
     private bool FiscalSaleEmissionWaiting;
@@ -447,7 +449,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
 
     private long _priceChoiceKeySequence;
 
-    private static readonly TimeSpan PriceChoiceBurst;
+    private static readonly TimeSpan PriceChoiceBurst = TimeSpan.FromMilliseconds(120);
 
     private bool QuickCustomerOpen;
 
@@ -499,11 +501,11 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
 
     private bool ShelfLabelPrinting;
 
-    private static readonly TimeSpan TabletPollInterval;
+    private static readonly TimeSpan TabletPollInterval = TimeSpan.FromSeconds(3);
 
-    private static readonly TimeSpan TabletSoundInterval;
+    private static readonly TimeSpan TabletSoundInterval = TimeSpan.FromSeconds(30);
 
-    private static readonly TimeSpan TabletCatalogLifetime;
+    private static readonly TimeSpan TabletCatalogLifetime = TimeSpan.FromMinutes(5);
 
     private TableAppServer? TabletServer;
 
@@ -809,6 +811,10 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
 
     private bool WhatsAppTabActive => WhatsAppTabAvailable && ActiveAppTab == "whatsapp";
 
+    private bool DeliveryTabAvailable => Settings.DeliveryTabEnabled;
+
+    private bool DeliveryTabActive => DeliveryTabAvailable && ActiveAppTab == "delivery";
+
     private bool ZeDeliveryTabAvailable => Settings.ZeDeliveryTabEnabled;
 
     private bool ZeDeliveryTabActive => ZeDeliveryTabAvailable && ActiveAppTab == "zedelivery";
@@ -884,7 +890,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
         }
         try
         {
-            AutoFoodTickets = await AutoFoodDatabase.ListAsync(Settings.AutoFood);
+            AutoFoodTickets = await AutoFoodDatabase.ListAsync(Settings.AutoFood, null);
             AutoFoodMessage = "";
         }
         catch (Exception ex)
@@ -934,7 +940,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
                 $"{AutoFoodStatus.Label(ticket.Status).ToLowerInvariant()}. Ajuste o status pelo menu do card para puxá-la.");
             return;
         }
-        if (await PullAutoFoodTicketAsync(ticket))
+        if (await AddAutoFoodTicketAsync(ticket))
             await CloseAutoFoodAsync();
         else
             await LoadAutoFoodAsync(true);

@@ -365,6 +365,4 @@ public partial class Main
     bool IsNotCreditSaleMethod(PaymentOption method) => method.Id != CreditSaleMethodId;
 
     Task ReloadTableMap() => RefreshTableMapAsync(true);
-
-    private sealed record CanceledCartLine(CartItem Item, int Position, int SaleNumber);
 }

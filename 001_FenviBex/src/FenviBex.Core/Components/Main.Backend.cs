@@ -14,19 +14,8 @@ using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.JSInterop;
 using Microsoft.Maui.Controls;
 using FenviBex.Data;
-using FenviBex.Infrastructure;
 using FenviBex.Models;
-using FenviBex.Features;
-using FenviBex.Features.Fiscal;
-using FenviBex.Features.Printing;
-using FenviBex.Features.Sales;
-using FenviBex.Features.Stock;
-using FenviBex.Features.Store;
-using FenviBex.Features.Synchronization;
 using FenviBex.Tables;
-using ColorDefinition = FenviBex.Tables.ColorDefinition;
-using WaiterProductView = FenviBex.Tables.WaiterProductView;
-using WaiterTableView = FenviBex.Tables.WaiterTableView;
 namespace FenviBex.Components;
 public partial class Main
 {
@@ -271,6 +260,8 @@ public partial class Main
         CashReceiptFromOperation = false;
         await CloseCashOperationsAsync();
     }
+
+    private static bool IsLaneLine(string line) => line.Length >= 3 && line.All(c => c == '-');
 
     private async Task PrintCashTextAsync(string plain)
     {

@@ -2,10 +2,8 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Maui.Graphics;
 using FenviBex.Data;
 using FenviBex.Models;
-using FenviBex.Services;
 using FenviBex.Sync;
 using FenviBex.Tables;
-using FenviBex.Utilities;
 using System.Collections.Concurrent;
 using System.Net.NetworkInformation;
 using System.Net.Sockets;
@@ -279,6 +277,26 @@ public partial class Main
             await RefreshLicenseOnlineAsync();
             await InvokeAsync(StateHasChanged);
         }
+    }
+
+    // Vínculos de produto do delivery: sobe os feitos neste PDV e, com pull, traz os da retaguarda.
+    private async Task SyncDeliveryLinksAsync(bool pull)
+    {
+        if (!await DeliveryLinksGate.WaitAsync(0)) return;
+        try
+        {
+            using var client = new PdvSyncClient(Settings, null);
+            var pending = await DeliveryStore.PendingLinksAsync();
+            if (pending.Count > 0 && await client.SaveDeliveryLinksAsync(pending, SyncCancellation.Token))
+                await DeliveryStore.MarkLinksSentAsync(pending);
+            if (pull && await client.GetDeliveryLinksAsync(SyncCancellation.Token) is { } remote)
+                await DeliveryStore.MergeRemoteLinksAsync(remote);
+        }
+        catch (Exception ex) when (ex is not OperationCanceledException)
+        {
+            AppErrorLog.Write(ex, "Vínculos de produtos do delivery");
+        }
+        finally { DeliveryLinksGate.Release(); }
     }
 
     private void OnSyncProgress(SyncProgress progress)

@@ -11,7 +11,6 @@ using FenviBex.Fiscal;
 using FenviBex.Hardware;
 using FenviBex.Models;
 using FenviBex.Quotations;
-using FenviBex.Services;
 using FenviBex.Tables;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

@@ -4,17 +4,12 @@ using System.Net.Sockets;
 using System.Text;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
-using FenviBex.Addons;
-using FenviBex.Admin;
 using FenviBex.Data;
 using FenviBex.Email;
 using FenviBex.Fiscal;
 using FenviBex.Hardware;
 using FenviBex.Licensing;
 using FenviBex.Models;
-using FenviBex.Presentation;
-using FenviBex.Systems;
-using FenviBex.Services;
 using FenviBex.Sync;
 using FenviBex.Tables;
 using System.Text.Json;
@@ -669,7 +664,7 @@ public partial class Main
         {
             AvailablePaymentMethods.Add(new PaymentOption((int)creditSaleMethod2.Id, creditSaleMethod2.Name, creditSaleMethod2.FiscalCode, "📒"));
         }
-        await RefreshCreditSyncAlertsAsync();
+        await RefreshCreditSyncAlertsAsync(false);
         ApplySavedPaymentOrder();
         await ResolveQuickPaymentButtonsAsync();
         KnownCustomers = catalog.Customers;

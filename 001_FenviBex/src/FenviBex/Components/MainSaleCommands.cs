@@ -5,7 +5,6 @@ using Microsoft.JSInterop;
 using FenviBex.Data;
 using FenviBex.Hardware;
 using FenviBex.Models;
-using Color = QuestPDF.Infrastructure.Color;
 using FenviBex.Tables;
 
 namespace FenviBex.Components;
@@ -154,7 +153,7 @@ public partial class Main : IWaiterBackend, IDisposable
         }
         if (matches.Count > 1)
         {
-            await FocusSearch(clear: true);
+            await FocusSearch(select: true);
             return;
         }
 

@@ -12,15 +12,14 @@ namespace FenviBex.Components;
 
 public partial class Main
 {
-    public async Task<WaiterCloseResult> WaiterCloseTableAsync(WaiterCloseTableRequest request, WaiterActor seller)
+    private async Task<WaiterCloseResult> CloseWaiterTableCoreAsync(WaiterSeller seller, int number, WaiterCloseRequest request)
     {
-        string number = request.TableNumber.Trim();
         TableSummary? summary = await WaiterFindTableAsync(number, SyncCancellation.Token) ?? throw new WaiterRequestException(404, $"Mesa {number} não existe no PDV.");
         if (SelectedTableAttendance?.TableId == summary.TableId)
             throw new WaiterRequestException(409, $"A mesa {number} está aberta na tela do caixa. Feche por lá ou peça para o caixa liberar a mesa.");
         FenviBex.Models.CashSession? session = await Store.ReadOpenCashSessionAsync(Settings.TerminalId) ?? throw new WaiterRequestException(409, "Sem caixa aberto no PDV. Peça para abrirem o caixa antes de fechar a conta.");
 
-        var attendance = summary.Status == TableStatus.Null
+        var attendance = summary.Status == TableStatus.Free
             ? null
             : await CreateTableService().LoadAsync(summary.TableId, SyncCancellation.Token);
 
@@ -82,7 +81,7 @@ public partial class Main
         if (!reservation.Success)
             throw new WaiterRequestException(409, reservation.Message);
 
-        string fiscalType = FiscalDocumentSelectionPolicy.SelectForSaleCompletion(Settings.Fiscal.SaleDocumentType);
+        string fiscalType = FiscalDocumentSelectionPolicy.SelectForSaleCompletion(Settings.Fiscal.SaleDocumentType, null);
         var fiscalDocument = Settings.Fiscal.GetDocument(fiscalType);
         SaleSnapshot sale;
         try

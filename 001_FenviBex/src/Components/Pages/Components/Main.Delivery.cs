@@ -547,7 +547,7 @@ public partial class Main
         ExchangeMessageIsError = false;
     }
 
-    private void SetExchangeMessage(string message, bool error)
+    private void SetExchangeMessage(string message, bool error = false)
     {
         ExchangeMessage = message;
         ExchangeMessageIsError = error;

@@ -244,7 +244,7 @@ public partial class Main : ComponentBase, IDisposable, Tables.IWaiterBackend
             var isCombo = !string.IsNullOrEmpty(composition?.ComboInstanceId);
             Cart.Add(new CartItem
             {
-                Product = isCombo ? ProductWithPrice(product, item.UnitPrice) : product,
+                Product = isCombo ? ProductWithChosenPrice(product, item.UnitPrice) : product,
                 Quantity = item.Quantity,
                 TableItemId = item.Id,
                 CompositionIdentity = composition?.Identity ?? "",

@@ -6,7 +6,6 @@ using Microsoft.Maui.Storage;
 using Microsoft.Maui.Graphics;
 using QRCoder;
 using FenviBex.Data;
-using FenviBex.Auth;
 using FenviBex.Models;
 using FenviBex.Sync;
 using FenviBex.Tables;
