@@ -2,7 +2,6 @@ using System.Collections.Concurrent;
 using System.Text.Json;
 using Microsoft.AspNetCore.Components;
 using Microsoft.Maui.ApplicationModel;
-using Microsoft.Maui.Devices;
 using FenviBex.Data;
 using FenviBex.Hardware;
 using FenviBex.Models;

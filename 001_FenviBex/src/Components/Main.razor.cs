@@ -17,7 +17,6 @@ using Microsoft.JSInterop;
 using Evvinor.Business.DFe.Security;
 using Evvinor.Business.DFe.Servicos;
 using Evvinor.Business.DFe.Servicos.NFCe;
-using Evvinor.Exceptions;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
 using Microsoft.Maui.Storage;
 

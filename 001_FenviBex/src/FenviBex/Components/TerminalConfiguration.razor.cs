@@ -1,4 +1,3 @@
-using Gerene.DFe.Core;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Routing;
@@ -11,7 +10,6 @@ using Evvinor.Business.DFe.Security;
 using Evvinor.Business.DFe.Servicos;
 using Evvinor.Business.DFe.Servicos.NFCe;
 using Evvinor.Business.DFe.Xml.NFe;
-using Evvinor.Business.DFe.Xml.NFCe;
 
 namespace FenviBex.Components;
 

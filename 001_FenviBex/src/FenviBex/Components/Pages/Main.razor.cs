@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
-using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Graphics;
 using QRCoder;
