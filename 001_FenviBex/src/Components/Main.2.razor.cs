@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 using FenviBex.Data;
 using FenviBex.Models;
+using FenviBex.Services;
 using FenviBex.Tables;
 using System.Globalization;
 using System.Text.Json;

@@ -49,7 +49,7 @@ public partial class Main : IWaiterBackend
         if (attendance is null)
         {
             var opened = await service.OpenAsync(
-                summary.TableId, actor.OperatorId, actor.OperatorName, waiterId: null, terminalId: actor.TerminalId, operationId: Guid.NewGuid().ToString(),
+                summary.TableId, actor.OperatorId, actor.OperatorName, terminalId: actor.TerminalId, requestId: Guid.NewGuid().ToString(),
                 cancellationToken: cancellationToken);
             if (!opened.Success || opened.Attendance is null)
             {

@@ -4,6 +4,7 @@ using System.Runtime.InteropServices;
 using FenviBex.Data;
 using FenviBex.Hardware;
 using FenviBex.Models;
+using FenviBex.Services;
 using FenviBex.Tables;
 
 namespace FenviBex.Components;

@@ -1,6 +1,7 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using FenviBex.Models;
+using FenviBex.Services;
 using FenviBex.Tables;
 using Product = FenviBex.Models.Product;
 

@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Components;
 using Microsoft.Maui.Graphics;
 using FenviBex.Data;
 using FenviBex.Models;
+using FenviBex.Services;
 using FenviBex.Sync;
 using FenviBex.Tables;
 using System.Collections.Concurrent;

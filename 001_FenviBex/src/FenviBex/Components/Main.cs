@@ -11,6 +11,7 @@ using FenviBex.Fiscal;
 using FenviBex.Hardware;
 using FenviBex.Models;
 using FenviBex.Quotations;
+using FenviBex.Services;
 using FenviBex.Tables;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;

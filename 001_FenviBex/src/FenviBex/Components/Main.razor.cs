@@ -10,6 +10,7 @@ using FenviBex.Fiscal;
 using FenviBex.Hardware;
 using FenviBex.Licensing;
 using FenviBex.Models;
+using FenviBex.Services;
 using FenviBex.Sync;
 using FenviBex.Tables;
 using System.Text.Json;
