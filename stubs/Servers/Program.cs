@@ -11,4 +11,5 @@ app.MapBackOffice(dataFolder);
 app.MapDelivery(dataFolder);
 
 app.MapSefaz(dataFolder);
+app.StartSmtp(dataFolder);
 app.Run();
