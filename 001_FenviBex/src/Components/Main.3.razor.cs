@@ -296,7 +296,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
                 document = ResolvePrintableFiscalDocument(document);
                 var engine = Settings.Receipt.FiscalPrintEngine == "spooler"
                     ? FiscalPrintEngine.Spooler
-                    : FiscalPrintEngine.Escpos;
+                    : FiscalPrintEngine.EscPos;
                 if (document.EmissionMode == "contingencia")
                 {
                     await Printer.ImprimirFiscalAsync(FiscalXmlForDanfe(document), Settings.Receipt.PrinterName, ReceiptPaperWidth(),

@@ -22,7 +22,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
             var s = sales.FirstOrDefault(x=>x.Id==d.SaleId) ?? throw new InvalidOperationException("Venda não encontrada.");
             s = await Store.HydrateSaleFiscalAsync(s);
             var to = s.Customer?.Email ?? ""; if (string.IsNullOrWhiteSpace(to)) throw new InvalidOperationException("O cliente não possui e-mail cadastrado.");
-            var xml = FiscalXmlForDanfe(d); var format=d.DocumentType=="nfe"?FiscalPrintFormat.A4:FiscalPrintFormat.EscPosThermal; var pdf=await Printer.CriarPdfFiscalAsync(xml,format,Settings.Receipt.LogoDataUrl,SyncCancellation.Token);
+            var xml = FiscalXmlForDanfe(d); var format=d.DocumentType=="nfe"?FiscalPrintFormat.NfeA4:FiscalPrintFormat.NfceThermal; var pdf=await Printer.CriarPdfFiscalAsync(xml,format,Settings.Receipt.LogoDataUrl,SyncCancellation.Token);
             var label=d.DocumentType=="nfe"?"NF-e":"NFC-e";
             await new Email.SmtpEmailService().SendFiscalAsync(Settings.Email, to, new FiscalEmailDocument($"{label} {d.Series}/{d.Number}", $"Segue {label} autorizada da venda #{s.SaleNumber:000000}.", xml,pdf), SyncCancellation.Token);
             await Store.SaveFiscalEmailAttemptAsync(new FiscalEmailAttempt { FiscalDocumentId=d.Id, Recipient=to, Status="enviado" });
