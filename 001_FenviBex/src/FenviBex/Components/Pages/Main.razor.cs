@@ -1,12 +1,10 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.Maui.ApplicationModel.DataTransfer;
-using Microsoft.Maui.Networking;
 using Microsoft.Maui.Storage;
 using Microsoft.Maui.Graphics;
 using QRCoder;
 using FenviBex.Data;
-using FenviBex.Auth;
 using FenviBex.Models;
 using FenviBex.Sync;
 using FenviBex.Tables;
