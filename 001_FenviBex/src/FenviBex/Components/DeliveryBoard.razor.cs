@@ -262,37 +262,31 @@ public class DeliveryBoard : ComponentBase, IDisposable
         }
         builder.CloseElement();
 
-        if (IntegrationMenu.Length > 0)
-        {
-            builder.OpenElement(9, "div");
-            builder.AddAttribute(10, "class", "delivery-backdrop");
-            builder.AddAttribute(11, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseIntegrationMenu));
-            builder.CloseElement();
-        }
         if (Error.Length > 0) Text(builder, 12, "div", "delivery-error", Error);
         if (IfoodError.Length > 0 && CancelFor == null && !IfoodLinkOpen) Text(builder, 13, "div", "delivery-error", IfoodError);
 
-        // Colunas por etapa
+        // Colunas por etapa; clicar nelas fecha o menu de integração aberto.
         builder.OpenElement(14, "div");
         builder.AddAttribute(15, "class", "delivery-columns");
+        if (IntegrationMenu.Length > 0) builder.AddAttribute(16, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, CloseIntegrationMenu));
         foreach (var status in Columns)
         {
             var orders = Orders.Where(o => o.Status == status).ToList();
-            builder.OpenElement(16, "section");
-            builder.AddAttribute(17, "class", "delivery-col");
-            builder.AddAttribute(18, "data-status", status);
+            builder.OpenElement(17, "section");
+            builder.AddAttribute(18, "class", "delivery-col");
+            builder.AddAttribute(19, "data-status", status);
             builder.SetKey(status);
-            Text(builder, 19, "h3", "delivery-col-title", $"{DeliveryStatus.Label(status)} ({orders.Count})");
-            foreach (var o in orders) Card(builder, 20, o);
+            Text(builder, 20, "h3", "delivery-col-title", $"{DeliveryStatus.Label(status)} ({orders.Count})");
+            foreach (var o in orders) Card(builder, 21, o);
             builder.CloseElement();
         }
         builder.CloseElement();
 
-        if (Receipt is { } receipt) Dialog(builder, 21, $"Pedido #{receipt.Number}", () => ReceiptId = null, b => Detail(b, receipt));
-        if (CourierFor is { } courierFor) Dialog(builder, 22, $"Quem vai entregar o pedido #{courierFor.Number}?", () => CourierFor = null, CourierPicker);
-        if (CancelFor is { } cancelFor) Dialog(builder, 23, $"Cancelar o pedido #{cancelFor.Number} no {cancelFor.PlatformName}", () => CancelFor = null, CancelDialog);
-        if (IfoodLinkOpen) Dialog(builder, 24, "Conectar a loja ao iFood", () => IfoodLinkOpen = false, LinkDialog);
-        if (DeliverFor is { } deliverFor) Dialog(builder, 25, $"Entregar o pedido #{deliverFor.Number} no 99Food", () => DeliverFor = null, DeliverDialog);
+        if (Receipt is { } receipt) Dialog(builder, 22, $"Pedido #{receipt.Number}", () => ReceiptId = null, b => Detail(b, receipt));
+        if (CourierFor is { } courierFor) Dialog(builder, 23, $"Quem vai entregar o pedido #{courierFor.Number}?", () => CourierFor = null, CourierPicker);
+        if (CancelFor is { } cancelFor) Dialog(builder, 24, $"Cancelar o pedido #{cancelFor.Number} no {cancelFor.PlatformName}", () => CancelFor = null, CancelDialog);
+        if (IfoodLinkOpen) Dialog(builder, 25, "Conectar a loja ao iFood", () => IfoodLinkOpen = false, LinkDialog);
+        if (DeliverFor is { } deliverFor) Dialog(builder, 26, $"Entregar o pedido #{deliverFor.Number} no 99Food", () => DeliverFor = null, DeliverDialog);
 
         builder.CloseElement();
     }
