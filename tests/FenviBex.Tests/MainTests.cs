@@ -88,7 +88,7 @@ public sealed class MainHost : Renderer
     /// <summary>Runs a handler of Main as a click on the page does: then Main renders again.</summary>
     public Task<object?> CallAsync(string method, params object?[] args) => Dispatcher.InvokeAsync(async () =>
     {
-        const BindingFlags flags = BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public;
+        const BindingFlags flags = BindingFlags.Instance | BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Public;
         var result = typeof(Main).GetMethod(method, flags)!.Invoke(main, args);
         if (result is Task task)
         {
@@ -219,6 +219,28 @@ public class MainTests
         await main.CallAsync("CancelDeliverySettleAsync");
         foreach (var term in new[] { "40", "refri", "789000000040" })
             Assert.Equal([40], ((IEnumerable<Product>)(await main.CallAsync("MatchLinkProducts", term))!).Select(p => p.Id));
+    }
+
+    [Fact]
+    public async Task OwnDeliveryOrderGoesFromTheCustomerAndTheSaleToTheBoard()
+    {
+        var main = await Started.Value;
+        await main.LoginAsync();
+        main.Settings.DeliveryTabEnabled = true;
+        var customer = new CustomerData { Name = "Caio", Phone = "(11) 98888-7777", Street = "Rua B", Number = "20", District = "Centro", City = "São Paulo" };
+        Assert.NotEqual("", await main.CallAsync("ValidateDeliveryAddress", new CustomerData { Name = "Caio", Phone = "11988887777" }));
+
+        await main.CallAsync("BeginDeliveryNewOrder");
+        await main.CallAsync("FinishDeliveryCustomerAsync", customer);
+        await main.CallAsync("AddProduct", main.Get<List<Product>>("Products").Single(p => p.Id == 40), 3m, false);
+        await main.CallAsync("OpenPayment");
+        Assert.True(main.Get<bool>("DeliveryCloseOpen"));
+        await main.CallAsync("ConfirmDeliveryCloseAsync");
+
+        var order = Assert.Single(await main.Get<DeliveryStore>("DeliveryStore").ListAsync(), o => o.CustomerName == "Caio");
+        Assert.Equal(("Rua B, 20 - Centro - São Paulo", 18m, DeliveryStatus.Preparing), (order.Address, order.Total, order.Status));
+        Assert.Empty(main.Get<List<CartItem>>("Cart"));
+        main.Settings.DeliveryTabEnabled = false;
     }
 
     [Fact]
