@@ -7,6 +7,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using FenviBex.Data;
 using FenviBex.Models;
+using Bunit;
+using Microsoft.Extensions.DependencyInjection;
 
 namespace FenviBex.Tests;
 
@@ -46,7 +48,7 @@ public sealed class DeliveryServers : IDisposable
                 Http.GetAsync("/").Wait();
                 break;
             }
-            catch (AggregateException) when (i < 100)
+            catch (AggregateException) when (i < 300 && !process.HasExited)
             {
                 Thread.Sleep(200);
             }
@@ -144,6 +146,43 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         await ifood.RequestCancellationAsync(takeout, (await ifood.CancellationReasonsAsync(takeout))[0]);
         await ifood.PollOnceAsync(CancellationToken.None);
         Assert.Equal("cancelled", (await store.GetAsync(takeout.Id))!.Status);
+    }
+
+    [Fact]
+    public async Task IfoodOrderIsConfirmedAndDispatchedFromTheBoard()
+    {
+        var store = NewStore();
+        var (ifood, merchant) = await LinkIfoodAsync(store);
+        using var _ = ifood;
+        var customer = "Rita" + Guid.NewGuid().ToString("N")[..6];
+        await servers.PostAsync("/ifood/customer/orders", new
+        {
+            merchantId = merchant.Id, customer = Customer(customer), address = Address,
+            items = new[] { new { code = "7", name = "Pizza grande", unitPrice = 50m, quantity = 1m } }
+        });
+        await ifood.PollOnceAsync(CancellationToken.None);
+        using var context = new BunitContext();
+        context.Services.AddSingleton(ifood).AddSingleton(new NinetyNineService(store)).AddSingleton(new DeliveryAppService(store));
+        var confirmed = new List<DeliveryOrder>();
+        var dispatched = new List<DeliveryOrder>();
+        var board = context.Render<FenviBex.Components.DeliveryBoard>(p => p
+            .Add(x => x.Store, store)
+            .Add(x => x.Couriers, [new PdvUser { Id = 4, Name = "Caio", Active = true, Profiles = ["Entregador"] }])
+            .Add(x => x.OnIfoodConfirmed, o => confirmed.Add(o))
+            .Add(x => x.OnDispatched, o => dispatched.Add(o)));
+        void Click(string button) => board.WaitForAssertion(() => board.FindAll("article").Single(a => a.TextContent.Contains(customer))
+            .QuerySelectorAll("button").Single(b => b.TextContent == button).Click(), TimeSpan.FromSeconds(10));
+
+        Click("Confirmar ›");
+        Click("Pronto ›");
+        Click("Saiu para entrega ›");
+        board.Find(".delivery-picker").Click();
+        board.FindAll(".delivery-picker-list button").Single(b => b.TextContent == "Caio").Click();
+        board.Find(".delivery-dialog-actions .primary").Click();
+
+        board.WaitForAssertion(() => Assert.Single(dispatched), TimeSpan.FromSeconds(10));
+        var order = (await store.GetAsync(Assert.Single(confirmed).Id))!;
+        Assert.Equal(("out", "Caio", 4L), (order.Status, order.CourierName, order.CourierId));
     }
 
     [Fact]
@@ -274,6 +313,35 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         var server = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(DeliveryServers.Data, "backoffice", "deliveryapp.json")))!;
         var sent = server["pedidos"]!.AsArray().Single(o => o!["uuid"]!.GetValue<string>() == uuid)!;
         Assert.Equal(("preparo", true), (sent["status"]!.GetValue<string>(), sent["recebido"]!.GetValue<bool>()));
+    }
+
+    [Fact]
+    public async Task AutoFoodTicketIsFoundByItsShortCodeClosedForTheSaleAndCancelled()
+    {
+        var file = Path.Combine(TestEnvironment.Root, "balanca01.mdb");
+        using (var db = new Microsoft.Data.Sqlite.SqliteConnection("Data Source=" + file))
+        {
+            db.Open();
+            using var create = db.CreateCommand();
+            create.CommandText = """
+                CREATE TABLE comandas (id INTEGER PRIMARY KEY, cod_produto TEXT, nome_produto TEXT, comanda TEXT, peso REAL,
+                                       valor TEXT, data DATETIME, hora DATETIME, status TEXT, tipo TEXT);
+                INSERT INTO comandas VALUES (7, '1', 'Buffet por quilo', 'K0100042', 0.512, '35,84', '2026-12-10', '1899-12-30 12:31:00', 'A', 'P'),
+                                            (8, '1', 'Buffet por quilo', 'K0100043', 0.300, '21,00', '2026-12-10', '1899-12-30 12:40:00', 'F', 'P');
+                """;
+            create.ExecuteNonQuery();
+        }
+        var settings = new AutoFoodSettings { Enabled = true, Scales = [new() { Id = "01", DisplayName = "Balança 1", DatabasePath = file }] };
+
+        var ticket = Assert.Single(await AutoFoodDatabase.FindByCodeAsync(settings, "k42"));
+        Assert.Equal(("K0100042", 0.512m, 35.84m, new DateTime(2026, 12, 10, 12, 31, 0), "A"),
+            (ticket.Code, ticket.Weight, ticket.Value, ticket.WeighedAt, ticket.Status));
+
+        Assert.True(await AutoFoodDatabase.ChangeStatusAsync(settings, ticket, AutoFoodStatus.Closed, AutoFoodStatus.Open));
+        Assert.False(await AutoFoodDatabase.ChangeStatusAsync(settings, ticket, AutoFoodStatus.Closed, AutoFoodStatus.Open));
+        Assert.Equal(["K0100043", "K0100042"], (await AutoFoodDatabase.ListAsync(settings, AutoFoodStatus.Closed)).Select(t => t.Code));
+        Assert.True(await AutoFoodDatabase.ChangeStatusAsync(settings, ticket, AutoFoodStatus.Canceled, AutoFoodStatus.Closed));
+        Assert.Equal(0, await AutoFoodDatabase.TestAsync(settings.Scales[0]));
     }
 
     [Fact]
