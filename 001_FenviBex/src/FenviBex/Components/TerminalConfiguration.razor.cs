@@ -1,18 +1,15 @@
-using Gerene.DFe.Core;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Forms;
 using Microsoft.AspNetCore.Components.Routing;
 using Microsoft.JSInterop;
 using Microsoft.Maui.Storage;
 using FenviBex;
-using FenviBex.Sync.FiscalConfiguration;
-using FenviBex.Services.Printing;
+using static FenviBex.Sync.FiscalConfiguration;
 using Evvinor.Business.DFe;
 using Evvinor.Business.DFe.Security;
 using Evvinor.Business.DFe.Servicos;
 using Evvinor.Business.DFe.Servicos.NFCe;
 using Evvinor.Business.DFe.Xml.NFe;
-using Evvinor.Business.DFe.Xml.NFCe;
 
 namespace FenviBex.Components;
 
