@@ -213,7 +213,7 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
 
         string? text = null;
         for (var i = 0; i < 100 && text is null; i++, Thread.Sleep(200))
-            text = Directory.Exists(a4) ? Directory.GetFiles(a4, "*.pdf").Except(before).Select(f => PdfText(File.ReadAllBytes(f))).FirstOrDefault() : null;
+            text = Directory.Exists(a4) ? Directory.GetFiles(a4, "*.pdf").Except(before).Select(f => PdfText(File.ReadAllBytes(f))).FirstOrDefault(t => t.Contains(customer)) : null;
         Assert.NotNull(text);
         Assert.Contains(customer, text);
         Assert.Contains("000123", text);
