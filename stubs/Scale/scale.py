@@ -11,6 +11,7 @@ lies on the plate is read from FOLDER/weight at each request: kilograms ("1.250"
     python3 stubs/Scale/scale.py [FOLDER]   (default: $PDV_SCALE_DIR or /tmp/pdv-scale)
 """
 import os
+import signal
 import subprocess
 import sys
 import time
@@ -44,6 +45,7 @@ def frames():
     return b"".join(b"\x02" + f"{w:7.3f} kg\r\n".encode() for w in weights)
 
 
+signal.signal(signal.SIGTERM, lambda *_: sys.exit(0))  # so that socat is ended with it
 fd = os.open(device, os.O_RDWR | os.O_NOCTTY)
 try:
     while socat.poll() is None:

@@ -11,13 +11,12 @@ using QRCoder;
 
 namespace FenviBex.Tests;
 
-/// <summary>The stand-in servers (their SMTP on a free port) and the checkout scale on a pty pair.</summary>
+/// <summary>The stand-in servers, their SMTP on a free port.</summary>
 public sealed class PrintingStandIns : IDisposable
 {
-    private readonly Process servers, scale;
+    private readonly Process servers;
     public string Mail { get; } = Path.Combine(TestEnvironment.Root, "printing-stub-data", "mail");
     public int SmtpPort { get; } = FreePort();
-    public string Scale { get; } = Path.Combine(TestEnvironment.Root, "scale");
 
     public PrintingStandIns()
     {
@@ -29,10 +28,9 @@ public sealed class PrintingStandIns : IDisposable
         start.Environment["PDV_STUB_DATA"] = Path.GetDirectoryName(Mail);
         start.Environment["PDV_SMTP_PORT"] = SmtpPort.ToString();
         servers = Process.Start(start)!;
-        scale = Process.Start("python3", [Path.Combine(root.FullName, "stubs", "Scale", "scale.py"), Scale]);
-        for (var i = 0; !File.Exists(Path.Combine(Scale, "port")) || !Listening(SmtpPort); i++)
+        for (var i = 0; !Listening(SmtpPort); i++)
         {
-            Assert.True(i < 150, "stand-ins did not start");
+            Assert.True(i < 150, "the stand-in servers did not start");
             Thread.Sleep(200);
         }
     }
@@ -55,12 +53,11 @@ public sealed class PrintingStandIns : IDisposable
     public void Dispose()
     {
         servers.Kill();
-        scale.Kill(entireProcessTree: true);
     }
 }
 
 /// <summary>Printing, fiscal PDF, checkout scale, e-mail and memory meter on their stand-ins
-/// (stubs/native, the CUPS PDF queue of .ci/run, stubs/Scale, stubs/Servers).</summary>
+/// (stubs/native, stubs/Servers; the CUPS PDF queue and stubs/Scale that .ci/run starts).</summary>
 public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingStandIns>
 {
     private const string Key = "35261212345678000190650010000001231000001234";
@@ -223,8 +220,9 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
     [Fact]
     public async Task ScaleReadThroughThePtyGivesTheWeightAndTheUnstableAndOverloadAnswers()
     {
-        var plate = Path.Combine(standIns.Scale, "weight");
-        var settings = new CheckoutScaleSettings(true, Path.Combine(standIns.Scale, "port"), 9600, 1);
+        var scaleDir = Environment.GetEnvironmentVariable("PDV_SCALE_DIR") ?? "/tmp/pdv-scale";
+        var plate = Path.Combine(scaleDir, "weight");
+        var settings = new CheckoutScaleSettings(true, Path.Combine(scaleDir, "port"), 9600, 1);
         var scale = new SystemCheckoutScaleService();
 
         File.WriteAllText(plate, "1.234");
