@@ -291,6 +291,21 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
         Assert.StartsWith("Verificando", Assert.Single(messages));
     }
 
+    [Fact]
+    public async Task SyncTriggersCoalesceAndASyncThatEndsAtOnceStillCompletes()
+    {
+        var runs = 0;
+        await new SyncTriggerCoordinator(_ => { runs++; return Task.CompletedTask; }).RequestAsync();
+        var release = new TaskCompletionSource();
+        var coordinator = new SyncTriggerCoordinator(async _ => { runs++; await release.Task; });
+        var first = coordinator.RequestAsync();
+        var second = coordinator.RequestAsync();
+        var third = coordinator.RequestAsync();
+        release.SetResult();
+        await Task.WhenAll(first, second, third);
+        Assert.Equal(3, runs);
+    }
+
     private sealed class ListProgress<T>(Action<T> report) : IProgress<T>
     {
         public void Report(T value) => report(value);

@@ -21,9 +21,9 @@ public sealed class SyncTriggerCoordinator
         {
             if (activeCompletion is null)
             {
-                activeCompletion = NewCompletion();
+                var completion = activeCompletion = NewCompletion();
                 _ = RunAsync();
-                return activeCompletion.Task;
+                return completion.Task;
             }
 
             pendingCompletion ??= NewCompletion();
