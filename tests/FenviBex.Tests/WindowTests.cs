@@ -85,7 +85,9 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
         main.WaitForAssertion(() => Button(main, "Não").Click(), TimeSpan.FromSeconds(10));
         main.WaitForAssertion(() => Assert.Empty(main.FindAll("#cartList li")), TimeSpan.FromSeconds(10));
 
-        var sale = Assert.Single(await new PdvStore(settings.ProfilePath(terminal)).ReadSalesAsync());
+        var store = new PdvStore(settings.ProfilePath(terminal));
+        var session = Assert.Single(await store.ReadCashSessionsAsync(terminal.TerminalId));
+        var sale = Assert.Single(await store.ReadSalesAsync(), sale => sale.CashSessionId == session.Id);
         Assert.Equal(5.50m, sale.Total);
         Assert.Equal("Café coado 200ml", Assert.Single(sale.Items).Name);
     }
