@@ -71,8 +71,11 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
     public async Task AProductFoundByCodeIsSoldAndTheSaleIsSaved()
     {
         var terminal = Terminal("janela-venda");
+        var store = new PdvStore(settings.ProfilePath(terminal));
         var main = await LogInAsync(terminal);
         OpenCash(main);
+        // The back office hands down other terminals' sales too: this sale is the one of this cash session.
+        var session = (await store.ReadOpenCashSessionAsync((await settings.LoadAsync()).TerminalId))!;
         await main.Instance.HandleEscapeFromJs();
         await main.Instance.HandleEscapeFromJs();
 
@@ -85,7 +88,7 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
         main.WaitForAssertion(() => Button(main, "Não").Click(), TimeSpan.FromSeconds(10));
         main.WaitForAssertion(() => Assert.Empty(main.FindAll("#cartList li")), TimeSpan.FromSeconds(10));
 
-        var sale = Assert.Single(await new PdvStore(settings.ProfilePath(terminal)).ReadSalesAsync());
+        var sale = Assert.Single(await store.ReadSalesAsync(), sale => sale.CashSessionId == session.Id);
         Assert.Equal(5.50m, sale.Total);
         Assert.Equal("Café coado 200ml", Assert.Single(sale.Items).Name);
     }
