@@ -62,13 +62,23 @@ public sealed class DeliveryServers : IDisposable
         return response.StatusCode == HttpStatusCode.Accepted ? default : await response.Content.ReadFromJsonAsync<JsonElement>();
     }
 
+    // Chosen when the tests load and bound only later: below Linux's ephemeral range, so that no
+    // outgoing connection of the other tests takes it in between.
     private static int FreePort()
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
+        for (var port = 20000 + Random.Shared.Next(10000); ; port++)
+        {
+            try
+            {
+                var listener = new TcpListener(IPAddress.Loopback, port);
+                listener.Start();
+                listener.Stop();
+                return port;
+            }
+            catch (SocketException)
+            {
+            }
+        }
     }
 
     public void Dispose()
