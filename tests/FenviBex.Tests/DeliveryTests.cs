@@ -13,46 +13,18 @@ using Microsoft.Extensions.DependencyInjection;
 namespace FenviBex.Tests;
 
 /// <summary>The stand-in servers (stubs/Servers), started for the delivery tests on a free port.</summary>
-public sealed class DeliveryServers : IDisposable
+public sealed class DeliveryServers() : StandInServers("stub-data", Address)
 {
-    public static readonly string Url = "http://127.0.0.1:" + FreePort();
-    public static readonly string Data = Path.Combine(TestEnvironment.Root, "stub-data");
-    private readonly Process process;
-    public HttpClient Http { get; } = new() { BaseAddress = new Uri(Url) };
+    public static readonly string Address = "http://127.0.0.1:" + FreePort();
+    public HttpClient Http { get; } = new() { BaseAddress = new Uri(Address) };
 
     // The iFood and 99Food clients read their base address once: point them here before anything runs.
     [ModuleInitializer]
     internal static void PointClients()
     {
-        Environment.SetEnvironmentVariable("PDV_IFOOD_URL", Url + "/ifood");
-        Environment.SetEnvironmentVariable("PDV_NINETYNINE_URL", Url + "/99food/v4/opendelivery");
-        Environment.SetEnvironmentVariable("PDV_NINETYNINE_MENU_URL", Url + "/99food");
-    }
-
-    public DeliveryServers()
-    {
-        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/', '\\'));
-        var root = bin;
-        while (!File.Exists(Path.Combine(root.FullName, "FenviBex.slnx"))) root = root.Parent!;
-        var start = new ProcessStartInfo("dotnet", Path.Combine(root.FullName, "stubs", "Servers", "bin", bin.Parent!.Name, bin.Name, "Servers.dll"));
-        start.Environment["PDV_STUB_URL"] = Url;
-        start.Environment["PDV_SMTP_PORT"] = "0";
-        start.Environment["PDV_STUB_DATA"] = Data;
-        start.RedirectStandardOutput = true;
-        process = Process.Start(start)!;
-        process.BeginOutputReadLine();
-        for (var i = 0; ; i++)
-        {
-            try
-            {
-                Http.GetAsync("/").Wait();
-                break;
-            }
-            catch (AggregateException) when (i < 300 && !process.HasExited)
-            {
-                Thread.Sleep(200);
-            }
-        }
+        Environment.SetEnvironmentVariable("PDV_IFOOD_URL", Address + "/ifood");
+        Environment.SetEnvironmentVariable("PDV_NINETYNINE_URL", Address + "/99food/v4/opendelivery");
+        Environment.SetEnvironmentVariable("PDV_NINETYNINE_MENU_URL", Address + "/99food");
     }
 
     public async Task<JsonElement> PostAsync(string path, object body)
@@ -60,32 +32,6 @@ public sealed class DeliveryServers : IDisposable
         var response = await Http.PostAsJsonAsync(path, body);
         Assert.True(response.IsSuccessStatusCode, await response.Content.ReadAsStringAsync());
         return response.StatusCode == HttpStatusCode.Accepted ? default : await response.Content.ReadFromJsonAsync<JsonElement>();
-    }
-
-    // Chosen when the tests load and bound only later: below Linux's ephemeral range, so that no
-    // outgoing connection of the other tests takes it in between.
-    private static int FreePort()
-    {
-        for (var port = 20000 + Random.Shared.Next(10000); ; port++)
-        {
-            try
-            {
-                var listener = new TcpListener(IPAddress.Loopback, port);
-                listener.Start();
-                listener.Stop();
-                return port;
-            }
-            catch (SocketException)
-            {
-            }
-        }
-    }
-
-    public void Dispose()
-    {
-        process.Kill();
-        process.WaitForExit();
-        Http.Dispose();
     }
 }
 
@@ -181,7 +127,7 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
             .Add(x => x.OnIfoodConfirmed, o => confirmed.Add(o))
             .Add(x => x.OnDispatched, o => dispatched.Add(o)));
         void Click(string button) => board.WaitForAssertion(() => board.FindAll("article").Single(a => a.TextContent.Contains(customer))
-            .QuerySelectorAll("button").Single(b => b.TextContent == button).Click(), TimeSpan.FromSeconds(10));
+            .QuerySelectorAll("button").Single(b => b.TextContent == button && !b.HasAttribute("disabled")).Click(), TimeSpan.FromSeconds(10));
 
         Click("Confirmar ›");
         Click("Pronto ›");
@@ -304,7 +250,7 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         using var app = new DeliveryAppService(store);
         app.Configure(new TerminalSettings
         {
-            DeliveryTabEnabled = true, DeliveryAppEnabled = true, ApiUrl = DeliveryServers.Url + "/api",
+            DeliveryTabEnabled = true, DeliveryAppEnabled = true, ApiUrl = DeliveryServers.Address + "/api",
             Token = "fenvibex-demo-token", MatrixDocument = "11222333000181", BranchDocument = "11222333000181"
         });
         var placed = await servers.PostAsync("/deliveryapp/pedido.php", new
@@ -320,7 +266,7 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         await app.ConfirmAsync(order);
         await app.PollOnceAsync(CancellationToken.None);
 
-        var server = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(DeliveryServers.Data, "backoffice", "deliveryapp.json")))!;
+        var server = JsonNode.Parse(await File.ReadAllTextAsync(Path.Combine(servers.Data, "backoffice", "deliveryapp.json")))!;
         var sent = server["pedidos"]!.AsArray().Single(o => o!["uuid"]!.GetValue<string>() == uuid)!;
         Assert.Equal(("preparo", true), (sent["status"]!.GetValue<string>(), sent["recebido"]!.GetValue<bool>()));
     }

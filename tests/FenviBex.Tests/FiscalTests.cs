@@ -12,47 +12,20 @@ using FenviBex.Sync;
 
 namespace FenviBex.Tests;
 
-/// <summary>Starts the SEFAZ stand-in (stubs/Servers) on a free port with its own data and points PDV_SEFAZ_URL at it.</summary>
-public sealed class SefazStandIn : IDisposable
+/// <summary>The SEFAZ stand-in (stubs/Servers) with its own data; PDV_SEFAZ_URL points at it.</summary>
+public sealed class SefazStandIn : StandInServers
 {
-    private readonly Process process;
-    private readonly HttpClient http = new();
-    public string Url { get; }
-
-    public SefazStandIn()
+    public SefazStandIn() : base("stub-data-fiscal")
     {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        var root = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(root, "FenviBex.slnx"))) root = Path.GetDirectoryName(root.TrimEnd('/'))!;
-        var configuration = new DirectoryInfo(AppContext.BaseDirectory).Parent!.Parent!.Name;
-        var server = Path.Combine(root, "stubs", "Servers", "bin", configuration, "net10.0", "Servers.dll");
-        if (!File.Exists(server))
-            Process.Start("dotnet", ["build", Path.Combine(root, "stubs", "Servers", "Servers.csproj"), "-c", configuration])!.WaitForExit();
-        var start = new ProcessStartInfo("dotnet", [server]) { UseShellExecute = false };
-        start.Environment["PDV_STUB_URL"] = $"http://127.0.0.1:{port}";
-        start.Environment["PDV_SMTP_PORT"] = "0";
-        start.Environment["PDV_STUB_DATA"] = Path.Combine(TestEnvironment.Root, "stub-data-fiscal");
-        process = Process.Start(start)!;
-        Url = $"http://127.0.0.1:{port}/sefaz";
-        Environment.SetEnvironmentVariable("PDV_SEFAZ_URL", Url);
-        for (var attempt = 0; ; attempt++)
-        {
-            try { SetUp(true); break; }
-            catch (HttpRequestException) when (attempt < 300) { Thread.Sleep(100); }
-        }
+        Environment.SetEnvironmentVariable("PDV_SEFAZ_URL", Url + "/sefaz");
+        SetUp(true);
     }
 
     /// <summary>Makes the stand-in answer as a SEFAZ in operation or down (108).</summary>
-    public void SetUp(bool up) => http.PostAsync($"{Url}/availability?up={up}", null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
-
-    public void Dispose()
+    public void SetUp(bool up)
     {
-        process.Kill(true);
-        process.Dispose();
-        http.Dispose();
+        using var http = new HttpClient();
+        http.PostAsync($"{Url}/sefaz/availability?up={up}", null).GetAwaiter().GetResult().EnsureSuccessStatusCode();
     }
 }
 
@@ -172,7 +145,7 @@ public class FiscalTests(SefazStandIn sefaz) : IClassFixture<SefazStandIn>
         var xml = Load(saved.XmlPath);
         Assert.Equal("nfeProc", xml.DocumentElement!.LocalName);
         Assert.Equal(document.Protocol, xml.GetElementsByTagName("nProt")[0]!.InnerText);
-        Assert.StartsWith(sefaz.Url + "/nfce/qrcode?p=" + document.AccessKey + "|2|2|1|", xml.GetElementsByTagName("qrCode")[0]!.InnerText);
+        Assert.StartsWith(sefaz.Url + "/sefaz/nfce/qrcode?p=" + document.AccessKey + "|2|2|1|", xml.GetElementsByTagName("qrCode")[0]!.InnerText);
         Assert.True(SignatureVerifies(xml, "infNFe"));
         var item = xml.GetElementsByTagName("det")[0]!;
         Assert.Equal(("25.00", "25.00"), (item["prod"]!["vProd"]!.InnerText, item["imposto"]!["IBSCBS"]!["gIBSCBS"]!["vBC"]!.InnerText));

@@ -12,48 +12,9 @@ using QRCoder;
 namespace FenviBex.Tests;
 
 /// <summary>The stand-in servers, their SMTP on a free port.</summary>
-public sealed class PrintingStandIns : IDisposable
+public sealed class PrintingStandIns() : StandInServers("printing-stub-data")
 {
-    private readonly Process servers;
-    public string Mail { get; } = Path.Combine(TestEnvironment.Root, "printing-stub-data", "mail");
-    public int SmtpPort { get; } = FreePort();
-
-    public PrintingStandIns()
-    {
-        var bin = new DirectoryInfo(AppContext.BaseDirectory.TrimEnd('/'));
-        var root = bin;
-        while (!File.Exists(Path.Combine(root.FullName, "FenviBex.slnx"))) root = root.Parent!;
-        var start = new ProcessStartInfo("dotnet", Path.Combine(root.FullName, "stubs", "Servers", "bin", bin.Parent!.Name, bin.Name, "Servers.dll"));
-        start.Environment["PDV_STUB_URL"] = "http://127.0.0.1:" + FreePort();
-        start.Environment["PDV_STUB_DATA"] = Path.GetDirectoryName(Mail);
-        start.Environment["PDV_SMTP_PORT"] = SmtpPort.ToString();
-        servers = Process.Start(start)!;
-        for (var i = 0; !Listening(SmtpPort); i++)
-        {
-            Assert.True(i < 150, "the stand-in servers did not start");
-            Thread.Sleep(200);
-        }
-    }
-
-    private static bool Listening(int port)
-    {
-        try { using var client = new TcpClient("127.0.0.1", port); return true; }
-        catch (SocketException) { return false; }
-    }
-
-    private static int FreePort()
-    {
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-        listener.Stop();
-        return port;
-    }
-
-    public void Dispose()
-    {
-        servers.Kill();
-    }
+    public string Mail => Path.Combine(Data, "mail");
 }
 
 /// <summary>Printing, fiscal PDF, checkout scale, e-mail and memory meter on their stand-ins
@@ -209,7 +170,7 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
         await new SystemPrinterService().ImprimirOrcamentoA4Async(quotation, new QuotationPrintHeader("Mercado Exemplo", "CNPJ 12.345.678/0001-90", "Rua A, 10", "", ""), "A4");
 
         string? text = null;
-        for (var i = 0; i < 100 && text is null; i++, Thread.Sleep(200))
+        for (var i = 0; i < 300 && text is null; i++, Thread.Sleep(200))
             text = Directory.Exists(a4) ? Directory.GetFiles(a4, "*.pdf").Except(before).Select(f => PdfText(File.ReadAllBytes(f))).FirstOrDefault(t => t.Contains(customer)) : null;
         Assert.NotNull(text);
         Assert.Contains(customer, text);

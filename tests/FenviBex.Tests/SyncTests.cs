@@ -10,66 +10,14 @@ using FenviBex.Sync;
 
 namespace FenviBex.Tests;
 
-/// <summary>The back-office stand-in (stubs/Servers) as a process on a free loopback port, with its own data folder.</summary>
-public sealed class BackOfficeStandIn : IAsyncLifetime
+/// <summary>The back-office stand-in (stubs/Servers) with its own data folder.</summary>
+public sealed class BackOfficeStandIn() : StandInServers("retaguarda")
 {
-    private Process? process;
-    public string Url { get; private set; } = "";
-    public string Data { get; } = Path.Combine(TestEnvironment.Root, "retaguarda");
-
     public TerminalSettings Settings() => new()
     {
         ApiUrl = Url + "/api", Token = "fenvibex-demo-token", MatrixDocument = "11.222.333/0001-81",
         BranchDocument = "11222333000181", TerminalNumber = "1", TerminalName = "Caixa 1", Verified = true
     };
-
-    public async Task InitializeAsync()
-    {
-        var repository = AppContext.BaseDirectory;
-        while (!File.Exists(Path.Combine(repository, "FenviBex.slnx"))) repository = Path.GetDirectoryName(repository)!;
-        var configuration = AppContext.BaseDirectory.Contains($"{Path.DirectorySeparatorChar}Release{Path.DirectorySeparatorChar}") ? "Release" : "Debug";
-        var dll = Path.Combine(repository, "stubs", "Servers", "bin", configuration, "net10.0", "Servers.dll");
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        Url = $"http://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
-        var start = new ProcessStartInfo("dotnet")
-        {
-            WorkingDirectory = Path.Combine(repository, "stubs", "Servers"),
-            RedirectStandardOutput = true,
-            RedirectStandardError = true,
-        };
-        foreach (var argument in File.Exists(dll) ? [dll] : new[] { "run", "--project", Path.Combine(repository, "stubs", "Servers") })
-            start.ArgumentList.Add(argument);
-        start.Environment["PDV_STUB_URL"] = Url;
-        start.Environment["PDV_SMTP_PORT"] = "0";
-        start.Environment["PDV_STUB_DATA"] = Data;
-        process = Process.Start(start)!;
-        process.OutputDataReceived += (_, _) => { };
-        process.ErrorDataReceived += (_, _) => { };
-        process.BeginOutputReadLine();
-        process.BeginErrorReadLine();
-        using var http = new HttpClient();
-        for (var waited = 0; ; waited++)
-        {
-            try
-            {
-                (await http.GetAsync(Url + "/api/update.php")).EnsureSuccessStatusCode();
-                return;
-            }
-            catch (HttpRequestException) when (waited < 240 && !process.HasExited)
-            {
-                await Task.Delay(250);
-            }
-        }
-    }
-
-    public Task DisposeAsync()
-    {
-        if (process is { HasExited: false }) process.Kill(entireProcessTree: true);
-        process?.Dispose();
-        return Task.CompletedTask;
-    }
 }
 
 public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeStandIn>
