@@ -5,7 +5,7 @@ using System.Xml;
 
 namespace Evvinor.Business.DFe.Security;
 
-public enum AlgorithmType { Sha1, Sha256 }
+public enum AlgorithmType { Sha1 }
 
 /// <summary>Assinatura XML-DSig envelopada (C14N, RSA) dos documentos fiscais.</summary>
 public static class AssinaturaDigital
@@ -34,15 +34,11 @@ public static class AssinaturaDigital
                 : alvo.SelectSingleNode($".//*[local-name()='{tagAtributoId}']") as XmlElement
                 ?? throw new InvalidOperationException($"A tag {tagAtributoId} não foi encontrada dentro de {tagAssinatura}.");
             var id = assinado.GetAttribute(nomeAtributoId);
-            var sha1 = algoritmo == AlgorithmType.Sha1;
-            var referencia = new Reference(definirURI ? "#" + id : "")
-            {
-                DigestMethod = sha1 ? SignedXml.XmlDsigSHA1Url : SignedXml.XmlDsigSHA256Url
-            };
+            var referencia = new Reference(definirURI ? "#" + id : "") { DigestMethod = SignedXml.XmlDsigSHA1Url };
             referencia.AddTransform(new XmlDsigEnvelopedSignatureTransform());
             referencia.AddTransform(new XmlDsigC14NTransform());
             var assinatura = new SignedXml(conteudoXML) { SigningKey = chave };
-            assinatura.SignedInfo!.SignatureMethod = sha1 ? SignedXml.XmlDsigRSASHA1Url : SignedXml.XmlDsigRSASHA256Url;
+            assinatura.SignedInfo!.SignatureMethod = SignedXml.XmlDsigRSASHA1Url;
             assinatura.SignedInfo.CanonicalizationMethod = SignedXml.XmlDsigC14NTransformUrl;
             assinatura.AddReference(referencia);
             var keyInfo = new KeyInfo();

@@ -20,17 +20,17 @@ public enum TipoEmissao { Normal = 1, ContingenciaOffLine = 9 }
 
 public enum ModeloDFe { NFe = 55, NFCe = 65 }
 
-public enum TipoOperacao { Entrada = 0, Saida = 1 }
+public enum TipoOperacao { Saida = 1 }
 
-public enum DestinoOperacao { OperacaoInterna = 1, OperacaoInterestadual = 2, OperacaoExterior = 3 }
+public enum DestinoOperacao { OperacaoInterna = 1 }
 
-public enum FormatoImpressaoDANFE { SemGeracao = 0, NormalRetrato = 1, NormalPaisagem = 2, Simplificado = 3, NFCe = 4, NFCeMensagemEletronica = 5 }
+public enum FormatoImpressaoDANFE { NormalRetrato = 1, NFCe = 4 }
 
-public enum FinalidadeNFe { Normal = 1, Complementar = 2, Ajuste = 3, Devolucao = 4 }
+public enum FinalidadeNFe { Normal = 1 }
 
-public enum SimNao { Nao = 0, Sim = 1 }
+public enum SimNao { Sim = 1 }
 
-public enum IndicadorPresenca { NaoSeAplica = 0, OperacaoPresencial = 1, OperacaoInternet = 2, OperacaoTeleatendimento = 3, NFCeEntregaDomicilio = 4, OperacaoPresencialForaEstabelecimento = 5, OperacaoOutros = 9 }
+public enum IndicadorPresenca { OperacaoPresencial = 1 }
 
 public enum ProcessoEmissao { AplicativoContribuinte = 0 }
 
@@ -52,7 +52,7 @@ public enum ModalidadeBaseCalculoICMSST
     PrecoTabelado = 0, ListaNegativa = 1, ListaPositiva = 2, ListaNeutra = 3, MargemValorAgregado = 4, Pauta = 5, ValorOperacao = 6
 }
 
-public enum ModalidadeFrete { ContratacaoPorContaRemetente = 0, ContratacaoPorContaDestinatario = 1, ContratacaoPorContaTerceiros = 2, SemOcorrenciaTransporte = 9 }
+public enum ModalidadeFrete { SemOcorrenciaTransporte = 9 }
 
 /// <summary>Meios de pagamento (tPag): todo código válido é um membro, pois os chamadores testam <c>Enum.IsDefined</c>.</summary>
 public enum MeioPagamento
@@ -64,8 +64,8 @@ public enum MeioPagamento
     SemPagamento = 90, Outros = 99
 }
 
-public enum IndicadorPagamento { PagamentoVista = 0, PagamentoPrazo = 1 }
+public enum IndicadorPagamento { PagamentoVista = 0 }
 
-public enum TipoIntegracaoPagamento { PagamentoIntegrado = 1, PagamentoNaoIntegrado = 2 }
+public enum TipoIntegracaoPagamento { PagamentoNaoIntegrado = 2 }
 
 public enum TipoEventoNFe { Cancelamento = 110111 }

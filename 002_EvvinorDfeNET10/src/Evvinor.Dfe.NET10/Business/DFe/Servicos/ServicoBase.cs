@@ -21,7 +21,6 @@ public abstract class ServicoBase
     public XmlDocument? ConteudoXMLAssinado { get; protected set; }
     /// <summary>XML do retorno da SEFAZ (conteúdo de nfeResultMsg).</summary>
     public string? RetornoWSString { get; private set; }
-    public XmlDocument? RetornoWSXML { get; private set; }
 
     /// <summary>Nome do serviço no WSDL, ex. NFeAutorizacao4.</summary>
     protected abstract string Servico { get; }
@@ -55,10 +54,10 @@ public abstract class ServicoBase
         soap.LoadXml(texto);
         var retorno = soap.SelectSingleNode("//*[local-name()='nfeResultMsg']/*") as XmlElement
             ?? throw new InvalidOperationException($"O retorno de {Servico} não contém nfeResultMsg.");
-        RetornoWSXML = new XmlDocument { PreserveWhitespace = true };
-        RetornoWSXML.LoadXml(retorno.OuterXml);
-        RetornoWSString = RetornoWSXML.OuterXml;
-        LerRetorno(RetornoWSXML.DocumentElement!);
+        var retornoXML = new XmlDocument { PreserveWhitespace = true };
+        retornoXML.LoadXml(retorno.OuterXml);
+        RetornoWSString = retornoXML.OuterXml;
+        LerRetorno(retornoXML.DocumentElement!);
     }
 
     /// <summary>Dígito verificador módulo 11 da chave de acesso (pesos 2 a 9 da direita para a esquerda).</summary>

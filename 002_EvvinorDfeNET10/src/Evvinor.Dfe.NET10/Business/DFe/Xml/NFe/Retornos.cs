@@ -38,8 +38,7 @@ public class ProtNFe
                 CStat = XmlModelo.LerInt(inf, "cStat"),
                 XMotivo = XmlModelo.Ler(inf, "xMotivo") ?? "",
                 ChNFe = XmlModelo.Ler(inf, "chNFe") ?? "",
-                NProt = XmlModelo.Ler(inf, "nProt") ?? "",
-                DhRecbto = XmlModelo.Ler(inf, "dhRecbto") ?? ""
+                NProt = XmlModelo.Ler(inf, "nProt") ?? ""
             }
         };
     }
@@ -51,7 +50,6 @@ public class InfProt
     public string XMotivo { get; set; } = "";
     public string ChNFe { get; set; } = "";
     public string NProt { get; set; } = "";
-    public string DhRecbto { get; set; } = "";
 }
 
 public class RetConsStatServ
