@@ -75,7 +75,7 @@ public static class XmlModelo
     }
 
     private static bool EhSimples(Type tipo) =>
-        tipo.IsPrimitive || tipo.IsEnum || tipo == typeof(string) || tipo == typeof(decimal) || tipo == typeof(DateTimeOffset) || tipo == typeof(DateTime);
+        tipo.IsPrimitive || tipo.IsEnum || tipo == typeof(string) || tipo == typeof(decimal) || tipo == typeof(DateTimeOffset);
 
     private static string Texto(PropertyInfo propriedade, object valor)
     {
@@ -88,7 +88,6 @@ public static class XmlModelo
             MeioPagamento meio => ((int)meio).ToString("D2", CultureInfo.InvariantCulture),
             Enum codigo => Convert.ToInt32(codigo, CultureInfo.InvariantCulture).ToString(CultureInfo.InvariantCulture),
             DateTimeOffset data => Data(data),
-            DateTime data => Data(data),
             // Quantidades com 4 casas e valores unitários com até 10.
             decimal numero => numero.ToString(nome.StartsWith('Q') ? "0.0000" : "0.00########", CultureInfo.InvariantCulture),
             // Alíquotas (pICMS, pRedBC...) e bases por quantidade com 4 casas; valores com 2.
