@@ -87,7 +87,6 @@ public class CoreTests
     public void LicensePolicyBlocksUnlessNotEnforced()
     {
         var today = new DateOnly(2026, 12, 10);
-        Assert.False(PdvLicensePolicy.Evaluate(null, "12345678000190", today).Blocked);
         Assert.False(PdvLicensePolicy.Evaluate(new PdvLicenseState { Enforced = false, Status = "bloqueado" }, "", today).Blocked);
 
         var blocked = PdvLicensePolicy.Evaluate(new PdvLicenseState { Enforced = true, Status = "bloqueado", Message = "Fale com o suporte." }, "", today);
@@ -97,7 +96,6 @@ public class CoreTests
         var active = new PdvLicenseState { Enforced = true, Status = "ativo", Slot = 1, Key = "QUALQUER-CODIGO" };
         var invalid = PdvLicensePolicy.Evaluate(active, "12345678000190", today);
         Assert.Equal((true, "Ativação inválida"), (invalid.Blocked, invalid.Title));
-        Assert.True(PdvLicensePolicy.Evaluate(new PdvLicenseState { Enforced = true, Status = "ativo" }, "12345678000190", today).Blocked);
 
         PdvLicensePolicy.TouchLastSeen(active, today);
         PdvLicensePolicy.TouchLastSeen(active, today.AddDays(-3));

@@ -1,8 +1,5 @@
 using System.Net;
-using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Reflection;
-using System.Text.Json;
 using FenviBex.Components;
 using FenviBex.Data;
 using FenviBex.Models;
@@ -39,10 +36,7 @@ public sealed class MainHost : Renderer
     public static async Task<MainHost> StartAsync()
     {
         var tables = await TablesDatabase.SettingsAsync();
-        TcpListener[] probes = [new(IPAddress.Loopback, 0), new(IPAddress.Loopback, 0)];
-        foreach (var probe in probes) probe.Start();
-        var ports = probes.Select(probe => ((IPEndPoint)probe.LocalEndpoint).Port).ToArray();
-        foreach (var probe in probes) probe.Stop();
+        int[] ports = [StandInServers.FreePort(), StandInServers.FreePort()];
         // The back office is out of reach: nothing listens on its address.
         var settings = new TerminalSettings { TerminalId = Terminal, TerminalNumber = "1", Verified = true, ApiUrl = $"http://127.0.0.1:{ports[0]}/api" };
         settings.Fiscal.SaleDocumentType = "nao_fiscal";
@@ -124,15 +118,6 @@ public class MainTests
 {
     private static readonly Lazy<Task<MainHost>> Started = new(MainHost.StartAsync);
 
-    private static async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(HttpClient http, HttpMethod method, string path,
-        object? body, params (string Name, string Value)[] headers)
-    {
-        var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
-        foreach (var (name, value) in headers) request.Headers.TryAddWithoutValidation(name, value);
-        using var response = await http.SendAsync(request);
-        return (response.StatusCode, await response.Content.ReadFromJsonAsync<JsonElement>());
-    }
-
     [Fact]
     public async Task WaiterWorksATableThroughTheAppServerWithMainAsItsBackend()
     {
@@ -144,36 +129,36 @@ public class MainTests
         for (var i = 0; i < 100 && server?.Running != true; i++, await Task.Delay(100)) server = main.Get<TableAppServer?>("TabletServer");
         Assert.True(server?.Running == true, main.Get<string>("TabletServerMessage"));
         using var http = new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{main.Settings.Tables.TabletAppPort}") };
-        var paired = (await SendAsync(http, HttpMethod.Post, "/api/v1/pair", new { code = server!.StartPairing(), deviceName = "Celular", deviceKind = "comanda" })).Body;
+        var paired = (await TablesTests.SendAsync(http, HttpMethod.Post, "/api/v1/pair", new { code = server!.StartPairing(), deviceName = "Celular", deviceKind = "comanda" })).Body;
         var device = new[] { ("X-Device-Id", paired.GetProperty("deviceId").GetString()!), ("Authorization", "Bearer " + paired.GetProperty("token").GetString()) };
 
-        var login = await SendAsync(http, HttpMethod.Post, "/api/v1/waiter/login", new { seller = "Ana", password = "1234" }, device);
-        Assert.Equal(HttpStatusCode.Forbidden, (await SendAsync(http, HttpMethod.Post, "/api/v1/waiter/login", new { seller = "Ana", password = "9999" }, device)).Status);
+        var login = await TablesTests.SendAsync(http, HttpMethod.Post, "/api/v1/waiter/login", new { seller = "Ana", password = "1234" }, device);
+        Assert.Equal(HttpStatusCode.Forbidden, (await TablesTests.SendAsync(http, HttpMethod.Post, "/api/v1/waiter/login", new { seller = "Ana", password = "9999" }, device)).Status);
         var waiter = device.Append(("X-Waiter-Session", login.Body.GetProperty("session").GetString()!)).ToArray();
-        var tables = (await SendAsync(http, HttpMethod.Get, "/api/v1/waiter/tables", null, waiter)).Body;
+        var tables = (await TablesTests.SendAsync(http, HttpMethod.Get, "/api/v1/waiter/tables", null, waiter)).Body;
         Assert.True(tables.GetProperty("cashOpen").GetBoolean());
         Assert.Contains(tables.GetProperty("tables").EnumerateArray(), t => t.GetProperty("number").GetInt32() == 81 && t.GetProperty("status").GetString() == "free");
 
         var launch = new { launchId = Guid.NewGuid().ToString(), items = new[] { new { productId = 40, quantity = 2m, notes = "gelado" } } };
-        var bill = await SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/items", launch, waiter);
+        var bill = await TablesTests.SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/items", launch, waiter);
         Assert.True(bill.Status == HttpStatusCode.OK, bill.Body.ToString());
         Assert.Equal(12m, bill.Body.GetProperty("subtotal").GetDecimal());
-        Assert.Equal(12m, (await SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/items", launch, waiter)).Body.GetProperty("subtotal").GetDecimal());
+        Assert.Equal(12m, (await TablesTests.SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/items", launch, waiter)).Body.GetProperty("subtotal").GetDecimal());
         var printed = Directory.GetFiles(MainHost.Printer).Length;
-        var prebill = await SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/prebill", new { }, waiter);
+        var prebill = await TablesTests.SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/prebill", new { }, waiter);
         Assert.True(prebill.Status == HttpStatusCode.OK, prebill.Body.ToString());
         Assert.True(Directory.GetFiles(MainHost.Printer).Length > printed);
-        Assert.Equal(HttpStatusCode.Conflict, (await SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/items", launch with { launchId = Guid.NewGuid().ToString() }, waiter)).Status);
+        Assert.Equal(HttpStatusCode.Conflict, (await TablesTests.SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/items", launch with { launchId = Guid.NewGuid().ToString() }, waiter)).Status);
 
         var wrongTotal = new { closeId = Guid.NewGuid().ToString(), serviceCharge = true, expectedTotal = 12m, print = false, payments = new[] { new { methodId = "1", amount = 20m } } };
-        Assert.Equal(HttpStatusCode.Conflict, (await SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/close", wrongTotal, waiter)).Status);
-        var close = await SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/close", wrongTotal with { expectedTotal = 13.2m }, waiter);
+        Assert.Equal(HttpStatusCode.Conflict, (await TablesTests.SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/close", wrongTotal, waiter)).Status);
+        var close = await TablesTests.SendAsync(http, HttpMethod.Post, "/api/v1/waiter/tables/81/close", wrongTotal with { expectedTotal = 13.2m }, waiter);
 
         Assert.True(close.Status == HttpStatusCode.OK, close.Body.ToString());
         Assert.Equal(6.8m, close.Body.GetProperty("change").GetDecimal());
         var sale = Assert.Single(await main.Store.ReadSalesAsync(), s => s.Origin == "table" && s.Total == 13.2m);
         Assert.Equal(("Ana", 1.2m, 2m), (sale.SellerName, sale.ServiceChargeAmount, Assert.Single(sale.Items).Quantity));
-        var after = (await SendAsync(http, HttpMethod.Get, "/api/v1/waiter/tables", null, waiter)).Body;
+        var after = (await TablesTests.SendAsync(http, HttpMethod.Get, "/api/v1/waiter/tables", null, waiter)).Body;
         Assert.Contains(after.GetProperty("tables").EnumerateArray(), t => t.GetProperty("number").GetInt32() == 81 && t.GetProperty("status").GetString() == "free");
     }
 

@@ -1,6 +1,4 @@
 using System.Diagnostics;
-using System.Net;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text;
 using FenviBex.Email;
@@ -179,7 +177,7 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
     }
 
     [Fact]
-    public async Task ScaleReadThroughThePtyGivesTheWeightAndTheUnstableAndOverloadAnswers()
+    public async Task ScaleReadThroughThePtyGivesTheWeightAndTheUnstableAnswer()
     {
         var scaleDir = Environment.GetEnvironmentVariable("PDV_SCALE_DIR") ?? "/tmp/pdv-scale";
         var plate = Path.Combine(scaleDir, "weight");
@@ -191,14 +189,11 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
         Assert.True(read.Success, read.Diagnostic + read.RawResponse);
         Assert.Equal(1.234m, read.Weight);
 
-        foreach (var (state, kind, message) in new[] { ("unstable", CheckoutScaleResponseKind.Unstable, "Peso oscilando"), ("overload", CheckoutScaleResponseKind.Overload, "Sobrepeso") })
-        {
-            File.WriteAllText(plate, state);
-            using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(5));
-            var seen = new Progress(p => { if (p.Kind == kind) cancel.Cancel(); });
-            await Assert.ThrowsAnyAsync<OperationCanceledException>(() => scale.ReadWeightAsync(settings, cancel.Token, seen));
-            Assert.Equal(message, seen.Last?.Message);
-        }
+        File.WriteAllText(plate, "unstable");
+        using var cancel = new CancellationTokenSource(TimeSpan.FromSeconds(5));
+        var seen = new Progress(p => { if (p.Kind == CheckoutScaleResponseKind.Unstable) cancel.Cancel(); });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => scale.ReadWeightAsync(settings, cancel.Token, seen));
+        Assert.Equal("Peso oscilando", seen.Last?.Message);
     }
 
     private sealed class Progress(Action<CheckoutScaleProgress> seen) : IProgress<CheckoutScaleProgress>

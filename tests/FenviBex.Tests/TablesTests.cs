@@ -1,6 +1,5 @@
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Text.Json;
 using FenviBex.Data;
 using FenviBex.Hardware;
@@ -215,10 +214,7 @@ public class TablesTests
     private static async Task<(TableAppServer Server, HttpClient Http)> StartServerAsync(IWaiterBackend? waiter = null)
     {
         var settings = await TablesDatabase.SettingsAsync();
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        settings.TabletAppPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        settings.TabletAppPort = StandInServers.FreePort();
         var products = new[] { new Product { Id = 40, Name = "Refrigerante", Price = 6m, Department = "Bebidas" } };
         var server = new TableAppServer(() => settings, () => TableAppCatalog.Build(products, new Dictionary<string, LocalDepartment>()),
             () => "Loja Teste", _ => "", _ => "", waiter);
@@ -226,7 +222,7 @@ public class TablesTests
         return (server, new HttpClient { BaseAddress = new Uri($"http://127.0.0.1:{settings.TabletAppPort}") });
     }
 
-    private static async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(HttpClient http, HttpMethod method, string path,
+    internal static async Task<(HttpStatusCode Status, JsonElement Body)> SendAsync(HttpClient http, HttpMethod method, string path,
         object? body = null, params (string Name, string Value)[] headers)
     {
         var request = new HttpRequestMessage(method, path) { Content = body is null ? null : JsonContent.Create(body) };
@@ -261,7 +257,7 @@ public class TablesTests
         Assert.Equal((20m, 2m, 22m), (bill.GetProperty("subtotal").GetDecimal(), bill.GetProperty("serviceCharge").GetDecimal(), bill.GetProperty("total").GetDecimal()));
     }
 
-    /// <summary>The PDV's own backend is Main (issue 8), not in the build yet: this one answers only what the test asks.</summary>
+    /// <summary>In the program Main is the backend (MainTests): this one answers only what the test asks.</summary>
     private sealed class WaiterBackend : IWaiterBackend
     {
         public WaiterCatalogSnapshot Catalog => WaiterCatalogSnapshot.Empty;
