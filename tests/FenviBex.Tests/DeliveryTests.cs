@@ -61,6 +61,20 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         return (ifood, merchant);
     }
 
+    /// <summary>Registers a new shop on the 99Food stand-in and points a new service of the store at it.</summary>
+    private async Task<(NinetyNineService Service, string ShopId)> ConnectNinetyNineAsync(DeliveryStore store)
+    {
+        var shopId = "loja-" + Guid.NewGuid().ToString("N")[..8];
+        var shop = await servers.PostAsync("/99food/developer/shops", new { appId = "pdv", shopId });
+        var ninetyNine = new NinetyNineService(store);
+        ninetyNine.Configure(new TerminalSettings
+        {
+            DeliveryTabEnabled = true, NinetyNineEnabled = true, NinetyNineAppId = "pdv", NinetyNineShopId = shopId,
+            NinetyNineSecret = shop.GetProperty("secret").GetString()!
+        });
+        return (ninetyNine, shopId);
+    }
+
     [Fact]
     public async Task IfoodOrderPlacedByACustomerIsPolledStoredConfirmedDispatchedAndCancelled()
     {
@@ -161,14 +175,8 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
     [Fact]
     public async Task NinetyNineMenuIsUploadedWithItsPhotoAndCheckedUntilTheTaskEnds()
     {
-        var shopId = "loja-" + Guid.NewGuid().ToString("N")[..8];
-        var shop = await servers.PostAsync("/99food/developer/shops", new { appId = "pdv", shopId });
-        using var ninetyNine = new NinetyNineService(NewStore());
-        ninetyNine.Configure(new TerminalSettings
-        {
-            DeliveryTabEnabled = true, NinetyNineEnabled = true, NinetyNineAppId = "pdv", NinetyNineShopId = shopId,
-            NinetyNineSecret = shop.GetProperty("secret").GetString()!
-        });
+        var (ninetyNine, shopId) = await ConnectNinetyNineAsync(NewStore());
+        using var _ = ninetyNine;
         var photo = Path.Combine(TestEnvironment.Root, "pastel.png");
         await File.WriteAllBytesAsync(photo, [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
 
@@ -201,15 +209,9 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
     [Fact]
     public async Task NinetyNineOrderIsPolledStoredDeliveredWithTheCustomersCodeAndItsCancellationAccepted()
     {
-        var shopId = "loja-" + Guid.NewGuid().ToString("N")[..8];
-        var shop = await servers.PostAsync("/99food/developer/shops", new { appId = "pdv", shopId });
         var store = NewStore();
-        using var ninetyNine = new NinetyNineService(store);
-        ninetyNine.Configure(new TerminalSettings
-        {
-            DeliveryTabEnabled = true, NinetyNineEnabled = true, NinetyNineAppId = "pdv", NinetyNineShopId = shopId,
-            NinetyNineSecret = shop.GetProperty("secret").GetString()!
-        });
+        var (ninetyNine, shopId) = await ConnectNinetyNineAsync(store);
+        using var _ = ninetyNine;
 
         var placed = await servers.PostAsync("/99food/customer/orders", new
         {

@@ -55,20 +55,7 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
     }
 
     [Fact]
-    public async Task LoginWithAPinOpensTheCashPanelAndEscClosesTheTopWindow()
-    {
-        var main = await LogInAsync(Terminal("janela-login"));
-        OpenCash(main);
-
-        await main.Instance.HandleEscapeFromJs();
-        Assert.Empty(main.FindComponents<ReceiptPreviewDialog>());
-        Assert.NotEmpty(main.FindComponents<CashOperationsPanel>());
-        await main.Instance.HandleEscapeFromJs();
-        Assert.Empty(main.FindComponents<CashOperationsPanel>());
-    }
-
-    [Fact]
-    public async Task AProductFoundByCodeIsSoldAndTheSaleIsSaved()
+    public async Task AfterLoginAndOpeningTheCashEscClosesTheTopWindowAndAProductFoundByCodeIsSold()
     {
         var terminal = Terminal("janela-venda");
         var store = new PdvStore(settings.ProfilePath(terminal));
@@ -77,7 +64,10 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
         // The back office hands down other terminals' sales too: this sale is the one of this cash session.
         var session = (await store.ReadOpenCashSessionAsync((await settings.LoadAsync()).TerminalId))!;
         await main.Instance.HandleEscapeFromJs();
+        Assert.Empty(main.FindComponents<ReceiptPreviewDialog>());
+        Assert.NotEmpty(main.FindComponents<CashOperationsPanel>());
         await main.Instance.HandleEscapeFromJs();
+        Assert.Empty(main.FindComponents<CashOperationsPanel>());
 
         main.Find(".pdv-search").Input("7890000000021");
         main.Find(".pdv-search").KeyDown("Enter");
