@@ -1,7 +1,5 @@
-using System.Diagnostics;
 using System.Net;
 using System.Net.Http.Json;
-using System.Net.Sockets;
 using System.Runtime.CompilerServices;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -61,6 +59,20 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
         var merchant = Assert.Single(await ifood.CompleteLinkAsync(portal.GetProperty("authorizationCode").GetString()!));
         Assert.True(ifood.Connected);
         return (ifood, merchant);
+    }
+
+    /// <summary>Registers a new shop on the 99Food stand-in and points a new service of the store at it.</summary>
+    private async Task<(NinetyNineService Service, string ShopId)> ConnectNinetyNineAsync(DeliveryStore store)
+    {
+        var shopId = "loja-" + Guid.NewGuid().ToString("N")[..8];
+        var shop = await servers.PostAsync("/99food/developer/shops", new { appId = "pdv", shopId });
+        var ninetyNine = new NinetyNineService(store);
+        ninetyNine.Configure(new TerminalSettings
+        {
+            DeliveryTabEnabled = true, NinetyNineEnabled = true, NinetyNineAppId = "pdv", NinetyNineShopId = shopId,
+            NinetyNineSecret = shop.GetProperty("secret").GetString()!
+        });
+        return (ninetyNine, shopId);
     }
 
     [Fact]
@@ -163,14 +175,8 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
     [Fact]
     public async Task NinetyNineMenuIsUploadedWithItsPhotoAndCheckedUntilTheTaskEnds()
     {
-        var shopId = "loja-" + Guid.NewGuid().ToString("N")[..8];
-        var shop = await servers.PostAsync("/99food/developer/shops", new { appId = "pdv", shopId });
-        using var ninetyNine = new NinetyNineService(NewStore());
-        ninetyNine.Configure(new TerminalSettings
-        {
-            DeliveryTabEnabled = true, NinetyNineEnabled = true, NinetyNineAppId = "pdv", NinetyNineShopId = shopId,
-            NinetyNineSecret = shop.GetProperty("secret").GetString()!
-        });
+        var (ninetyNine, shopId) = await ConnectNinetyNineAsync(NewStore());
+        using var _ = ninetyNine;
         var photo = Path.Combine(TestEnvironment.Root, "pastel.png");
         await File.WriteAllBytesAsync(photo, [0x89, 0x50, 0x4E, 0x47, 1, 2, 3]);
 
@@ -203,15 +209,9 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
     [Fact]
     public async Task NinetyNineOrderIsPolledStoredDeliveredWithTheCustomersCodeAndItsCancellationAccepted()
     {
-        var shopId = "loja-" + Guid.NewGuid().ToString("N")[..8];
-        var shop = await servers.PostAsync("/99food/developer/shops", new { appId = "pdv", shopId });
         var store = NewStore();
-        using var ninetyNine = new NinetyNineService(store);
-        ninetyNine.Configure(new TerminalSettings
-        {
-            DeliveryTabEnabled = true, NinetyNineEnabled = true, NinetyNineAppId = "pdv", NinetyNineShopId = shopId,
-            NinetyNineSecret = shop.GetProperty("secret").GetString()!
-        });
+        var (ninetyNine, shopId) = await ConnectNinetyNineAsync(store);
+        using var _ = ninetyNine;
 
         var placed = await servers.PostAsync("/99food/customer/orders", new
         {
