@@ -13,10 +13,6 @@ public interface IDispatcherTimer
 {
     TimeSpan Interval { get; set; }
 
-    bool IsRepeating { get; set; }
-
-    bool IsRunning { get; }
-
     event EventHandler? Tick;
 
     void Start();
@@ -38,20 +34,12 @@ internal sealed class Dispatcher : IDispatcher
 
         public TimeSpan Interval { get; set; }
 
-        public bool IsRepeating { get; set; } = true;
-
-        public bool IsRunning => _timer is not null;
-
         public event EventHandler? Tick;
 
         public void Start()
         {
             Stop();
-            _timer = new Timer(_ =>
-            {
-                if (!IsRepeating) Stop();
-                Tick?.Invoke(this, EventArgs.Empty);
-            }, null, Interval, IsRepeating ? Interval : Timeout.InfiniteTimeSpan);
+            _timer = new Timer(_ => Tick?.Invoke(this, EventArgs.Empty), null, Interval, Interval);
         }
 
         public void Stop()

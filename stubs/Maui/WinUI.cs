@@ -64,26 +64,19 @@ namespace Microsoft.UI.Xaml.Controls
 
 namespace Microsoft.UI.Windowing
 {
-    public enum AppWindowPresenterKind { Default, CompactOverlay, FullScreen, Overlapped }
-
-    public enum OverlappedPresenterState { Maximized, Minimized, Restored }
+    public enum AppWindowPresenterKind { FullScreen, Overlapped }
 
     public class AppWindowPresenter
     {
-        internal AppWindowPresenter(AppWindowPresenterKind kind) => Kind = kind;
-
-        public AppWindowPresenterKind Kind { get; }
+        internal AppWindowPresenter() { }
     }
 
+    /// <summary>The browser showing the page is the window: maximizing or minimizing it changes nothing here.</summary>
     public sealed class OverlappedPresenter : AppWindowPresenter
     {
-        internal OverlappedPresenter() : base(AppWindowPresenterKind.Overlapped) { }
+        public void Maximize() { }
 
-        public OverlappedPresenterState State { get; private set; } = OverlappedPresenterState.Restored;
-
-        public void Maximize() => State = OverlappedPresenterState.Maximized;
-
-        public void Minimize() => State = OverlappedPresenterState.Minimized;
+        public void Minimize() { }
     }
 
     public sealed class AppWindowClosingEventArgs : EventArgs
@@ -99,7 +92,7 @@ namespace Microsoft.UI.Windowing
         public AppWindowPresenter Presenter { get; private set; } = new OverlappedPresenter();
 
         public void SetPresenter(AppWindowPresenterKind kind)
-            => Presenter = kind == AppWindowPresenterKind.Overlapped ? new OverlappedPresenter() : new AppWindowPresenter(kind);
+            => Presenter = kind == AppWindowPresenterKind.Overlapped ? new OverlappedPresenter() : new AppWindowPresenter();
     }
 }
 

@@ -16,9 +16,9 @@ namespace QuestPDF
 
 namespace QuestPDF.Infrastructure
 {
-    public enum LicenseType { Community, Professional, Enterprise }
+    public enum LicenseType { Community }
 
-    public enum Unit { Point, Millimetre, Centimetre, Inch }
+    public enum Unit { Point, Millimetre }
 
     public interface IContainer { }
 
@@ -39,13 +39,7 @@ namespace QuestPDF.Infrastructure
 
     internal static class Units
     {
-        public static double Points(float value, Unit unit) => unit switch
-        {
-            Unit.Millimetre => value * 72 / 25.4,
-            Unit.Centimetre => value * 72 / 2.54,
-            Unit.Inch => value * 72,
-            _ => value
-        };
+        public static double Points(float value, Unit unit) => unit == Unit.Millimetre ? value * 72 / 25.4 : value;
     }
 }
 

@@ -34,9 +34,9 @@ namespace System.IO
 namespace Windows.Graphics.Imaging
 {
     public enum BitmapPixelFormat { Bgra8 }
-    public enum BitmapAlphaMode { Premultiplied, Straight, Ignore }
-    public enum ExifOrientationMode { IgnoreExifOrientation, RespectExifOrientation }
-    public enum ColorManagementMode { DoNotColorManage, ColorManageToSRgb }
+    public enum BitmapAlphaMode { Straight, Ignore }
+    public enum ExifOrientationMode { RespectExifOrientation }
+    public enum ColorManagementMode { DoNotColorManage }
 
     public sealed class BitmapTransform;
 
@@ -77,7 +77,6 @@ namespace Windows.Graphics.Imaging
         internal static SKAlphaType AlphaType(BitmapAlphaMode mode) => mode switch
         {
             BitmapAlphaMode.Straight => SKAlphaType.Unpremul,
-            BitmapAlphaMode.Premultiplied => SKAlphaType.Premul,
             _ => SKAlphaType.Opaque
         };
     }
