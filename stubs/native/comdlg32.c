@@ -40,6 +40,5 @@ EXPORT int GetOpenFileName(OpenFileName *dialog) {
     dialog->nFileOffset = (short)(name ? utf16_length(answer) - utf16_length(name + 1) : 0);
     return 1;
 }
-ALIAS(GetOpenFileNameW, GetOpenFileName)
 
 EXPORT int CommDlgExtendedError(void) { return last_error; }

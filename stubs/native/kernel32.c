@@ -51,4 +51,3 @@ EXPORT int K32GetProcessMemoryInfo(void *process, ProcessMemoryCountersEx2 *coun
     counters->SharedCommitUsage = field(status, "RssShmem:");
     return 1;
 }
-ALIAS(GetProcessMemoryInfo, K32GetProcessMemoryInfo)

@@ -6,7 +6,6 @@
 #include <uchar.h>
 
 #define EXPORT __attribute__((visibility("default")))
-#define ALIAS(name, target) EXPORT __typeof__(target) name __attribute__((alias(#target)));
 
 static inline void to_utf8(const char16_t *text, char *out, size_t size) {
     size_t used = 0;

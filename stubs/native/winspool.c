@@ -83,7 +83,6 @@ EXPORT int OpenPrinter(const char16_t *name, void **handle, void *defaults) {
     *handle = printer;
     return 1;
 }
-ALIAS(OpenPrinterW, OpenPrinter)
 
 EXPORT int ClosePrinter(Printer *printer) {
     if (!printer) { errno = ERROR_INVALID_HANDLE; return 0; }
@@ -101,7 +100,6 @@ EXPORT int StartDocPrinter(Printer *printer, int level, void *info) {
     printer->job = fopen(printer->temp, "wb");
     return printer->job ? job : 0;
 }
-ALIAS(StartDocPrinterW, StartDocPrinter)
 
 EXPORT int StartPagePrinter(Printer *printer) { return printer && printer->job ? 1 : 0; }
 EXPORT int EndPagePrinter(Printer *printer) { return printer && printer->job ? 1 : 0; }
@@ -138,7 +136,6 @@ EXPORT int GetDefaultPrinter(char16_t *buffer, int *length) {
     free(name);
     return fits;
 }
-ALIAS(GetDefaultPrinterW, GetDefaultPrinter)
 
 /* Level 4 only (PRINTER_INFO_4W), the structures first and their names after them. */
 EXPORT int EnumPrinters(int flags, const char16_t *server, int level, uint8_t *buffer, int size, int *needed, int *returned) {
@@ -169,4 +166,3 @@ EXPORT int EnumPrinters(int flags, const char16_t *server, int level, uint8_t *b
     release(names, count);
     return 1;
 }
-ALIAS(EnumPrintersW, EnumPrinters)
