@@ -1,6 +1,6 @@
 // Stand-in for MAUI's application model (Microsoft.Maui.ApplicationModel): the main thread is the thread
-// pool, the launcher opens the address with the system's default program, the clipboard keeps the text in
-// this process.
+// pool, the launcher opens the address with the system's default program, the clipboard takes the text; nothing
+// here reads it back.
 using System.Diagnostics;
 
 namespace Microsoft.Maui.ApplicationModel
@@ -37,8 +37,6 @@ namespace Microsoft.Maui.ApplicationModel.DataTransfer
     public interface IClipboard
     {
         Task SetTextAsync(string? text);
-
-        Task<string?> GetTextAsync();
     }
 
     public static class Clipboard
@@ -47,15 +45,7 @@ namespace Microsoft.Maui.ApplicationModel.DataTransfer
 
         private sealed class ProcessClipboard : IClipboard
         {
-            private string? _text;
-
-            public Task SetTextAsync(string? text)
-            {
-                _text = text;
-                return Task.CompletedTask;
-            }
-
-            public Task<string?> GetTextAsync() => Task.FromResult(_text);
+            public Task SetTextAsync(string? text) => Task.CompletedTask;
         }
     }
 }
