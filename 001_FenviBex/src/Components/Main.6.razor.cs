@@ -14,19 +14,7 @@ public partial class Main
         SearchText = "";
         if (CheckoutScaleReading)
             return;
-        CheckoutScaleReading = true;
-        CheckoutScaleDivergence = null;
-        CheckoutScaleLabelKg = labelKg;
-        long scaleCapture = CheckoutScaleOperation.Begin();
-        CheckoutScaleCancellation?.Dispose();
-        CheckoutScaleCancellation = CancellationTokenSource.CreateLinkedTokenSource(SyncCancellation.Token);
-        var token = CheckoutScaleCancellation.Token;
-        CheckoutScaleOpen = true;
-        CheckoutScaleProductName = product.Name;
-        CheckoutScaleMessage = "Coloque o produto na balança";
-        CheckoutScaleStatusClass = "waiting";
-        CheckoutScaleWeight = null;
-        await InvokeAsync(StateHasChanged);
+        var (scaleCapture, token) = await BeginCheckoutScaleAsync(product, labelKg);
         decimal? measured = null;
         var noCommunication = false;
         try
@@ -113,16 +101,12 @@ public partial class Main
         await InvokeAsync(StateHasChanged);
     }
 
-    // Pesa na balança do checkout o produto vendido por peso: mostra a leitura até
-    // estabilizar e devolve o peso. Falha avisa o caixa; cancelamento não lança nada.
-    private async Task<CheckoutScaleReadResult?> CaptureCheckoutWeightAsync(Product product)
+    // Abre o painel da balança do checkout e começa uma nova leitura.
+    private async Task<(long Capture, CancellationToken Token)> BeginCheckoutScaleAsync(Product product, decimal? labelKg)
     {
-        SearchText = "";
-        if (CheckoutScaleReading)
-            return null;
         CheckoutScaleReading = true;
         CheckoutScaleDivergence = null;
-        CheckoutScaleLabelKg = null;
+        CheckoutScaleLabelKg = labelKg;
         long scaleCapture = CheckoutScaleOperation.Begin();
         CheckoutScaleCancellation?.Dispose();
         CheckoutScaleCancellation = CancellationTokenSource.CreateLinkedTokenSource(SyncCancellation.Token);
@@ -133,6 +117,17 @@ public partial class Main
         CheckoutScaleStatusClass = "waiting";
         CheckoutScaleWeight = null;
         await InvokeAsync(StateHasChanged);
+        return (scaleCapture, token);
+    }
+
+    // Pesa na balança do checkout o produto vendido por peso: mostra a leitura até
+    // estabilizar e devolve o peso. Falha avisa o caixa; cancelamento não lança nada.
+    private async Task<CheckoutScaleReadResult?> CaptureCheckoutWeightAsync(Product product)
+    {
+        SearchText = "";
+        if (CheckoutScaleReading)
+            return null;
+        var (scaleCapture, token) = await BeginCheckoutScaleAsync(product, null);
         CheckoutScaleReadResult? result = null;
         try
         {
