@@ -3,9 +3,7 @@ namespace FenviBex.Platforms.Windows.Tables;
 /// <summary>Instala o servidor MariaDB local das mesas (somente Windows).</summary>
 public interface IMariaDbProvisioner
 {
-    Task<MariaDbProvisioningPlan> InspectAsync(int port, CancellationToken cancellationToken = default);
     Task<MariaDbProvisioningPlan> InstallAsync(int port, CancellationToken cancellationToken = default);
-    Task<MariaDbProvisioningPlan> RepairAsync(int port, CancellationToken cancellationToken = default);
 }
 
 public interface IWindowsServiceInspector
