@@ -18,15 +18,19 @@ public static class AppErrorLog
 {
     private static readonly object Gate = new();
 
-    public static void Write(Exception exception, string context)
+    public static void Write(Exception exception, string context) =>
+        Append("erros.log", $"{LogSanitizer.Message(context)}: {LogSanitizer.ExceptionText(exception)}");
+
+    /// <summary>Acrescenta uma linha datada a um arquivo de logs/; falha de disco não derruba o PDV.</summary>
+    internal static void Append(string file, string text)
     {
         try
         {
             lock (Gate)
             {
                 Directory.CreateDirectory(LocalPaths.Logs);
-                File.AppendAllText(Path.Combine(LocalPaths.Logs, "erros.log"),
-                    $"[{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz}] {LogSanitizer.Message(context)}: {LogSanitizer.ExceptionText(exception)}{Environment.NewLine}");
+                File.AppendAllText(Path.Combine(LocalPaths.Logs, file),
+                    $"[{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz}] {text}{Environment.NewLine}");
             }
         }
         catch (IOException)
