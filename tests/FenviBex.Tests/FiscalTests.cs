@@ -74,9 +74,9 @@ public class FiscalTests(SefazStandIn sefaz) : IClassFixture<SefazStandIn>
         };
     }
 
-    private static SaleSnapshot NewSale(string documentType = "nfce", CustomerData? customer = null) => new()
+    private static SaleSnapshot NewSale(string documentType = "nfce", CustomerData? customer = null, int series = 1, int number = 1) => new()
     {
-        DocumentType = documentType, SaleNumber = 1, Date = DateTime.Now, Customer = customer!,
+        DocumentType = documentType, Series = series, SaleNumber = number, Date = DateTime.Now, Customer = customer!,
         Items = [new SaleSnapshotItem { ProductId = 1, Name = "Café torrado 500g", Quantity = 2, UnitPrice = 12.5m, Total = 25m, Fiscal = Fiscal() }],
         Payments = [new SalePayment(1, "Dinheiro", "01", 30m)], Subtotal = 25m, Total = 25m, CashReceived = 30m, Change = 5m
     };
@@ -131,8 +131,18 @@ public class FiscalTests(SefazStandIn sefaz) : IClassFixture<SefazStandIn>
     {
         var store = NewStore();
         var settings = NewSettings();
+        var sequence = settings.Fiscal.GetDocument("nfce");
+        async Task<FiscalDocument> SellAsync()
+        {
+            var sale = NewSale(series: sequence.Series, number: await store.NextDocumentNumberAsync(sequence));
+            await store.SaveSaleAsync(sale);
+            var emitted = await EmitAsync(store, settings, sale);
+            Assert.Equal(sale.SaleNumber, emitted.Number);
+            return emitted;
+        }
 
-        var document = await EmitAsync(store, settings, NewSale());
+        var document = await SellAsync();
+        Assert.Equal(document.Number + 1, (await SellAsync()).Number);
 
         Assert.Equal("autorizada", document.Status);
         Assert.Equal(15, document.Protocol.Length);

@@ -193,11 +193,15 @@ public sealed partial class PdvStore
         if (await cmd.ExecuteScalarAsync() is string) throw new InvalidOperationException(
             $"Esta venda já possui uma tentativa {(Fiscal.FiscalEmissionMode.IsNormal(emissionMode) ? "normal" : "em contingência")}.");
         var key = DocumentKey(document.Key, document.Series);
+        // A primeira tentativa normal leva o número com que a venda foi gravada, se for da mesma série.
+        cmd.CommandText = "SELECT payload FROM sales WHERE id=$sale";
+        var sale = await cmd.ExecuteScalarAsync() is string payload ? JsonSerializer.Deserialize<SaleSnapshot>(payload, SettingsStore.Json) : null;
         cmd.Parameters.Clear();
         cmd.CommandText = "SELECT value FROM state WHERE key=$key";
         cmd.Parameters.AddWithValue("$key", key);
         var saved = await cmd.ExecuteScalarAsync() as string;
         var number = saved is null ? document.NextNumber : Math.Max(int.Parse(saved), document.NextNumber);
+        if (emissionMode == "normal" && sale is not null && DocumentKey(sale.DocumentType, sale.Series) == key) number = sale.SaleNumber;
         if (saved is null)
         {
             cmd.Parameters.Clear();
@@ -236,7 +240,7 @@ public sealed partial class PdvStore
         await cmd.ExecuteNonQueryAsync();
         cmd.Parameters.Clear();
         cmd.CommandText = "UPDATE state SET value=$next WHERE key=$key";
-        cmd.Parameters.AddWithValue("$next", (number + 1).ToString());
+        cmd.Parameters.AddWithValue("$next", Math.Max(number + 1, saved is null ? 0 : int.Parse(saved)).ToString());
         cmd.Parameters.AddWithValue("$key", key);
         await cmd.ExecuteNonQueryAsync();
         await tx.CommitAsync();
