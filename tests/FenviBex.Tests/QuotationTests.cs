@@ -28,8 +28,7 @@ public class QuotationTests(BackOfficeStandIn backOffice) : IClassFixture<BackOf
         Assert.Equal(first.Id, Assert.Single(found).Id);
         Assert.Equal("REVISION_CONFLICT", (await repository.SaveAsync(first with { Revision = 0 }, Guid.NewGuid().ToString())).Code);
         var open = (await repository.TransitionAsync(first.Id, first.Revision, QuotationStatus.Open, Guid.NewGuid().ToString(), 7, "Ana", "caixa-1")).Value!;
-        var approved = (await repository.TransitionAsync(open.Id, open.Revision, QuotationStatus.Approved, Guid.NewGuid().ToString(), 7, "Ana", "caixa-1")).Value!;
-        var converting = await repository.BeginConversionAsync(approved.Id, approved.Revision, Guid.NewGuid().ToString(), 7, "Ana", "caixa-1", TimeSpan.FromMinutes(30));
+        var converting = await repository.BeginConversionAsync(open.Id, open.Revision, Guid.NewGuid().ToString(), 7, "Ana", "caixa-1", TimeSpan.FromMinutes(30));
         Assert.Equal(QuotationStatus.Converting, converting.Value!.Status);
         var converted = (await repository.CompleteConversionAsync(first.Id, Guid.NewGuid().ToString(), "caixa-1", "venda-1", 33)).Value!;
         Assert.Equal((QuotationStatus.Converted, "venda-1", 33L), (converted.Status, converted.ConvertedSaleId, converted.ConvertedSaleNumber));

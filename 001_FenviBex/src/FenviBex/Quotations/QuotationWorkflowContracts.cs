@@ -8,7 +8,7 @@ public static class QuotationStatePolicy
         (QuotationStatus.Draft or QuotationStatus.Open or QuotationStatus.Sent or QuotationStatus.Approved, QuotationStatus.Cancelled) => true,
         (QuotationStatus.Open, QuotationStatus.Sent or QuotationStatus.Approved or QuotationStatus.Rejected) => true,
         (QuotationStatus.Sent, QuotationStatus.Approved or QuotationStatus.Rejected) => true,
-        (QuotationStatus.Approved, QuotationStatus.Converting) => true,
+        (QuotationStatus.Draft or QuotationStatus.Open or QuotationStatus.Sent or QuotationStatus.Approved, QuotationStatus.Converting) => true,
         (QuotationStatus.Converting, QuotationStatus.Open or QuotationStatus.Sent or QuotationStatus.Approved or QuotationStatus.Converted) => true,
         _ => false
     };
