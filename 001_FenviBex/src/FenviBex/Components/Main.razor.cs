@@ -130,12 +130,6 @@ public partial class Main
             return;
         }
 
-        if (QtyFreshInput)
-        {
-            QtyInput = "";
-            QtyFreshInput = false;
-        }
-
         if (IsDigitKey(e))
         {
             QtyKey(e.Key);

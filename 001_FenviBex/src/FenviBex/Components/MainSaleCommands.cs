@@ -428,10 +428,25 @@ public partial class Main : IWaiterBackend, IDisposable
 
     private void QtyKey(string value)
     {
+        ClearFreshQty();
         AppendDecimalInput(ref QtyInput, value, PendingPriceProduct == null ? 3 : 2);
     }
     private void QtyZero() => QtyKey("0");
-    private void QtyComma() => AppendComma(ref QtyInput);
+    private void QtyComma()
+    {
+        ClearFreshQty();
+        AppendComma(ref QtyInput);
+    }
+
+    // O primeiro dígito ou vírgula substitui o valor sugerido ao abrir o diálogo.
+    private void ClearFreshQty()
+    {
+        if (QtyFreshInput)
+        {
+            QtyInput = "";
+            QtyFreshInput = false;
+        }
+    }
     private void QtyBackspace() => QtyInput = Backspace(QtyInput);
     private void QtyClear() => QtyInput = "";
 
