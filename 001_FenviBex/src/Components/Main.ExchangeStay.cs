@@ -263,9 +263,9 @@ public partial class Main
     {
         if (Store is null || ExchangeBusy) return;
         ExchangeBusy = true;
+        CreditStatement statement;
         try
         {
-            CreditStatement statement;
             try
             {
                 using var client = new PdvSyncClient(Settings);
@@ -280,13 +280,15 @@ public partial class Main
                     FromServer = false
                 };
             }
-            await PrintExchangeTextAsync(ExchangeReceipt.Statement(Settings, statement, DateTimeOffset.Now), "Extrato de crédito");
         }
         catch (InvalidOperationException ex)
         {
             SetExchangeMessage("Não foi possível ler o extrato: " + ex.Message, error: true);
+            return;
         }
         finally { ExchangeBusy = false; }
+        // Imprime já liberado: o aviso da impressora não prende o painel.
+        await PrintExchangeTextAsync(ExchangeReceipt.Statement(Settings, statement, DateTimeOffset.Now), "Extrato de crédito");
     }
 
     private async Task PrintExchangeTextAsync(string text, string title)
