@@ -69,9 +69,21 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
         await main.Instance.HandleEscapeFromJs();
         Assert.Empty(main.FindComponents<CashOperationsPanel>());
 
+        // The quantity from the on-screen keypad: its first digit replaces the preset 1.
+        Button(main, "Qtd 1").Click();
+        main.WaitForAssertion(() => main.FindAll(".pdv-dialog .pdv-keypad button").First(button => button.TextContent == "3").Click());
+        Button(main, "Confirmar").Click();
         main.Find(".pdv-search").Input("7890000000021");
         main.Find(".pdv-search").KeyDown("Enter");
         main.WaitForAssertion(() => Assert.Contains("Café coado 200ml", main.Find("#cartList").TextContent));
+        // The seeded combo, with the first choice of each group.
+        main.Find(".pdv-search").Input("7890000000106");
+        main.Find(".pdv-search").KeyDown("Enter");
+        main.WaitForAssertion(() => Assert.NotEmpty(main.FindAll(".combo-dialog-group")), TimeSpan.FromSeconds(10));
+        for (var group = 0; group < main.FindAll(".combo-dialog-group").Count; group++)
+            main.FindAll(".combo-dialog-group")[group].QuerySelectorAll(".combo-stepper button")[1].Click();
+        main.Find(".combo-dialog button.primary").Click();
+        main.WaitForAssertion(() => Assert.Contains("Pão de queijo", main.Find("#cartList").TextContent));
 
         Button(main, "Pagamento (F8)").Click();
         main.WaitForAssertion(() => main.FindAll(".pdv-dialog button").First(button => button.TextContent.Contains("Dinheiro")).Click(), TimeSpan.FromSeconds(10));
@@ -79,7 +91,7 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
         main.WaitForAssertion(() => Assert.Empty(main.FindAll("#cartList li")), TimeSpan.FromSeconds(10));
 
         var sale = Assert.Single(await store.ReadSalesAsync(), sale => sale.CashSessionId == session.Id);
-        Assert.Equal(5.50m, sale.Total);
-        Assert.Equal("Café coado 200ml", Assert.Single(sale.Items).Name);
+        Assert.Equal([("Café coado 200ml", 3m), ("Café coado 200ml", 1m), ("Pão de queijo", 1m)], sale.Items.Select(item => (item.Name, item.Quantity)));
+        Assert.Equal(23.50m, sale.Total);
     }
 }
