@@ -83,12 +83,6 @@ public partial class Main
             return;
         }
 
-        if (DiscountFreshInput)
-        {
-            DiscountInput = "";
-            DiscountFreshInput = false;
-        }
-
         if (IsDigitKey(e))
         {
             DiscountKey(e.Key);

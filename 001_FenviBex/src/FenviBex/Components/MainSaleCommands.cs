@@ -428,23 +428,23 @@ public partial class Main : IWaiterBackend, IDisposable
 
     private void QtyKey(string value)
     {
-        ClearFreshQty();
+        ClearFreshInput(ref QtyInput, ref QtyFreshInput);
         AppendDecimalInput(ref QtyInput, value, PendingPriceProduct == null ? 3 : 2);
     }
     private void QtyZero() => QtyKey("0");
     private void QtyComma()
     {
-        ClearFreshQty();
+        ClearFreshInput(ref QtyInput, ref QtyFreshInput);
         AppendComma(ref QtyInput);
     }
 
     // O primeiro dígito ou vírgula substitui o valor sugerido ao abrir o diálogo.
-    private void ClearFreshQty()
+    private static void ClearFreshInput(ref string input, ref bool fresh)
     {
-        if (QtyFreshInput)
+        if (fresh)
         {
-            QtyInput = "";
-            QtyFreshInput = false;
+            input = "";
+            fresh = false;
         }
     }
     private void QtyBackspace() => QtyInput = Backspace(QtyInput);
@@ -706,9 +706,17 @@ public partial class Main : IWaiterBackend, IDisposable
 
     private void DiscountModeValue() { DiscountEditMode = "value"; }
     private void DiscountModePercent() { DiscountEditMode = "percent"; }
-    private void DiscountKey(string value) => AppendDecimalInput(ref DiscountInput, value, 2);
+    private void DiscountKey(string value)
+    {
+        ClearFreshInput(ref DiscountInput, ref DiscountFreshInput);
+        AppendDecimalInput(ref DiscountInput, value, 2);
+    }
     private void DiscountZero() => DiscountKey("0");
-    private void DiscountComma() => AppendComma(ref DiscountInput);
+    private void DiscountComma()
+    {
+        ClearFreshInput(ref DiscountInput, ref DiscountFreshInput);
+        AppendComma(ref DiscountInput);
+    }
     private void DiscountBackspace() => DiscountInput = Backspace(DiscountInput);
     private void DiscountClear() => DiscountInput = "";
     private void DiscountQuick(string value) => DiscountInput = value;
