@@ -57,7 +57,8 @@ public static class CnpjLookupClient
         var clean = TerminalSettings.NormalizeDocument(document);
         if (clean.Length != 14)
             throw new InvalidOperationException("Informe um CNPJ válido para consultar.");
-        var address = Environment.GetEnvironmentVariable("PDV_CNPJ_URL") is { Length: > 0 } url ? url : "https://receita.example/cnpj";
+        var address = Environment.GetEnvironmentVariable("PDV_CNPJ_URL") is { Length: > 0 } url ? url
+            : throw new InvalidOperationException("Endereço da consulta de CNPJ não configurado (variável PDV_CNPJ_URL).");
         using var response = await Http.GetAsync(address.TrimEnd('/') + "/" + clean, token);
         if (!response.IsSuccessStatusCode)
             throw new InvalidOperationException(response.StatusCode == System.Net.HttpStatusCode.NotFound

@@ -54,7 +54,7 @@ public sealed class TableProductionPrintOutbox(ITableDatabaseConnectionFactory c
                         payload.Quantity, payload.Unit, payload.ItemName, payload.Notes))
                         .ToList(), first.IssuedAt, paperWidth);
                 await printer.ImprimirConferenciaMesaAsync(ticket, printerName, paperWidth,
-                    logoDataUrl: null, cancellationToken: cancellationToken);
+                    cancellationToken: cancellationToken);
                 foreach (ClaimedJob job in batch)
                 {
                     await CompleteAsync(job.Id, printerName, cancellationToken);
