@@ -294,7 +294,7 @@ public partial class Main
         try
         {
             await Printer.ImprimirConferenciaMesaAsync(
-                text, Settings.Receipt.PrinterName, ReceiptPaperWidth(), Settings.Receipt.LogoDataUrl, SyncCancellation.Token);
+                text, Settings.Receipt.PrinterName, ReceiptPaperWidth(), cancellationToken: SyncCancellation.Token);
             await ShowToast(title + " enviado para a impressora.", durationMs: 1800);
         }
         catch (Exception ex)

@@ -75,7 +75,7 @@ public sealed class SystemPrinterService : IPrinterService
     public Task ImprimirNaoFiscalAsync(string conteudo, CancellationToken cancellationToken = default)
         => ImprimirTextoAsync(conteudo, null, cancellationToken);
 
-    public Task ImprimirConferenciaMesaAsync(string conteudo, string? nomeImpressora, int larguraBobina, string? logoDataUrl = null, CancellationToken cancellationToken = default)
+    public Task ImprimirConferenciaMesaAsync(string conteudo, string? nomeImpressora, int larguraBobina, string? logoDataUrl, CancellationToken cancellationToken = default)
     {
         if (string.IsNullOrWhiteSpace(conteudo))
         {
