@@ -3,29 +3,13 @@ using Microsoft.Extensions.Logging;
 namespace FenviBex;
 
 /// <summary>Grava os avisos e erros do ILogger em &lt;logs&gt;/app.log, já sem dados pessoais.</summary>
-public sealed class AppFileLoggerProvider(string logsDirectory) : ILoggerProvider
+public sealed class AppFileLoggerProvider : ILoggerProvider
 {
-    private readonly object _gate = new();
-
-    public ILogger CreateLogger(string categoryName) => new FileLogger(this, categoryName);
+    public ILogger CreateLogger(string categoryName) => new FileLogger(categoryName);
 
     public void Dispose() { }
 
-    private void Append(string line)
-    {
-        try
-        {
-            lock (_gate)
-            {
-                Directory.CreateDirectory(logsDirectory);
-                File.AppendAllText(Path.Combine(logsDirectory, "app.log"), line + Environment.NewLine);
-            }
-        }
-        catch (IOException) { }
-        catch (UnauthorizedAccessException) { }
-    }
-
-    private sealed class FileLogger(AppFileLoggerProvider provider, string category) : ILogger
+    private sealed class FileLogger(string category) : ILogger
     {
         public IDisposable? BeginScope<TState>(TState state) where TState : notnull => null;
 
@@ -36,7 +20,7 @@ public sealed class AppFileLoggerProvider(string logsDirectory) : ILoggerProvide
             if (!IsEnabled(logLevel))
                 return;
             var text = LogSanitizer.Message(formatter(state, exception)) + (exception is null ? "" : " " + LogSanitizer.ExceptionText(exception));
-            provider.Append($"[{DateTimeOffset.Now:yyyy-MM-dd HH:mm:ss zzz}] {logLevel} {category}: {text}");
+            AppErrorLog.Append("app.log", $"{logLevel} {category}: {text}");
         }
     }
 }

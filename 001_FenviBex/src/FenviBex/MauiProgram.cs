@@ -18,7 +18,7 @@ public static class MauiProgram {
             .UseMauiApp<App>();
 
         builder.Services.AddMauiBlazorWebView();
-        builder.Logging.AddProvider(new AppFileLoggerProvider(LocalPaths.Logs));
+        builder.Logging.AddProvider(new AppFileLoggerProvider());
         builder.Services.AddSingleton<WhatsAppHostBridge>();
         builder.Services.AddSingleton<ZeDeliveryHostBridge>();
         builder.Services.AddSingleton<RetaguardaHostBridge>();
