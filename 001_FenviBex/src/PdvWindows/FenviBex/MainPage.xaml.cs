@@ -126,12 +126,12 @@ namespace FenviBex
                         var sendResult = await core.ExecuteScriptAsync(
                             "(function(){var download=Array.from(document.querySelectorAll('button,[role=\"button\"]')).find(function(el){var s=[el.getAttribute('aria-label')||'',el.getAttribute('title')||'',el.innerText||''].join(' ').toLowerCase();return s.indexOf('baixar aplicativo')>=0||s.indexOf('download')>=0;});if(download&&download.getBoundingClientRect().width>0)return 'dialog';var main=document.querySelector('#main');if(!main)return 'sem-main';var input=main.querySelector('[contenteditable=\"true\"]');if(!input||input.closest('[aria-modal=\"true\"]'))return 'sem-input';input.focus();document.execCommand('insertText',false," + Js(text) + ");return 'ok';})()");
                         if (sendResult != "\"ok\"") continue;
-                        var sent = await AutomationTimings.WaitForTextAsync(async () =>
+                        var sent = await WaitUntilAsync(async () =>
                         {
                             var state = await core.ExecuteScriptAsync(
                                 "(function(){var input=document.querySelector('#main [contenteditable=\"true\"]');var text=input?input.innerText.trim():'';var html=(input?input.innerHTML:'').toLowerCase();return JSON.stringify(!text||html.indexOf('position: absolute')>=0||!!document.querySelector('#main button[aria-label*=\"gravar\"],#main button[aria-label*=\"voice\"],#main [data-icon=\"ptt\"]'));})()");
                             return JsonSerializer.Deserialize<bool>(state);
-                        }, AutomationTimings.SendConfirmTimeoutMs);
+                        }, AutomationTimings.SendConfirmTimeoutMs, 250);
                         if (sent) return "enviado";
                         return "digitado (envio não confirmado)";
                     }
