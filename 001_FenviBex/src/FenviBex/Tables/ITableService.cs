@@ -10,9 +10,4 @@ public interface ITableService
         string terminalId = "", string requestId = "", CancellationToken cancellationToken = default);
 
     Task<TableAttendance?> LoadAsync(long tableId, CancellationToken cancellationToken = default);
-
-    Task<long> SaveTableAsync(long? tableId, string number, string name, long? sectorId, bool isActive,
-        CancellationToken cancellationToken = default);
-
-    Task<long> SaveWaiterAsync(long? waiterId, string name, bool isActive, CancellationToken cancellationToken = default);
 }
