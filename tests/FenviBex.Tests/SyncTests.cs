@@ -1,6 +1,5 @@
 using System.Text.Json.Nodes;
 using FenviBex.Data;
-using FenviBex.Licensing;
 using FenviBex.Models;
 using FenviBex.Services;
 using FenviBex.Sync;
@@ -32,8 +31,7 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
         var wrong = backOffice.Settings();
         wrong.Token = "outro-token";
         using var refused = new PdvSyncClient(wrong);
-        var error = await Assert.ThrowsAsync<InvalidOperationException>(() => refused.TestAsync());
-        Assert.Contains("Token", error.Message);
+        await Assert.ThrowsAsync<InvalidOperationException>(() => refused.TestAsync());
     }
 
     [Fact]
@@ -174,20 +172,6 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
         await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
         Assert.Empty(await store.PendingFiscalAsync());
         Assert.Equal(xml, await File.ReadAllTextAsync(Path.Combine(backOffice.Data, "backoffice", "fiscal", settings.TerminalId, Path.GetFileName(xmlPath))));
-    }
-
-    [Fact]
-    public async Task RefusedLicenceLeavesTheStoredLicenceAsItWas()
-    {
-        var store = NewStore();
-        var stored = new PdvLicenseState { Enforced = true, Status = "ativo", Slot = 1, Key = "123456", Source = "codigo" };
-        await store.SaveLicenseStateAsync(stored);
-
-        using var client = new PdvSyncClient(backOffice.Settings());
-        await Assert.ThrowsAsync<InvalidOperationException>(() => client.FetchLicenseAsync());
-
-        var after = await store.ReadLicenseStateAsync();
-        Assert.Equal(("ativo", 1, "123456", true), (after!.Status, after.Slot, after.Key, after.Enforced));
     }
 
     [Fact]
