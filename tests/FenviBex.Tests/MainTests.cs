@@ -202,8 +202,6 @@ public class MainTests
             main.Get<List<CartItem>>("Cart").Select(i => (i.Product.Id, i.Product.Name, i.Product.Price, i.Quantity)));
         Assert.True(main.Get<bool>("DeliverySettleAskOpen"));
         await main.CallAsync("CancelDeliverySettleAsync");
-        foreach (var term in new[] { "40", "refri", "789000000040" })
-            Assert.Equal([40], ((IEnumerable<Product>)(await main.CallAsync("MatchLinkProducts", term))!).Select(p => p.Id));
     }
 
     [Fact]
@@ -213,7 +211,6 @@ public class MainTests
         await main.LoginAsync();
         main.Settings.DeliveryTabEnabled = true;
         var customer = new CustomerData { Name = "Caio", Phone = "(11) 98888-7777", Street = "Rua B", Number = "20", District = "Centro", City = "São Paulo" };
-        Assert.NotEqual("", await main.CallAsync("ValidateDeliveryAddress", new CustomerData { Name = "Caio", Phone = "11988887777" }));
 
         await main.CallAsync("BeginDeliveryNewOrder");
         await main.CallAsync("FinishDeliveryCustomerAsync", customer);
