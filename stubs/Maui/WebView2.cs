@@ -1,6 +1,6 @@
 // Stand-in for WebView2's core (Microsoft.Web.WebView2.Core) with no browser engine behind it: navigation is
-// recorded, scripts and DevTools calls answer JSON null as a page without the element would, and events
-// fire only when code raises them.
+// recorded, scripts answer JSON null as a page without the element would, DevTools calls an empty result {},
+// and events fire only when code raises them.
 using Windows.Foundation;
 
 namespace Windows.Foundation
