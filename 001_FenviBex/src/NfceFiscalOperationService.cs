@@ -35,7 +35,7 @@ public static class NfceFiscalOperationService
         query.Executar();
         var result = query.Result;
         var protocol = result.ProtNFe?.InfProt;
-        // A cancelled note comes back as 101/151 with its original authorization protocol.
+        // Nota cancelada volta como 101/151 com o protocolo da autorização original.
         var code = FiscalCancellationPolicy.IsAlreadyCancelled(result.CStat) ? result.CStat : protocol?.CStat ?? result.CStat;
         var message = code == result.CStat ? result.XMotivo ?? "Retorno sem descrição." : protocol?.XMotivo ?? "Retorno sem descrição.";
         return new FiscalOperationResult(code, message, protocol?.NProt ?? "", query.RetornoWSString ?? "",

@@ -37,7 +37,7 @@ public static class FiscalCancellationPolicy
     public static bool IsCancellationAuthorized(int code) => code is 135 or 155;
 }
 
-/// <summary>Action <see cref="FiscalCancellationPolicy.Decide"/> gives for a fiscal document's status.</summary>
+/// <summary>Ação que <see cref="FiscalCancellationPolicy.Decide"/> dá para a situação do documento fiscal.</summary>
 public enum FiscalCancellationStep
 {
     CancelAtSefaz,

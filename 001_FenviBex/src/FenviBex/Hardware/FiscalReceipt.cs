@@ -1,6 +1,6 @@
 namespace FenviBex.Hardware;
 
-/// <summary>Text of a fiscal receipt built by <see cref="FiscalReceiptFormatter"/>, kept as the plain string it is.</summary>
+/// <summary>Texto do cupom fiscal montado por <see cref="FiscalReceiptFormatter"/>, guardado como texto simples.</summary>
 public readonly record struct FiscalReceipt(string Text)
 {
     public static implicit operator FiscalReceipt(string text) => new(text);

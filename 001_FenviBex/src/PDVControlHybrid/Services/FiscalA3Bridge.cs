@@ -4,9 +4,8 @@ using Evvinor.Business.DFe.Servicos;
 namespace FenviBex.Sync;
 
 /// <summary>
-/// Keeps the A3 token's PIN for the certificate prepared by <see cref="FiscalConfiguration"/> and hands it to the
-/// token again before each SEFAZ call, so a token whose PIN session expired still signs the TLS handshake.
-/// A1 configurations pass through untouched.
+/// Guarda o PIN do token A3 do certificado preparado por <see cref="FiscalConfiguration"/> e o entrega de novo
+/// ao token antes de cada chamada à SEFAZ, para que a sessão vencida do PIN ainda assine o TLS. O A1 passa direto.
 /// </summary>
 public static class FiscalA3Bridge
 {

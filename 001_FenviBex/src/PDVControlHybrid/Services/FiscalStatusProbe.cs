@@ -8,7 +8,7 @@ namespace FenviBex.Sync;
 
 public sealed record FiscalServiceStatus(bool Available, int Code, string Message, TimeSpan Elapsed);
 
-/// <summary>Asks SEFAZ for the NFC-e or NF-e service status (NFeStatusServico4, 107 = em operação).</summary>
+/// <summary>Consulta na SEFAZ o status do serviço da NFC-e ou da NF-e (NFeStatusServico4, 107 = em operação).</summary>
 public static class FiscalStatusProbe
 {
     public static Task<FiscalServiceStatus> CheckAsync(TerminalSettings settings, string documentType, CancellationToken token) => Task.Run(() =>
@@ -39,7 +39,7 @@ public static class FiscalStatusProbe
 
 public sealed record InternetAvailability(bool Available, string Detail);
 
-/// <summary>Checks, before an emission, that the SEFAZ services' host (PDV_SEFAZ_URL) answers a connection.</summary>
+/// <summary>Antes de emitir, confere se o servidor da SEFAZ (PDV_SEFAZ_URL) aceita conexão.</summary>
 public static class InternetAvailabilityProbe
 {
     public static async Task<InternetAvailability> CheckAsync(CancellationToken token)
