@@ -218,12 +218,14 @@ public class MainTests
         await main.CallAsync("BeginDeliveryNewOrder");
         await main.CallAsync("FinishDeliveryCustomerAsync", customer);
         await main.CallAsync("AddProduct", main.Get<List<Product>>("Products").Single(p => p.Id == 40), 3m, false);
+        await main.CallAsync("AddProduct", main.Get<List<Product>>("Products").Single(p => p.Id == 41), 1m, false);
         await main.CallAsync("OpenPayment");
         Assert.True(main.Get<bool>("DeliveryCloseOpen"));
         await main.CallAsync("ConfirmDeliveryCloseAsync");
 
         var order = Assert.Single(await main.Get<DeliveryStore>("DeliveryStore").ListAsync(), o => o.CustomerName == "Caio");
-        Assert.Equal(("Rua B, 20 - Centro - São Paulo", 18m, DeliveryStatus.Preparing), (order.Address, order.Total, order.Status));
+        Assert.Equal(("Rua B, 20 - Centro - São Paulo", 1m, 19m, DeliveryStatus.Preparing), (order.Address, order.Fee, order.Total, order.Status));
+        Assert.Equal("40", Assert.Single(order.Items).ProductId);
         Assert.Empty(main.Get<List<CartItem>>("Cart"));
         main.Settings.DeliveryTabEnabled = false;
     }

@@ -213,7 +213,9 @@ public partial class Main
             CustomerOpen = true;
             return;
         }
-        order.Items = Cart.Select(item => new DeliveryOrderItem
+        // A taxa de entrega lançada como produto vai para a taxa do pedido, não para os itens.
+        var feeProductId = FindDeliveryFeeProduct()?.Id;
+        order.Items = Cart.Where(item => item.Product.Id != feeProductId).Select(item => new DeliveryOrderItem
         {
             ProductId = item.Product.Id.ToString(CultureInfo.InvariantCulture),
             Name = item.Product.Name,
@@ -225,6 +227,7 @@ public partial class Main
             ComboInstanceId = item.ComboInstanceId,
             ComboProductId = item.ComboProductId,
         }).ToList();
+        order.Fee = Cart.Where(item => item.Product.Id == feeProductId).Sum(item => item.Total);
         order.Discount = DiscountAmount;
         order.Status = DeliveryStatus.Preparing;
         try { await DeliveryStore.SaveAsync(order); }
