@@ -18,7 +18,7 @@ public partial class MainPage : ContentPage {
             "(function(){if(!window.__zeGql||!window.__zeModel)return '';window.__zeGql(" + Js(id) + "," + Js(operation) + "," + Js(query) + "," + variablesJson + ");return '1';})()"));
         if (result != "1") return null;
         string callback = "";
-        await WaitUntilAsync(async () => (callback = Decode(await core.ExecuteScriptAsync("(function(){var v=window.__zeGql.__callback;window.__zeGql.__callback='';return v||'';})()"))).Length > 0, 20000, 300);
+        await WaitUntilAsync(async () => (callback = Decode(await core.ExecuteScriptAsync("(function(){var r=window.__zeGqlRes||{},v=r[" + Js(id) + "];delete r[" + Js(id) + "];return v?JSON.stringify(v):'';})()"))).Length > 0, 20000, 300);
         if (callback.Length == 0)
             return null;
 
