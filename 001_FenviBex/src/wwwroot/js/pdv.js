@@ -3,7 +3,7 @@ window.pdv = (function () {
     var escapeRef = null, authenticated = false;
     var search = null, capture = false, cashClose = false, spaceSearches = false;
     var scan = '', scanTimer = 0;
-    var retaguarda = null;
+    var pane = null;
 
     function editable(el) {
         return !!el && (el.isContentEditable || /^(INPUT|TEXTAREA|SELECT)$/.test(el.tagName));
@@ -54,13 +54,13 @@ window.pdv = (function () {
     }, true);
 
     function report() {
-        if (!retaguarda) return;
-        var r = retaguarda.el.getBoundingClientRect();
-        var visible = document.body.contains(retaguarda.el) && r.width > 0 && r.height > 0;
+        if (!pane) return;
+        var r = pane.el.getBoundingClientRect();
+        var visible = document.body.contains(pane.el) && r.width > 0 && r.height > 0;
         var key = [visible, r.left, r.top, r.width, r.height].join();
-        if (key === retaguarda.last) return;
-        retaguarda.last = key;
-        retaguarda.ref.invokeMethodAsync('ReportBounds', visible, r.left, r.top, r.width, r.height);
+        if (key === pane.last) return;
+        pane.last = key;
+        pane.ref.invokeMethodAsync('ReportBounds', visible, r.left, r.top, r.width, r.height);
     }
 
     return {
@@ -101,18 +101,18 @@ window.pdv = (function () {
                 return audio.play().catch(function () { });
             }
         },
-        retaguarda: {
+        pane: {
             start: function (el, ref) {
-                pdv.retaguarda.stop();
-                retaguarda = { el: el, ref: ref, last: '', timer: setInterval(report, 300) };
+                pdv.pane.stop();
+                pane = { el: el, ref: ref, last: '', timer: setInterval(report, 300) };
                 addEventListener('resize', report);
                 report();
             },
             stop: function () {
-                if (!retaguarda) return;
-                clearInterval(retaguarda.timer);
+                if (!pane) return;
+                clearInterval(pane.timer);
                 removeEventListener('resize', report);
-                retaguarda = null;
+                pane = null;
             }
         }
     };

@@ -4,26 +4,38 @@ using Microsoft.JSInterop;
 
 namespace FenviBex.Components;
 
-public class RetaguardaPane : ComponentBase, IAsyncDisposable
+// Aba cuja área é ocupada pela janela do host (WhatsApp, Zé Delivery, Retaguarda): informa a área à ponte da aba.
+public class HostPane : ComponentBase, IAsyncDisposable
 {
-    [Inject]
-    private RetaguardaHostBridge Bridge { get; set; } = null!;
+    [Parameter]
+    public string Title { get; set; } = "";
+
+    [Parameter]
+    public Action<double, double, double, double> Show { get; set; } = null!;
+
+    [Parameter]
+    public Action Hide { get; set; } = null!;
+
+    [Parameter]
+    public RenderFragment? ChildContent { get; set; }
 
     [Inject]
     private IJSRuntime JS { get; set; } = null!;
 
     private ElementReference HostRef;
-    private DotNetObjectReference<RetaguardaPane>? self;
+    private DotNetObjectReference<HostPane>? self;
     private bool disposed;
 
     protected override void BuildRenderTree(RenderTreeBuilder __builder)
     {
         __builder.OpenElement(0, "section");
         __builder.AddAttribute(1, "class", "pdv-whatsapp-pane");
-        __builder.AddAttribute(2, "aria-label", "Retaguarda Online");
+        __builder.AddAttribute(2, "aria-label", Title);
         __builder.AddElementReferenceCapture(3, __value => HostRef = __value);
-        __builder.AddMarkupContent(4, "<strong>Retaguarda Online</strong>\n  ");
-        __builder.AddMarkupContent(5, "<small>A retaguarda volta quando a janela aberta no PDV for fechada.</small>");
+        __builder.OpenElement(4, "strong");
+        __builder.AddContent(5, Title);
+        __builder.CloseElement();
+        __builder.AddContent(6, ChildContent);
         __builder.CloseElement();
     }
 
@@ -37,11 +49,11 @@ public class RetaguardaPane : ComponentBase, IAsyncDisposable
         try
         {
             self = DotNetObjectReference.Create(this);
-            await JS.InvokeVoidAsync("pdv.retaguarda.start", HostRef, self);
+            await JS.InvokeVoidAsync("pdv.pane.start", HostRef, self);
         }
         catch (Exception ex)
         {
-            AppErrorLog.Write(ex, "Início da aba Retaguarda Online");
+            AppErrorLog.Write(ex, "Início da aba " + Title);
         }
     }
 
@@ -55,11 +67,11 @@ public class RetaguardaPane : ComponentBase, IAsyncDisposable
 
         if (visible)
         {
-            Bridge.Show(x, y, width, height);
+            Show(x, y, width, height);
             return;
         }
 
-        Bridge.Hide();
+        Hide();
     }
 
     public async ValueTask DisposeAsync()
@@ -68,7 +80,7 @@ public class RetaguardaPane : ComponentBase, IAsyncDisposable
 
         try
         {
-            await JS.InvokeVoidAsync("pdv.retaguarda.stop");
+            await JS.InvokeVoidAsync("pdv.pane.stop");
         }
         catch (Exception)
         {
@@ -76,6 +88,6 @@ public class RetaguardaPane : ComponentBase, IAsyncDisposable
         }
 
         self?.Dispose();
-        Bridge.Hide();
+        Hide();
     }
 }
