@@ -68,16 +68,18 @@ public class CoreTests
         var store = new SettingsStore(folder, new MauiSecretVault());
         var settings = new TerminalSettings { ApiUrl = "http://127.0.0.1:5090/api", BranchDocument = "12345678000190", Token = "token-secreto", Csc = "csc-secreto" };
         settings.Tables.Password = "senha-mesas";
+        settings.AutoFood.ImageDatabases.Add(new AutoFoodImageDatabaseSettings { Host = "127.0.0.1", Database = "fotos", Password = "senha-fotos" });
         settings.Receipt.Footer = "Volte sempre";
 
         await store.SaveAsync(settings);
 
         var json = await File.ReadAllTextAsync(Path.Combine(folder, "terminal-settings.json"));
         Assert.DoesNotContain("secreto", json);
-        Assert.DoesNotContain("senha-mesas", json);
+        Assert.DoesNotContain("senha-", json);
         Assert.Contains("\"apiUrl\"", json);
         var loaded = await store.LoadAsync();
-        Assert.Equal(("token-secreto", "csc-secreto", "senha-mesas", "Volte sempre"), (loaded.Token, loaded.Csc, loaded.Tables.Password, loaded.Receipt.Footer));
+        Assert.Equal(("token-secreto", "csc-secreto", "senha-mesas", "senha-fotos", "Volte sempre"),
+            (loaded.Token, loaded.Csc, loaded.Tables.Password, loaded.AutoFood.ImageDatabases[0].Password, loaded.Receipt.Footer));
         Assert.Equal(3, loaded.Fiscal.Documents.Count);
         settings.ApiUrl = "ftp://retaguarda";
         Assert.Throws<InvalidOperationException>(() => store.SaveAsync(settings).GetAwaiter().GetResult());

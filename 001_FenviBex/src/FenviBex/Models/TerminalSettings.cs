@@ -252,7 +252,7 @@ public sealed class AutoFoodImageDatabaseSettings
     public int Port { get; set; }
     public string Database { get; set; } = "";
     public string User { get; set; } = "";
-    public string Password { get; set; } = "";
+    [JsonIgnore] public string Password { get; set; } = "";
 
     [JsonIgnore] public bool IsConfigured => !string.IsNullOrWhiteSpace(Host) && !string.IsNullOrWhiteSpace(Database);
 }

@@ -35,6 +35,9 @@ public sealed class SettingsStore(string root, ISecretVault vault)
             settings.Tables.Password = values?.ElementAtOrDefault(4) ?? "";
             settings.IfoodClientSecret = values?.ElementAtOrDefault(5) ?? "";
             settings.NinetyNineSecret = values?.ElementAtOrDefault(6) ?? "";
+            // Senhas dos bancos de imagens do AutoFood, na ordem dos bancos, depois das demais.
+            for (var i = 0; i < settings.AutoFood.ImageDatabases.Count; i++)
+                settings.AutoFood.ImageDatabases[i].Password = values?.ElementAtOrDefault(7 + i) ?? "";
         }
         settings.Fiscal.EnsureDocumentSequences();
         return settings;
@@ -47,7 +50,7 @@ public sealed class SettingsStore(string root, ISecretVault vault)
         await vault.SetAsync(SecretKey(settings), JsonSerializer.Serialize(new[] {
             settings.Token, settings.CertificatePassword, settings.Csc, settings.Email.Password, settings.Tables.Password,
             settings.IfoodClientSecret, settings.NinetyNineSecret
-        }));
+        }.Concat(settings.AutoFood.ImageDatabases.Select(database => database.Password))));
         var temporary = PathName + ".tmp";
         await File.WriteAllTextAsync(temporary, JsonSerializer.Serialize(settings, Json));
         File.Move(temporary, PathName, overwrite: true);
@@ -63,6 +66,8 @@ public sealed class SettingsStore(string root, ISecretVault vault)
         copy.Tables.Password = settings.Tables.Password;
         copy.IfoodClientSecret = settings.IfoodClientSecret;
         copy.NinetyNineSecret = settings.NinetyNineSecret;
+        for (var i = 0; i < copy.AutoFood.ImageDatabases.Count; i++)
+            copy.AutoFood.ImageDatabases[i].Password = settings.AutoFood.ImageDatabases[i].Password;
         return copy;
     }
 }
