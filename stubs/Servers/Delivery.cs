@@ -6,7 +6,8 @@
 // named with their price); the store side then sees them through polling.
 // A store links itself the way iFood's partner portal does: POST /ifood/portal/authorize
 // {userCode, merchantName} answers the authorization code; 99Food shops are registered with
-// POST /99food/developer/shops {appId, shopId}, which answers the shop's secret.
+// POST /99food/developer/shops {appId, shopId, secret?}, which answers the shop's secret (the app's
+// secret when given, as the back office holds it; else a new one).
 using System.Globalization;
 using System.Security.Cryptography;
 using System.Text.Json;
@@ -400,7 +401,7 @@ public static class Delivery
             var (appId, shopId) = (Str(body, "appId").Trim(), Str(body, "shopId").Trim());
             if (appId.Length == 0 || shopId.Length == 0) return Results.BadRequest(new { message = "appId e shopId são obrigatórios." });
             var shop = state.Shops.FirstOrDefault(s => s.AppId == appId && s.ShopId == shopId);
-            if (shop is null) state.Shops.Add(shop = new NinetyNineShop { AppId = appId, ShopId = shopId, Secret = Token() });
+            if (shop is null) state.Shops.Add(shop = new NinetyNineShop { AppId = appId, ShopId = shopId, Secret = Str(body, "secret") is { Length: > 0 } secret ? secret : Token() });
             return Results.Json(new { appId, shopId, secret = shop.Secret });
         }));
 

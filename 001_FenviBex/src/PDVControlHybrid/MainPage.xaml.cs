@@ -197,8 +197,8 @@ public partial class MainPage
             var id = Guid.NewGuid().ToString("N");
             var variables = JsonSerializer.Serialize(new
             {
-                marketplace = OnlyDigits(number),
-                cancellationReason = new
+                orderNumber = OnlyDigits(number),
+                contactReason = new
                 {
                     category = "REASON_CATEGORY_DELIVERY_PROBLEM",
                     item = "REASON_ITEM_DELIVERY_DOES_NOT_FIND_THE_CUSTOMER",
@@ -212,7 +212,7 @@ public partial class MainPage
             string result = "";
             await WaitUntilAsync(async () =>
             {
-                result = Decode(await core.ExecuteScriptAsync($"(function(){{var o=window.__zeGqlOut&&window.__zeGqlOut[{Js(id)}];return o?JSON.stringify(o):'';}})()"));
+                result = Decode(await core.ExecuteScriptAsync($"(function(){{var r=window.__zeGqlRes||{{}},o=r[{Js(id)}];delete r[{Js(id)}];return o?JSON.stringify(o):'';}})()"));
                 return result.Length > 0;
             }, 8000, 200);
             if (result.Length == 0)
