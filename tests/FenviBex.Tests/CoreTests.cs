@@ -1,4 +1,3 @@
-using System.Text.Json;
 using FenviBex.Data;
 using FenviBex.Licensing;
 using FenviBex.Models;

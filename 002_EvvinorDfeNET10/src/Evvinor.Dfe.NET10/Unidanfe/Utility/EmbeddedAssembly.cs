@@ -1,5 +1,3 @@
-using System.Reflection;
-
 namespace Evvinor.Unidanfe.Utility;
 
 /// <summary>

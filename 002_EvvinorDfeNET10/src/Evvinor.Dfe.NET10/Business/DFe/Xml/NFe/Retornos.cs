@@ -1,5 +1,4 @@
 using System.Xml;
-using Evvinor.Business.DFe.Servicos;
 
 namespace Evvinor.Business.DFe.Xml.NFe;
 
