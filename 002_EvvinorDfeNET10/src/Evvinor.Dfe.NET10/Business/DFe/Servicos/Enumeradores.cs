@@ -16,7 +16,7 @@ public enum UFBrasil
     MS = 50, MT = 51, GO = 52, DF = 53
 }
 
-public enum TipoEmissao { Normal = 1, ContingenciaOffLine = 9 }
+public enum TipoEmissao { Normal = 1 }
 
 public enum ModeloDFe { NFe = 55, NFCe = 65 }
 
@@ -38,19 +38,11 @@ public enum CRT { SimplesNacional = 1, SimplesNacionalExcessoSublimite = 2, Regi
 
 public enum IndicadorIEDestinatario { ContribuinteICMS = 1, ContribuinteIsento = 2, NaoContribuinte = 9 }
 
-public enum OrigemMercadoria
-{
-    Nacional = 0, Estrangeira = 1, EstrangeiraAdquiridaMercadoInterno = 2, NacionalImportacaoAcima40 = 3,
-    NacionalProcessosBasicos = 4, NacionalImportacaoAte40 = 5, EstrangeiraSemSimilar = 6,
-    EstrangeiraMercadoInternoSemSimilar = 7, NacionalImportacaoAcima70 = 8
-}
+public enum OrigemMercadoria { }
 
-public enum ModalidadeBaseCalculoICMS { MargemValorAgregado = 0, Pauta = 1, PrecoTabelado = 2, ValorOperacao = 3 }
+public enum ModalidadeBaseCalculoICMS { }
 
-public enum ModalidadeBaseCalculoICMSST
-{
-    PrecoTabelado = 0, ListaNegativa = 1, ListaPositiva = 2, ListaNeutra = 3, MargemValorAgregado = 4, Pauta = 5, ValorOperacao = 6
-}
+public enum ModalidadeBaseCalculoICMSST { }
 
 public enum ModalidadeFrete { SemOcorrenciaTransporte = 9 }
 
