@@ -51,9 +51,6 @@ public static class Smtp
                 case "EHLO":
                     await writer.WriteAsync("250-127.0.0.1\r\n250-8BITMIME\r\n250-AUTH PLAIN LOGIN\r\n250 SIZE 52428800\r\n");
                     break;
-                case "HELO":
-                    await writer.WriteLineAsync("250 127.0.0.1");
-                    break;
                 case "AUTH":
                     // LOGIN asks for the user and the password; PLAIN may come with the credentials or after "334".
                     var steps = argument.ToUpperInvariant().StartsWith("LOGIN") ? 2 : argument.Contains(' ') ? 0 : 1;
@@ -82,14 +79,6 @@ public static class Smtp
                     var path = Path.Combine(folder, $"{DateTime.UtcNow:yyyyMMdd-HHmmssfff}-{Guid.NewGuid():N}.eml");
                     await File.WriteAllTextAsync(path, $"X-Envelope-From: {from}\r\nX-Envelope-To: {string.Join(", ", to)}\r\n{message}", Encoding.Latin1, token);
                     await writer.WriteLineAsync("250 2.0.0 Mensagem salva em " + path);
-                    break;
-                case "RSET":
-                    from = "";
-                    to.Clear();
-                    await writer.WriteLineAsync("250 2.0.0 OK");
-                    break;
-                case "NOOP":
-                    await writer.WriteLineAsync("250 2.0.0 OK");
                     break;
                 case "QUIT":
                     await writer.WriteLineAsync("221 2.0.0 Até logo");
