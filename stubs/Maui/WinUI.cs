@@ -16,7 +16,6 @@ namespace Microsoft.UI.Xaml
 
         public static Application? Current { get; private set; }
 
-        /// <summary>Creates the application in the callback, launches it and returns when it exits.</summary>
         public static void Start(ApplicationInitializationCallback callback)
         {
             callback(new ApplicationInitializationCallbackParams());
@@ -40,7 +39,6 @@ namespace Microsoft.UI.Xaml
 
 namespace Microsoft.UI.Xaml.Controls
 {
-    /// <summary>The WebView2 control; its CoreWebView2 is created by EnsureCoreWebView2Async.</summary>
     public sealed class WebView2
     {
         private readonly Microsoft.Maui.Controls.WebView? _view;

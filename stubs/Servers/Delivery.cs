@@ -90,8 +90,6 @@ public static class Delivery
                 : Results.NotFound());
     }
 
-    // ------------------------------------------------------------------ iFood
-
     private static void MapIfood(RouteGroupBuilder g)
     {
         g.MapPost("/authentication/v1.0/oauth/userCode", (HttpRequest r) => Locked(() =>
@@ -392,8 +390,6 @@ public static class Delivery
     private static IResult IfoodError(int status, string code, string message, object[]? details = null) =>
         Results.Json(new { error = new { code, message, details = details ?? [] } }, statusCode: status);
 
-    // ----------------------------------------------------------------- 99Food
-
     private static void MapNinetyNine(RouteGroupBuilder g)
     {
         g.MapPost("/developer/shops", (JsonObject body) => Locked(() =>
@@ -633,8 +629,6 @@ public static class Delivery
 
     private static IResult Errno(int errno, string errmsg, JsonObject? data = null) =>
         Results.Json(new JsonObject { ["errno"] = errno, ["errmsg"] = errmsg, ["data"] = data ?? [] });
-
-    // ------------------------------------------------------------------ shared
 
     private sealed record CustomerOption(string Code, string Name, decimal Quantity, decimal UnitPrice);
 

@@ -1,6 +1,5 @@
 namespace AutomationWorker;
 
-/// <summary>Esperas da automação das páginas embutidas.</summary>
 public static class AutomationTimings
 {
     /// <summary>Tempo para o WhatsApp confirmar que a mensagem saiu do compositor.</summary>

@@ -101,7 +101,6 @@ public partial class Main
         await InvokeAsync(StateHasChanged);
     }
 
-    // Abre o painel da balança do checkout e começa uma nova leitura.
     private async Task<(long Capture, CancellationToken Token)> BeginCheckoutScaleAsync(Product product, decimal? labelKg)
     {
         CheckoutScaleReading = true;

@@ -1,6 +1,5 @@
 namespace FenviBex;
 
-/// <summary>Pastas locais do PDV: dados, imagens e logs ficam sob <see cref="Root"/>.</summary>
 public static class LocalPaths
 {
     /// <summary>PDV_DATA_ROOT quando definido; senão a pasta FenviBex nos dados locais do usuário.</summary>

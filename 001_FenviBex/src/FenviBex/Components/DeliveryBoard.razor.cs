@@ -201,7 +201,6 @@ public class DeliveryBoard : ComponentBase, IDisposable
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "delivery-board");
 
-        // Cabeçalho: novo pedido e integrações
         builder.OpenElement(2, "header");
         builder.AddAttribute(3, "class", "delivery-head");
         Text(builder, 4, "h2", "delivery-title", "Delivery");

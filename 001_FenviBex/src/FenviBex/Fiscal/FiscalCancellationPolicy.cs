@@ -37,7 +37,6 @@ public static class FiscalCancellationPolicy
     public static bool IsCancellationAuthorized(int code) => code is 135 or 155;
 }
 
-/// <summary>Ação que <see cref="FiscalCancellationPolicy.Decide"/> dá para a situação do documento fiscal.</summary>
 public enum FiscalCancellationStep
 {
     CancelAtSefaz,

@@ -32,7 +32,6 @@ public static class ShelfLabelFormatter
         return sb.ToString();
     }
 
-    /// <summary>EAN-8 ou EAN-13 com dígito verificador correto.</summary>
     public static bool IsValidEan(string value)
     {
         if (value.Length is not (8 or 13) || !value.All(char.IsAsciiDigit)) return false;

@@ -14,5 +14,4 @@ public sealed class PdvUser
     public bool Can(string permission) => Permissions.Contains(permission, StringComparer.OrdinalIgnoreCase);
 }
 
-/// <summary>Andamento da sincronização mostrado na tela.</summary>
 public sealed record SyncProgress(string Stage, int Done, int Total, string Detail);

@@ -16,7 +16,6 @@ public class UnidanfeConfiguration
     public int Copias { get; set; } = 1;
     /// <summary>Pasta da configuração do UniDANFe; vazia usa Evvinor_EXE ao lado do console.</summary>
     public string PastaConfiguracao { get; set; }
-    /// <summary>Espera o console terminar o documento antes de voltar.</summary>
     public bool WaitProcess { get; set; }
     /// <summary>Largura da bobina da NFC-e em milímetros (58 ou 80).</summary>
     public int? LarguraBobina { get; set; }

@@ -97,7 +97,6 @@ public partial class Main
         await SelectAppTabAsync("products");
     }
 
-    // Produto do catálogo que cobra a taxa de entrega.
     private Product? FindDeliveryFeeProduct() =>
         Products.FirstOrDefault(p => p.Name.Trim().Equals("Taxa de entrega", StringComparison.OrdinalIgnoreCase));
 
@@ -105,7 +104,6 @@ public partial class Main
     private Product? FindLinkedProduct(DeliveryOrderItem item) =>
         int.TryParse(item.ProductId, out var id) ? Products.FirstOrDefault(p => p.Id == id) : null;
 
-    // Vínculo válido: o produto existe no catálogo do PDV e tem preço.
     private bool LinkedPriceValid(DeliveryOrderItem item) => FindLinkedProduct(item) is { Price: > 0 };
 
     // O item entra na venda pelo preço do pedido; sem produto no catálogo, com os dados do próprio item.
@@ -127,7 +125,6 @@ public partial class Main
             item.Options.Select(option => (option.ProductId ?? 0, option.Quantity)).ToList(),
             Products.ToDictionary(p => p.Id), Guid.NewGuid().ToString("N"));
 
-    // Opções do pedido que são complementos do produto vinculado.
     private IReadOnlyList<SelectedComplementSnapshot> MarketplaceComplements(Product product, DeliveryOrderItem item)
     {
         var allowed = product.Complements.Select(link => link.ComplementId).ToHashSet();
@@ -182,7 +179,6 @@ public partial class Main
         await ShowToast("Delivery de " + saved.Name + ": lance os itens e feche o pedido pelo pagamento.");
     }
 
-    // Com um delivery próprio em montagem, o pagamento abre o fechamento do pedido.
     private async Task<bool> TryOpenDeliveryCloseAsync(string? paymentName)
     {
         if (DeliveryDraft is null) return false;
@@ -252,7 +248,6 @@ public partial class Main
         DeliveryCustomerMode = false;
     }
 
-    // Vínculo dos itens de um pedido do Zé com os produtos do PDV.
     private async Task OpenZeLinkAsync(DeliveryOrder order)
     {
         ZeLinkOrder = order;

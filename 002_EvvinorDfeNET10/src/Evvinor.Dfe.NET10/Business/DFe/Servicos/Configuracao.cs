@@ -34,7 +34,6 @@ public class Configuracao
             X509KeyStorageFlags.Exportable | X509KeyStorageFlags.EphemeralKeySet);
     }
 
-    /// <summary>Endereço base dos serviços (PDV_SEFAZ_URL).</summary>
     internal static string EnderecoBase()
     {
         var url = Environment.GetEnvironmentVariable("PDV_SEFAZ_URL");

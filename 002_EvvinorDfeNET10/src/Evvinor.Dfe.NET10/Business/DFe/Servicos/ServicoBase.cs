@@ -15,16 +15,13 @@ public abstract class ServicoBase
     protected ServicoBase(Configuracao configuracao) => Configuracao = configuracao;
 
     public Configuracao Configuracao { get; }
-    /// <summary>XML do pedido.</summary>
     public XmlDocument ConteudoXML { get; protected set; } = new();
     /// <summary>XML do pedido já assinado, nos serviços que exigem assinatura.</summary>
     public XmlDocument? ConteudoXMLAssinado { get; protected set; }
     /// <summary>XML do retorno da SEFAZ (conteúdo de nfeResultMsg).</summary>
     public string? RetornoWSString { get; private set; }
 
-    /// <summary>Nome do serviço no WSDL, ex. NFeAutorizacao4.</summary>
     protected abstract string Servico { get; }
-    /// <summary>Operação do serviço, ex. nfeAutorizacaoLote.</summary>
     protected abstract string Operacao { get; }
     protected virtual ModeloDFe Modelo => ModeloDFe.NFe;
 

@@ -102,7 +102,6 @@ public static class XmlModelo
 
     public static string Data(DateTimeOffset data) => data.ToString("yyyy-MM-dd'T'HH:mm:sszzz", CultureInfo.InvariantCulture);
 
-    /// <summary>Texto do primeiro elemento descendente com o nome local informado.</summary>
     public static string? Ler(XmlNode? no, string nome) =>
         no?.SelectSingleNode($".//*[local-name()='{nome}']")?.InnerText;
 

@@ -83,7 +83,6 @@ public class Autorizacao : ServicoBase
     }
 }
 
-/// <summary>NFeStatusServico4.</summary>
 public class StatusServico : ServicoBase
 {
     public StatusServico(ConsStatServ consulta, Configuracao configuracao) : base(configuracao) => ConteudoXML = XmlModelo.Gerar(consulta);

@@ -51,7 +51,6 @@ public class InfEvento
     public DetEvento DetEvento { get; set; }
 }
 
-/// <summary>Detalhe de um evento (detEvento).</summary>
 public abstract class DetEvento
 {
     public string Versao { get; set; } = "1.00";
