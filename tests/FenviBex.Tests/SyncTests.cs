@@ -20,6 +20,23 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
 {
     private static PdvStore NewStore() => new(Path.Combine(TestEnvironment.Root, "sync-" + Guid.NewGuid().ToString("N")));
 
+    private static Task SyncAsync(PdvSyncClient client, PdvStore store) => client.SynchronizeAsync(store, CancellationToken.None, _ => { });
+
+    /// <summary>Saves a one-item non-fiscal sale paid in full by one method (credit sales fall due on 2027-01-10).</summary>
+    private static async Task<SaleSnapshot> SellAsync(PdvStore store, TerminalSettings settings, CustomerData? customer, string session,
+        SaleSnapshotItem item, SalePayment payment, int? creditMethod = null)
+    {
+        var document = settings.Fiscal.GetDocument("nao_fiscal");
+        var sale = new SaleSnapshot
+        {
+            SaleNumber = await store.NextDocumentNumberAsync(document), Series = document.Series, DocumentType = document.Key,
+            Date = DateTime.Now, Customer = customer!, Subtotal = item.Total, Total = item.Total, CashSessionId = session,
+            CreditDueDate = creditMethod is null ? "" : "2027-01-10", Items = [item], Payments = [payment]
+        };
+        await store.SaveSaleAsync(sale, creditMethod);
+        return sale;
+    }
+
     [Fact]
     public async Task ConnectionCheckBringsTheBranchCompanyAndRefusesAWrongToken()
     {
@@ -64,19 +81,12 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
     {
         var store = NewStore();
         var settings = backOffice.Settings();
-        var document = settings.Fiscal.GetDocument("nao_fiscal");
         var customer = new CustomerData { Type = "cpf", Document = "39053344705", Name = "João Teste" };
-        var sale = new SaleSnapshot
-        {
-            SaleNumber = await store.NextDocumentNumberAsync(document), Series = document.Series, DocumentType = document.Key,
-            Date = DateTime.Now, Customer = customer, Subtotal = 12m, Total = 12m, CashSessionId = "caixa-sync",
-            Items = [new SaleSnapshotItem { ProductId = 6, Name = "Misto quente", Quantity = 1, UnitPrice = 12m, Total = 12m }],
-            Payments = [new SalePayment(1, "Dinheiro", "01", 12m)]
-        };
-        await store.SaveSaleAsync(sale);
+        var sale = await SellAsync(store, settings, customer, "caixa-sync",
+            new SaleSnapshotItem { ProductId = 6, Name = "Misto quente", Quantity = 1, UnitPrice = 12m, Total = 12m }, new SalePayment(1, "Dinheiro", "01", 12m));
 
         using var client = new PdvSyncClient(settings);
-        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        await SyncAsync(client, store);
         Assert.Equal(0, await store.PendingCountAsync());
 
         var found = await client.LookupExchangeAsync(customer.Document);
@@ -97,16 +107,11 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
         Assert.Equal(0m, Assert.Single((await client.LookupExchangeAsync(customer.Document)).Sales[0].Items).AvailableQuantity);
 
         // The credit comes down with the next sync; spending part of it stays spent once the sale is sent.
-        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        await SyncAsync(client, store);
         Assert.Equal(12m, await store.AvailableCustomerCreditAsync(customer.Document, 5));
-        await store.SaveSaleAsync(new SaleSnapshot
-        {
-            SaleNumber = await store.NextDocumentNumberAsync(document), Series = document.Series, DocumentType = document.Key,
-            Date = DateTime.Now, Customer = customer, Subtotal = 5m, Total = 5m, CashSessionId = "caixa-sync",
-            Items = [new SaleSnapshotItem { ProductId = 2, Name = "Café coado 200ml", Quantity = 1, UnitPrice = 5m, Total = 5m }],
-            Payments = [new SalePayment(5, "Crédito da loja", "05", 5m)]
-        });
-        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        await SellAsync(store, settings, customer, "caixa-sync",
+            new SaleSnapshotItem { ProductId = 2, Name = "Café coado 200ml", Quantity = 1, UnitPrice = 5m, Total = 5m }, new SalePayment(5, "Crédito da loja", "05", 5m));
+        await SyncAsync(client, store);
         Assert.Equal(7m, await store.AvailableCustomerCreditAsync(customer.Document, 5));
     }
 
@@ -116,17 +121,10 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
         var store = NewStore();
         var settings = backOffice.Settings();
         using var client = new PdvSyncClient(settings);
-        var document = settings.Fiscal.GetDocument("nao_fiscal");
         var customer = new CustomerData { Type = "cpf", Document = "11144477735", Name = "Carla Fiado" };
-        var sale = new SaleSnapshot
-        {
-            SaleNumber = await store.NextDocumentNumberAsync(document), Series = document.Series, DocumentType = document.Key,
-            Date = DateTime.Now, Customer = customer, Subtotal = 20m, Total = 20m, CashSessionId = "caixa-fiado", CreditDueDate = "2027-01-10",
-            Items = [new SaleSnapshotItem { ProductId = 8, Name = "Bolo de cenoura (fatia)", Quantity = 2.5m, UnitPrice = 8m, Total = 20m }],
-            Payments = [new SalePayment(6, "Fiado", "05", 20m)]
-        };
-        await store.SaveSaleAsync(sale, 6);
-        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        var sale = await SellAsync(store, settings, customer, "caixa-fiado",
+            new SaleSnapshotItem { ProductId = 8, Name = "Bolo de cenoura (fatia)", Quantity = 2.5m, UnitPrice = 8m, Total = 20m }, new SalePayment(6, "Fiado", "05", 20m), 6);
+        await SyncAsync(client, store);
         var title = Assert.Single(await store.ReadCustomerReceivablesAsync(customer));
         Assert.Equal((sale.Id, false, 20m), (title.Reference, title.LocalPending, title.Balance));
 
@@ -136,7 +134,7 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
             MethodId = 1, MethodName = "Dinheiro", FiscalCode = "01", OperatorId = 1, SessionId = "caixa-fiado"
         }, customer);
         Assert.Equal(12m, Assert.Single(await store.ReadCustomerReceivablesAsync(customer)).Balance);
-        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        await SyncAsync(client, store);
         var mirrored = Assert.Single(await store.ReadCustomerReceivablesAsync(customer));
         Assert.Equal((8m, 12m), (mirrored.Paid, mirrored.Balance));
     }
@@ -146,15 +144,8 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
     {
         var store = NewStore();
         var settings = backOffice.Settings();
-        var document = settings.Fiscal.GetDocument("nao_fiscal");
-        var sale = new SaleSnapshot
-        {
-            SaleNumber = await store.NextDocumentNumberAsync(document), Series = document.Series, DocumentType = document.Key, Date = DateTime.Now,
-            Subtotal = 5.5m, Total = 5.5m, CashSessionId = "caixa-fiscal",
-            Items = [new SaleSnapshotItem { ProductId = 2, Name = "Café coado 200ml", Quantity = 1, UnitPrice = 5.5m, Total = 5.5m }],
-            Payments = [new SalePayment(1, "Dinheiro", "01", 5.5m)]
-        };
-        await store.SaveSaleAsync(sale);
+        var sale = await SellAsync(store, settings, null, "caixa-fiscal",
+            new SaleSnapshotItem { ProductId = 2, Name = "Café coado 200ml", Quantity = 1, UnitPrice = 5.5m, Total = 5.5m }, new SalePayment(1, "Dinheiro", "01", 5.5m));
         var fiscal = await store.ReserveFiscalDocumentAsync(sale.Id, settings.Fiscal.GetDocument("nfce"), "normal");
         var xmlPath = Path.Combine(TestEnvironment.Root, "xml-" + fiscal.Id + ".xml");
         var xml = $"<nfeProc><NFe><infNFe Id=\"NFe{fiscal.Number}\"/></NFe><protNFe/></nfeProc>";
@@ -165,11 +156,11 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
         await File.WriteAllTextAsync(xmlPath, xml.Replace("<protNFe/>", ""));
 
         using var client = new PdvSyncClient(settings);
-        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        await SyncAsync(client, store);
         Assert.Single(await store.PendingFiscalAsync());
 
         await File.WriteAllTextAsync(xmlPath, xml);
-        await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+        await SyncAsync(client, store);
         Assert.Empty(await store.PendingFiscalAsync());
         Assert.Equal(xml, await File.ReadAllTextAsync(Path.Combine(backOffice.Data, "backoffice", "fiscal", settings.TerminalId, Path.GetFileName(xmlPath))));
     }
@@ -183,7 +174,7 @@ public class SyncTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeS
         await using var realtime = new PdvRealtimeClient(settings, async () =>
         {
             using var client = new PdvSyncClient(settings);
-            await client.SynchronizeAsync(store, CancellationToken.None, _ => { }, false);
+            await SyncAsync(client, store);
             synced.TrySetResult();
         }, CancellationToken.None);
         await realtime.StartAsync();
