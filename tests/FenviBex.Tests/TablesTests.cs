@@ -60,6 +60,9 @@ public class TablesTests
         return (factory, repository, new TableService(repository, 10m));
     }
 
+    private static Task<TableOperationResult> AddAsync(MariaDbTableRepository repository, string attendanceId, params NewTableItem[] items) =>
+        new TableItemService(repository).AddItemsAsync(attendanceId, items, Guid.NewGuid().ToString(), Actor);
+
     private static async Task<TableAttendance> OpenAsync(TableService service, string number) =>
         (await service.OpenAsync((await service.ListMapAsync()).Single(t => t.Number == number).TableId, 7, "Ana", null, "caixa-1",
             Guid.NewGuid().ToString())).Attendance!;
@@ -98,10 +101,10 @@ public class TablesTests
         var (factory, repository, service) = await SectorAsync("Varanda", 11, 12);
         var items = new TableItemService(repository);
         var attendance = await OpenAsync(service, "11");
-        await items.AddItemsAsync(attendance.Id, [Item(1, "Pizza", 1, 30m, "cozinha")], Guid.NewGuid().ToString(), Actor);
+        await AddAsync(repository, attendance.Id, Item(1, "Pizza", 1, 30m, "cozinha"));
         var pizza = (await service.LoadAsync(attendance.TableId))!.Items.Single();
         Assert.True((await items.RemoveItemAsync(attendance.Id, pizza.Id, "Cliente desistiu", Guid.NewGuid().ToString(), Actor)).Success);
-        await items.AddItemsAsync(attendance.Id, [Item(3, "Cerveja", 2, 12m, "bar")], Guid.NewGuid().ToString(), Actor);
+        await AddAsync(repository, attendance.Id, Item(3, "Cerveja", 2, 12m, "bar"));
 
         Assert.True((await new TableOperationsService(repository, new PaperPrinter()).CancelAsync(attendance.Id, true, Guid.NewGuid().ToString(), Actor)).Success);
 
@@ -126,7 +129,7 @@ public class TablesTests
         var store = new PdvStore(Path.Combine(TestEnvironment.Root, "perfil"));
         var closing = new TableClosingCoordinator(repository, store);
         var attendance = await OpenAsync(service, "21");
-        await new TableItemService(repository).AddItemsAsync(attendance.Id, [Item(1, "Prato", 2, 25m)], Guid.NewGuid().ToString(), Actor);
+        await AddAsync(repository, attendance.Id, Item(1, "Prato", 2, 25m));
         var closingId = Guid.NewGuid().ToString();
 
         var reservation = await closing.ReserveAsync(attendance.Id, closingId, Actor);
@@ -144,7 +147,7 @@ public class TablesTests
         Assert.True((await repository.ConfirmClosingAsync(closingId, saleId, Actor, default)).Success);
 
         var second = await OpenAsync(service, "22");
-        await new TableItemService(repository).AddItemsAsync(second.Id, [Item(1, "Prato", 1, 25m)], Guid.NewGuid().ToString(), Actor);
+        await AddAsync(repository, second.Id, Item(1, "Prato", 1, 25m));
         await new TableItemService(repository).SetServiceChargeRemovedAsync(second.Id, true, Guid.NewGuid().ToString(), Actor);
         var withoutCharge = Guid.NewGuid().ToString();
         Assert.Equal(25m, (await closing.ReserveAsync(second.Id, withoutCharge, Actor)).Snapshot.Total);
@@ -196,7 +199,7 @@ public class TablesTests
         var printer = new PaperPrinter();
         var operations = new TableOperationsService(repository, printer);
         var attendance = await OpenAsync(service, "51");
-        await new TableItemService(repository).AddItemsAsync(attendance.Id, [Item(1, "Pizza", 2, 30m, "cozinha")], Guid.NewGuid().ToString(), Actor);
+        await AddAsync(repository, attendance.Id, Item(1, "Pizza", 2, 30m, "cozinha"));
         var kitchen = new TableControlSettings { ProductionPrinters = { ["cozinha"] = "Cozinha-1", ["bar"] = "Bar-1" } };
 
         Assert.True(await new TableProductionPrintOutbox(factory, printer, kitchen, "caixa-1").ProcessPendingAsync() >= 1);
@@ -206,7 +209,7 @@ public class TablesTests
         Assert.Contains("2 x Pizza", Assert.Single(printer.Printed, paper => paper.Printer == "Cozinha-1" && paper.Text.Contains("MESA 51")).Text);
         Assert.Equal(TableStatus.InConference, conference.Attendance.Status);
         Assert.Contains("CONFERENCIA DE CONSUMO", printer.Printed[^1].Text);
-        Assert.Equal("INVALID_STATUS", (await new TableItemService(repository).AddItemsAsync(attendance.Id, [Item(2, "Suco", 1, 8m)], Guid.NewGuid().ToString(), Actor)).Code);
+        Assert.Equal("INVALID_STATUS", (await AddAsync(repository, attendance.Id, Item(2, "Suco", 1, 8m))).Code);
         Assert.Equal("PERMISSION_REQUIRED", (await operations.ReopenAsync(attendance.Id, false, "", Guid.NewGuid().ToString(), Actor)).Code);
         Assert.Equal(TableStatus.Occupied, (await operations.ReopenAsync(attendance.Id, true, "Mais pedidos", Guid.NewGuid().ToString(), Actor)).Attendance.Status);
     }
@@ -252,7 +255,7 @@ public class TablesTests
         Assert.Equal(("41", 12m), (pending.TableNumber, pending.Total));
         Assert.Equal(HttpStatusCode.Unauthorized, (await SendAsync(http, HttpMethod.Get, "/api/v1/catalog", null, ("X-Table", "41"))).Status);
         var (_, repository, service) = await SectorAsync("Mezanino", 41, 41);
-        await new TableItemService(repository).AddItemsAsync((await OpenAsync(service, "41")).Id, [Item(40, "Refrigerante", 2, 10m)], Guid.NewGuid().ToString(), Actor);
+        await AddAsync(repository, (await OpenAsync(service, "41")).Id, Item(40, "Refrigerante", 2, 10m));
         var bill = (await SendAsync(http, HttpMethod.Get, "/api/v1/bill", null, device)).Body;
         Assert.Equal((20m, 2m, 22m), (bill.GetProperty("subtotal").GetDecimal(), bill.GetProperty("serviceCharge").GetDecimal(), bill.GetProperty("total").GetDecimal()));
     }
