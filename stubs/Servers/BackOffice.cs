@@ -206,10 +206,8 @@ public static class BackOffice
             case "catalog":
             {
                 var page = Read("products").AsArray().Where(product => Number(product!["id"]) > after)
-                    .OrderBy(product => Number(product!["id"])).Take(50).Select(product => product!.DeepClone()).ToList();
-                if (query["combo"] != "1")
-                    foreach (var product in page) { product["comboGroups"] = new JsonArray(); product["isCombo"] = false; }
-                return Results.Json(new JsonObject { ["ok"] = true, ["products"] = new JsonArray(page.ToArray()) });
+                    .OrderBy(product => Number(product!["id"])).Take(50).Select(product => product!.DeepClone()).ToArray();
+                return Results.Json(new JsonObject { ["ok"] = true, ["products"] = new JsonArray(page) });
             }
             case "customers":
             {
@@ -414,8 +412,7 @@ public static class BackOffice
     // A sale paid (in part) with the store's credit-sale method becomes an open receivable titled by the sale id.
     static void OpenCreditTitle(JsonObject sale)
     {
-        var method = Number(Read("store")["creditSalePaymentId"]);
-        var amount = (sale["payments"]?.AsArray() ?? []).Where(payment => Number(payment!["methodId"]) == method).Sum(payment => Number(payment!["amount"]));
+        var amount = PaidWith(sale, "creditSalePaymentId");
         if (amount <= 0) return;
         var titles = Read("receivables").AsArray();
         titles.Add(new JsonObject
@@ -431,9 +428,15 @@ public static class BackOffice
     // Store credit spent in a sale (the exchange-credit payment method) leaves the customer's balance.
     static void UseCredit(JsonObject sale, int sign, string description)
     {
-        var method = Number(Read("store")["exchangeCreditPaymentId"]);
-        var amount = (sale["payments"]?.AsArray() ?? []).Where(payment => Number(payment!["methodId"]) == method).Sum(payment => Number(payment!["amount"]));
+        var amount = PaidWith(sale, "exchangeCreditPaymentId");
         if (amount > 0) AddCredit(Digits(Text(sale["customer"]?["document"])), sign * amount, description + Text(sale["saleNumber"]), Text(sale["id"]));
+    }
+
+    // What the sale paid with the store's payment method named by that setting.
+    static decimal PaidWith(JsonObject sale, string method)
+    {
+        var id = Number(Read("store")[method]);
+        return (sale["payments"]?.AsArray() ?? []).Where(payment => Number(payment!["methodId"]) == id).Sum(payment => Number(payment!["amount"]));
     }
 
     static void CloseTitle(string reference, string status)
