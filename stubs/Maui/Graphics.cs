@@ -1,7 +1,7 @@
 // Stand-in for MAUI's colours (Microsoft.Maui.Graphics): only the colour the app names.
 namespace Microsoft.Maui.Graphics;
 
-public sealed record Color(float Red, float Green, float Blue, float Alpha = 1);
+public sealed record Color(float Red, float Green, float Blue);
 
 public static class Colors
 {

@@ -284,8 +284,8 @@ namespace QuestPDF.Fluent
         internal TextStyle Style { get; private set; } = TextStyle.Default;
         internal Slot Body { get; } = new();
 
-        public void ContinuousSize(float width, Unit unit = Unit.Point) => Width = Units.Points(width, unit);
-        public void Margin(float value, Unit unit = Unit.Point) => Spacing = Units.Points(value, unit);
+        public void ContinuousSize(float width, Unit unit) => Width = Units.Points(width, unit);
+        public void Margin(float value, Unit unit) => Spacing = Units.Points(value, unit);
         public void PageColor(string color) => Color = color;
         public void DefaultTextStyle(Func<TextStyle, TextStyle> handler) => Style = handler(TextStyle.Default);
         public IContainer Content() => Body;
@@ -294,7 +294,7 @@ namespace QuestPDF.Fluent
     public sealed class ColumnDescriptor
     {
         internal Column Column { get; } = new();
-        public void Spacing(float value, Unit unit = Unit.Point) => Column.Gap = Units.Points(value, unit);
+        public void Spacing(float value) => Column.Gap = value;
         public IContainer Item()
         {
             var slot = new Slot();
@@ -312,8 +312,8 @@ namespace QuestPDF.Fluent
             Row.Items.Add((slot, constant, relative));
             return slot;
         }
-        public IContainer ConstantItem(float size, Unit unit = Unit.Point) => Add(Units.Points(size, unit), 0);
-        public IContainer RelativeItem(float size = 1) => Add(null, size);
+        public IContainer ConstantItem(float size) => Add(size, 0);
+        public IContainer RelativeItem() => Add(null, 1);
         public IContainer AutoItem() => Add(null, 0);
     }
 
@@ -376,17 +376,14 @@ namespace QuestPDF.Fluent
             Slot(container).Put(row.Row);
         }
 
-        public static IContainer PaddingBottom(this IContainer container, float value, Unit unit = Unit.Point)
-            => Slot(container).Put(new Padding(0, 0, 0, Units.Points(value, unit))).Inner;
-        public static IContainer PaddingLeft(this IContainer container, float value, Unit unit = Unit.Point)
-            => Slot(container).Put(new Padding(Units.Points(value, unit), 0, 0, 0)).Inner;
-        public static IContainer PaddingVertical(this IContainer container, float value, Unit unit = Unit.Point)
-            => Slot(container).Put(new Padding(0, Units.Points(value, unit), 0, Units.Points(value, unit))).Inner;
+        public static IContainer PaddingBottom(this IContainer container, float value) => Slot(container).Put(new Padding(0, 0, 0, value)).Inner;
+        public static IContainer PaddingLeft(this IContainer container, float value) => Slot(container).Put(new Padding(value, 0, 0, 0)).Inner;
+        public static IContainer PaddingVertical(this IContainer container, float value) => Slot(container).Put(new Padding(0, value, 0, value)).Inner;
         public static IContainer AlignCenter(this IContainer container) => Slot(container).Put(new Align(0.5)).Inner;
         public static IContainer AlignRight(this IContainer container) => Slot(container).Put(new Align(1)).Inner;
-        public static IContainer MaxHeight(this IContainer container, float value, Unit unit = Unit.Point)
+        public static IContainer MaxHeight(this IContainer container, float value, Unit unit)
             => Slot(container).Put(new Limit(null, Units.Points(value, unit))).Inner;
-        public static IContainer Width(this IContainer container, float value, Unit unit = Unit.Point)
+        public static IContainer Width(this IContainer container, float value, Unit unit)
             => Slot(container).Put(new Limit(Units.Points(value, unit), null)).Inner;
 
         public static TextBlockDescriptor Text(this IContainer container, string? text)
@@ -398,7 +395,6 @@ namespace QuestPDF.Fluent
             return new ImageDescriptor();
         }
 
-        public static LineDescriptor LineHorizontal(this IContainer container, float thickness, Unit unit = Unit.Point)
-            => new(Slot(container).Put(new Line(Units.Points(thickness, unit))));
+        public static LineDescriptor LineHorizontal(this IContainer container, float thickness) => new(Slot(container).Put(new Line(thickness)));
     }
 }

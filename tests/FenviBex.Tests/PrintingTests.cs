@@ -57,10 +57,10 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
         return name;
     }
 
-    private static byte[] WaitForJob(string folder, string pattern = "*.prn")
+    private static byte[] WaitForJob(string folder)
     {
         for (var i = 0; i < 100; i++, Thread.Sleep(200))
-            if (Directory.GetFiles(folder, pattern).SingleOrDefault() is { } job)
+            if (Directory.GetFiles(folder, "*.prn").SingleOrDefault() is { } job)
                 return File.ReadAllBytes(job);
         throw new TimeoutException("Nenhum trabalho de impressão em " + folder);
     }
