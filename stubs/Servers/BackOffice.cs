@@ -371,7 +371,7 @@ public static class BackOffice
                         if (Events("sale").FirstOrDefault(sale => Text(sale["eventId"]) == Text(payload["saleId"]))?["payload"] is JsonObject cancelled)
                         {
                             UseCredit(cancelled, 1, "Cancelamento da compra nº ");
-                            CloseTitle(Text(cancelled["id"]), "cancelada");
+                            UpdateTitle(Text(cancelled["id"]), title => title["status"] = "cancelada");
                         }
                         break;
                 }
@@ -439,25 +439,21 @@ public static class BackOffice
         return (sale["payments"]?.AsArray() ?? []).Where(payment => Number(payment!["methodId"]) == id).Sum(payment => Number(payment!["amount"]));
     }
 
-    static void CloseTitle(string reference, string status)
+    static void UpdateTitle(string reference, Action<JsonNode> change)
     {
         var titles = Read("receivables").AsArray();
         if (titles.FirstOrDefault(item => Text(item!["reference"]) == reference) is not { } title) return;
-        title["status"] = status;
+        change(title);
         title["seq"] = MaxSeq(titles, 0) + 1;
         Write("receivables", titles);
     }
 
-    static void PayTitle(string reference, decimal amount)
+    static void PayTitle(string reference, decimal amount) => UpdateTitle(reference, title =>
     {
-        var titles = Read("receivables").AsArray();
-        if (titles.FirstOrDefault(item => Text(item!["reference"]) == reference) is not { } title) return;
         var paid = Number(title["paid"]) + amount;
         title["paid"] = paid;
         title["status"] = paid >= Number(title["amount"]) ? "pago" : paid > 0 ? "parcial" : "pendente";
-        title["seq"] = MaxSeq(titles, 0) + 1;
-        Write("receivables", titles);
-    }
+    });
 
     // Keeps each processed fiscal XML with its metadata, once the file is whole XML and matches its hash.
     static async Task<IResult> FiscalUploadAsync(HttpRequest request)
