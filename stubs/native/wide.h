@@ -21,7 +21,6 @@ static inline void to_utf8(const char16_t *text, char *out, size_t size) {
     out[used] = 0;
 }
 
-/* Decodes one UTF-8 character at *text and moves past it. */
 static inline uint32_t next_utf8(const unsigned char **text) {
     const unsigned char *s = *text;
     uint32_t c = *s++;

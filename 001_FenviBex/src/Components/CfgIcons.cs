@@ -2,7 +2,6 @@ using Microsoft.AspNetCore.Components;
 
 namespace FenviBex.Components;
 
-/// <summary>Ícones das telas de configuração e diálogos: SVG simples, em linha, pelo nome.</summary>
 public static class CfgIcons
 {
     private static readonly Dictionary<string, string> Paths = new()

@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace FenviBex.Components;
 
-/// <summary>Campo de formulário das configurações: rótulo com ícone, o controle e uma ação opcional.</summary>
 public class PdvField : ComponentBase
 {
     [Parameter] public string Label { get; set; } = "";

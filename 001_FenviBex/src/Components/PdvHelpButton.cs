@@ -4,7 +4,6 @@ using Microsoft.AspNetCore.Components.Web;
 
 namespace FenviBex.Components;
 
-/// <summary>Botão "?" que abre o manual do PDV no tópico da tela.</summary>
 public class PdvHelpButton : ComponentBase
 {
     [Parameter] public string Topic { get; set; } = "";

@@ -44,7 +44,6 @@ public partial class App : Application
             _services.GetService<DeliveryStore>(),
             _services.GetService<RetaguardaHostBridge>(),
             _services.GetService<PdvShortcutBridge>()));
-        // O X da janela só fecha depois da saída confirmada; antes, pede a confirmação ao PDV.
         _mainWindow.HandlerChanged += (_, _) =>
         {
             if (MainAppWindow is { } appWindow)

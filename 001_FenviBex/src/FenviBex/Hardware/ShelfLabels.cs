@@ -54,7 +54,6 @@ public static class ShelfLabelFormatter
     }
 }
 
-/// <summary>Etiqueta desenhada em bitmap (nome, preço, código de barras EAN, data) na largura da bobina.</summary>
 public static class ShelfLabelRenderer
 {
     private static readonly string[] Left = ["0001101", "0011001", "0010011", "0111101", "0100011", "0110001", "0101111", "0111011", "0110111", "0001011"];
@@ -104,7 +103,6 @@ public static class ShelfLabelRenderer
     }
 }
 
-/// <summary>Etiqueta pelo driver da impressora (PrintDocument), no tamanho configurado em milímetros.</summary>
 public static class ShelfLabelSpooler
 {
     public static void Print(string printerName, ShelfLabel label, int widthMm, int heightMm)

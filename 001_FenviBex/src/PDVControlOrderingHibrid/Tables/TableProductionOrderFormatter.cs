@@ -5,7 +5,6 @@ namespace FenviBex.Tables;
 
 public sealed record KitchenTicketLine(decimal Quantity, string? Unit, string ItemName, string? Notes);
 
-/// <summary>Ticket de produção (cozinha, bar...) de um lote de itens da mesma mesa e destino.</summary>
 public static class TableProductionOrderFormatter
 {
     public static string FormatKitchenTicket(bool cancellation, string? table, string? sector, string? operatorName,

@@ -43,7 +43,6 @@ public class Autorizacao : ServicoBase
     }
 
     public RetEnviNFe Result { get; private set; } = null!;
-    /// <summary>nfeProc da nota autorizada (NFe assinada + protNFe).</summary>
     public NfeProc? NfeProcResult { get; private set; }
 
     protected override string Servico => "NFeAutorizacao4";
@@ -95,7 +94,6 @@ public class StatusServico : ServicoBase
         Result = new RetConsStatServ { CStat = XmlModelo.LerInt(retorno, "cStat"), XMotivo = XmlModelo.Ler(retorno, "xMotivo") };
 }
 
-/// <summary>NFeConsultaProtocolo4: situação de uma nota pela chave de acesso.</summary>
 public class ConsultaProtocolo : ServicoBase
 {
     public ConsultaProtocolo(ConsSitNFe consulta, Configuracao configuracao) : base(configuracao) => ConteudoXML = XmlModelo.Gerar(consulta);
@@ -112,7 +110,6 @@ public class ConsultaProtocolo : ServicoBase
     };
 }
 
-/// <summary>NFeRecepcaoEvento4: assina e envia o lote de eventos (cancelamento).</summary>
 public class RecepcaoEvento : ServicoBase
 {
     public RecepcaoEvento(EnvEvento envio, Configuracao configuracao) : base(configuracao)
@@ -140,7 +137,6 @@ public class RecepcaoEvento : ServicoBase
     };
 }
 
-/// <summary>NFeInutilizacao4: assina e envia o pedido de inutilização de uma faixa de números.</summary>
 public class Inutilizacao : ServicoBase
 {
     public Inutilizacao(InutNFe pedido, Configuracao configuracao) : base(configuracao)

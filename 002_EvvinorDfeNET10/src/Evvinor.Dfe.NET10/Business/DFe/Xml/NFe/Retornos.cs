@@ -76,7 +76,6 @@ public class RetEvento
     public RetInf InfEvento { get; set; } = new();
 }
 
-/// <summary>infEvento/infInut de um retorno: situação, motivo e protocolo.</summary>
 public class RetInf
 {
     public int CStat { get; set; }
@@ -96,7 +95,6 @@ public class RetInutNFe
     public RetInf InfInut { get; set; } = new();
 }
 
-/// <summary>NF-e autorizada: a NFe assinada com o protocolo de autorização (nfeProc).</summary>
 public class NfeProc
 {
     public string Versao { get; set; } = "4.00";
