@@ -62,13 +62,13 @@ public class FiscalTests(SefazStandIn sefaz) : IClassFixture<SefazStandIn>
         return settings;
     }
 
-    private static ProductFiscalData Fiscal(string csosn = "102", string cfop = "5102")
+    private static ProductFiscalData Fiscal(string cfop = "5102")
     {
         // IBS/CBS test rates required for the year of emission (2026: 0,1% / 0% / 0,9%; 2027-2028: 0,05% / 0,05%).
         var year2026 = DateTime.Now.Year == 2026;
         return new ProductFiscalData
         {
-            InternalCode = "CAFE01", Ncm = "09012100", Cfop = cfop, Origin = "0", IcmsCsosn = csosn, PisCst = "49", CofinsCst = "49",
+            InternalCode = "CAFE01", Ncm = "09012100", Cfop = cfop, Origin = "0", IcmsCsosn = "102", PisCst = "49", CofinsCst = "49",
             IbsCbsCst = "000", IbsCbsTaxClass = "000001", IbsStateRate = year2026 ? "0.10" : "0.05",
             IbsCityRate = year2026 ? "0" : "0.05", CbsFederalRate = "0.90"
         };
@@ -321,7 +321,7 @@ public class FiscalTests(SefazStandIn sefaz) : IClassFixture<SefazStandIn>
     {
         var settings = NewSettings();
         var wrongCfop = NewSale();
-        wrongCfop.Items[0] = new SaleSnapshotItem { Name = "Refrigerante", Quantity = 1, UnitPrice = 25m, Total = 25m, Fiscal = Fiscal("102", "5405") };
+        wrongCfop.Items[0] = new SaleSnapshotItem { Name = "Refrigerante", Quantity = 1, UnitPrice = 25m, Total = 25m, Fiscal = Fiscal("5405") };
         var error = Assert.Throws<InvalidOperationException>(() => FiscalSaleValidator.ValidateForEmission(wrongCfop, settings, "nfce"));
         Assert.Contains("CFOP 5102", error.Message);
         var unpaid = NewSale();

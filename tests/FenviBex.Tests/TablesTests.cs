@@ -179,17 +179,17 @@ public class TablesTests
     private sealed class PaperPrinter : IPrinterService
     {
         public List<(string Printer, string Text)> Printed { get; } = [];
-        public Task ImprimirConferenciaMesaAsync(string conteudo, string nomeImpressora, int larguraBobina, string? logoDataUrl, CancellationToken cancellationToken = default)
+        public Task ImprimirConferenciaMesaAsync(string conteudo, string nomeImpressora, int larguraBobina, string? logoDataUrl, CancellationToken cancellationToken)
         {
             Printed.Add((nomeImpressora, conteudo));
             return Task.CompletedTask;
         }
-        public Task<IReadOnlyList<PrinterOption>> ListarImpressorasAsync(CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task ImprimirTextoAsync(string conteudo, string? nomeImpressora = null, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task VisualizarFiscalAsync(string xmlPath, int larguraBobina, FiscalPrintFormat format = FiscalPrintFormat.NfceThermal, CancellationToken cancellationToken = default, string? nomeImpressora = null) => throw new NotSupportedException();
-        public Task ImprimirFiscalAsync(string xmlPath, string nomeImpressora, int larguraBobina, FiscalPrintFormat format = FiscalPrintFormat.NfceThermal, FiscalPrintEngine engine = FiscalPrintEngine.EscPos, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task<string> CriarPdfFiscalAsync(string xmlPath, FiscalPrintFormat format, CancellationToken cancellationToken = default) => throw new NotSupportedException();
-        public Task ImprimirNaoFiscalAsync(string conteudo, CancellationToken cancellationToken = default) => throw new NotSupportedException();
+        public Task<IReadOnlyList<PrinterOption>> ListarImpressorasAsync(CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task ImprimirTextoAsync(string conteudo, string? nomeImpressora, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task VisualizarFiscalAsync(string xmlPath, int larguraBobina, FiscalPrintFormat format, CancellationToken cancellationToken, string? nomeImpressora) => throw new NotSupportedException();
+        public Task ImprimirFiscalAsync(string xmlPath, string nomeImpressora, int larguraBobina, FiscalPrintFormat format, FiscalPrintEngine engine, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task<string> CriarPdfFiscalAsync(string xmlPath, FiscalPrintFormat format, CancellationToken cancellationToken) => throw new NotSupportedException();
+        public Task ImprimirNaoFiscalAsync(string conteudo, CancellationToken cancellationToken) => throw new NotSupportedException();
     }
 
     [Fact]
