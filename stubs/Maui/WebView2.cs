@@ -41,8 +41,7 @@ namespace Microsoft.Web.WebView2.Core
 
     public sealed class CoreWebView2
     {
-        private readonly List<string> _documentScripts = new();
-        private readonly Dictionary<string, CoreWebView2DevToolsProtocolEventReceiver> _receivers = new();
+        private int _documentScripts;
 
         public string Source { get; private set; } = "about:blank";
 
@@ -62,19 +61,10 @@ namespace Microsoft.Web.WebView2.Core
 
         public Task<string> ExecuteScriptAsync(string javaScript) => Task.FromResult("null");
 
-        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript)
-        {
-            _documentScripts.Add(javaScript);
-            return Task.FromResult(_documentScripts.Count.ToString());
-        }
+        public Task<string> AddScriptToExecuteOnDocumentCreatedAsync(string javaScript) => Task.FromResult((++_documentScripts).ToString());
 
         public Task<string> CallDevToolsProtocolMethodAsync(string methodName, string parametersAsJson) => Task.FromResult("{}");
 
-        public CoreWebView2DevToolsProtocolEventReceiver GetDevToolsProtocolEventReceiver(string eventName)
-        {
-            if (!_receivers.TryGetValue(eventName, out var receiver))
-                _receivers[eventName] = receiver = new CoreWebView2DevToolsProtocolEventReceiver();
-            return receiver;
-        }
+        public CoreWebView2DevToolsProtocolEventReceiver GetDevToolsProtocolEventReceiver(string eventName) => new();
     }
 }

@@ -14,7 +14,7 @@ using Microsoft.AspNetCore.SignalR;
 public static class BackOffice
 {
     static readonly object Gate = new();
-    static readonly ConcurrentDictionary<string, string> Tickets = new();
+    static readonly ConcurrentDictionary<string, bool> Tickets = new();
     static readonly JsonSerializerOptions Indented = new() { WriteIndented = true };
     static string folder = "";
 
@@ -30,7 +30,7 @@ public static class BackOffice
         {
             if (Authorize(request) is { } refused) return refused;
             var ticket = Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
-            Tickets[ticket] = Branch(request)!["document"]!.GetValue<string>();
+            Tickets[ticket] = true;
             return Results.Json(new { ok = true, accessToken = ticket });
         });
         api.MapHub<BackOfficeHub>("/realtime");
