@@ -81,7 +81,10 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
         main.Find(".pdv-search").KeyDown("Enter");
         main.WaitForAssertion(() => Assert.NotEmpty(main.FindAll(".combo-dialog-group")), TimeSpan.FromSeconds(10));
         for (var group = 0; group < main.FindAll(".combo-dialog-group").Count; group++)
+        {
             main.FindAll(".combo-dialog-group")[group].QuerySelectorAll(".combo-stepper button")[1].Click();
+            main.WaitForAssertion(() => Assert.Contains("Completo", main.FindAll(".combo-dialog-group")[group].TextContent));
+        }
         main.Find(".combo-dialog button.primary").Click();
         main.WaitForAssertion(() => Assert.Contains("Pão de queijo", main.Find("#cartList").TextContent));
 
