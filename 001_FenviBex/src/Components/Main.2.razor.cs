@@ -77,7 +77,7 @@ namespace FenviBex.Components
             if (item.IsComboLine) Cart.RemoveAll(line => line.ComboInstanceId == item.ComboInstanceId);
             else Cart.Remove(item);
             LogCanceledItems("item_cancelado", removed, authorizer);
-            CancelAutoFoodTickets([item]);
+            CancelAutoFoodTickets(removed);
         }
 
         /// <summary>Parcelas do método de venda a crédito no recebimento informado agora.</summary>
