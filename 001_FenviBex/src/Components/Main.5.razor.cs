@@ -85,9 +85,9 @@ public partial class Main : IDisposable
         }
         FiscalTransmitBusy = true;
         document.Status = "normal_cancelamento_pendente";
-        await Store.UpdateFiscalDocumentAsync(document);
         try
         {
+            await Store.UpdateFiscalDocumentAsync(document);
             string reason = "Operação acobertada pela NFC-e em contingência chave " + contingency.AccessKey + ".";
             var result = await FiscalOperationService.CancelAsync(
                 Settings, document, reason, SyncCancellation.Token);
@@ -131,9 +131,10 @@ public partial class Main : IDisposable
         }
         var previousStatus = document.Status;
         bool queryAfterVoid = false;
-        FiscalTransmitBusy = true; document.Status = "normal_inutilizacao_pendente"; await Store.UpdateFiscalDocumentAsync(document);
+        FiscalTransmitBusy = true; document.Status = "normal_inutilizacao_pendente";
         try
         {
+            await Store.UpdateFiscalDocumentAsync(document);
             var result = await FiscalOperationService.VoidNumberAsync(
                 Settings, document, "Numeração reservada para documento fiscal não autorizado.", SyncCancellation.Token);
             var xmlPath = SaveFiscalOperationXml(document, "eventos", "inutilizacao", result.Xml);
