@@ -151,7 +151,7 @@ public sealed class NinetyNineService : IDisposable
                 LastError = "";
                 await ProcessPendingAsync(ct);
             }
-            catch (OperationCanceledException) { throw; }
+            catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
                 LastError = ex is NinetyNineApiException api
@@ -174,7 +174,16 @@ public sealed class NinetyNineService : IDisposable
                 await store.MarkIfoodEventAsync(e.Id, true, null, "99food");
                 continue;
             }
-            var (handled, touched) = await ProcessEventAsync(e, ct);
+            bool handled, touched;
+            try
+            {
+                (handled, touched) = await ProcessEventAsync(e, ct);
+            }
+            catch (NinetyNineApiException ex)
+            {
+                AppErrorLog.Write(ex, "99Food: detalhes do pedido");
+                (handled, touched) = (false, false);
+            }
             changed |= touched;
             if (handled) await store.MarkIfoodEventAsync(e.Id, true, null, "99food");
             else if (DateTimeOffset.Now - e.CreatedAt > DetailRetryWindow)
