@@ -8,7 +8,7 @@ public sealed class FiscalCorrectionDraft {
  public List<FiscalCorrectionPayment> Payments{get;set;}=[];
  public DateTimeOffset UpdatedAt{get;set;}=DateTimeOffset.UtcNow;
  public static FiscalCorrectionDraft FromSale(FiscalDocument document,SaleSnapshot sale){
-  var draft=new FiscalCorrectionDraft{FiscalDocumentId=document.Id,SaleId=sale.Id};
+  var draft=new FiscalCorrectionDraft{FiscalDocumentId=document.Id,SaleId=sale.Id,NatureOperation=sale.NatureOperation??"VENDA"};
   foreach(var item in sale.Items){
    var fields=new List<FiscalCorrectionField>();
    try{using var doc=JsonDocument.Parse(item.EffectiveFiscal.ToJson());foreach(var p in doc.RootElement.EnumerateObject())fields.Add(new(){Key=p.Name,Value=p.Value.ValueKind==JsonValueKind.Null?"":p.Value.ToString()});}
