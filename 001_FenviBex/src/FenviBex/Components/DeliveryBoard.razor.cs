@@ -1000,6 +1000,10 @@ public class DeliveryBoard : ComponentBase, IDisposable
             await Ifood.DisconnectAsync();
             IfoodLinkOpen = false;
         }
+        catch (Exception ex)
+        {
+            IfoodError = ex.Message;
+        }
         finally
         {
             IfoodBusy = false;
