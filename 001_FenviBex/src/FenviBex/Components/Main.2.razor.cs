@@ -21,7 +21,7 @@ public partial class Main
         if (document is { EmissionMode: "normal", Status: "erro" or "rejeitada" or "pendente_ajuste" })
         {
             var contingency = FiscalDocuments.FirstOrDefault(x => x.RelatedDocumentId == document.Id && x.EmissionMode == "contingencia");
-            if (contingency is null)
+            if (contingency is null && FiscalSales.Any(x => x.Id == document.SaleId))
             {
                 var originalSale = await Store.HydrateSaleFiscalAsync(FiscalSales.First(x => x.Id == document.SaleId));
                 contingency = await ConvertKnownFailureToContingencyAsync(originalSale, document, "Regularização de tentativa normal com erro: " + document.ErrorMessage);
