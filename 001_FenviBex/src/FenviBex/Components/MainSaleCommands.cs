@@ -305,6 +305,10 @@ public partial class Main : IWaiterBackend, IDisposable
             {
                 await CommitProduct(product, weight.Weight);
             }
+            else
+            {
+                PendingCartComposition = null;
+            }
             return;
         }
 
@@ -405,6 +409,7 @@ public partial class Main : IWaiterBackend, IDisposable
         PendingWeightProduct = null;
         PendingPriceProduct = null;
         PendingPriceQuantity = null;
+        PendingCartComposition = null;
         await FocusSearch();
     }
 
