@@ -159,7 +159,7 @@ public partial class Main : ComponentBase, IDisposable, Tables.IWaiterBackend
             {
                 using var client = new PdvSyncClient(Settings);
                 await foreach (var notice in client.SubscribeTablesAsync(token))
-                    await InvokeAsync(() => RefreshTableMapAsync(true));
+                    await InvokeAsync(async () => { await RefreshTableMapAsync(true); StateHasChanged(); });
             }
             catch (OperationCanceledException) { }
             catch (Exception exception) { AppErrorLog.Write(exception, "Mapa de mesas em tempo real"); }
