@@ -1176,7 +1176,8 @@ public class QuotationEditor : ComponentBase
         if (ValidUntil.Date < DateTime.Today) { Error = "A validade não pode ser anterior a hoje."; return; }
         if (EditingItem != null) { Error = "Conclua ou cancele a edição do item antes de salvar."; return; }
 
-        var seller = Sellers.First(s => s.Id == SellerId);
+        var seller = Sellers.FirstOrDefault(s => s.Id == SellerId);
+        if (seller == null) { Error = "Selecione o vendedor."; return; }
         var quotation = new Quotation(Source?.Id ?? Guid.NewGuid().ToString(), Source?.Number ?? 0, BranchId,
             open ? QuotationStatus.Open : QuotationStatus.Draft, Source?.Revision ?? 0,
             customer is { RemoteId: > 0 } ? customer.RemoteId : null,
