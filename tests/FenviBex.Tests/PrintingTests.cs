@@ -273,6 +273,7 @@ public class PrintingTests(PrintingStandIns standIns) : IClassFixture<PrintingSt
         Assert.Contains("MOTIVO: Sem internet", receipt);
         Assert.DoesNotContain("PROTOCOLO: 135", receipt);
         Assert.All(receipt.Split(Environment.NewLine), line => Assert.InRange(line.Length, 0, 32));
+        Assert.Contains("CHAVE:" + Key, receipt.Replace(Environment.NewLine, "").Replace(" ", ""));
         contingency.Status = "autorizada";
         Assert.Contains("PROTOCOLO: 135", FiscalReceiptFormatter.Build(settings, sale, contingency));
         Assert.Contains("DOCUMENTO NAO FISCAL", FiscalReceiptFormatter.Build(settings, sale, null));

@@ -286,11 +286,14 @@ public static class FiscalReceiptFormatter
         var current = 0;
         foreach (var word in words)
         {
-            var part = word.Length > width ? word[..width] : word;
-            if (current > 0 && current + 1 + part.Length > width) { sb.AppendLine(); current = 0; }
-            if (current > 0) { sb.Append(' '); current++; }
-            sb.Append(part);
-            current += part.Length;
+            for (var start = 0; start < word.Length; start += width)
+            {
+                var part = word.Substring(start, Math.Min(width, word.Length - start));
+                if (current > 0 && current + 1 + part.Length > width) { sb.AppendLine(); current = 0; }
+                if (current > 0) { sb.Append(' '); current++; }
+                sb.Append(part);
+                current += part.Length;
+            }
         }
         return sb.ToString();
     }
