@@ -223,6 +223,7 @@ public partial class MainPage
                 _keyboardGuardLogged = true;
                 AppErrorLog.Write(ex, "Foco do teclado no PDV");
             }
+            catch (Exception) { }
             return Task.CompletedTask;
         });
     }
