@@ -326,6 +326,15 @@ public class TablesTests
     }
 
     [Fact]
+    public void WaiterCatalogFilesEachProductUnderItsDepartmentWhateverItsCase()
+    {
+        var catalog = WaiterCatalog.Build([new Product { Id = 1, Name = "Suco", Department = "Bebidas", Price = 8m }, new Product { Id = 2, Name = "Água", Department = "bebidas", Price = 4m }]);
+
+        var category = Assert.Single(catalog.Categories);
+        Assert.All(catalog.Products, product => Assert.Equal(category.Id, product.CategoryId));
+    }
+
+    [Fact]
     public void SectorRangesMustBeNamedValidAndApart()
     {
         Assert.Null(TableSectorPolicy.Validate([new(1, "Salão", 1, 10, 10), new(2, "Varanda", 11, 20, 10)]));

@@ -60,7 +60,7 @@ public static class WaiterCatalog
                 string.IsNullOrWhiteSpace(product.EffectiveFiscal.InternalCode)
                     ? product.Id.ToString(CultureInfo.InvariantCulture)
                     : product.EffectiveFiscal.InternalCode,
-                Hash(Department(product)),
+                categories.First(category => string.Equals(category.Name, Department(product), StringComparison.OrdinalIgnoreCase)).Id,
                 product.Name.Trim(),
                 product.Price,
                 product.IsFavorite || product.ShowShortcut,
