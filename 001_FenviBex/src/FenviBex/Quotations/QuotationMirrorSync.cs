@@ -18,10 +18,9 @@ public sealed class QuotationMirrorSync(ITableDatabaseConnectionFactory connecti
             var quote = await repository.GetAsync(item.Id, token);
             if (quote is not null) quotes.Add(quote);
         }
-        if (quotes.Count == 0) return 0;
         try
         {
-            await client.PushQuotationMirrorAsync(quotes, token);
+            if (quotes.Count > 0) await client.PushQuotationMirrorAsync(quotes, token);
             foreach (var item in pending)
             {
                 await using var command = new MySqlCommand("UPDATE quote_outbox SET confirmed_at=CURRENT_TIMESTAMP(6),last_error=NULL WHERE quote_id=@id AND revision<=@revision", connection);
