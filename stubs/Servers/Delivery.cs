@@ -241,13 +241,13 @@ public static class Delivery
             var item = body["item"] as JsonObject;
             var product = (body["products"] as JsonArray)?.OfType<JsonObject>().FirstOrDefault();
             if (item is null || product is null || Str(item, "id").Length == 0) return IfoodError(400, "BadRequest", "item e products são obrigatórios.");
-            if (merchant!.Categories.All(c => Str(c, "id") != Str(item, "order"))) return IfoodError(400, "BadRequest", "Categoria do item não existe.");
+            if (merchant!.Categories.All(c => Str(c, "id") != Str(item, "categoryId"))) return IfoodError(400, "BadRequest", "Categoria do item não existe.");
             if (Str(product, "name").Trim().Length == 0 || Num(item["value"] as JsonObject ?? [], "originalValue") <= 0)
                 return IfoodError(400, "BadRequest", "Item sem nome ou sem preço.", [new { field = "value.originalValue", message = "deve ser maior que zero" }]);
             merchant.Items.RemoveAll(i => Str(i, "id") == Str(item, "id"));
             merchant.Items.Add(new JsonObject
             {
-                ["id"] = Str(item, "id"), ["categoryId"] = Str(item, "order"), ["name"] = Str(product, "name").Trim(),
+                ["id"] = Str(item, "id"), ["categoryId"] = Str(item, "categoryId"), ["name"] = Str(product, "name").Trim(),
                 ["externalCode"] = Str(product, "externalCode"), ["status"] = Str(item, "status"),
                 ["price"] = Num(item["value"] as JsonObject ?? [], "originalValue"), ["imagePath"] = Str(product, "imagePath"), ["payload"] = body.DeepClone()
             });

@@ -166,7 +166,7 @@ public static class IfoodCatalogPlanner
             {
                 id = itemId,
                 availability = "DEFAULT",
-                order = categoryId,
+                categoryId = categoryId,
                 externalCode = productUuid,
                 status = change.Available ? "AVAILABLE" : "UNAVAILABLE",
                 value = new { originalValue = change.Price },
