@@ -44,6 +44,7 @@ public sealed class PdvUpdater(string root, string data, HttpClient http)
         {
             var target = Path.Combine(AppContext.BaseDirectory, Path.GetRelativePath(staging, file));
             Directory.CreateDirectory(Path.GetDirectoryName(target)!);
+            if (File.Exists(target)) File.Move(target, target + ".old", true);
             File.Move(file, target, true);
         }
         return new(true, $"Atualização para a versão {latest} instalada.");
