@@ -318,10 +318,10 @@ public class TablesTests
         TableAttendanceItem[] loaded = [new("a", 1, "Pizza", "UN", 3, 30m, 9m, false), new("b", 2, "Suco", "UN", 1, 8m, 0m, false)];
 
         var plan = TableEditPlanner.Plan(loaded,
-            [new CartItem { Product = pizza, Quantity = 2, TableItemId = "A" }, new CartItem { Product = new Product { Id = 3, Name = "Água", Price = 4m }, Quantity = 1 }]);
+            [new CartItem { Product = pizza, Quantity = 2, TableItemId = "A", Notes = "sem cebola" }, new CartItem { Product = new Product { Id = 3, Name = "Água", Price = 4m }, Quantity = 1 }]);
 
         Assert.Equal(["a", "b"], plan.RemovedItems.Select(item => item.ItemId));
-        Assert.Equal([(2m, 6m, "cozinha"), (1m, 0m, "")], plan.AddedItems.Select(item => (item.Quantity, item.Discount, string.Join(",", item.ProductionDestinations!))));
+        Assert.Equal([(2m, 6m, "cozinha", "sem cebola"), (1m, 0m, "", null)], plan.AddedItems.Select(item => (item.Quantity, item.Discount, string.Join(",", item.ProductionDestinations!), item.Notes)));
         Assert.Throws<InvalidOperationException>(() => TableEditPlanner.Plan(loaded, [new CartItem { Product = pizza, TableItemId = "z" }]));
     }
 

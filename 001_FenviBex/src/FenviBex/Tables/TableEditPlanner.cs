@@ -64,7 +64,7 @@ public static class TableEditPlanner
                         original.UnitPrice,
                         Math.Round(original.Discount * line.Quantity / original.Quantity,
                             2, MidpointRounding.AwayFromZero),
-                        null,
+                        string.IsNullOrWhiteSpace(line.Notes) ? null : line.Notes.Trim(),
                         null,
                         null,
                         ResolveDestinations(line.Product, catalog),
