@@ -1,3 +1,5 @@
+using Bunit;
+using FenviBex.Components;
 using FenviBex.Data;
 using FenviBex.Licensing;
 using FenviBex.Models;
@@ -130,5 +132,28 @@ public class CoreTests
         var byCpf = ExchangeRecord.Create(sale, "12345678909", "Cliente", "produto", operatorUser, "s1", " nota ", lines, cashRefund: 50m);
         Assert.Equal((0.334m, 13.36m, 13.36m, "nota"), (byCpf.Items[0].Quantity, byCpf.Total, byCpf.CashRefund, byCpf.Note));
         Assert.Equal(0m, ExchangeRecord.Create(sale, "", "", "cupom", operatorUser, "s1", "", lines, 5m, proof: "cupom_troca").CashRefund);
+    }
+
+    [Fact]
+    public void ManualCreditFollowsTheListedPiecesAndTheirQuantities()
+    {
+        using var context = new BunitContext();
+        ManualCreditRequest? sent = null;
+        var panel = context.Render<ExchangePanel>(p => p
+            .Add(x => x.FindProduct, code => new ManualCreditLine { ProductId = int.Parse(code), Name = "Peça " + code, UnitPrice = 10m * int.Parse(code) })
+            .Add(x => x.OnManualCredit, request => sent = request));
+        panel.FindAll(".pdv-exchange-modes button").Single(button => button.TextContent.Contains("Sem comprovante")).Click();
+        foreach (var code in new[] { "1", "2" })
+        {
+            panel.Find("input[placeholder^='Bipe']").Input(code);
+            panel.Find(".pdv-exchange-manual form").Submit();
+        }
+
+        panel.Find(".pdv-exchange-manual-line input").Change("2");
+        Assert.Contains("40,00", panel.Markup);
+        panel.FindAll(".pdv-exchange-manual-line button")[1].Click();
+        panel.FindAll("button").Single(button => button.TextContent == "Pedir liberação e lançar").Click();
+
+        Assert.Equal(20m, sent!.Amount);
     }
 }

@@ -957,9 +957,14 @@ public class ExchangePanel : ComponentBase
     {
         var raw = decimal.TryParse((text ?? "").Trim(), System.Globalization.NumberStyles.Number, Br, out var q) ? q : 0;
         line.Quantity = Math.Max(0, ExchangeMath.Quantity(raw));
+        ManualAmount = ManualLines.Sum(x => ExchangeMath.LineTotal(x.Quantity, x.UnitPrice));
     }
 
-    private void RemoveManualLine(ManualCreditLine line) => ManualLines.Remove(line);
+    private void RemoveManualLine(ManualCreditLine line)
+    {
+        ManualLines.Remove(line);
+        ManualAmount = ManualLines.Sum(x => ExchangeMath.LineTotal(x.Quantity, x.UnitPrice));
+    }
 
     private Task ConfirmManualAsync() => OnManualCredit.InvokeAsync(new ManualCreditRequest(
         CreditDocument,
