@@ -340,7 +340,7 @@ public sealed class IfoodService : IDisposable
             await ProcessPendingAsync(ct);
             await RefreshStoreStatusAsync(merchantId, ct);
         }
-        catch (OperationCanceledException)
+        catch (OperationCanceledException) when (ct.IsCancellationRequested)
         {
             throw;
         }
@@ -424,7 +424,15 @@ public sealed class IfoodService : IDisposable
                 await store.MarkIfoodEventAsync(ev.Id, true, null, "ifood");
                 continue;
             }
-            (bool processed, bool delivered) = await ProcessEventAsync(ev, ct);
+            (bool processed, bool delivered) = (false, false);
+            try
+            {
+                (processed, delivered) = await ProcessEventAsync(ev, ct);
+            }
+            catch (Exception ex) when (!ct.IsCancellationRequested)
+            {
+                AppErrorLog.Write(ex, "iFood: processamento do evento");
+            }
             changed |= delivered;
             if (processed)
             {
