@@ -508,6 +508,7 @@ public class TableMapPanel : ComponentBase
     {
         SkipNextRender = true;
         CancelHold();
+        SuppressNextClick = false;
         HoldCancellation = new CancellationTokenSource();
         var token = HoldCancellation.Token;
         _ = Task.Run(async () =>
