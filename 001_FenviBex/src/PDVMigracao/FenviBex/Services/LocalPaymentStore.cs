@@ -19,12 +19,15 @@ public sealed class LocalPaymentStore
     {
         await using var connection = new SqliteConnection(_connectionString);
         await connection.OpenAsync(cancellationToken);
+        await using var transaction = connection.BeginTransaction();
         await using var command = connection.CreateCommand();
+        command.Transaction = transaction;
         command.CommandText = "CREATE TABLE IF NOT EXISTS forma_pagamento (id INTEGER PRIMARY KEY, nome TEXT NOT NULL, tipo TEXT NOT NULL, codigo_fiscal TEXT NOT NULL DEFAULT '', atualizado_em TEXT NOT NULL); DELETE FROM forma_pagamento;";
         await command.ExecuteNonQueryAsync(cancellationToken);
         try
         {
             await using var migrate = connection.CreateCommand();
+            migrate.Transaction = transaction;
             migrate.CommandText = "ALTER TABLE forma_pagamento ADD COLUMN codigo_fiscal TEXT NOT NULL DEFAULT '';";
             await migrate.ExecuteNonQueryAsync(cancellationToken);
         }
@@ -35,6 +38,7 @@ public sealed class LocalPaymentStore
         foreach (var method in methods)
         {
             await using var insert = connection.CreateCommand();
+            insert.Transaction = transaction;
             insert.CommandText = "INSERT INTO forma_pagamento(id,nome,tipo,codigo_fiscal,atualizado_em) VALUES($id,$nome,$tipo,$codigo,$now);";
             insert.Parameters.AddWithValue("$id", method.Id);
             insert.Parameters.AddWithValue("$nome", method.Name);
@@ -43,6 +47,7 @@ public sealed class LocalPaymentStore
             insert.Parameters.AddWithValue("$now", DateTimeOffset.UtcNow.ToString("O"));
             await insert.ExecuteNonQueryAsync(cancellationToken);
         }
+        await transaction.CommitAsync(cancellationToken);
     }
 
     public async Task<List<LocalPaymentMethod>> ReadAsync(CancellationToken cancellationToken = default)
