@@ -362,7 +362,7 @@ public static class NfceEmissionService
         return new Det
         {
             NItem = number,
-            VItem = ibsCbs == null ? 0 : taxBase,
+            VItem = ibsCbs == null ? 0 : (double)Round(gross - discount + other),
             Prod = new Prod
             {
                 CProd = fiscal.InternalCode,
