@@ -130,7 +130,7 @@ namespace FenviBex
                         {
                             var state = await core.ExecuteScriptAsync(
                                 "(function(){var input=document.querySelector('#main [contenteditable=\"true\"]');var text=input?input.innerText.trim():'';var html=(input?input.innerHTML:'').toLowerCase();return JSON.stringify(!text||html.indexOf('position: absolute')>=0||!!document.querySelector('#main button[aria-label*=\"gravar\"],#main button[aria-label*=\"voice\"],#main [data-icon=\"ptt\"]'));})()");
-                            return JsonSerializer.Deserialize<bool>(state);
+                            return JsonSerializer.Deserialize<string>(state) == "true";
                         }, AutomationTimings.SendConfirmTimeoutMs, 250);
                         if (sent) return "enviado";
                         return "digitado (envio não confirmado)";
