@@ -115,12 +115,18 @@ public partial class Main
         }
         finally
         {
-            FiscalDocuments = await Store!.ReadFiscalDocumentsAsync();
-            await RefreshContingencyStatusAsync();
-            if (automatic)
-                FiscalSalesMessage = previousMessage;
-            FiscalAutoProcessing = false;
-            FiscalPendingBatchBusy = false;
+            try
+            {
+                FiscalDocuments = await Store!.ReadFiscalDocumentsAsync();
+                await RefreshContingencyStatusAsync();
+            }
+            finally
+            {
+                if (automatic)
+                    FiscalSalesMessage = previousMessage;
+                FiscalAutoProcessing = false;
+                FiscalPendingBatchBusy = false;
+            }
         }
 
         return transmitted;
