@@ -470,7 +470,7 @@ namespace Evvinor.Unidanfe
                                 result = ExtractUnidanfeResult(outputMessage);
 
                                 var exitCode = processo.ExitCode;
-                                if (exitCode != 0 && outputMessage.Length > 8 && string.IsNullOrWhiteSpace(outputMessage.Substring(7)))
+                                if (exitCode != 0)
                                 {
                                     throw new UnidanfeException(outputMessage + Environment.NewLine + "ErrorCode:" + exitCode);
                                 }
