@@ -38,11 +38,11 @@ public sealed record CheckoutScaleCaptureObservation(
     bool ShouldRetry,
     CheckoutScaleReadResult Result);
 
-public sealed class CheckoutScaleCaptureZalvoliner
+public sealed class CheckoutScaleCapturePolicy
 {
     public static readonly TimeSpan MaximumDuration = TimeSpan.FromSeconds(10);
 
-    public CheckoutScaleCaptureZalvoliner(DateTimeOffset startedAt)
+    public CheckoutScaleCapturePolicy(DateTimeOffset startedAt)
     {
         Deadline = startedAt.Add(MaximumDuration);
     }

@@ -60,21 +60,21 @@ public sealed class SystemCheckoutScaleService : ICheckoutScaleService
 		})
 		{
 			port.Open();
-			CheckoutScaleCaptureZalvoliner zalvoliner = new CheckoutScaleCaptureZalvoliner(DateTimeOffset.UtcNow);
+			CheckoutScaleCapturePolicy capturePolicy = new CheckoutScaleCapturePolicy(DateTimeOffset.UtcNow);
 			string latestResponse = "";
 			Stopwatch timer = Stopwatch.StartNew();
 			if (progress != null)
 			{
 				progress.Report(new CheckoutScaleProgress(CheckoutScaleResponseKind.Waiting, "Capturando peso"));
 			}
-			while (timer.Elapsed < CheckoutScaleCaptureZalvoliner.MaximumDuration)
+			while (timer.Elapsed < CheckoutScaleCapturePolicy.MaximumDuration)
 			{
 				cancellationToken.ThrowIfCancellationRequested();
 				port.DiscardInBuffer();
 				port.Write(new byte[1] { 5 }, 0, 1);
 				CheckoutScaleFrameAccumulator accumulator = new CheckoutScaleFrameAccumulator();
 				TimeSpan responseWindow = TimeSpan.FromMilliseconds(800.0);
-				TimeSpan elapsed = CheckoutScaleCaptureZalvoliner.MaximumDuration - timer.Elapsed;
+				TimeSpan elapsed = CheckoutScaleCapturePolicy.MaximumDuration - timer.Elapsed;
 				if (responseWindow > elapsed)
 				{
 					responseWindow = elapsed;
@@ -105,7 +105,7 @@ public sealed class SystemCheckoutScaleService : ICheckoutScaleService
 				}
 				if (parsed != null)
 				{
-					CheckoutScaleCaptureObservation observation = zalvoliner.Observe(parsed);
+					CheckoutScaleCaptureObservation observation = capturePolicy.Observe(parsed);
 					string waitingMessage = ((parsed.Kind == CheckoutScaleResponseKind.Failed) ? "Aguardando peso estável" : parsed.Error);
 					CheckoutScaleResponseKind progressKind = ((parsed.Kind == CheckoutScaleResponseKind.Failed) ? CheckoutScaleResponseKind.Waiting : parsed.Kind);
 					if (progress != null)
@@ -125,12 +125,12 @@ public sealed class SystemCheckoutScaleService : ICheckoutScaleService
 						}
 						reporter.Report(new CheckoutScaleProgress(kind, message, weight));
 					}
-					if (!observation.ShouldRetry && timer.Elapsed < CheckoutScaleCaptureZalvoliner.MaximumDuration)
+					if (!observation.ShouldRetry && timer.Elapsed < CheckoutScaleCapturePolicy.MaximumDuration)
 					{
 						return observation.Result;
 					}
 				}
-				TimeSpan remaining = CheckoutScaleCaptureZalvoliner.MaximumDuration - timer.Elapsed;
+				TimeSpan remaining = CheckoutScaleCapturePolicy.MaximumDuration - timer.Elapsed;
 				if (remaining > TimeSpan.Zero)
 				{
 					Thread.Sleep((remaining < TimeSpan.FromMilliseconds(120.0)) ? remaining : TimeSpan.FromMilliseconds(120.0));
@@ -140,7 +140,7 @@ public sealed class SystemCheckoutScaleService : ICheckoutScaleService
 			{
 				progress.Report(new CheckoutScaleProgress(CheckoutScaleResponseKind.Failed, "Falha ao pegar peso"));
 			}
-			return zalvoliner.TimeoutResult with
+			return capturePolicy.TimeoutResult with
 			{
 				RawResponse = latestResponse
 			};
