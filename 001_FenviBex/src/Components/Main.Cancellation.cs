@@ -255,7 +255,7 @@ public partial class Main
         }
         else if (e.Key.Length == 1 && char.IsAsciiDigit(e.Key[0]))
         {
-            if (CashChangeDigits.Length >= 9) return;
+            if (CashChangeDigits.Length >= CashChangeMaxDigits) return;
             CashChangeDigits = (CashChangeDigits + e.Key).TrimStart('0');
         }
         else return;
@@ -314,7 +314,7 @@ public partial class Main
 
     /// <summary>Fechamento automático do dia: 5h da manhã seguinte à abertura.</summary>
     private static DateTime CashAutoCloseAt(CashSession session) =>
-        session.OpenedAt.ToLocalTime().Date.AddDays(1).AddHours(5);
+        session.OpenedAt.ToLocalTime().Date.AddDays(1).AddHours(CashAutoCloseHour);
 
     private async Task AutoCloseForgottenCashAsync()
     {

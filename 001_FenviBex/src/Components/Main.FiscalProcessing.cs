@@ -136,7 +136,7 @@ public partial class Main
     private bool TakeFiscalAutoAttempt(string documentId)
     {
         var attempts = FiscalAutoAttempts.GetValueOrDefault(documentId);
-        if (attempts >= 3) return false;
+        if (attempts >= FiscalAutoMaxAttempts) return false;
         FiscalAutoAttempts[documentId] = attempts + 1;
         return true;
     }
@@ -180,7 +180,7 @@ public partial class Main
             var documents = await Store!.ReadFiscalDocumentsAsync();
             var automaticallyRetryable = FiscalPendingNormalIds(documents)
                 .Concat(FiscalPendingStandaloneIds(documents))
-                .Count(id => FiscalAutoAttempts.GetValueOrDefault(id) < 3);
+                .Count(id => FiscalAutoAttempts.GetValueOrDefault(id) < FiscalAutoMaxAttempts);
             if (automaticallyRetryable == 0) return;
             // Confirma a internet real antes de iniciar o lote.
             if (!(await Sync.InternetAvailabilityProbe.CheckAsync(SyncCancellation.Token)).Available) return;
