@@ -45,7 +45,7 @@ public partial class Main : ComponentBase, IWaiterBackend
         builder.AddAttribute(3513, "type", "button");
         builder.AddAttribute(3514, "class", "pdv-note-chip");
         builder.AddAttribute(3515, "title", SaleNote);
-        builder.AddAttribute(3516, "onclick", EventCallback.Factory.Create<MouseEventArgs>((object)this, (Func<Task>)OpenSaleNoteAsync));
+        builder.AddAttribute(3516, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenSaleNoteAsync));
         builder.AddMarkupContent(3517, "<span aria-hidden=\"true\">📝</span>Obs. na nota");
         builder.CloseElement();
     };
@@ -61,7 +61,7 @@ public partial class Main : ComponentBase, IWaiterBackend
         builder.AddAttribute(3522, "type", "button");
         builder.AddAttribute(3523, "class", "pdv-customer-chip-name");
         builder.AddAttribute(3524, "title", "Cliente vinculado · clique para ver ou alterar");
-        builder.AddAttribute(3525, "onclick", EventCallback.Factory.Create<MouseEventArgs>((object)this, (Action)OpenCustomer));
+        builder.AddAttribute(3525, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, OpenCustomer));
         builder.AddMarkupContent(3526, "<span aria-hidden=\"true\">👤</span>");
         builder.AddContent(3527, SaleCustomer.Name);
         builder.CloseElement();
@@ -71,7 +71,7 @@ public partial class Main : ComponentBase, IWaiterBackend
         builder.AddAttribute(3531, "class", "pdv-customer-chip-remove");
         builder.AddAttribute(3532, "title", "Desvincular cliente");
         builder.AddAttribute(3533, "aria-label", "Desvincular cliente");
-        builder.AddAttribute(3534, "onclick", EventCallback.Factory.Create<MouseEventArgs>((object)this, (Func<Task>)RemoveCustomer));
+        builder.AddAttribute(3534, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, RemoveCustomer));
         builder.AddMarkupContent(3535, "×");
         builder.CloseElement();
         builder.CloseElement();
