@@ -308,8 +308,8 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
             return;
         }
         var saleId = QuickCustomerSaleId;
-        var sale0 = FiscalSales.FirstOrDefault(x => x.Id == saleId);
-        var requestNfe = FiscalSaleRequestsNfe(sale0) && FiscalDocumentSelectionPolicy.IsCompanyCustomer(customer);
+        var saleBeforeLink = FiscalSales.FirstOrDefault(x => x.Id == saleId);
+        var requestNfe = FiscalSaleRequestsNfe(saleBeforeLink) && FiscalDocumentSelectionPolicy.IsCompanyCustomer(customer);
         QuickCustomerBusy = true;
         StateHasChanged();
         try

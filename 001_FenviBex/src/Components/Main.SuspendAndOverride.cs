@@ -205,9 +205,9 @@ public partial class Main : ComponentBase, IWaiterBackend
             await FocusSearch(false);
             return;
         }
-        if (!Can(WaiterCancelPermission))
+        if (!Can(ItemCancelPermission))
         {
-            await RequestAuthorizedAsync(WaiterCancelPermission, "Cancelar item: " + item.Product.Name, authorizer => CancelItemAfterOverrideAsync(item, authorizer));
+            await RequestAuthorizedAsync(ItemCancelPermission, "Cancelar item: " + item.Product.Name, authorizer => CancelItemAfterOverrideAsync(item, authorizer));
             return;
         }
         CloseFloatingPanels();

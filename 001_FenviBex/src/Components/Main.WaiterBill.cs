@@ -172,7 +172,7 @@ public partial class Main : IWaiterBackend
 
         supervisorPin = supervisorPin.Trim();
         var supervisors = await WaiterReadOnUiAsync(() => PdvUsers
-            .Where(user => user.Can(WaiterCancelPermission)).ToList());
+            .Where(user => user.Can(ItemCancelPermission)).ToList());
         var authorizer = WaiterPinFormat(supervisorPin)
             ? await Task.Run(() => supervisors.FirstOrDefault(user => WaiterPinMatches(supervisorPin, user.PinHash)),
                 cancellationToken)
@@ -213,7 +213,7 @@ public partial class Main : IWaiterBackend
 
             await Store.SavePermissionGrantAsync(new PermissionGrantRecord
             {
-                Permission = WaiterCancelPermission,
+                Permission = ItemCancelPermission,
                 Content = $"Comanda · mesa {number} · cancelar item: {item.Name}",
                 OperatorId = seller.Id,
                 OperatorName = seller.Name,

@@ -548,7 +548,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
 
     private static readonly HttpClient UpdateHttp = new();
 
-    private const string WaiterCancelPermission = "pdv.cancelar_item";
+    private const string ItemCancelPermission = "pdv.cancelar_item";
 
     private bool? WaiterFiscalPrint;
 
