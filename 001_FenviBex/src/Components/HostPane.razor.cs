@@ -26,17 +26,17 @@ public class HostPane : ComponentBase, IAsyncDisposable
     private DotNetObjectReference<HostPane>? self;
     private bool disposed;
 
-    protected override void BuildRenderTree(RenderTreeBuilder __builder)
+    protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
-        __builder.OpenElement(0, "section");
-        __builder.AddAttribute(1, "class", "pdv-whatsapp-pane");
-        __builder.AddAttribute(2, "aria-label", Title);
-        __builder.AddElementReferenceCapture(3, __value => HostRef = __value);
-        __builder.OpenElement(4, "strong");
-        __builder.AddContent(5, Title);
-        __builder.CloseElement();
-        __builder.AddContent(6, ChildContent);
-        __builder.CloseElement();
+        builder.OpenElement(0, "section");
+        builder.AddAttribute(1, "class", "pdv-whatsapp-pane");
+        builder.AddAttribute(2, "aria-label", Title);
+        builder.AddElementReferenceCapture(3, element => HostRef = element);
+        builder.OpenElement(4, "strong");
+        builder.AddContent(5, Title);
+        builder.CloseElement();
+        builder.AddContent(6, ChildContent);
+        builder.CloseElement();
     }
 
     protected override async Task OnAfterRenderAsync(bool firstRender)
