@@ -19,8 +19,7 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
         await RefreshTableMapAsync();
         var summary = TableMap.FirstOrDefault(entry => entry.TableId == selected.TableId) ?? selected;
 
-        var attendance = await CreateTableService().LoadAsync(summary.TableId, SyncCancellation.Token);
-        MapOperationAttendance = attendance;
+        MapOperationAttendance = await CreateTableService().LoadAsync(summary.TableId, SyncCancellation.Token);
 
         TableMapOperations = new TableMapOperationContext(
             summary,
