@@ -279,8 +279,8 @@ public partial class Main
         var tagged = new StringBuilder();
         for (int i = 0; i < lines.Count; i++)
         {
-            string t = lines[i];
-            if (IsLaneLine(t))
+            string line = lines[i];
+            if (IsLaneLine(line))
             {
                 // Separator lines are redrawn at the full width of the paper.
                 tagged.AppendLine("[[NORMAL]][[LEFT]]" + lane);
@@ -290,27 +290,27 @@ public partial class Main
             {
                 // HEADER ZONE (before the first '-' lane): centered, the
                 // first line in bold.
-                tagged.AppendLine("[[NORMAL]][[CENTER]]" + (i == 0 ? "[[BOLD]]" : "") + t);
+                tagged.AppendLine("[[NORMAL]][[CENTER]]" + (i == 0 ? "[[BOLD]]" : "") + line);
             }
             else if (!mainTitled)
             {
                 // The line right after the first lane is the operation
                 // title - bolded, 2x height, centered.
                 mainTitled = true;
-                tagged.AppendLine("[[NORMAL]][[CENTER]][[BOLD]][[HEIGHT2]]" + t);
+                tagged.AppendLine("[[NORMAL]][[CENTER]][[BOLD]][[HEIGHT2]]" + line);
             }
-            else if (t.StartsWith("PRÉVIA", StringComparison.OrdinalIgnoreCase))
+            else if (line.StartsWith("PRÉVIA", StringComparison.OrdinalIgnoreCase))
             {
                 // PRÉVIA (PREVIEW) banner gets its own bold CENTER tag.
-                tagged.AppendLine("[[NORMAL]][[CENTER]][[BOLD]]" + t);
+                tagged.AppendLine("[[NORMAL]][[CENTER]][[BOLD]]" + line);
             }
             else if (i > lastLane)
             {
-                tagged.AppendLine("[[NORMAL]][[CENTER]]" + t);
+                tagged.AppendLine("[[NORMAL]][[CENTER]]" + line);
             }
             else
             {
-                tagged.AppendLine("[[NORMAL]][[LEFT]]" + t);
+                tagged.AppendLine("[[NORMAL]][[LEFT]]" + line);
             }
         }
 

@@ -16,21 +16,21 @@ public partial class Main : ComponentBase, IWaiterBackend, IDisposable
         if (Store is null) return;
         try
         {
-            var d = await Store.ReadFiscalDocumentAsync(documentId) ?? throw new InvalidOperationException("Documento fiscal não encontrado.");
-            if (d.Status != "autorizada") throw new InvalidOperationException("Somente documentos autorizados podem ser enviados por e-mail.");
+            var document = await Store.ReadFiscalDocumentAsync(documentId) ?? throw new InvalidOperationException("Documento fiscal não encontrado.");
+            if (document.Status != "autorizada") throw new InvalidOperationException("Somente documentos autorizados podem ser enviados por e-mail.");
             var sales = await Store.ReadSalesAsync();
-            var s = sales.FirstOrDefault(x=>x.Id==d.SaleId) ?? throw new InvalidOperationException("Venda não encontrada.");
-            s = await Store.HydrateSaleFiscalAsync(s);
-            var to = s.Customer?.Email ?? ""; if (string.IsNullOrWhiteSpace(to)) throw new InvalidOperationException("O cliente não possui e-mail cadastrado.");
-            var xml = FiscalXmlForDanfe(d); var format=d.DocumentType=="nfe"?FiscalPrintFormat.NfeA4:FiscalPrintFormat.NfceThermal; var pdf=await Printer.CriarPdfFiscalAsync(xml,format,Settings.Receipt.LogoDataUrl,SyncCancellation.Token);
-            var label=d.DocumentType=="nfe"?"NF-e":"NFC-e";
-            await new Email.SmtpEmailService().SendFiscalAsync(Settings.Email, to, new FiscalEmailDocument($"{label} {d.Series}/{d.Number}", $"Segue {label} autorizada da venda #{s.SaleNumber:000000}.", xml,pdf), SyncCancellation.Token);
-            await Store.SaveFiscalEmailAttemptAsync(new FiscalEmailAttempt { FiscalDocumentId=d.Id, Recipient=to, Status="enviado" });
+            var sale = sales.FirstOrDefault(x=>x.Id==document.SaleId) ?? throw new InvalidOperationException("Venda não encontrada.");
+            sale = await Store.HydrateSaleFiscalAsync(sale);
+            var to = sale.Customer?.Email ?? ""; if (string.IsNullOrWhiteSpace(to)) throw new InvalidOperationException("O cliente não possui e-mail cadastrado.");
+            var xml = FiscalXmlForDanfe(document); var format=document.DocumentType=="nfe"?FiscalPrintFormat.NfeA4:FiscalPrintFormat.NfceThermal; var pdf=await Printer.CriarPdfFiscalAsync(xml,format,Settings.Receipt.LogoDataUrl,SyncCancellation.Token);
+            var label=document.DocumentType=="nfe"?"NF-e":"NFC-e";
+            await new Email.SmtpEmailService().SendFiscalAsync(Settings.Email, to, new FiscalEmailDocument($"{label} {document.Series}/{document.Number}", $"Segue {label} autorizada da venda #{sale.SaleNumber:000000}.", xml,pdf), SyncCancellation.Token);
+            await Store.SaveFiscalEmailAttemptAsync(new FiscalEmailAttempt { FiscalDocumentId=document.Id, Recipient=to, Status="enviado" });
             FiscalSalesMessage = label + " enviada para " + to + ".";
         }
         catch(Exception ex){
             var message=ex.Message.Trim(); if(!string.IsNullOrEmpty(Settings.Email.Password)) message=message.Replace(Settings.Email.Password,"***",StringComparison.Ordinal); if(message.Length>500) message=message[..500];
-            var d=await Store.ReadFiscalDocumentAsync(documentId); if(d is not null) await Store.SaveFiscalEmailAttemptAsync(new FiscalEmailAttempt { FiscalDocumentId=d.Id, Recipient="", Status="falha", Error=message });
+            var document=await Store.ReadFiscalDocumentAsync(documentId); if(document is not null) await Store.SaveFiscalEmailAttemptAsync(new FiscalEmailAttempt { FiscalDocumentId=document.Id, Recipient="", Status="falha", Error=message });
             FiscalSalesMessage="Falha no envio por e-mail: "+message;
         }
     }

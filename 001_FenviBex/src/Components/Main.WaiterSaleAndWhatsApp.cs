@@ -111,21 +111,21 @@ public partial class Main : ComponentBase, IDisposable, IWaiterBackend
 
     private static string PhoneKey(string? phone)
     {
-        string d = new string((phone ?? "").Where(char.IsDigit).ToArray());
-        if (d.Length >= 12 && d.StartsWith("55")) d = d[2..];
-        if (d.Length >= 11 && d.StartsWith('0')) d = d[1..];
-        return d.Length < 10 ? "" : d[..2] + d[^8..];
+        string digits = new string((phone ?? "").Where(char.IsDigit).ToArray());
+        if (digits.Length >= 12 && digits.StartsWith("55")) digits = digits[2..];
+        if (digits.Length >= 11 && digits.StartsWith('0')) digits = digits[1..];
+        return digits.Length < 10 ? "" : digits[..2] + digits[^8..];
     }
 
     private static string FormatPhone(string? phone)
     {
-        string d = new string((phone ?? "").Where(char.IsDigit).ToArray());
-        if (d.Length >= 12 && d.StartsWith("55")) d = d[2..];
-        return d.Length switch
+        string digits = new string((phone ?? "").Where(char.IsDigit).ToArray());
+        if (digits.Length >= 12 && digits.StartsWith("55")) digits = digits[2..];
+        return digits.Length switch
         {
-            10 => "(" + d[..2] + ") " + d.Substring(2, 4) + "-" + d[6..],
-            11 => "(" + d[..2] + ") " + d.Substring(2, 5) + "-" + d[7..],
-            _ => d
+            10 => "(" + digits[..2] + ") " + digits.Substring(2, 4) + "-" + digits[6..],
+            11 => "(" + digits[..2] + ") " + digits.Substring(2, 5) + "-" + digits[7..],
+            _ => digits
         };
     }
 
