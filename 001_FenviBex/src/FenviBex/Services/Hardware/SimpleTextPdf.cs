@@ -23,8 +23,8 @@ public static class SimpleTextPdf
 		{
 			lines.Add("");
 		}
-		double numWidth = Math.Ceiling((double)Math.Max(32, lines.Max((string l) => l.Length)) * 9.0 * 0.6 + 36.0);
-		List<string[]> pages = lines.Chunk(110).ToList();
+		double numWidth = Math.Ceiling((double)Math.Max(32, lines.Max((string l) => l.Length)) * FontSize * 0.6 + 36.0);
+		List<string[]> pages = lines.Chunk(LinesPerPage).ToList();
 		List<string> objects = new List<string>();
 		objects.Add("<< /Type /Catalog /Pages 2 0 R >>");
 		string kids = string.Join(" ", pages.Select((string[] _, int i) => (4 + i * 2) + " 0 R"));
@@ -38,13 +38,13 @@ public static class SimpleTextPdf
 		objects.Add("<< /Type /Font /Subtype /Type1 /BaseFont /Courier /Encoding /WinAnsiEncoding >>");
 		foreach (string[] page in pages)
 		{
-			double pageHeight = Math.Ceiling((double)page.Length * 11.0 + 36.0);
+			double pageHeight = Math.Ceiling((double)page.Length * Leading + 36.0);
 			StringBuilder stream = new StringBuilder();
-			stream.Append("BT /F1 ").Append(Num(9.0)).Append(" Tf ").Append(Num(11.0))
+			stream.Append("BT /F1 ").Append(Num(FontSize)).Append(" Tf ").Append(Num(Leading))
 				.Append(" TL ")
-				.Append(Num(18.0))
+				.Append(Num(Margin))
 				.Append(' ')
-				.Append(Num(pageHeight - 18.0 - 9.0))
+				.Append(Num(pageHeight - Margin - FontSize))
 				.Append(" Td\n");
 			foreach (string line in page)
 			{
