@@ -28,13 +28,10 @@ public static class SimpleTextPdf
 		List<string> objects = new List<string>();
 		objects.Add("<< /Type /Catalog /Pages 2 0 R >>");
 		string kids = string.Join(" ", pages.Select((string[] _, int i) => (4 + i * 2) + " 0 R"));
-		List<string> pagesTarget = objects;
 		string[] pagesParts = new string[5] { "<< /Type /Pages /Kids [", kids, "] /Count ", null, null };
-		int index = 3;
-		int value = pages.Count;
-		pagesParts[index] = value.ToString();
+		pagesParts[3] = pages.Count.ToString();
 		pagesParts[4] = " >>";
-		pagesTarget.Add(string.Concat(pagesParts));
+		objects.Add(string.Concat(pagesParts));
 		objects.Add("<< /Type /Font /Subtype /Type1 /BaseFont /Courier /Encoding /WinAnsiEncoding >>");
 		foreach (string[] page in pages)
 		{
@@ -53,26 +50,20 @@ public static class SimpleTextPdf
 			stream.Append("ET");
 			string content = stream.ToString();
 			int pageId = objects.Count + 1;
-			List<string> pageTarget = objects;
 			string[] pageParts = new string[7] { "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 ", null, null, null, null, null, null };
 			pageParts[1] = Num(numWidth);
 			pageParts[2] = " ";
 			pageParts[3] = Num(pageHeight);
 			pageParts[4] = "] /Resources << /Font << /F1 3 0 R >> >> /Contents ";
-			index = 5;
-			value = pageId + 1;
-			pageParts[index] = value.ToString();
+			pageParts[5] = (pageId + 1).ToString();
 			pageParts[6] = " 0 R >>";
-			pageTarget.Add(string.Concat(pageParts));
-			List<string> streamTarget = objects;
+			objects.Add(string.Concat(pageParts));
 			string[] streamParts = new string[5] { "<< /Length ", null, null, null, null };
-			int lengthIndex = 1;
-			value = Latin1(content).Length;
-			streamParts[lengthIndex] = value.ToString();
+			streamParts[1] = Latin1(content).Length.ToString();
 			streamParts[2] = " >>\nstream\n";
 			streamParts[3] = content;
 			streamParts[4] = "\nendstream";
-			streamTarget.Add(string.Concat(streamParts));
+			objects.Add(string.Concat(streamParts));
 		}
 		MemoryStream output = new MemoryStream();
 		Write("%PDF-1.4\n");
@@ -80,21 +71,16 @@ public static class SimpleTextPdf
 		for (int i = 0; i < objects.Count; i++)
 		{
 			offsets.Add(output.Position);
-			value = i + 1;
-			Write(value + " 0 obj\n" + objects[i] + "\nendobj\n");
+			Write((i + 1) + " 0 obj\n" + objects[i] + "\nendobj\n");
 		}
 		long xref = output.Position;
-		string sb = "xref\n0 ";
-		value = objects.Count + 1;
-		Write(sb + value + "\n0000000000 65535 f \n");
+		Write("xref\n0 " + (objects.Count + 1) + "\n0000000000 65535 f \n");
 		foreach (long offset in offsets)
 		{
 			Write(offset.ToString("0000000000", System.Globalization.CultureInfo.InvariantCulture) + " 00000 n \n");
 		}
 		string[] trailerParts = new string[5] { "trailer\n<< /Size ", null, null, null, null };
-		int sizeIndex = 1;
-		value = objects.Count + 1;
-		trailerParts[sizeIndex] = value.ToString();
+		trailerParts[1] = (objects.Count + 1).ToString();
 		trailerParts[2] = " /Root 1 0 R >>\nstartxref\n";
 		trailerParts[3] = xref.ToString();
 		trailerParts[4] = "\n%%EOF\n";
@@ -116,11 +102,10 @@ public static class SimpleTextPdf
 	private static string Escape(string line)
 	{
 		StringBuilder escaped = new StringBuilder(line.Length);
-		string text = line;
-		for (int i = 0; i < text.Length; i++)
+		for (int i = 0; i < line.Length; i++)
 		{
-			char ch = text[i];
-			char ch2 = ch switch
+			char ch = line[i];
+			char c = ch switch
 			{
 				'–' => '-', 
 				'—' => '-', 
@@ -133,7 +118,6 @@ public static class SimpleTextPdf
 				'”' => '"', 
 				_ => ch, 
 			};
-			char c = ch2;
 			if (c == '(' || c == ')' || c == '\\')
 			{
 				escaped.Append('\\').Append(c);

@@ -110,20 +110,17 @@ public sealed class SystemCheckoutScaleService : ICheckoutScaleService
 					CheckoutScaleResponseKind progressKind = ((parsed.Kind == CheckoutScaleResponseKind.Failed) ? CheckoutScaleResponseKind.Waiting : parsed.Kind);
 					if (progress != null)
 					{
-						IProgress<CheckoutScaleProgress> reporter = progress;
-						CheckoutScaleResponseKind kind = progressKind;
 						string message = (parsed.Success ? "Peso estabilizado" : waitingMessage);
 						decimal? weight;
 						if (!parsed.Success)
 						{
-							decimal? noWeight = null;
-							weight = noWeight;
+							weight = null;
 						}
 						else
 						{
 							weight = parsed.Weight;
 						}
-						reporter.Report(new CheckoutScaleProgress(kind, message, weight));
+						progress.Report(new CheckoutScaleProgress(progressKind, message, weight));
 					}
 					if (!observation.ShouldRetry && timer.Elapsed < CheckoutScaleCapturePolicy.MaximumDuration)
 					{
