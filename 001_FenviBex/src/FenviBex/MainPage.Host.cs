@@ -302,7 +302,7 @@ public partial class MainPage
             "if(!box)return;['keydown','keypress','keyup'].forEach(function(t){box.dispatchEvent(new KeyboardEvent(t,{key:'Enter',code:'Enter',keyCode:13,which:13,bubbles:true,cancelable:true}));});})()");
     }
 
-    private async Task<bool> SeuConversationTitleAsync(CoreWebView2 core, string title)
+    private async Task<bool> OpenChatHasTitleAsync(CoreWebView2 core, string title)
         => SameChat(ParseList(Decode(await core.ExecuteScriptAsync(ChatHeaderScript))), title);
 
     private static Task<string> ZeFindLeafAsync(CoreWebView2 core, string text)

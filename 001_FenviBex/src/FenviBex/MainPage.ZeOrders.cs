@@ -14,7 +14,7 @@ namespace FenviBex;
 
 public partial class MainPage : ContentPage
 {
-    private async Task<bool> ClickSeuMenuAsync(CoreWebView2 core, string title)
+    private async Task<bool> ClickChatRowAsync(CoreWebView2 core, string title)
     {
         var js =
             "(function(t){var norm=function(s){return String(s||'').normalize('NFD').replace(/[\\u0300-\\u036f]/g,'').replace(/\\s+/g,' ').trim().toLowerCase();};" +
@@ -23,7 +23,7 @@ public partial class MainPage : ContentPage
             "if(!s)return '';var row=s.closest('[role=\"listitem\"],[role=\"row\"],[role=\"gridcell\"]')||s;row.scrollIntoView({block:'center'});" +
             "var r=row.getBoundingClientRect();return JSON.stringify({x:Math.round(r.left+Math.min(r.width/2,120)),y:Math.round(r.top+r.height/2)});})(" + Js(title) + ")";
         var raw = Decode(await core.ExecuteScriptAsync(js));
-        return await ClickPositionAsync(core, raw) && await WaitUntilAsync(() => SeuConversationTitleAsync(core, title), 6000, 250);
+        return await ClickPositionAsync(core, raw) && await WaitUntilAsync(() => OpenChatHasTitleAsync(core, title), 6000, 250);
     }
     private async Task ZeKeyAsync(CoreWebView2 core, bool shift)
     {

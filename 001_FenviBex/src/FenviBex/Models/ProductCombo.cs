@@ -67,9 +67,9 @@ public static class ComboPricing
             foreach (var (id, quantity) in quantities.Where(pair => pair.Value > 0))
                 lines[id] = lines.GetValueOrDefault(id) + quantity;
         }
-        var products2 = lines.Select(pair => (product: products[pair.Key], quantity: pair.Value)).ToList();
-        var discounts = AllocateDiscounts(comboPrice, products2.Select(line => Round(line.product.Price * line.quantity)).ToList());
-        return products2.Select((line, index) => new CartItem
+        var productLines = lines.Select(pair => (product: products[pair.Key], quantity: pair.Value)).ToList();
+        var discounts = AllocateDiscounts(comboPrice, productLines.Select(line => Round(line.product.Price * line.quantity)).ToList());
+        return productLines.Select((line, index) => new CartItem
         {
             Product = line.product,
             Quantity = line.quantity,

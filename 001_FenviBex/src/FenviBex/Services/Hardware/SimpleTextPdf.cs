@@ -23,7 +23,7 @@ public static class SimpleTextPdf
 		{
 			lines.Add("");
 		}
-		double numWidth = Math.Ceiling((double)Math.Max(32, lines.Max((string l) => l.Length)) * FontSize * 0.6 + 36.0);
+		double pageWidth = Math.Ceiling((double)Math.Max(32, lines.Max((string l) => l.Length)) * FontSize * 0.6 + 36.0);
 		List<string[]> pages = lines.Chunk(LinesPerPage).ToList();
 		List<string> objects = new List<string>();
 		objects.Add("<< /Type /Catalog /Pages 2 0 R >>");
@@ -51,7 +51,7 @@ public static class SimpleTextPdf
 			string content = stream.ToString();
 			int pageId = objects.Count + 1;
 			string[] pageParts = new string[7] { "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 ", null, null, null, null, null, null };
-			pageParts[1] = Num(numWidth);
+			pageParts[1] = Num(pageWidth);
 			pageParts[2] = " ";
 			pageParts[3] = Num(pageHeight);
 			pageParts[4] = "] /Resources << /Font << /F1 3 0 R >> >> /Contents ";
