@@ -219,7 +219,7 @@ public sealed class DeliveryStore
 
     /// <summary>Grava o par na tabela da plataforma E na fila de saída numa transação só. Pedido
     /// aberto que usa o código ganha o vínculo aqui, o mesmo passo de quando o vínculo vem da nuvem.</summary>
-    public async Task SaveLinkAsync(string source, string zeCode, string productId, string zeName)
+    public async Task SaveLinkAsync(string source, string code, string productId, string name)
     {
         LinkTable(source);
         var at = DateTimeOffset.Now.ToString("O");
@@ -228,7 +228,7 @@ public sealed class DeliveryStore
         {
             await using var c = await OpenAsync();
             await using var tx = c.BeginTransaction();
-            await WriteLinkAsync(c, tx, source, zeCode, productId, zeName, at);
+            await WriteLinkAsync(c, tx, source, code, productId, name, at);
             await using var outbox = c.CreateCommand();
             outbox.Transaction = tx;
             outbox.CommandText = """
@@ -236,7 +236,7 @@ public sealed class DeliveryStore
                 ON CONFLICT(source,code) DO UPDATE SET updated_at=$at;
                 """;
             outbox.Parameters.AddWithValue("$source", source);
-            outbox.Parameters.AddWithValue("$code", zeCode);
+            outbox.Parameters.AddWithValue("$code", code);
             outbox.Parameters.AddWithValue("$at", at);
             await outbox.ExecuteNonQueryAsync();
             await tx.CommitAsync();
@@ -375,20 +375,20 @@ public sealed class DeliveryStore
         {
             await using var c = await OpenAsync();
             await using var tx = c.BeginTransaction();
-            foreach (var source in remote)
+            foreach (var link in remote)
             {
                 // Fonte desconhecida de uma retaguarda nova: fica de fora, nunca inventa tabela.
-                if (!LinkSources.Contains(source.Source)
-                    || string.IsNullOrWhiteSpace(source.Code) || string.IsNullOrWhiteSpace(source.ProductId))
+                if (!LinkSources.Contains(link.Source)
+                    || string.IsNullOrWhiteSpace(link.Code) || string.IsNullOrWhiteSpace(link.ProductId))
                     continue;
-                var (table, code, name) = LinkTable(source.Source);
+                var (table, code, name) = LinkTable(link.Source);
                 bool exists;
                 await using (var cmd = c.CreateCommand())
                 {
                     cmd.Transaction = tx;
                     cmd.CommandText = "SELECT 1 FROM delivery_link_outbox WHERE source=$s AND code=$c";
-                    cmd.Parameters.AddWithValue("$s", source.Source);
-                    cmd.Parameters.AddWithValue("$c", source.Code);
+                    cmd.Parameters.AddWithValue("$s", link.Source);
+                    cmd.Parameters.AddWithValue("$c", link.Code);
                     exists = await cmd.ExecuteScalarAsync() is not null;
                 }
                 if (exists)
@@ -398,15 +398,15 @@ public sealed class DeliveryStore
                 {
                     cmd.Transaction = tx;
                     cmd.CommandText = $"SELECT product_id, updated_at FROM {table} WHERE {code}=$c";
-                    cmd.Parameters.AddWithValue("$c", source.Code);
+                    cmd.Parameters.AddWithValue("$c", link.Code);
                     await using var r = await cmd.ExecuteReaderAsync();
                     newer = await r.ReadAsync()
-                        && !(r.GetString(0) != source.ProductId && ToUnixMs(r.GetString(1)) < source.UpdatedMs);
+                        && !(r.GetString(0) != link.ProductId && ToUnixMs(r.GetString(1)) < link.UpdatedMs);
                 }
                 if (newer)
                     continue;
-                var at = DateTimeOffset.FromUnixTimeMilliseconds(source.UpdatedMs).ToLocalTime().ToString("O");
-                await WriteLinkAsync(c, tx, source.Source, source.Code, source.ProductId, source.Name, at);
+                var at = DateTimeOffset.FromUnixTimeMilliseconds(link.UpdatedMs).ToLocalTime().ToString("O");
+                await WriteLinkAsync(c, tx, link.Source, link.Code, link.ProductId, link.Name, at);
                 applied++;
             }
             await tx.CommitAsync();

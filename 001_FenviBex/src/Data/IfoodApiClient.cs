@@ -303,9 +303,9 @@ public sealed class IfoodApiClient
 
     internal static bool IsOpenAvailableState(JsonElement status)
     {
-        var user = status.TryGetProperty("available", out var available) && available.ValueKind == JsonValueKind.True;
+        var isAvailable = status.TryGetProperty("available", out var available) && available.ValueKind == JsonValueKind.True;
         var state = Str(status, "state").ToUpperInvariant();
-        return user && state is not ("CLOSED" or "ERROR");
+        return isAvailable && state is not ("CLOSED" or "ERROR");
     }
 
     /// <summary>

@@ -346,8 +346,8 @@ public sealed class IfoodService : IDisposable
         }
         catch (Exception ex)
         {
-            IfoodApiException? api = ex as IfoodApiException;
-            LastError = api is not null ? $"Falha na comunicação com o iFood ({(int)api.Status})." : ex.Message;
+            IfoodApiException? apiError = ex as IfoodApiException;
+            LastError = apiError is not null ? $"Falha na comunicação com o iFood ({(int)apiError.Status})." : ex.Message;
             AppErrorLog.Write(ex, "iFood: polling");
         }
         finally

@@ -154,8 +154,8 @@ public sealed class NinetyNineService : IDisposable
             catch (OperationCanceledException) when (ct.IsCancellationRequested) { throw; }
             catch (Exception ex)
             {
-                LastError = ex is NinetyNineApiException api
-                    ? $"Falha na comunicação com o 99Food ({(int)api.Status})."
+                LastError = ex is NinetyNineApiException apiError
+                    ? $"Falha na comunicação com o 99Food ({(int)apiError.Status})."
                     : ex.Message;
                 AppErrorLog.Write(ex, "99Food: polling");
             }
@@ -388,8 +388,8 @@ public sealed class NinetyNineService : IDisposable
             if (calls++ > 0) await Task.Delay(TimeSpan.FromMilliseconds(2100));
             try
             {
-                var (bytes, mime, extension) = await NinetyNineImage.LoadAsync(p.ImagePath, CancellationToken.None);
-                uploaded = await menu.UploadImageAsync(authToken, bytes, mime, extension, key, CancellationToken.None);
+                var (bytes, mime, fileName) = await NinetyNineImage.LoadAsync(p.ImagePath, CancellationToken.None);
+                uploaded = await menu.UploadImageAsync(authToken, bytes, mime, fileName, key, CancellationToken.None);
                 images[p.Id] = uploaded;
                 cache[key] = uploaded;
                 changed = true;

@@ -82,16 +82,16 @@ public sealed partial class PdvStore
         if (s.Products.Count > 0)
         {
             var byId = s.Products.ToDictionary(product => product.Id);
-            using var barcodes = c.CreateCommand();
-            barcodes.CommandText = "SELECT codigo_barras,produto_id,quantidade,unidade FROM produto_codigos_barras ORDER BY rowid";
-            using (var r = await barcodes.ExecuteReaderAsync()) while (await r.ReadAsync())
+            using var related = c.CreateCommand();
+            related.CommandText = "SELECT codigo_barras,produto_id,quantidade,unidade FROM produto_codigos_barras ORDER BY rowid";
+            using (var r = await related.ExecuteReaderAsync()) while (await r.ReadAsync())
                 if (byId.TryGetValue(r.GetInt32(1), out var product)) product.AlternativeBarcodes.Add(new() { Code = r.GetString(0), Quantity = r.GetDecimal(2), Unit = r.GetString(3) });
             // Lê os vínculos de complementos e insumos com a mesma conexão.
-            barcodes.CommandText = "SELECT produto_id,complemento_id,ordem FROM produto_complementos ORDER BY produto_id,ordem";
-            using (var r = await barcodes.ExecuteReaderAsync()) while (await r.ReadAsync())
+            related.CommandText = "SELECT produto_id,complemento_id,ordem FROM produto_complementos ORDER BY produto_id,ordem";
+            using (var r = await related.ExecuteReaderAsync()) while (await r.ReadAsync())
                 if (byId.TryGetValue(r.GetInt32(0), out var product)) product.Complements.Add(new(r.GetInt32(0), r.GetInt32(1), r.GetInt32(2)));
-            barcodes.CommandText = "SELECT produto_id,insumo_id,quantidade FROM produto_insumos ORDER BY produto_id,rowid";
-            using (var r = await barcodes.ExecuteReaderAsync()) while (await r.ReadAsync())
+            related.CommandText = "SELECT produto_id,insumo_id,quantidade FROM produto_insumos ORDER BY produto_id,rowid";
+            using (var r = await related.ExecuteReaderAsync()) while (await r.ReadAsync())
                 if (byId.TryGetValue(r.GetInt32(0), out var product)) product.Inputs.Add(new(r.GetInt32(0), r.GetInt32(1), r.GetDecimal(2)));
         }
         cmd.CommandText = "SELECT id,nome,imagem_path,imagem_versao FROM catalogo_departamentos ORDER BY nome";

@@ -92,8 +92,8 @@ public sealed partial class PdvStore
             var name=Text("name");
             if(name is{Length:>0})parts.Add(name);
             if(customer.Length>0)parts.Add(customer);
-            var imported=Text("type");
-            if(imported is{Length:>0}&&imported!="item_cancelado"&&imported!="cupom_cancelado")parts.Add(imported);
+            var type=Text("type");
+            if(type is{Length:>0}&&type!="item_cancelado"&&type!="cupom_cancelado")parts.Add(type);
             var total=Money("total");
             if(total is{Length:>0})parts.Add(total);
             else{var amount=Money("amount");if(amount is{Length:>0})parts.Add(amount);}

@@ -43,21 +43,21 @@ public static partial class CheckoutScaleParser
             return Failure(response);
 
         var digitSequences = DigitSequence().Matches(text).Select(match => match.Value).ToArray();
-        var message = digitSequences.OrderByDescending(value => value.Length).FirstOrDefault();
+        var weightDigits = digitSequences.OrderByDescending(value => value.Length).FirstOrDefault();
 
         // Filizola devolve vários blocos nulos; só o maior é o peso real.
-        var multipleNoise = digitSequences.Length >= 3 && message is { Length: >= 4 };
-        if (string.IsNullOrEmpty(message) || (message.Length < 5 && !multipleNoise))
+        var multipleNoise = digitSequences.Length >= 3 && weightDigits is { Length: >= 4 };
+        if (string.IsNullOrEmpty(weightDigits) || (weightDigits.Length < 5 && !multipleNoise))
             return Failure(response);
 
         var weightEnd = startPosition + 4;
         // Concatenações internas de TA2.0 antigo podem perder um zero líder.
-        if (message.Length < 6)
-            message = message.PadLeft(6, '0');
-        if (message.Length < weightEnd)
+        if (weightDigits.Length < 6)
+            weightDigits = weightDigits.PadLeft(6, '0');
+        if (weightDigits.Length < weightEnd)
             return Failure(response);
 
-        var rawWeightText = message.Substring(startPosition - 1, 5);
+        var rawWeightText = weightDigits.Substring(startPosition - 1, 5);
         if (!decimal.TryParse(rawWeightText, NumberStyles.None, CultureInfo.InvariantCulture, out var rawWeight) || rawWeight <= 0)
             return Failure(response);
 
