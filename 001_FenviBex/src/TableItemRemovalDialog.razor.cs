@@ -18,8 +18,7 @@ public partial class TableItemRemovalDialog
 
     private async Task ConfirmAsync()
     {
-        var reason = Reason.Trim();
-        await OnConfirm.InvokeAsync(reason);
+        await OnConfirm.InvokeAsync(Reason.Trim());
         if (!Visible) Reason = "";
     }
 

@@ -117,8 +117,7 @@ public sealed partial class PdvStore
         cmd.Parameters.AddWithValue("$payload", System.Text.Json.JsonSerializer.Serialize(sale, SettingsStore.Json));
         cmd.Parameters.AddWithValue("$created", sale.Date.ToString("O"));
         cmd.Parameters.AddWithValue("$session", sale.CashSessionId);
-        var inserted = await cmd.ExecuteNonQueryAsync();
-        var saleInserted = inserted > 0;
+        var saleInserted = await cmd.ExecuteNonQueryAsync() > 0;
         await SaveSaleDetailsAsync(c, tx, sale);
         if (saleInserted)
         {

@@ -131,8 +131,7 @@ public sealed class MariaDbQuotationRepository(ITableDatabaseConnectionFactory c
         await OperationAsync(c,tx,op,id,target.ToString().ToUpperInvariant(),operatorId,operatorName,terminal);
         await QueueAsync(c,tx,id);
         await tx.CommitAsync(token);
-        var q=await GetAsync(id,token);
-        return new(true,"UPDATED",q);
+        return new(true,"UPDATED",await GetAsync(id,token));
     }
 
     internal static string Text(MySqlDataReader r,int i)=>r.GetValue(i) is Guid g?g.ToString():r.GetValue(i) is DBNull?"":Convert.ToString(r.GetValue(i),CultureInfo.InvariantCulture)??"";
