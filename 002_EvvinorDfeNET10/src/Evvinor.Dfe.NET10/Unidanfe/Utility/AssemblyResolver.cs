@@ -73,25 +73,25 @@ namespace Evvinor.Unidanfe
                 {
                     var fileName = parts.FirstOrDefault();
 
-                    var assemblyPath = AssemblyResolve(Path.Combine(AppDomain.CurrentDomain.RelativeSearchPath ?? "", $"{fileName}.dll"));
+                    var assembly = AssemblyResolve(Path.Combine(AppDomain.CurrentDomain.RelativeSearchPath ?? "", $"{fileName}.dll"));
 
-                    if (assemblyPath != null)
+                    if (assembly != null)
                     {
-                        return assemblyPath;
+                        return assembly;
                     }
 
-                    assemblyPath = AssemblyResolve(Path.Combine(GetCodeBaseDirectory(), $"{fileName}.dll"));
+                    assembly = AssemblyResolve(Path.Combine(GetCodeBaseDirectory(), $"{fileName}.dll"));
 
-                    if (assemblyPath != null)
+                    if (assembly != null)
                     {
-                        return assemblyPath;
+                        return assembly;
                     }
 
-                    assemblyPath = AssemblyResolve(Path.Combine(Directory.GetCurrentDirectory(), $"{fileName}.dll"));
+                    assembly = AssemblyResolve(Path.Combine(Directory.GetCurrentDirectory(), $"{fileName}.dll"));
 
-                    if (assemblyPath != null)
+                    if (assembly != null)
                     {
-                        return assemblyPath;
+                        return assembly;
                     }
                 }
             }

@@ -48,10 +48,10 @@ namespace Evvinor.Unidanfe.Shared.Model.Information
 
             using (StringReader stringReader = new StringReader(xml))
             {
-                var chave = (Info)serializer.Deserialize(stringReader);
-                chave.XML = xml;
+                var info = (Info)serializer.Deserialize(stringReader);
+                info.XML = xml;
 
-                return chave;
+                return info;
             }
         }
         #endregion Methods
