@@ -343,8 +343,7 @@ namespace Evvinor.Unidanfe
         /// <param name="result">Retorno dos textos obtidos do WebService</param>
         internal static void Execute(UnidanfeConfiguration configuration, Enumerations.AcoesDLL action, out object result)
         {
-            object errorResult = null;
-            result = errorResult;
+            result = null;
 
             Initialize();
 

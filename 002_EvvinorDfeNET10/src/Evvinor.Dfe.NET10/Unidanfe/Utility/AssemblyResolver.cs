@@ -50,9 +50,7 @@ namespace Evvinor.Unidanfe
             var uri = new UriBuilder(dir);
             var path = Uri.UnescapeDataString(uri.Path);
 
-            dir = Path.GetDirectoryName(path);
-
-            return dir;
+            return Path.GetDirectoryName(path);
         }
 
         /// <summary>
