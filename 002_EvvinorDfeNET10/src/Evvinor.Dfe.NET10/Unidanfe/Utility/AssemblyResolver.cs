@@ -50,9 +50,7 @@ namespace Evvinor.Unidanfe
             var uri = new UriBuilder(dir);
             var path = Uri.UnescapeDataString(uri.Path);
 
-            dir = Path.GetDirectoryName(path);
-
-            return dir;
+            return Path.GetDirectoryName(path);
         }
 
         /// <summary>
@@ -73,25 +71,25 @@ namespace Evvinor.Unidanfe
                 {
                     var fileName = parts.FirstOrDefault();
 
-                    var assemblyPath = AssemblyResolve(Path.Combine(AppDomain.CurrentDomain.RelativeSearchPath ?? "", $"{fileName}.dll"));
+                    var assembly = AssemblyResolve(Path.Combine(AppDomain.CurrentDomain.RelativeSearchPath ?? "", $"{fileName}.dll"));
 
-                    if (assemblyPath != null)
+                    if (assembly != null)
                     {
-                        return assemblyPath;
+                        return assembly;
                     }
 
-                    assemblyPath = AssemblyResolve(Path.Combine(GetCodeBaseDirectory(), $"{fileName}.dll"));
+                    assembly = AssemblyResolve(Path.Combine(GetCodeBaseDirectory(), $"{fileName}.dll"));
 
-                    if (assemblyPath != null)
+                    if (assembly != null)
                     {
-                        return assemblyPath;
+                        return assembly;
                     }
 
-                    assemblyPath = AssemblyResolve(Path.Combine(Directory.GetCurrentDirectory(), $"{fileName}.dll"));
+                    assembly = AssemblyResolve(Path.Combine(Directory.GetCurrentDirectory(), $"{fileName}.dll"));
 
-                    if (assemblyPath != null)
+                    if (assembly != null)
                     {
-                        return assemblyPath;
+                        return assembly;
                     }
                 }
             }
