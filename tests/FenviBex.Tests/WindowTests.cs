@@ -32,25 +32,30 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
         context.JSInterop.Mode = JSRuntimeMode.Loose;
         context.Services.AddFallbackServiceProvider(MauiProgram.CreateMauiApp().Services);
         var main = context.Render<Main>();
-        main.WaitForElement(".pdv-login .pdv-user", TimeSpan.FromSeconds(60)).Click();
-        main.WaitForAssertion(() => main.FindAll(".pdv-login .pdv-grid button").Single(button => button.TextContent == "Ana Operadora").Click(), TimeSpan.FromSeconds(60));
-        main.Find("#login-pin").Input("1234");
-        main.Find(".pdv-login button.primary").Click();
+        Fire(main, () => main.Find(".pdv-login .pdv-user"), user => user.ClickAsync(new()), 60);
+        Fire(main, () => main.FindAll(".pdv-login .pdv-grid button").Single(button => button.TextContent == "Ana Operadora"), button => button.ClickAsync(new()), 60);
+        Fire(main, () => main.Find("#login-pin"), pin => pin.InputAsync(new() { Value = "1234" }));
+        Fire(main, () => main.Find(".pdv-login button.primary"), button => button.ClickAsync(new()));
         return main;
     }
 
     private static IElement Button(IRenderedComponent<Main> main, string text)
         => main.FindAll("button").First(button => button.TextContent.Contains(text));
 
+    // Waits for the element, then finds and fires it in one turn of the renderer: a render in between (the first sync
+    // ending, say) would retire the element's handlers.
+    private static void Fire(IRenderedComponent<Main> main, Func<IElement> find, Func<IElement, Task> trigger, int seconds = 1)
+    {
+        main.WaitForAssertion(() => find(), TimeSpan.FromSeconds(seconds));
+        main.InvokeAsync(() => trigger(find())).GetAwaiter().GetResult();
+    }
+
     private static void OpenCash(IRenderedComponent<Main> main)
     {
         main.WaitForAssertion(() => main.FindComponent<CashOperationsPanel>(), TimeSpan.FromSeconds(20));
-        main.WaitForAssertion(() =>
-        {
-            Button(main, "Abrir caixa").Click();
-            main.Find("input[placeholder='0,00']").Change("100,00");
-        }, TimeSpan.FromSeconds(20));
-        Button(main, "CONFIRMAR OPERAÇÃO").Click();
+        Fire(main, () => Button(main, "Abrir caixa"), button => button.ClickAsync(new()), 20);
+        Fire(main, () => main.Find("input[placeholder='0,00']"), amount => amount.ChangeAsync(new() { Value = "100,00" }), 20);
+        Fire(main, () => Button(main, "CONFIRMAR OPERAÇÃO"), button => button.ClickAsync(new()));
         main.WaitForAssertion(() => main.FindComponent<ReceiptPreviewDialog>(), TimeSpan.FromSeconds(10));
     }
 
@@ -70,27 +75,27 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
         Assert.Empty(main.FindComponents<CashOperationsPanel>());
 
         // The quantity from the on-screen keypad: its first digit replaces the preset 1.
-        Button(main, "Qtd 1").Click();
-        main.WaitForAssertion(() => main.FindAll(".pdv-dialog .pdv-keypad button").First(button => button.TextContent == "3").Click());
-        Button(main, "Confirmar").Click();
-        main.Find(".pdv-search").Input("7890000000021");
-        main.Find(".pdv-search").KeyDown("Enter");
+        Fire(main, () => Button(main, "Qtd 1"), button => button.ClickAsync(new()));
+        Fire(main, () => main.FindAll(".pdv-dialog .pdv-keypad button").First(button => button.TextContent == "3"), button => button.ClickAsync(new()));
+        Fire(main, () => Button(main, "Confirmar"), button => button.ClickAsync(new()));
+        Fire(main, () => main.Find(".pdv-search"), search => search.InputAsync(new() { Value = "7890000000021" }));
+        Fire(main, () => main.Find(".pdv-search"), search => search.KeyDownAsync(Key.Enter));
         main.WaitForAssertion(() => Assert.Contains("Café coado 200ml", main.Find("#cartList").TextContent));
         // The seeded combo, with the first choice of each group.
-        main.Find(".pdv-search").Input("7890000000106");
-        main.Find(".pdv-search").KeyDown("Enter");
+        Fire(main, () => main.Find(".pdv-search"), search => search.InputAsync(new() { Value = "7890000000106" }));
+        Fire(main, () => main.Find(".pdv-search"), search => search.KeyDownAsync(Key.Enter));
         main.WaitForAssertion(() => Assert.NotEmpty(main.FindAll(".combo-dialog-group")), TimeSpan.FromSeconds(10));
         for (var group = 0; group < main.FindAll(".combo-dialog-group").Count; group++)
         {
-            main.FindAll(".combo-dialog-group")[group].QuerySelectorAll(".combo-stepper button")[1].Click();
+            Fire(main, () => main.FindAll(".combo-dialog-group")[group].QuerySelectorAll(".combo-stepper button")[1], button => button.ClickAsync(new()));
             main.WaitForAssertion(() => Assert.Contains("Completo", main.FindAll(".combo-dialog-group")[group].TextContent));
         }
-        main.Find(".combo-dialog button.primary").Click();
+        Fire(main, () => main.Find(".combo-dialog button.primary"), button => button.ClickAsync(new()));
         main.WaitForAssertion(() => Assert.Contains("Pão de queijo", main.Find("#cartList").TextContent));
 
-        Button(main, "Pagamento (F8)").Click();
-        main.WaitForAssertion(() => main.FindAll(".pdv-dialog button").First(button => button.TextContent.Contains("Dinheiro")).Click(), TimeSpan.FromSeconds(10));
-        main.WaitForAssertion(() => Button(main, "Não").Click(), TimeSpan.FromSeconds(10));
+        Fire(main, () => Button(main, "Pagamento (F8)"), button => button.ClickAsync(new()));
+        Fire(main, () => main.FindAll(".pdv-dialog button").First(button => button.TextContent.Contains("Dinheiro")), button => button.ClickAsync(new()), 10);
+        Fire(main, () => Button(main, "Não"), button => button.ClickAsync(new()), 10);
         main.WaitForAssertion(() => Assert.Empty(main.FindAll("#cartList li")), TimeSpan.FromSeconds(10));
 
         var sale = Assert.Single(await store.ReadSalesAsync(), sale => sale.CashSessionId == session.Id);
