@@ -3,6 +3,7 @@ using System.Reflection;
 using FenviBex.Components;
 using FenviBex.Data;
 using FenviBex.Models;
+using FenviBex.Quotations;
 using FenviBex.Tables;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.RenderTree;
@@ -225,6 +226,27 @@ public class MainTests
         Assert.Equal("40", Assert.Single(order.Items).ProductId);
         Assert.Empty(main.Get<List<CartItem>>("Cart"));
         main.Settings.DeliveryTabEnabled = false;
+    }
+
+    [Fact]
+    public async Task QuotationBroughtToTheSaleIsSoldThoughItsConversionIsLeftToReconcile()
+    {
+        var main = await Started.Value;
+        await main.LoginAsync();
+        var repository = new MariaDbQuotationRepository(new TableDatabaseConnectionFactory(main.Settings.Tables));
+        var saved = (await repository.SaveAsync(QuotationTests.Draft("Rita", 6m), Guid.NewGuid().ToString())).Value!;
+        var open = (await repository.TransitionAsync(saved.Id, saved.Revision, QuotationStatus.Open, Guid.NewGuid().ToString(), 7, "Ana", MainHost.Terminal)).Value!;
+        await main.CallAsync("QuotationActionAsync", open);
+        var port = main.Settings.Tables.Port;
+        main.Settings.Tables.Port = StandInServers.FreePort();
+
+        await main.CallAsync("StartReceipt", "PIX", 0m, 17);
+        main.Settings.Tables.Port = port;
+
+        Assert.Single(await main.Store.ReadSalesAsync(), s => s.QuotationId == open.Id);
+        Assert.True(main.Get<bool>("PrintQuestionOpen"));
+        await main.CallAsync("AnswerPrintQuestionAsync", false);
+        Assert.Empty(main.Get<List<CartItem>>("Cart"));
     }
 
     [Fact]

@@ -7,7 +7,7 @@ namespace FenviBex.Tests;
 
 public class QuotationTests(BackOfficeStandIn backOffice) : IClassFixture<BackOfficeStandIn>
 {
-    private static Quotation Draft(string customer, decimal price) => new(Guid.NewGuid().ToString(), 0, 1, QuotationStatus.Draft, 0, null,
+    internal static Quotation Draft(string customer, decimal price) => new(Guid.NewGuid().ToString(), 0, 1, QuotationStatus.Draft, 0, null,
         customer, "12345678909", "", "", 5, "Bia", 7, "Ana", "caixa-1", DateOnly.FromDateTime(DateTime.Today.AddDays(7)), "", price, 0m, price,
         [new QuotationItem(Guid.NewGuid().ToString(), 40, "40", "40", "7890000000000", "Cadeira", "UN", 1, price, 0m, price)]);
 
@@ -61,6 +61,11 @@ public class QuotationTests(BackOfficeStandIn backOffice) : IClassFixture<BackOf
         Assert.Equal(["xref", "0 6", "0000000000 65535 f "], table[..3]);
         Assert.StartsWith("4 0 obj", pdf[int.Parse(table[6][..10])..]);
         Assert.Contains("(Cliente: Maria Souza)", pdf);
+
+        var draft = Draft("Maria Souza", 150m);
+        var pages = System.Text.Encoding.Latin1.GetString(QuotationPdfRenderer.CreateA4(draft with { Items = [.. Enumerable.Repeat(draft.Items[0], 40)] }, "Loja Teste"));
+        Assert.Contains("/Kids [4 0 R 6 0 R] /Count 2", pages);
+        Assert.Contains("(TOTAL: ", pages[pages.IndexOf("7 0 obj", StringComparison.Ordinal)..]);
     }
 
     [Fact]
