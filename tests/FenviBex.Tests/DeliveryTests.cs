@@ -138,15 +138,21 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
             .Add(x => x.Couriers, [new PdvUser { Id = 4, Name = "Caio", Active = true, Profiles = ["Entregador"] }])
             .Add(x => x.OnIfoodConfirmed, o => confirmed.Add(o))
             .Add(x => x.OnDispatched, o => dispatched.Add(o)));
-        void Click(string button) => board.WaitForAssertion(() => board.FindAll("article").Single(a => a.TextContent.Contains(customer))
-            .QuerySelectorAll("button").Single(b => b.TextContent == button && !b.HasAttribute("disabled")).Click(), TimeSpan.FromSeconds(10));
+        // Waits for the button, then finds and clicks it in one turn of the renderer: each change to the store renders the board again.
+        void Click(Func<AngleSharp.Dom.IElement> find)
+        {
+            board.WaitForAssertion(() => find(), TimeSpan.FromSeconds(10));
+            board.InvokeAsync(() => find().ClickAsync(new())).GetAwaiter().GetResult();
+        }
+        AngleSharp.Dom.IElement Step(string button) => board.FindAll("article").Single(a => a.TextContent.Contains(customer))
+            .QuerySelectorAll("button").Single(b => b.TextContent == button && !b.HasAttribute("disabled"));
 
-        Click("Confirmar ›");
-        Click("Pronto ›");
-        Click("Saiu para entrega ›");
-        board.Find(".delivery-picker").Click();
-        board.FindAll(".delivery-picker-list button").Single(b => b.TextContent == "Caio").Click();
-        board.Find(".delivery-dialog-actions .primary").Click();
+        Click(() => Step("Confirmar ›"));
+        Click(() => Step("Pronto ›"));
+        Click(() => Step("Saiu para entrega ›"));
+        Click(() => board.Find(".delivery-picker"));
+        Click(() => board.FindAll(".delivery-picker-list button").Single(b => b.TextContent == "Caio"));
+        Click(() => board.Find(".delivery-dialog-actions .primary"));
 
         board.WaitForAssertion(() => Assert.Single(dispatched), TimeSpan.FromSeconds(10));
         var order = (await store.GetAsync(Assert.Single(confirmed).Id))!;
