@@ -246,6 +246,8 @@ public class MainTests
         Assert.Single(await main.Store.ReadSalesAsync(), s => s.QuotationId == open.Id);
         Assert.True(main.Get<bool>("PrintQuestionOpen"));
         await main.CallAsync("AnswerPrintQuestionAsync", false);
+        Assert.Equal("Imprimir cupom de troca?", main.Get<string>("PrintQuestionTitle"));
+        await main.CallAsync("AnswerPrintQuestionAsync", false);
         Assert.Empty(main.Get<List<CartItem>>("Cart"));
     }
 

@@ -389,9 +389,8 @@ public partial class Main : ComponentBase, IWaiterBackend
             SaleNumber = await Store.NextDocumentNumberAsync(document);
             sale = PrintingSnapshot = CaptureSale(method, received, paymentMethodId, document);
             await Store.SaveSaleAsync(sale, CreditSaleMethodId);
-            salePersisted = true;
-            if (CurrentQuotation is not null) await CompleteCurrentQuotationAsync(sale);
             WarnCashFromPreviousDayAsync();
+            salePersisted = true;
             TrackCreditSale(sale);
             QueueExchangeCoupons(sale);
             await CompleteTableClosingAfterSaleAsync(sale);
@@ -399,6 +398,7 @@ public partial class Main : ComponentBase, IWaiterBackend
             await MarkDeliverySettledAsync();
             PendingCount = await Store.PendingCountAsync();
             RequestSynchronizationAsync();
+            if (CurrentQuotation is not null) await CompleteCurrentQuotationAsync(sale);
         }
         catch (Exception exception) when (!salePersisted)
         {
