@@ -138,12 +138,8 @@ public class DeliveryTests(DeliveryServers servers) : IClassFixture<DeliveryServ
             .Add(x => x.Couriers, [new PdvUser { Id = 4, Name = "Caio", Active = true, Profiles = ["Entregador"] }])
             .Add(x => x.OnIfoodConfirmed, o => confirmed.Add(o))
             .Add(x => x.OnDispatched, o => dispatched.Add(o)));
-        // Waits for the button, then finds and clicks it in one turn of the renderer: each change to the store renders the board again.
-        void Click(Func<AngleSharp.Dom.IElement> find)
-        {
-            board.WaitForAssertion(() => find(), TimeSpan.FromSeconds(10));
-            board.InvokeAsync(() => find().ClickAsync(new())).GetAwaiter().GetResult();
-        }
+        // Each change to the store renders the board again: each button is found and clicked in one turn of the renderer.
+        void Click(Func<AngleSharp.Dom.IElement> find) => WindowTests.Fire(board, find, button => button.ClickAsync(new()), 10);
         AngleSharp.Dom.IElement Step(string button) => board.FindAll("article").Single(a => a.TextContent.Contains(customer))
             .QuerySelectorAll("button").Single(b => b.TextContent == button && !b.HasAttribute("disabled"));
 

@@ -44,10 +44,11 @@ public class WindowTests(BackOfficeStandIn backOffice) : IClassFixture<BackOffic
 
     // Waits for the element, then finds and fires it in one turn of the renderer: a render in between (the first sync
     // ending, say) would retire the element's handlers.
-    private static void Fire(IRenderedComponent<Main> main, Func<IElement> find, Func<IElement, Task> trigger, int seconds = 1)
+    internal static void Fire<TComponent>(IRenderedComponent<TComponent> component, Func<IElement> find, Func<IElement, Task> trigger, int seconds = 1)
+        where TComponent : Microsoft.AspNetCore.Components.IComponent
     {
-        main.WaitForAssertion(() => find(), TimeSpan.FromSeconds(seconds));
-        main.InvokeAsync(() => trigger(find())).GetAwaiter().GetResult();
+        component.WaitForAssertion(() => find(), TimeSpan.FromSeconds(seconds));
+        component.InvokeAsync(() => trigger(find())).GetAwaiter().GetResult();
     }
 
     private static void OpenCash(IRenderedComponent<Main> main)
